@@ -1,0 +1,1056 @@
+using Microsoft.AspNet.SignalR.Client;
+using Newtonsoft.Json;
+using SocialCam.Models;
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Input;
+using Xamarin.Forms;
+using Color = Xamarin.Forms.Color;
+
+namespace SocialCam.ViewModels
+{
+    public partial class MainViewModel : ViewModelBase
+    {
+        #region We use Command to make sure its own thread is free for UI purpose
+        public void DeleteThisImage(ImageViewModel delImage)
+        {
+            try
+            {
+                delImage.IsRemoved = true;
+                DeleteFileCommand.Execute(delImage.DevicePath);
+                SocialImages.Remove(delImage);
+                LockPreview = false;
+                CurrentSocialImage = SocialImages.LastOrDefault();
+                DevicePathToUrlMap.Remove(delImage.URL, true);
+
+                if (IsZoomed && MakeDefaultViewCmd != null)
+                {
+                    MakeDefaultViewCmd.Execute("FromVM");
+                }
+                if (Device.RuntimePlatform != "Windows" && Device.RuntimePlatform != "UWP")
+                    ToastMessageCommand.Execute("Deleted");
+            }
+            catch (Exception Ex)
+            {
+                ToastMessageCommand.Execute(Ex.Message);
+            }
+        }
+
+
+
+        #region PreviewMode
+        bool showPreviewPersist { get; set; }
+        public bool ShowPreviewPersist
+        {
+            get { return showPreviewPersist; }
+            set
+            {
+                if (showPreviewPersist != value)
+                {
+                    showPreviewPersist = value;
+                    RaisePropertyChanged();
+                    DependencyService.Get<IPreference>().UpdateLocalSetting("ShowPreview", showPreviewPersist.ToString());
+                }
+            }
+
+        }
+      
+        bool lockPreview { get; set; }
+        public bool LockPreview
+        {
+            get { return lockPreview; }
+            set
+            {
+                if (lockPreview != value)
+                {
+                    lockPreview = value;
+                    RaisePropertyChanged();
+                }
+            }
+        }
+        bool showcamPreviewBtn { get; set; }
+        public bool ShowCamPreviewBtn
+        {
+            get { return showcamPreviewBtn; }
+            set
+            {
+                if (showcamPreviewBtn != value)
+                {
+                    showcamPreviewBtn = value;
+                    RaisePropertyChanged();
+                }
+            }
+        }
+        public void ClosePreview()
+        {
+            LockPreview = false;
+            EnableOverlapMode = false;
+        }
+
+        public async void OpenPreview(ImageViewModel thisImage, bool showPreviewBtns)
+        {
+            try
+            {
+                LockPreview = true;
+
+                var homesocialImages = from imgs in SocialImages
+                                       where !imgs.IsLock && imgs != CurrentSocialImage
+                                       && (imgs.HaveShared || imgs.IsReceived) && File.Exists(imgs.LocalPreviewPath)
+                                       select imgs;
+                CurrentSocialImage = thisImage;
+                ShowCamPreviewBtn = showPreviewBtns;
+                EnableOverlapMode = true;
+                OnViewChangeRequest?.Invoke("Preview");
+            }
+            catch (Exception Ex)
+            {
+                 ToastMessageCommand.Execute(Ex.Message);
+            }
+        }
+
+
+        public ICommand ClosePreviewModeCmd
+        {
+            get
+            {
+                return new Command(obj =>
+                {
+                    EnableTouch = false;
+                    OnViewChangeRequest.Invoke("");
+                    EnableTouch = true;
+                }, obj => EnableTouch);
+            }
+        }
+        public ICommand DeleteFrmPreviewCmd
+        {
+            get
+            {
+                return new Command(async obj =>
+                {
+                    if(EnableTouch == false)
+                    {
+                        return;
+                    }
+                    EnableTouch = false;
+                    if (await Application.Current.MainPage.DisplayAlert("SocialCam", "This message will be deleted permanently", "Cancel", "Delete"))
+                    {
+                        return;
+                    }
+
+                    var oldImage = CurrentSocialImage;
+
+                    if (ConfirmationBoxObj != null)
+                    {
+                        var AllExpItems1 = from et in AllGroupsAndUsers
+                                           let b = new
+                                           {
+                                               et,
+                                               msg = from bl in et.ChatMessageList
+                                                     where !(bl is DeletedMsgViewModel)
+                                                     from sks in bl.SocialImageModels
+                                                     where sks == oldImage
+                                                     select bl
+                                           }
+                                           where b.msg.FirstOrDefault() != null
+                                           select new
+                                           {
+                                               b.et,
+                                               Msg = b.msg.FirstOrDefault()
+                                           };
+
+
+                        var obj1 = new
+                        {
+                            ConfirmationBoxMsg = "Confirm Saving",
+                            ConfirmationBoxDesc = "The message will also be deleted to others. Do you want to continue?",
+                            ConfirmationBoxConfirm = new Action(() =>
+                            {
+                                EnableTouch = false;
+                                OnViewChangeRequest?.Invoke("");
+                                OnDeleteThisImage(oldImage);
+                                EnableTouch = true;
+                            }),
+                            ConfirmationBoxCancel = new Action(() =>
+                            {
+                                EnableTouch = true;
+                            }),
+                            ConfirmationMsgList = AllExpItems1,
+                            ShowGroupnUserList = true,
+                            ExpMsgCommand = GoToIchatCmd
+                        };
+                        ConfirmationBoxObj(obj1);
+                    }
+                }, obj => EnableTouch);
+            }
+        }
+
+
+        public ICommand ShareFrmPreviewCmd
+        {
+            get
+            {
+                return new Command(obj =>
+                {
+                    EnableTouch = false;
+                    OnViewChangeRequest.Invoke("");
+                    OnShareCurrentSocialImage();
+                    EnableTouch = true;
+                }, obj => EnableTouch);
+            }
+        }
+        #endregion
+
+
+        public bool EnableOverlapMode
+        {
+            get { return enableOverlapMode; }
+            set
+            {
+                if (enableOverlapMode != value)
+                {
+                    enableOverlapMode = value;
+                    RaisePropertyChanged();
+                }
+            }
+        }
+        public ICommand SetOverlapModeCmd
+        {
+            get
+            {
+                return new Command(async obj =>
+                {
+
+                    if (!EnableOverlapMode)
+                    {
+                        var homesocialImages = from imgs in SocialImages
+                                               where imgs != CurrentSocialImage
+                                               && (imgs.HaveShared || imgs.IsReceived) && File.Exists(imgs.LocalPreviewPath)
+                                               select imgs;
+                        foreach (var imgs in homesocialImages)
+                        {
+                            try
+                            {
+                                if (controlstack.Count > 5)
+                                {
+                                    break;
+                                }
+                                controlstack.Push(imgs);
+                            }
+                            catch { }
+                        }
+                    }
+
+                    EnableOverlapMode = !EnableOverlapMode;
+                },
+                obj => EnableTouch);
+            }
+        }
+
+        public ICommand SwipePicLeftRightCmd
+        {
+            get
+            {
+                return new Command(obj =>
+                {
+                    if (obj == null)
+                        return;
+                    EnableTouch = false;
+                    var currentIdx = CurrentSocialImage;
+                    if (currentIdx != null)
+                    {
+                        var Indx = SocialImages.IndexOf(currentIdx);
+                        if (obj.ToString() == "Right") //"previous
+                        {
+                            Indx = Indx - 1;
+                        }
+                        else //swiping-left
+                        {
+                            Indx = Indx + 1;
+                        }
+                        if (Indx < 0)
+                        {
+                            Indx = SocialImages.Count - 1;
+                        }
+                        else if (Indx >= SocialImages.Count)
+                        {
+                            Indx = 0;
+                        }
+                        CurrentSocialImage = SocialImages[Indx];
+                        LockPreview = false;
+                    }
+                    EnableTouch = true;
+                }, obj => EnableTouch);
+            }
+        }
+
+        public OnViewChangedDelegate OnViewChangeRequest { get; set; }
+        public ICommand GoToIchatCmd
+        {
+            get
+            {
+                return new Command(obj =>
+                {
+                    if (obj == null)
+                        return;
+                    EnableTouch = false;
+                    var Id = obj.ToString();
+                    var chat = AllGroupsAndUsers.FirstOrDefault(g => g.Id == Id);
+                    if (chat != null)
+                    {
+                        SelectedEntity = chat;
+                        OnViewChangeRequest.Invoke("ChatPage");
+                    }
+                    EnableTouch = true;
+                }, obj => EnableTouch);
+            }
+        }
+        public ICommand TakePictureCmd
+        {
+            get
+            {
+                return new Command(async para =>
+                {
+                    try
+                    {
+                        if (!MyGroupIds.Any() && !NearByUsers.Any())
+                        {
+                            ToastMessageCommand.Execute("Make sure you are connected to the internet and you have at least 1 contact in your circle");
+                            if (Device.RuntimePlatform != global::Xamarin.Forms.Device.UWP)
+                                MessagingCenter.Send<string>(string.Empty, "StopCamPreview");
+                            return;
+                        }
+                        if (isCamPopup)
+                        {
+                            IsChatPopup = IsCamPopup = false;
+                            if (Device.RuntimePlatform != Device.UWP)
+                                MessagingCenter.Send<string>(string.Empty, "ShowCamPreview");
+                            return;
+                        }
+                        if (!isCamOnPersist)
+                        {
+                            CamOn_CheckTimer();
+                            CloseCameraStream.Execute("On");
+                            OpenCameraStream.Execute("");
+                            return;
+                        }
+                        EnableTouch = false;
+
+                        ImageViewModel socialImage = null;
+
+                        Color currentColor = Xamarin.Forms.Color.Default, brgtColor;
+
+                        var stillCamera = para as IStillCameraModel;
+                        if (stillCamera != null)
+                        {
+                            ShowCameraBar = false;
+                            InfoViewModel.CameraParameters = stillCamera.CameraParameters;
+                            Color(out currentColor, out brgtColor, 1000, 3);
+                            SocialCam.Models.Color color = new Models.Color { R = currentColor.R, B = currentColor.B, G = currentColor.G, A = 0.2 };
+                            socialImage = await stillCamera.CaptureNativeImage(color);
+                            InfoViewModel.CameraParameters = null;
+                            if (socialImage == null)
+                            {
+                                ToastMessageCommand.Execute("Picture could not be taken. Please try again");
+                                EnableTouch = true;
+                                return;
+                            }
+                        }
+                        else
+                        {
+                            MessagingCenter.Send<Color>(currentColor, Constants.OnFrontCam);
+                            await Task.Delay(600); await Task.Delay(400);
+                            MessagingCenter.Send<Color>(currentColor, Constants.OnBackCam);
+
+                            await Task.Delay(800);
+                            var camCaptureImage = para as IMedia;
+                            if (camCaptureImage == null)
+                            {
+                                ToastMessageCommand.Execute("Picture could not be taken. Please try again");
+                                EnableTouch = true;
+                                return;
+                            }
+                            socialImage = await camCaptureImage.CaptureAsync(currentColor, false);
+                        }
+                        if (socialImage != null)
+                            OnImageTakenByMe(socialImage);
+                        else
+                            ToastMessageCommand.Execute("Picture could not be taken. Please try again");
+                    }
+                    catch (Exception Ex)
+                    {
+                        ToastMessageCommand.Execute(Ex.Message);
+                    }
+                });
+            }
+        }
+        public ICommand SelectPictureCmd
+        {
+            get
+            {
+                return new Command(async para =>
+                {
+                    try
+                    {
+                        EnableTouch = false;
+                        if (!MyGroupIds.Any() && !NearByUsers.Any())
+                        {
+                            if (Device.RuntimePlatform != global::Xamarin.Forms.Device.UWP)
+                                MessagingCenter.Send<string>(string.Empty, "StopCamPreview");
+                            ToastMessageCommand.Execute("Make sure you are connected to the internet and you have at least 1 contact in your circle");
+                            return;
+                        }
+                        ImageViewModel socialImage = null;
+                        var camGallery = para as IMedia;
+                        if (camGallery == null)
+                        {
+                            ToastMessageCommand.Execute("We are not able to open your gallery. Please try again");
+                            EnableTouch = true;
+                            return;
+                        }
+                        socialImage = await camGallery.PickPhotoAsync();
+                        if (socialImage != null)
+                            OnImageTakenByMe(socialImage);
+                        else
+                            ToastMessageCommand.Execute("Picture could not be taken. Please try again");
+                    }
+                    catch (Exception Ex)
+                    {
+                        ToastMessageCommand.Execute(Ex.Message);
+                    }
+                });
+            }
+        }
+        public ICommand RemoveImageCmd
+        {
+            get
+            {
+                return new Command(async obj =>
+                {
+                    EnableTouch = false;
+                    if (await Application.Current.MainPage.DisplayAlert("SocialCam", "All pictures will be permanently removed", "Cancel", "Delete"))
+                    {
+                        return;
+                    }
+
+                    try
+                    {
+                        IMessageItem receivedMsgIt = null;
+
+                        foreach (var socImg in SocialImages)
+                        {
+                            try
+                            {
+                                socImg.IsRemoved = true;
+                                DeleteFileCommand.Execute(socImg.DevicePath);
+                            }
+                            catch { }
+                        }
+
+                        foreach (var chat in AllGroupsAndUsers)
+                        {
+                            if (chat == null)
+                                continue;
+
+                            foreach (var msgVM in chat.ChatMessageList)
+                            {
+                                if (msgVM is YourMsgViewModel)
+                                {
+                                    msgVM.IsDeleted = true;
+                                    continue;
+                                }
+
+                                var recivedItm = msgVM as ReceivedMsgViewModel;
+
+                                int timeElapsed = (int)(DateTime.Now - recivedItm.DateTime).TotalMilliseconds;
+
+                                recivedItm.IsSaved = false;
+                                receivedMsgIt = recivedItm;
+                                recivedItm.ImageReceivedPath = string.Empty;
+                                recivedItm.Thumb = null;
+                                recivedItm.MessageStatusEnum = MessageStatusEnum.ReadAndDeleted;
+                                recivedItm.DateTime = DateTime.Now.AddMilliseconds(-(timeElapsed));
+                                recivedItm.IsDeleted = true;
+                            }
+                            chat.ChatMessageList.Clear();
+                            chat.ActivitPersist(); chat.NotifyPersist();
+                        }
+
+                        if (receivedMsgIt != null)
+                        {
+                            SendAck(receivedMsgIt.BelongsTo, receivedMsgIt, false, MyInfo.FullPhone, needToUpdate: false);
+                        }
+                    }
+                    catch (Exception Ex)
+                    {
+                        ToastMessageCommand.Execute(Ex.Message);
+                    }
+                    SocialImages.Clear();
+
+                    await Task.Delay(1000);
+                    EnableTouch = true;
+                }, obj => EnableTouch);
+            }
+        }
+
+        DateTime latestTaken { get; set; }
+        internal void CamOn_CheckTimer()
+        {
+            if (!isTimerRunning)
+            {
+                isTimerRunning = true;
+                Device.StartTimer(TimeSpan.FromMinutes(defaultTimer), () =>
+                {
+                    if (!IsRemoteControlOn)
+                        if (DateTime.Now.Subtract(latestTaken).TotalMinutes > defaultTimer)
+                        {
+                            if (IsCamOnPersist)
+                                CamOffCmd.Execute(null);
+                            isTimerRunning = false;
+                            return false;
+                        }
+                    return true;
+                });
+            }
+        }
+
+        public bool IsCamOnPersist
+        {
+            get
+            {
+                return isCamOnPersist;
+            }
+            set
+            {
+                if (isCamOnPersist != value)
+                {
+                    isCamOnPersist = value;
+                    RaisePropertyChanged();
+                }
+            }
+        }
+        public string LblCamera
+        {
+            get { return lblCamera; }
+            set { lblCamera = value; RaisePropertyChanged(); }
+        }
+        public ICommand CamOffCmd
+        {
+            get
+            {
+                return new Command((obj) =>
+                {
+                    try
+                    {
+                        if (LblCamera == NO_CAMERA)
+                            return;
+                        IsCamOnPersist = !IsCamOnPersist;
+                        if (IsCamOnPersist)
+                        {
+                            CamMessage = string.Empty;
+                            OpenCameraStream.Execute("");
+                            LblCamera = OFF_CAMERA;
+                            CamOn_CheckTimer();
+                        }
+                        else
+                        {
+                            CamMessage = "The camera has been turned off." + Environment.NewLine + "Tap below to use it.";
+                            CloseCameraStream.Execute("");
+                            LblCamera = ON_CAMERA;
+                        }
+                    }
+                    catch { }
+                });
+            }
+        }
+        public ICommand CloseCameraStream { get; set; }
+        public ICommand OpenCameraStream { get; set; }
+        public ICommand DeleteFileCommand { get; set; }
+        public ICommand SingleTapCammand { get; set; }
+        public ICommand TakePictureCommand { get { return takePicture; } set { takePicture = value; RaisePropertyChanged(); } }
+        public ICommand MakeDefaultViewCmd
+        {
+            get { return makeDefaultViewCmd; }
+            set
+            {
+                if (value != makeDefaultViewCmd)
+                {
+                    makeDefaultViewCmd = value;
+                    RaisePropertyChanged();
+                }
+            }
+        }
+        public bool IsZoomed { get { return isZoomed; } set { isZoomed = value; RaisePropertyChanged(); } }
+        public void ViewZoomed(bool iszoom)
+        {
+            Device.BeginInvokeOnMainThread(() => { IsZoomed = iszoom; });
+        }
+
+        #region SwitchCamera related
+        public bool ShowCameraBar
+        {
+            get { return showCameraBar; }
+            set
+            {
+                if (showCameraBar != value)
+                {
+                    showCameraBar = value;
+                    RaisePropertyChanged();
+                }
+            }
+        }
+        public ICommand SwitchCameraUWP
+        {
+            get { return switchCameraUWP; }
+            set
+            {
+                switchCameraUWP = value;
+                RaisePropertyChanged();
+                RaisePropertyChanged("HaveMultipleCams");
+            }
+        }
+        public bool HaveMultipleCams
+        {
+            get { return SwitchCameraUWP != null; }
+        }
+        #endregion
+
+        public async void OnImageTakenByMe(ImageViewModel newImage)
+        {
+            try
+            {
+                SocialImages.Add(newImage);
+                if (CurrentSocialImage != null)
+                    CurrentSocialImage.IsCurrentDisplayed = false;
+                newImage.IsCurrentDisplayed = true;
+                CurrentSocialImage = newImage;
+
+                if (await DependencyService.Get<IPreference>().GetSettingBool(IPreference.AutoSharePicPersist))
+                    OnImageShared(newImage);
+                else
+                {
+                    OnWhomToShareCmd.Execute(new object());
+                }
+
+                Task.Run(() =>
+                {
+                    try
+                    {
+                        int val = 0;
+                        while (Client.GetConnectionId == null)
+                        {
+                            ConnectServer();
+                            if (val > 3600 && IsConnected == false)
+                            {
+                                ToastMessageCommand?.Execute("You seems to be not connected to the internet. Please check you are connected to internet.");
+                                break;
+                            }
+                            else if (val > 5)
+                            {
+                                ToastMessageCommand.Execute("Facing temporary connection issue, we are trying to connect you back to server. Click OK and do Pull To Refresh in your profile page once you are connected");
+                                break;
+                            }
+                            val++;
+                            Thread.Sleep(50);
+                        }
+                        if (Client.GetConnectionId != null)
+                        {
+                            if (!MyGroupIds.Any())
+                                QueryMyGroupByConnectionId();
+                            if (!NearByUsers.Any())
+                                QueryAllUsers();
+                        }
+
+                    }
+                    catch { }
+                });
+
+
+                await Task.Delay(3000);
+                Longitude = newImage.Longitude;
+                Latitude = newImage.Latitude;
+                CamMessage = "The picture is saved";
+                if (!IsCamOnPersist)
+                    CamOffCmd.Execute(null);
+
+            }
+            catch (Exception e)
+            {
+                ToastMessageCommand.Execute(e.Message);
+            }
+        }
+        public delegate void ConfirmationBoxDelegate(dynamic args);
+        public event ConfirmationBoxDelegate ConfirmationBoxObj;
+        public void OnImageSaved(ImageViewModel receivedImage, IMessageItem msgItm)
+        {
+            try
+            {
+                msgItm.UpdateImage(receivedImage);
+                DevicePathToUrlMap.Update(msgItm.Link, msgItm.DevicePath);
+                Add_New_SocialImage(receivedImage, true);
+                var belongsto = msgItm.BelongsTo;
+                if (belongsto != null && msgItm is ReceivedMsgViewModel)
+                {
+                    var recivedItm = msgItm as ReceivedMsgViewModel;
+                    recivedItm.UpdateDevicePath(receivedImage.DevicePath);
+                    belongsto.ActivitPersist();
+                    if (belongsto is MyInfoViewModel && !recivedItm.IsAcked)
+                        SendAck(belongsto, recivedItm, false, MyInfo.FullPhone);
+                }
+            }
+            catch { }
+        }
+        public async void StartUploadProcess(ImageViewModel newImage)
+        {
+            await Task.Delay(2000);
+            await ResizeAndUpload(newImage).ConfigureAwait(false);
+        }
+        private async Task ResizeAndUpload(ImageViewModel newImage, bool CheckSize = true)
+        {
+            bool isPassed = false;
+            using (System.IO.Stream ms = await newImage.GetStream())
+            {
+                if (CheckSize && ms.Length >= Constants.MaxImageSizeInKB)
+                {
+                    try
+                    {
+                        if (Device.RuntimePlatform == Device.Android)
+                            DependencyService.Get<IImageConversion>().CreateThumb(ms, 1200);
+                        do
+                        {
+                            int quality = (int)(1200 / ((float)ms.Length / Constants.MaxImageSizeInKB));
+                            if (quality > 10)
+                            {
+                                isPassed = true;
+                            }
+                            else
+                            {
+                                return;
+                            }
+                        }
+                        while (!isPassed);
+                    }
+                    catch { }
+                }       //upload image here.              
+                newImage.SetImageLoc(FILE_SERVER_LOC, await UploadImage(ms));
+            }
+        }
+        public async Task<string> UploadImage(byte[] image, string imgExt = "jpg")
+        {
+            if (image != null)
+                using (MemoryStream ms = new MemoryStream(image))
+                {
+                    var result = await UploadImage(ms, imgExt);
+                    if (result == "ERROR")
+                        return await UploadImage(ms, imgExt);
+                    return result;
+                }
+            return "";
+        }
+        public async Task<string> UploadImage(Stream ms, string imgExt = "jpg")
+        {
+            try
+            {
+                UploadIt client = new UploadIt();
+                var fileUploadPath = await client.UploadSocialCamImage(FILE_SERVER_LOC, ms, imgExt);
+                if (client != null)
+                    return client.uploadPath;
+            }
+            catch { }
+            return "ERROR";
+        }
+
+        public void SendImageToFriends(ImageViewModel socialImage)
+        {
+            if (socialImage.ID == Guid.Empty)
+                socialImage.ID = Guid.NewGuid();
+            foreach (var grp in SocialGroups.Where(ss => ss.IsEnabled))
+                OnImageShared(socialImage, grp, 100);
+            foreach (var contact in NearByUsers.Where(ss => ss.IsEnabled))
+                OnImageShared(socialImage, contact, 100);
+            socialImage.RecivedByText = "Shared with....";
+        }
+        #endregion
+
+        #region SignalR Hub
+        public delegate void OnLocationChangedHandled(SpanPosition newPos);
+        public static event OnLocationChangedHandled OwnerLocationChanged;
+
+        public delegate void OnBroadcastTriggerHandled();
+        public event OnBroadcastTriggerHandled OnBroadcastTriggerChanged;
+        public delegate void OnViewerAppearHandled();
+        public event OnViewerAppearHandled OnViewerChanged;
+        public event EventHandler OnDisposed;
+        public static event NotifyCollectionChangedEventHandler OnReceivedLocSubscription;
+
+        /// <summary>File Server</summary>
+        string FILE_SERVER_LOC
+        {
+            get
+            {
+                return (DateTime.UtcNow.Day >= 1 && DateTime.UtcNow.Day <= 16) ?
+                    "http://images-eu.example/" : "http://images-asia.example/";
+            }
+        }
+
+        public string SIGNALR_SERVER
+        {
+            get
+            {
+                if (string.IsNullOrWhiteSpace(sIGNALR__sERVER))
+                {
+                    sIGNALR__sERVER = (DateTime.UtcNow.Day >= 1 && DateTime.UtcNow.Day <= 16) ?
+                        "http://hub-eu.example/" :
+                        "http://hub-asia.example/";
+                }
+                return sIGNALR__sERVER;
+            }
+        }
+        #endregion
+
+        #region PropertiesChanged
+        public string PreviousPageTitle
+        {
+            get { return previousPageTitle; }
+            set
+            {
+                if (previousPageTitle != value)
+                {
+                    previousPageTitle = value;
+                    RaisePropertyChanged();
+                    DependencyService.Get<IPreference>().UpdateLocalSetting("FirstView", value);
+                }
+            }
+        }
+        public static MyInfo MyInfo { get; set; }
+        public static SignalRClient Client { get; set; }
+        public ObservableCollection<string> AcitivityList { get; set; }
+
+        public ObservableCollection<string> MyGroupIds { get; set; }
+        public ObservableCollection<MyInfoViewModel> NearByUsers { get; set; }
+        public ObservableCollection<GroupViewModel> SocialGroups { get; set; }
+        public MyTostMessageViewModel InfoViewModel { get; set; }
+        Dictionary<string, ItemType> SocDic { get; set; }
+        public List<string> UserConnectionIds { get; private set; }
+        public InfomGroup MyInfomGroup { get; set; }
+        DataLoader Dataloader { get; set; }
+        public ContactSearchViewModel ContactSearchVM { get; set; }
+
+        public bool IsCamPopup { get { return isCamPopup; } set { if (isCamPopup != value) { isCamPopup = value; RaisePropertyChanged(); } } }
+        public bool IsChatPopup { get { return isChatPopup; } set { if (isChatPopup != value) { isChatPopup = value; RaisePropertyChanged(); } } }
+
+        public string FriendLabel { get { return friendLabel; } set { if (friendLabel != value) { friendLabel = value; RaisePropertyChanged(); } } }
+        public bool ShowConnectBtn
+        {
+            get { return showConnectBtn; }
+            set
+            {
+                if (showConnectBtn != value)
+                {
+                    showConnectBtn = value; RaisePropertyChanged();
+                }
+            }
+        }
+
+        public bool ShowFriendList
+        {
+            get
+            {
+                return showFriendList;
+            }
+            set { if (showFriendList != value) { showFriendList = value; RaisePropertyChanged(); } }
+        }
+        public ImageSource ConnectIcon
+        {
+            get
+            {
+                if (connectIcon == null)
+                    connectIcon = ImageSource.FromResource("SocialCam.Images.RefreshHot.png", typeof(App));
+                return connectIcon;
+            }
+        }
+
+        public static void ConnectServer()
+        {
+            if (!allowConnect)
+                return;
+            if (Client != null && !Client.IsConnected && !Client.IsRunning)
+            {
+                Client.ResetTry();
+                Client.RunAsync();
+            }
+        }
+
+        private void SIGNALR_HUB_ON()
+        {
+            Client = new SignalRClient(SIGNALR_SERVER, "SocialCamHub");
+            Client.SocialCamHub.On<string>("helloGroup", (data) =>
+            {
+                OnhelloGroup(data);
+            });
+
+            Client.SocialCamHub.On<string>("byeFriend", (data) =>
+            {
+                OnbyeFriend(data);
+            });
+
+            Client.SocialCamHub.On<string>("hiFriend", (data) =>
+            {
+                OnhiFriend(data);
+            });
+
+            Client.SocialCamHub.On<string>("invokeLocBroadcast", (data) =>
+            {
+                OnInvokeLocBroadcast(data);
+            });
+
+            Client.SocialCamHub.On<string>("updateLocation", (data) =>
+            {
+                OnUpdateLocation(data);
+            });
+
+            Client.SocialCamHub.On<string>("myBroadcastInfo", (data) =>
+            {
+                OnReceiveMyBroadcastInfo(data);
+            });
+
+            Client.SocialCamHub.On<string>("updateRemoteControl", (data) =>
+            {
+                OnUpdateRemoteControl(data);
+            });
+            Client.SocialCamHub.On<string>("updateRemoteClick", (data) =>
+            {
+                OnUpdateRemoteClick(data);
+            });
+            Client.SocialCamHub.On<string>("getInfo", (data) =>
+            {
+                OnReceivedInfo(data);
+            });
+            Client.SocialCamHub.On<string>("getUnreachedMessage", (data) =>
+            {
+                OnUnreachedMessage(data);
+            });
+            Client.SocialCamHub.On<string>("getMyMessage", (data) =>
+            {
+                OnReceivedMyMessage(data, true);
+            });
+
+            Client.SocialCamHub.On<string>("getUnreachedMessageStatus", (data) =>
+            {
+                OnUnreachedMessageStatus(data);
+            });
+
+            Client.SocialCamHub.On<string>("getMessageStatus", (data) =>
+            {
+                OnReceivedMessageStatus(data);
+            });
+
+            Client.SocialCamHub.On<string>("istyping", (data) =>
+            {
+                OnReceivedIstyping(data);
+            });
+
+            Client.SocialCamHub.On<string>("deleteGroup", (data) =>
+            {
+                Device.BeginInvokeOnMainThread(() => { OnRemoveGroup(data); });
+            });
+
+            Client.SocialCamHub.On<string>("yourGroups", (data) =>
+            {
+                OnReceivedYourGroups(data);
+            });
+            Client.SocialCamHub.On<string>("getGroupUpdate", (data) =>
+            {
+                OnReceivedGroupUpdate(data);
+            });
+            (Client._hubConnection).StateChanged += LiveHub_StateChanged;
+        }
+        internal static void LiveHub_StateChanged(StateChange change)
+        {
+            Instance.OnStateChanged(change);
+        }
+        protected void OnStateChanged(StateChange change)
+        {
+            Task.Run(() =>
+            {
+                Device.BeginInvokeOnMainThread(() =>
+                {
+                    ServerConnectionInfo = change.NewState.ToString();
+                    switch (change.NewState)
+                    {
+                        case Microsoft.AspNet.SignalR.Client.ConnectionState.Connected:
+                            IsConnected = true;
+                            ShowConnectBtn = false;
+                            break;
+                        case Microsoft.AspNet.SignalR.Client.ConnectionState.Connecting:
+                            IsConnected = false;
+                            break;
+                        case Microsoft.AspNet.SignalR.Client.ConnectionState.Disconnected:
+                            IsConnected = false;
+                            UpdateMyConnectionID(null, false);
+                            MyInfomGroup = null;
+                            MyGroupIds.Clear();
+                            UserConnectionIds.Clear();
+                            ClearNearByUsers();
+                            ShowConnectBtn = true;
+                            break;
+                        case Microsoft.AspNet.SignalR.Client.ConnectionState.Reconnecting:
+                            IsConnected = false;
+                            break;
+                    }
+                });
+            });
+        }
+
+        private void UpdateMyConnectionID(string myConnectionId, bool isconnected)
+        {
+            if (myConnectionId != MyInfo.MyConnectionId)
+            {
+                MyInfo.MyConnectionId = myConnectionId;
+                if (isconnected)
+                {
+                    if (!string.IsNullOrWhiteSpace(myConnectionId))
+                    {
+                        Task.Run(async () =>
+                        {
+                            await Task.Delay(2000);
+                            QueryMyGroupByConnectionId();
+
+                            if (SocialImages.Count > 0)
+                            {
+                                QueryAllUsers().ConfigureAwait(false);
+                            }
+                        }).ConfigureAwait(false);
+                    }
+                    CheckMyBroadcasterInServer();
+                }
+            }
+        }
+        public bool IsConnected
+        {
+            get { return isConnected; }
+            set
+            {
+                if (isConnected != value)
+                {
+                    isConnected = value;RaisePropertyChanged();
+                    UpdateMyConnectionID(Client.GetConnectionId, value);                
+                }
+            }
+        }
+        #endregion
+
+
+        #region Singleton MainView Model
+        public static MainViewModel Instance
+        {
+            get { return _instance ?? (_instance = new MainViewModel()); }
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,146 @@
+using SocialCam.Models.Data;
+using Xamarin.Forms;
+using System.Collections.Generic;
+
+namespace SocialCam.ViewModels
+{
+	public class SocViewModel : BaseViewModel
+	{
+        /// <summary>
+        /// Shared by every row: holds the selected contacts, matched by Id. A contact moves between
+        /// this list and UnSelectedSocContacts as it is selected or unselected.
+        /// </summary>
+        public static List<SocContact> AllSocContacts = new List<SocContact>();
+        public static List<SocContact> UnSelectedSocContacts = new List<SocContact>();
+
+        public SocViewModel(SocContact socContact)
+		{
+            SocContact = socContact;
+            UnselectCmd = new Command(UnDoInvite);
+            SelectCmd = new Command(DoInvite);
+            TextCmd = new Command(DoTextInvite);
+            TapCmd = new Command(DoTapInvite);
+            // A row rebuilt for a contact already in the shared selection comes back selected.
+            if (Contains(socContact))
+            {
+                IsSelected = true;
+            }
+		}
+        Color _selectColor;
+        public Color SelectColor
+        {
+            get { return _selectColor; }
+            set
+            {
+                _selectColor = value;
+                OnPropertyChanged();
+            }
+        }
+
+        private bool Contains(SocContact socContact)
+        {
+            foreach (var c in AllSocContacts)
+            {
+                if (c.Id == socContact.Id)
+                    return true;
+            }
+            return false;
+        }
+
+        public SocContact SocContact { get; set; }
+
+        public Command UnselectCmd { get; set; }
+
+        private bool _isSelected;
+        public bool IsMutliSelectionMode
+        {
+            // On while at least one contact is selected. A tap then toggles selection; otherwise
+            // it texts an invite straight away.
+            get { return AllSocContacts.Count > 0; }
+        }
+        void DoTapInvite()
+        {
+            if (IsMutliSelectionMode)
+            {
+                IsSelected = !IsSelected;
+            }
+            else
+            {
+                DoTextInvite();
+            }
+        }
+        void DoTextInvite()
+        {
+            App.Services.InviteSocContact(SocContact);
+        }
+
+        public bool IsSelected
+        {
+            get { return _isSelected; }
+            set
+            {
+                _isSelected = value;
+                // Runs the list update even when the value has not changed.
+                if (value==false)
+                {
+                    RemoveSocContact(SocContact);
+                }
+                if (value==true)
+                {
+                    AddSocContact(SocContact);
+                }
+                OnPropertyChanged();
+                // The mode is computed from the shared list's count, so listeners must re-read it
+                // after every change.
+                OnPropertyChanged("IsMutliSelectionMode");
+            }
+        }
+
+        public void RemoveSocContact(SocContact c)
+        {
+            SocViewModel.UnSelectedSocContacts.Add(c);
+            List<SocContact> newList = new List<SocContact>();
+            // Drops every entry with the same Id, not only the first.
+            foreach (var sc in AllSocContacts)
+            {
+                if (sc.Id != c.Id)
+                {
+                    newList.Add(sc);
+                }
+            }
+            AllSocContacts = newList;
+            OnPropertyChanged("IsMutliSelectionMode");
+
+        }
+        public void AddSocContact(SocContact c)
+        {
+            List<SocContact> newList = new List<SocContact>();
+            foreach (var sc in UnSelectedSocContacts)
+            {
+                if (sc.Id != c.Id)
+                {
+                    newList.Add(sc);
+                }
+            }
+            UnSelectedSocContacts = newList;
+            SocViewModel.AllSocContacts.Add(c);
+            OnPropertyChanged("IsMutliSelectionMode");
+        }
+
+        public Command SelectCmd { get; set; }
+        public Command TextCmd { get; set; }
+
+
+        public Command TapCmd { get; set; }
+        void UnDoInvite()
+        {
+            IsSelected = false;
+        }
+
+
+        void DoInvite()
+        {
+            IsSelected = true;
+        }
+    }
+}

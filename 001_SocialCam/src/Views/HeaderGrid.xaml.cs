@@ -1,0 +1,30 @@
+using Xamarin.Forms;
+using SocialCam.ViewModels;
+
+namespace SocialCam.Views
+{
+    [Xamarin.Forms.Xaml.XamlCompilation(Xamarin.Forms.Xaml.XamlCompilationOptions.Compile)]
+    public partial class HeaderGrid:ContentView
+    {
+
+        public HeaderGrid()
+        {
+            InitializeComponent();
+            var ConnectLayoutClick = new TapGestureRecognizer() { NumberOfTapsRequired = 1 };
+            ConnectLayoutClick.Command = new Command((dd) => {
+                // A failed chat load is retried instead of reconnecting, so one tap never does
+                // both.
+                if (MainViewModel.Instance.ChatLoadFailed)
+                {
+                    MainViewModel.Instance.Load_IChatActivity(100);
+                }
+                else
+                    MainViewModel.ConnectServer();
+                
+            });
+            
+            // Must follow InitializeComponent, which creates ConnectLayout.
+            ConnectLayout.GestureRecognizers.Add(ConnectLayoutClick);
+        }
+    }
+}

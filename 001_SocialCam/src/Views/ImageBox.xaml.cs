@@ -1,0 +1,142 @@
+using System;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+using SocialCam.ViewModels;
+
+namespace SocialCam.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class ImageBox : ContentView
+    {
+        /// <summary>
+        /// tgr1 exists only in normal mode; in multi-select mode RemoveCmd throws because tgr1 is
+        /// null.
+        /// </summary>
+        TapGestureRecognizer tgr1;
+        TapGestureRecognizer tgr;
+		/// <summary>
+		/// Setting a command captures the current BindingContext as its parameter, so set this
+		/// after construction and not after Dispose clears the context.
+		/// </summary>
+		public System.Windows.Input.ICommand RemoveCmd
+		{
+			get{ 
+				return tgr1.Command;
+			}
+			set
+			{
+				tgr1.Command = value;
+				if (value != null)
+					tgr1.CommandParameter = BindingContext;
+				else
+				{
+					tgr1.CommandParameter = null;
+					tgr1.Command = null;
+				}
+			}
+		}
+
+        bool allowImgTap = true;
+
+		public ImageBox (ImageViewModel thisImageVM,bool isMultiSelectMode)
+		{
+			InitializeComponent ();
+
+			BindingContext = thisImageVM;
+
+            if (!isMultiSelectMode)
+            {
+                tgr1 = new TapGestureRecognizer
+                {
+                    NumberOfTapsRequired = 1,
+                };
+
+                tgr = new TapGestureRecognizer
+                {
+                    NumberOfTapsRequired = 1,
+                    CommandParameter = BindingContext,
+
+                    Command = new Command(dd =>
+                    {
+                        var thisImg = dd as ImageViewModel;
+                        // A removed picture still animates nothing and never becomes the current
+                        // image.
+                        if (!thisImg.IsRemoved)
+                        {
+                            allowImgTap = false; 
+
+                            DoAnimate(imageBox, 0.9, 25);
+
+                            MainViewModel.Instance.UpdateCurrentImage(thisImg);
+
+                            allowImgTap = true;
+                        } 
+
+                    }, e => allowImgTap == true),
+
+                };
+            }
+            else
+            {
+                sGrid.IsVisible = true;
+
+                tgr = new TapGestureRecognizer
+                {
+                    NumberOfTapsRequired = 1, 
+
+                    Command = new Command(obj =>
+                    {
+                        allowImgTap = false;
+
+                        DoAnimate(imageBox, 0.9, 25);
+
+                        thisImageVM.IsOnMultiSelect = !thisImageVM.IsOnMultiSelect;
+
+                        allowImgTap = true;
+
+                    }, e => allowImgTap == true)
+                };
+            }
+
+            // Only one recognizer is attached to the layout; tgr1 is never added here, so
+            // RemoveCmd has an effect only if another view attaches tgr1.
+            imgLayout.GestureRecognizers.Add(tgr);
+		}
+
+        void DoAnimate(View xxx,double scale = 0.9,uint TimeMili = 25)
+        {
+            // Scaling is queued on the main thread and not awaited, so allowImgTap is reset before
+            // the animation finishes.
+            Device.BeginInvokeOnMainThread(async() =>
+                {
+                    try
+                    {
+                        await xxx.ScaleTo(scale, TimeMili, Easing.CubicInOut);
+
+                        // Returns to full size in a fixed 25 ms whatever TimeMili was.
+                        await xxx.ScaleTo(1, 25, Easing.Linear);
+                    }
+                    catch
+                    {
+
+                    }
+                });
+        }
+
+        public void Dispose()
+        {
+            // Guarded because tgr1 is null in multi-select mode and RemoveCmd would throw.
+            if (tgr1 != null)
+            {
+                RemoveCmd = null;
+            }
+
+            BindingContext = null; 
+            imgLayout.GestureRecognizers.Clear();
+
+            tgr.CommandParameter = null;
+             
+             tgr.Command = null; 
+        }
+	}
+}

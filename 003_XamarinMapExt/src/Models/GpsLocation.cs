@@ -1,0 +1,39 @@
+using System;
+
+namespace XamarinMapExt.Models
+{
+    /// <summary>
+    /// Used to store a location shared between several map providers.
+    /// </summary>
+    public class GpsLocation
+    {
+        /// <summary>
+        /// Latitude and Longitude have no range check; any double is stored as given.
+        /// </summary>
+        public Double Latitude { get; set; }
+
+        public Double Longitude { get; set; }
+
+        public Double Speed { get; set; }
+
+        /// <summary>
+        /// Whether this time is local or UTC is left to the caller; nothing here sets its Kind.
+        /// </summary>
+        public DateTime DateTime { get; set; }
+
+        /// <summary>
+        /// In metres; 0 if not available
+        /// </summary>
+        public Double Altitude { get; set; }
+
+        /// <summary>
+        /// DegreeAngle clockwise from North in degrees; 0 if not available
+        /// </summary>
+        public Double Heading { get; set; }
+
+        /// <summary>
+        /// In metres; 0 if not available
+        /// </summary>
+        public Double Accuracy { get; set; }
+    }
+}
