@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using SocialCam.CodeControl;
 using Xamarin.Forms;
 
 namespace SocialCam

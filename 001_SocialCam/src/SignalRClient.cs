@@ -2,7 +2,6 @@ using System;
 using Microsoft.AspNet.SignalR.Client;
 using Xamarin.Forms;
 using System.Threading.Tasks;
-using SocAdmin.Views;
 using SocialCam.ViewModels;
 using System.Collections.Generic;
 using System.Net;

@@ -10,10 +10,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SocialCam.Models;
 using SocialCam.Helpers;
-using XLabs.Platform.Services.Media;
-using Xamarin.Forms.Labs.Services;
 using System.Net.Http;
-using XLabs;
 
 using XamarinMapExt.Models;
 

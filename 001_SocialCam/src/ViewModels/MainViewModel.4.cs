@@ -13,6 +13,7 @@ using System.Collections.Specialized;
 using Xamarin.Forms;
 using XamarinMapExt.Models;
 using System.Text.RegularExpressions;
+using Plugin.LocalNotifications;
 
 
 namespace SocialCam.ViewModels

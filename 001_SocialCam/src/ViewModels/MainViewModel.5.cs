@@ -13,8 +13,6 @@ using SocialCam.Models;
 using SocialCam.Services;
 using SocialCam.Utilities;
 using Xamarin.Forms;
-using Xamarin.Forms.Maps;
-using Position = Xamarin.Forms.Maps.Position;
 
 namespace SocialCam.ViewModels
 {

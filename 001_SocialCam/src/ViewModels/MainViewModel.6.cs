@@ -10,9 +10,6 @@ using SocialCam.Models;
 using SocialCam.Helpers;
 using SocialCam.HubClient;
 using Newtonsoft.Json;
-using Xamarin.Forms.Labs.Services;
-using Xamarin.Forms.Extended;
-using Xamarin.Forms.Labs.Services.Media;
 
 using SocialCam.Pages;
 using Xamarin.Forms.Labs.Services.Geolocation;

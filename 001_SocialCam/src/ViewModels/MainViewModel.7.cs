@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using SignalR = Microsoft.AspNet.SignalR.Client;
 
 using Xamarin.Forms;
-using Xamarin.Media;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

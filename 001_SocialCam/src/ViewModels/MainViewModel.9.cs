@@ -5,8 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Forms;
-using Xamarin.Forms.Labs.Controls;
-using Xamarin.Forms.Labs.Mvvm;
 
 namespace SocialCam.ViewModels
 {

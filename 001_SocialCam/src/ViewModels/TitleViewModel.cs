@@ -1,7 +1,6 @@
 using SocialCam.Views;
 using System;
 using Xamarin.Forms;
-using Xamarin.Forms.Labs.Services.Media;
 using XamarinMapExt;
 using XamarinMapExt.Models;
 

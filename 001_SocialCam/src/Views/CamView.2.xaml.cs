@@ -2,8 +2,8 @@ using System;
 using Xamarin.Forms;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using Xamarin.Forms.Labs.Services;
 using System.Linq;
+using XLabs.Forms.Controls;
 
 namespace SocialCam.Views
 {

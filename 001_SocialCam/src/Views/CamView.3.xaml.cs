@@ -3,14 +3,11 @@ using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using Xamarin.Forms.Labs.Controls;
 
 using SocialCam.Models;
 using SocialCam.ViewModels;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SocialCam.Common;
-using SocialCam.Interface.Common;
 
 namespace SocialCam.Views
 {

@@ -1,9 +1,7 @@
 using System.Timers;
-using SocialCam.Components;
 using SocialCam.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using XLabs.Forms.Controls;
 
 namespace SocialCam.Views
 {

@@ -6,8 +6,6 @@ using Xamarin.Forms.Xaml;
 using SocialCam.ViewModels;
 
 using SocialCam.CommonObjects;
-using XLabs.Forms.Services;
-using INavigationService = XLabs.Forms.Services.INavigationService;
 
 // cam view class
 namespace SocialCam.Views

@@ -1,18 +1,10 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using SocialCam.Constants;
-using SocialCam.CustomClasses;
-using SocialCam.CustomClasses.Enums;
-using SocialCam.CustomClasses.MyMarkDown;
-using SocialCam.CustomControls;
-using SocialCam.Messages;
 using SocialCam.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using XamarinMapExt.Models;
-using XLabs.Forms.Mvvm;
-using XLabs.Validation;
 
 namespace SocialCam.Views {
 	[XamlCompilation(XamlCompilationOptions.Compile)]

@@ -1,5 +1,3 @@
-using SocialCam.Managers;
-using SocialCam.Models;
 using SocialCam.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -1,8 +1,8 @@
 using Microsoft.AspNet.SignalR.Client;
 using Newtonsoft.Json.Linq;
-using SocialCam.Models;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using XLabs.Forms.Controls;
 
 namespace SocialCam.Views
 {

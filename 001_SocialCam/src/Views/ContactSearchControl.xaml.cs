@@ -1,5 +1,4 @@
 using System;
-using SocialCam.Models.Data;
 using SocialCam.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -3,15 +3,6 @@ using Xamarin.Forms;
 using System.Net.Http;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Xamarin.Forms.Labs.Services.Media;
-using SocialCam.Services;
-using SocialCam.Core.Services;
-using SocialCam.Helpers;
-using SocialCam.Models;
-using SocialCam.UIModel;
-using SocialCam.Converters;
-using SocialCam.Utils.ExtentionMethods;
-using Xamarin.Forms.Labs.Services.Media.Models;
 
 namespace SocialCam.Views
 {

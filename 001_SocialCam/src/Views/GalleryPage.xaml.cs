@@ -5,13 +5,9 @@ using Xamarin.Forms.Xaml;
 
 
 
-using Xamarin.Forms.Labs.Services.Media;
-using Xamarin.Forms.Labs;
 
 using System.Collections.Specialized;
-using Xamarin.Forms.Labs.Controls;
 using SocialCam.ViewModels;
-using SocialCam.Constant;
 
 namespace SocialCam.Views
 {

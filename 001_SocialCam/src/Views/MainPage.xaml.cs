@@ -3,8 +3,6 @@ using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using SocialCam.Models;
-using SocialCam.Messages;
 using SocialCam.ViewModels;
 
 namespace SocialCam.Views

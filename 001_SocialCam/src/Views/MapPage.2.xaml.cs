@@ -1,9 +1,5 @@
 using Xamarin.Forms;
-using Xamarin.Forms.Maps;
 using Xamarin.Forms.Xaml;
-using Xamarin.Forms.Labs.Controls;
-using SocialCam.Model;
-using SocialCam.ViewModel;
 using XamarinMapExt;
 
 namespace SocialCam.Views

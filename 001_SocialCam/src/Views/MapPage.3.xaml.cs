@@ -1,6 +1,5 @@
 #region Using Directives
 
-using SocialCam.Helpers;
 using SocialCam.ViewModels;
 using System;
 using System.Linq;
@@ -8,7 +7,6 @@ using System.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using Xamarin.Forms.Labs.Services.Geolocator;
 
 using Xamarin.Forms.Maps;
 using XamarinMapExt;

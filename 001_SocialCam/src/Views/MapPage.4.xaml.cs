@@ -1,10 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SocialCam.Model;
-using SocialCam.Model.Utility;
-using SocialCam.ViewModel;
 using Xamarin.Forms;
-using Xamarin.Forms.Maps;
 using XamarinMapExt;
 
 namespace SocialCam.Views {
