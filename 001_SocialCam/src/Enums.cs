@@ -10,6 +10,10 @@ namespace SocialCam
     /// Callback for a failed call, handed the raw reply text and a title to show with it.
     /// </summary>
     public delegate void ErrorDelegate(string response, string title);
+    /// <summary>
+    /// Back key of a carousel page, handed the name of the page it was pressed on.
+    /// </summary>
+    public delegate void BackBtnDelegate(string viewName);
 
     /// <summary>
     /// Kinds of operation sent over the hub connection.
@@ -25,6 +29,7 @@ namespace SocialCam
         UserInfo,
         AREyouOFF,
         GetPushRegIds,
+        LocSubscribeToThisUser,
     }
 
     /// <summary>

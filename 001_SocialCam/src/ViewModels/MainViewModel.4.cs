@@ -795,7 +795,7 @@ namespace SocialCam.ViewModels
             {
 
                 var requestObj = JsonConvert.SerializeObject(new { ParentId= NearByGroup.Id, PhN = id } );
-                await Client.SendToServer(Constants.ChannelName[1], InvokMethod.LocSubscribeToThisUser, requestObj);
+                await Client.SendToServer(SystemConstants.ChannelName[1], InvokMethod.LocSubscribeToThisUser, requestObj);
           
 
                 var b = NearByUsers.First(s => s.MyPhoneNo == id);
@@ -815,7 +815,7 @@ namespace SocialCam.ViewModels
             try
             {
                 string JsonStr = JsonConvert.SerializeObject(obj);
-                await Client.SendToServer(Constants.ChannelName[1], InvokMethod.LocSubscribeToThisUser, JsonStr);
+                await Client.SendToServer(SystemConstants.ChannelName[1], InvokMethod.LocSubscribeToThisUser, JsonStr);
             }
             catch
             {

@@ -1,19 +1,19 @@
-using SocialCam.Models.Data;
+using SocialCam.Models;
 using Xamarin.Forms;
 using System.Collections.Generic;
 
 namespace SocialCam.ViewModels
 {
-	public class SocViewModel : BaseViewModel
+	public class SocViewModel : ViewModelBase
 	{
         /// <summary>
         /// Shared by every row: holds the selected contacts, matched by Id. A contact moves between
         /// this list and UnSelectedSocContacts as it is selected or unselected.
         /// </summary>
-        public static List<SocContact> AllSocContacts = new List<SocContact>();
-        public static List<SocContact> UnSelectedSocContacts = new List<SocContact>();
+        public static List<SocialContact> AllSocContacts = new List<SocialContact>();
+        public static List<SocialContact> UnSelectedSocContacts = new List<SocialContact>();
 
-        public SocViewModel(SocContact socContact)
+        public SocViewModel(SocialContact socContact)
 		{
             SocContact = socContact;
             UnselectCmd = new Command(UnDoInvite);
@@ -33,11 +33,11 @@ namespace SocialCam.ViewModels
             set
             {
                 _selectColor = value;
-                OnPropertyChanged();
+                RaisePropertyChanged();
             }
         }
 
-        private bool Contains(SocContact socContact)
+        private bool Contains(SocialContact socContact)
         {
             foreach (var c in AllSocContacts)
             {
@@ -47,7 +47,7 @@ namespace SocialCam.ViewModels
             return false;
         }
 
-        public SocContact SocContact { get; set; }
+        public SocialContact SocContact { get; set; }
 
         public Command UnselectCmd { get; set; }
 
@@ -89,17 +89,17 @@ namespace SocialCam.ViewModels
                 {
                     AddSocContact(SocContact);
                 }
-                OnPropertyChanged();
+                RaisePropertyChanged();
                 // The mode is computed from the shared list's count, so listeners must re-read it
                 // after every change.
-                OnPropertyChanged("IsMutliSelectionMode");
+                RaisePropertyChanged("IsMutliSelectionMode");
             }
         }
 
-        public void RemoveSocContact(SocContact c)
+        public void RemoveSocContact(SocialContact c)
         {
             SocViewModel.UnSelectedSocContacts.Add(c);
-            List<SocContact> newList = new List<SocContact>();
+            List<SocialContact> newList = new List<SocialContact>();
             // Drops every entry with the same Id, not only the first.
             foreach (var sc in AllSocContacts)
             {
@@ -109,12 +109,12 @@ namespace SocialCam.ViewModels
                 }
             }
             AllSocContacts = newList;
-            OnPropertyChanged("IsMutliSelectionMode");
+            RaisePropertyChanged("IsMutliSelectionMode");
 
         }
-        public void AddSocContact(SocContact c)
+        public void AddSocContact(SocialContact c)
         {
-            List<SocContact> newList = new List<SocContact>();
+            List<SocialContact> newList = new List<SocialContact>();
             foreach (var sc in UnSelectedSocContacts)
             {
                 if (sc.Id != c.Id)
@@ -124,7 +124,7 @@ namespace SocialCam.ViewModels
             }
             UnSelectedSocContacts = newList;
             SocViewModel.AllSocContacts.Add(c);
-            OnPropertyChanged("IsMutliSelectionMode");
+            RaisePropertyChanged("IsMutliSelectionMode");
         }
 
         public Command SelectCmd { get; set; }
