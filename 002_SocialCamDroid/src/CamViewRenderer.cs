@@ -24,22 +24,21 @@ using Xamarin.Forms.Labs.Services.Media;
 using ExifLib;
 using Android.Hardware.Camera2.Params;
 using SocialCam.DataObjects;
-using Android.Graphics.Drawables;
 using ImageViewModel = SocialCam.ViewModels.ImageViewModel;
 using Button = Android.Widget.Button;
 using View = Android.Views.View;
 using Size = Android.Util.Size;
+using CameraDevice = Android.Hardware.Camera2.CameraDevice;
 using SocialCam.Models;
-using Java.Nio;
 using Java.Lang;
 using System.Windows.Input;
 
 
-[assembly: ExportRenderer(typeof(CamView), typeof(CamViewRenderer))]
+[assembly: ExportRenderer(typeof(SocialCam.Views.CameraFrame), typeof(CamViewRenderer))]
 namespace SocialCam.Droid
 {
     /// <summary>
-    /// Forms renderer for CamView. It hosts an inflated layout with a TextureView preview and
+    /// Forms renderer for the CameraFrame of CamView. It hosts an inflated layout with a TextureView preview and
     /// listens for surface events, because the camera preview can only start once the
     /// SurfaceTexture exists.
     /// </summary>
@@ -229,7 +228,7 @@ namespace SocialCam.Droid
                         // else makes pt null, and the outer catch swallows the resulting
                         // exception.
                         var pt = obj as TapPt;
-                        Rect focus = calculateTapArea(pt.x, pt.y, 1f);
+                        Android.Graphics.Rect focus = calculateTapArea(pt.x, pt.y, 1f);
                         MeteringRectangle meteringRectangle = new MeteringRectangle(focus, 0);
                         // some LG devices only respond to set AE_REGIONS not AF_REGIONS
                         // (this also influences the brightness of the photos)
@@ -304,7 +303,7 @@ namespace SocialCam.Droid
         /// = 0 and top = 463, giving (0, 463, 75, 538) before mapping. If viewMatrix is still null,
         /// the exception yields an empty Rect.
         /// </summary>
-        private Rect calculateTapArea(float x, float y, float coefficient)
+        private Android.Graphics.Rect calculateTapArea(float x, float y, float coefficient)
         {
             try
             {
@@ -316,7 +315,7 @@ namespace SocialCam.Droid
 
                 RectF viewImageRect = new RectF(left, top, left + areaSize, top + areaSize);
                 viewMatrix.MapRect(viewImageRect);
-                Rect ret = new Rect((int)System.Math.Round(viewImageRect.Left),
+                Android.Graphics.Rect ret = new Android.Graphics.Rect((int)System.Math.Round(viewImageRect.Left),
                                      (int)System.Math.Round(viewImageRect.Top),
                                      (int)System.Math.Round(viewImageRect.Right),
                                      (int)System.Math.Round(viewImageRect.Bottom));
@@ -324,7 +323,7 @@ namespace SocialCam.Droid
             }
             catch
             {
-                return new Rect();
+                return new Android.Graphics.Rect();
             }
         }
 

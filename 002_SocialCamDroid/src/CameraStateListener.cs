@@ -2,8 +2,6 @@ using Android.Hardware.Camera2;
 using Android.Hardware.Camera2.Params;
 using Java.IO;
 using Java.Lang;
-using Java.Nio;
-using Java.Util;
 
 namespace SocialCam.Droid
 {

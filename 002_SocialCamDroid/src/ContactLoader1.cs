@@ -9,7 +9,6 @@ using Android.Net;
 using Android.OS;
 using Android.Telephony;
 using Java.IO;
-using Java.Security;
 using SocialCam.Models;
 using Xamarin.Forms;
 

@@ -20,6 +20,16 @@ namespace SocialCam.Droid
     /// </summary>
     public class SelectSavePicture : ISelectSavePicture
     {
+        public bool SetTextInClipBoard(string value)
+        {
+            try
+            {
+                var clipboard = (ClipboardManager)Forms.Context.GetSystemService(Context.ClipboardService);
+                clipboard.PrimaryClip = ClipData.NewPlainText("", value);
+                return true;
+            }
+            catch { return false; }
+        }
         public async Task SavePictureToDisk(string MainUrl, IMessageItem rMsgVM)
         {
             try

@@ -8,10 +8,8 @@ using Float = System.Single;
 using Android.Gms.Maps;
 using Android.Gms.Maps.Model;
 using Android.Graphics;
-using Android.Graphics.Drawables;
 using Android.Runtime;
 using Java.Lang;
-using Java.Util;
 using Xamarin.Forms;
 using Xamarin.Forms.Maps;
 using Xamarin.Forms.Maps.Android;
@@ -32,6 +30,7 @@ using Point = Android.Graphics.Point;
 using Position = Xamarin.Forms.Maps.Position;
 using TimeSpan = System.TimeSpan;
 
+[assembly: ExportRenderer(typeof(XamarinMapExt.MyCustomMap), typeof(XamarinMapExt.Android.MyCustomMapRenderer))]
 
 namespace XamarinMapExt.Android
 {
@@ -223,7 +222,7 @@ namespace XamarinMapExt.Android
 						if ( mymarker.AddPin () )
 						{
 							MarkerMapper.AddMarker ( pin , mymarker );
-							if ( pin.Type == MyPinType.CurrentLocation )
+							if ( pin.Type == MyPinType.Location )
 							{
 								MoveToCenter ( pin.Position );
 							}
@@ -401,17 +400,17 @@ namespace XamarinMapExt.Android
 		{
 			switch ( Pin.Type )
 			{
-			case MyPinType.CurrentLocation:
+			case MyPinType.Location:
 				MyMarker.SetIcon ( BitmapDescriptorFactory.FromResource ( Resource.Drawable.currentLocation ) );
 				// Centre the icon on the point, unlike the default pin, whose tip sits on the
 				// point.
 				MyMarker.SetAnchor ( .5f , .5f );
 				break;
-			case MyPinType.Broadcast:
+			case MyPinType.BroadcastLocation:
 				MyMarker.SetIcon ( BitmapDescriptorFactory.FromResource ( Resource.Drawable.broadcastLocation ) );
 				MyMarker.SetAnchor ( .5f , .5f );
 				break;
-			case MyPinType.UserLocation:
+			case MyPinType.User:
 				MyMarker.SetIcon ( MyCustomMapRenderer.UserLocImg );
 				MyMarker.SetAnchor ( .5f , .5f );
 				break;
@@ -419,19 +418,19 @@ namespace XamarinMapExt.Android
 				MyMarker.SetIcon ( BitmapDescriptorFactory.FromResource ( Resource.Drawable.userBroadcastLoc ));
 				MyMarker.SetAnchor ( .5f , .5f );
 				break;
-			case MyPinType.CameraLocation:
+			case MyPinType.Camera:
 				MyMarker.SetIcon ( MyCustomMapRenderer.CamLocImg );
 				MyMarker.SetAnchor ( .5f , .5f );
 				break;
-			case MyPinType.LargeDot:
+			case MyPinType.RouteLargeDot:
 				MyMarker.SetIcon ( MyCustomMapRenderer.LargeDotImg );
 				MyMarker.SetAnchor ( .5f , .5f );
 				break;
-			case MyPinType.MediumDot:
+			case MyPinType.RouteMediumDot:
 				MyMarker.SetIcon ( MyCustomMapRenderer.MediumDotImg );
 				MyMarker.SetAnchor ( .5f , .5f );
 				break;
-			case MyPinType.SmallestDot:
+			case MyPinType.RouteSmallestDot:
 				MyMarker.SetIcon ( MyCustomMapRenderer.SmallestDotImg );
 				MyMarker.SetAnchor ( .5f , .5f );
 				break;
