@@ -1,6 +1,6 @@
 // Stand-in for Mono.Android's Android.App, Android.Content(.Res), Android.Net and Android.Service.Notification:
 // the activity, contexts and intents, system services, notifications, the clipboard and resources, as far as
-// SocialCam calls them. Broadcasts, notifications and the clipboard are written to the phone's log.
+// SocialCam calls them. The phone (stubs/PhoneHost) creates the launcher activity and calls OnCreate. Broadcasts, notifications and the clipboard are written to the phone's log.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,9 +17,29 @@ using Android.Widget;
 
 namespace Android.App
 {
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class ActivityAttribute : Attribute
+    {
+        public string Label { get; set; }
+
+        public bool MainLauncher { get; set; }
+    }
+
     public class Activity : Context
     {
         Window window;
+
+        protected internal virtual void OnCreate(Bundle savedInstanceState)
+        {
+        }
+
+        /// <summary>
+        /// The back key: the activity finishes.
+        /// </summary>
+        public virtual void OnBackPressed()
+        {
+            Finish();
+        }
 
         public LayoutInflater LayoutInflater => new LayoutInflater(this);
 
@@ -136,6 +156,7 @@ namespace Android.Content
     {
         public const string CameraService = "camera";
         public const string ClipboardService = "clipboard";
+        public const string LocationService = "location";
         public const string NotificationService = "notification";
         public const string TelephonyService = "phone";
 
@@ -158,6 +179,7 @@ namespace Android.Content
                     {
                         CameraService => new CameraManager(),
                         ClipboardService => new ClipboardManager(),
+                        LocationService => new Android.Locations.LocationManager(),
                         NotificationService => new Android.App.NotificationManager(),
                         TelephonyService => new TelephonyManager(),
                         _ => null
@@ -166,6 +188,8 @@ namespace Android.Content
                 return service;
             }
         }
+
+        public ISharedPreferences GetSharedPreferences(string name, FileCreationMode mode) => new SharedPreferences(name);
 
         /// <summary>
         /// Writes the broadcast to the phone's log and delivers it, on the main looper, to each receiver of the app

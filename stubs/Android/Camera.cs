@@ -168,7 +168,7 @@ namespace Android.Hardware.Camera2
 
         internal SKBitmap Frame(int width, int height, CaptureRequest request)
         {
-            var torch = request.Values.TryGetValue(CaptureRequest.FlashMode, out var mode) && mode.Value is int value && value == (int)FlashMode.Torch;
+            var torch = request != null && request.Values.TryGetValue(CaptureRequest.FlashMode, out var mode) && mode.Value is int value && value == (int)FlashMode.Torch;
             var seconds = DateTime.Now.TimeOfDay.TotalSeconds;
             var frame = new SKBitmap(width, height);
             using (var canvas = new SKCanvas(frame))

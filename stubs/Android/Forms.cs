@@ -1,9 +1,9 @@
 // Stand-in for Xamarin.Forms.Platform.Android (not served here; the real Xamarin.Forms core is used): Forms.Init and
 // Forms.Context, FormsApplicationActivity.LoadApplication, the renderers' bases, ElementChangedEventArgs,
 // ExportRendererAttribute and ColorExtensions. Forms.Init is the Forms platform of the phone: it sets
-// Device.PlatformServices (the main thread is the main looper; timers; RuntimePlatform "Android"), Device.Info and the
-// system resources, registers the exported renderers and the dependencies, and answers DisplayAlert and
-// DisplayActionSheet through the phone. LoadApplication shows the app's pages: it lays each shown page out on the
+// Device.PlatformServices (the main thread is the main looper; timers; RuntimePlatform "Android"), Device.Info, the
+// system resources and the local notifications (Plugin.LocalNotifications), registers the exported renderers and the
+// dependencies, and answers DisplayAlert and DisplayActionSheet through the phone. The back key goes to the shown page. LoadApplication shows the app's pages: it lays each shown page out on the
 // phone's screen and creates the registered renderer of each of its elements, calling SetElement and then Layout
 // (so OnLayout) with the element's size in pixels, on the main looper, as Android does.
 using System;
@@ -53,6 +53,7 @@ namespace Xamarin.Forms
             foreach (var name in activity.GetType().Assembly.GetReferencedAssemblies())
                 Assembly.Load(name);
             Device.PlatformServices = new PlatformServices();
+            Plugin.LocalNotifications.CrossLocalNotifications.Current = new Plugin.LocalNotifications.LocalNotificationsImplementation();
             Device.Info = new PhoneDeviceInfo();
             Device.SetIdiom(TargetIdiom.Phone);
             DependencyService.Register<ISystemResourcesProvider, SystemResourcesProvider>();
@@ -75,6 +76,15 @@ namespace Xamarin.Forms.Platform.Android
             Screen.Show(application);
             // OnStart follows OnCreate
             Looper.MainLooper.Post(application.SendStart);
+        }
+
+        /// <summary>
+        /// The back key goes to the shown page first; the activity finishes when no page handles it.
+        /// </summary>
+        public override void OnBackPressed()
+        {
+            if (Application.Current?.MainPage?.SendBackButtonPressed() != true)
+                base.OnBackPressed();
         }
     }
 

@@ -4,6 +4,7 @@
 // questions (alerts, action sheets) the phone answers.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
@@ -68,6 +69,18 @@ namespace Android.Runtime
                 Directory.CreateDirectory(Folder);
                 File.WriteAllText(SettingsFile, settings.ToJsonString());
             }
+        }
+
+        internal static event Action Moved;
+
+        /// <summary>
+        /// Moves the phone: its GPS position (phone.json latitude and longitude) goes to the app's location listeners.
+        /// </summary>
+        public static void SetLocation(double latitude, double longitude)
+        {
+            SetSetting("latitude", latitude.ToString(CultureInfo.InvariantCulture));
+            SetSetting("longitude", longitude.ToString(CultureInfo.InvariantCulture));
+            Moved?.Invoke();
         }
 
         /// <summary>

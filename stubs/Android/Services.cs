@@ -1,8 +1,9 @@
 // Stand-in for Mono.Android's Android.Telephony, Android.Provider, Android.Database, CursorLoader (Android.Content),
 // Android.Media and Android.Locations: the phone's SIM (phone.json), its SMS, its contacts provider (contacts.json in
-// the phone's folder), sounds and locations. An SMS and a sound are written to the phone's log.
+// the phone's folder), sounds and its GPS (phone.json latitude and longitude). An SMS and a sound are written to the phone's log.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
@@ -171,5 +172,71 @@ namespace Android.Locations
         public double Latitude { get; internal set; }
 
         public double Longitude { get; internal set; }
+    }
+
+    public interface ILocationListener
+    {
+        void OnLocationChanged(Location location);
+    }
+
+    sealed class LocationListener : Java.Lang.Object, ILocationListener
+    {
+        readonly Action<Location> changed;
+
+        public LocationListener(Action<Location> changed)
+        {
+            this.changed = changed;
+        }
+
+        public void OnLocationChanged(Location location) => changed(location);
+    }
+
+    /// <summary>
+    /// The phone's GPS. Its position is phone.json's latitude and longitude, and Phone.SetLocation moves it. A listener
+    /// gets the position on the main looper when it asks for updates, and again each time the phone moves.
+    /// </summary>
+    public class LocationManager : Java.Lang.Object
+    {
+        public const string GpsProvider = "gps";
+
+        static readonly List<ILocationListener> listeners = new List<ILocationListener>();
+
+        static LocationManager()
+        {
+            Phone.Moved += () =>
+            {
+                lock (listeners)
+                    listeners.ForEach(Deliver);
+            };
+        }
+
+        internal LocationManager()
+        {
+        }
+
+        public Location GetLastKnownLocation(string provider) =>
+            double.TryParse(Phone.Setting("latitude"), NumberStyles.Float, CultureInfo.InvariantCulture, out var latitude)
+            && double.TryParse(Phone.Setting("longitude"), NumberStyles.Float, CultureInfo.InvariantCulture, out var longitude)
+                ? new Location { Latitude = latitude, Longitude = longitude } : null;
+
+        public void RequestLocationUpdates(string provider, long minTime, float minDistance, ILocationListener listener)
+        {
+            lock (listeners)
+                listeners.Add(listener);
+            Deliver(listener);
+        }
+
+        public void RemoveUpdates(ILocationListener listener)
+        {
+            lock (listeners)
+                listeners.Remove(listener);
+        }
+
+        static void Deliver(ILocationListener listener)
+        {
+            var location = new LocationManager().GetLastKnownLocation(GpsProvider);
+            if (location != null)
+                Android.OS.Looper.MainLooper.Post(() => listener.OnLocationChanged(location));
+        }
     }
 }
