@@ -176,6 +176,11 @@ namespace Xamarin.Forms.Platform.Android
 
         static double Density => Phone.Dpi / 160.0;
 
+        /// <summary>
+        /// The native view of the element's renderer, if it has one.
+        /// </summary>
+        internal static AView NativeView(VisualElement element) => renderers.TryGetValue(element, out var renderer) ? renderer.View : null;
+
         static void OnMainThread(Action action)
         {
             if (Looper.MainLooper.IsCurrentThread)
@@ -251,7 +256,7 @@ namespace Xamarin.Forms.Platform.Android
 
         public Ticker CreateTicker() => new LooperTicker();
 
-        public Assembly[] GetAssemblies() => AppDomain.CurrentDomain.GetAssemblies();
+        public Assembly[] GetAssemblies() => Phone.Assemblies.ToArray();
 
         public string GetHash(string input) => GetMD5Hash(input);
 

@@ -7,6 +7,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Loader;
 using System.Text.Json.Nodes;
 
 namespace Android.Runtime
@@ -44,10 +46,16 @@ namespace Android.Runtime
         }
 
         /// <summary>
+        /// The assemblies of the phone's process: those loaded beside this one (a test may run phones side by side,
+        /// each in its own load context).
+        /// </summary>
+        internal static IEnumerable<Assembly> Assemblies => AssemblyLoadContext.GetLoadContext(typeof(Phone).Assembly).Assemblies;
+
+        /// <summary>
         /// The public types of the loaded assemblies, where the phone looks for the app's resources and receivers.
         /// </summary>
         internal static IEnumerable<Type> AppTypes() =>
-            AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.IsDynamic ? Type.EmptyTypes : a.GetExportedTypes());
+            Assemblies.SelectMany(a => a.IsDynamic ? Type.EmptyTypes : a.GetExportedTypes());
 
         static string SettingsFile => Path.Combine(Folder, "phone.json");
 

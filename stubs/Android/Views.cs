@@ -153,6 +153,8 @@ namespace Android.Views
     {
         readonly List<View> children = new List<View>();
 
+        internal IEnumerable<View> Children => children;
+
         protected ViewGroup(Context context) : base(context)
         {
         }

@@ -1,7 +1,8 @@
 // The phone: a stand-in for the Android device that runs SocialCam (shared/DESIGN.md, "stubs/PhoneHost"). It boots the
 // app's launcher activity on the phone's main thread (the main looper, with its SynchronizationContext) and shows the
 // app's pages as text: after each command, the shown page with its visible elements numbered (* marks what can be
-// tapped, > a list row), then what the phone's log got since (alerts, action sheets, toasts, notifications, SMS, ...).
+// tapped, > a list row; the buttons of native views too) and its open dialogs (? an alert, action sheet or picture
+// picker, to answer), then what the phone's log got since (toasts, notifications, SMS, sounds, broadcasts, ...).
 // Commands: show, tap N, type N text, toggle N, select N, page N, swipe N up|down, back, answer TEXT, gps LAT LON,
 // push key=value ..., wait MS, quit.
 using System;
@@ -14,10 +15,13 @@ using System.Threading;
 using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
+using Android.Content.Res;
 using Android.OS;
 using Android.Runtime;
 using Xamarin.Forms;
 using XLabs.Forms.Controls;
+using AButton = Android.Widget.Button;
+using AView = Android.Views.View;
 
 namespace PhoneHost
 {
@@ -126,7 +130,8 @@ namespace PhoneHost
             var screen = Settle();
             var log = Phone.Lines;
             var text = new StringBuilder(reply == null ? "" : "! " + reply + "\n").Append(screen);
-            foreach (var entry in log.Skip(logShown))
+            var dialogs = Phone.Questions.Select(Dialog).ToList();
+            foreach (var entry in log.Skip(logShown).Where(l => !dialogs.Contains(l)))
                 text.AppendLine("  " + string.Join("\n    ", entry.Split('\n').Take(4)));
             logShown = log.Length;
             return text.ToString();
@@ -173,6 +178,9 @@ namespace PhoneHost
                 {
                     case ("tap", Button button):
                         button.SendClicked();
+                        break;
+                    case ("tap", AButton button):
+                        button.PerformClick();
                         break;
                     case ("tap", GestureFrame frame):
                         frame.SendSingleTap(EventArgs.Empty);
@@ -253,8 +261,16 @@ namespace PhoneHost
                 Walk(page, null);
             for (int i = 0; i < lines.Count; i++)
                 text.AppendLine($"{i + 1,3}{lines[i].Mark} {lines[i].Text.Replace("\n", "\n      ")}");
+            foreach (var question in Phone.Questions.Select(Dialog))
+                text.AppendLine("  ? " + question);
             return text.ToString();
         }
+
+        /// <summary>
+        /// An open question as the phone's log has it.
+        /// </summary>
+        static string Dialog(Phone.Question question) =>
+            question.Kind + ": " + question.Title + (question.Message == null ? "" : ": " + question.Message) + string.Concat(question.Choices.Select(c => " [" + c + "]"));
 
         static string Title(Page page) => string.IsNullOrEmpty(page.Title) ? page.GetType().Name : page.Title;
 
@@ -282,8 +298,24 @@ namespace PhoneHost
                 }
                 return;
             }
+            if (element is VisualElement shown && Xamarin.Forms.Platform.Android.Screen.NativeView(shown) is AView native)
+                WalkNative(native);
             foreach (var child in element.LogicalChildren)
                 Walk(child, texts);
+        }
+
+        /// <summary>
+        /// Numbers the visible buttons of a renderer's native views, by their id and background.
+        /// </summary>
+        void WalkNative(AView view)
+        {
+            if (view.Visibility != Android.Views.ViewStates.Visible)
+                return;
+            if (view is AButton button)
+                lines.Add(new Line { Target = button, Text = "button " + Resources.Find("Id", button.Id)?.Name + " (" + Resources.Find("Drawable", button.BackgroundResource)?.Name + ")", Mark = '*' });
+            if (view is Android.Views.ViewGroup group)
+                foreach (var child in group.Children)
+                    WalkNative(child);
         }
 
         string CellText(Cell cell)
