@@ -56,9 +56,14 @@ namespace SocialCam
         IMessageItem LastItem { get; set; }
 
         /// <summary>
+        /// The newest received item, or null when the chat has none.
+        /// </summary>
+        IMessageItem GetLastActivityReceive { get; }
+
+        /// <summary>
         /// DoPersist chooses whether adding the item also saves the chat.
         /// </summary>
-        void AddNewActivity(IMessageItem newItem, bool DoPersist);
+        void AddNewActivity(IMessageItem newItem, bool DoPersist = true);
         void RemoveActivity(IMessageItem removeItem);
 
         IMessageItem GetThisActivity(String ID);

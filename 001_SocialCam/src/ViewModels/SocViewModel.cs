@@ -7,18 +7,17 @@ namespace SocialCam.ViewModels
 	public class SocViewModel : ViewModelBase
 	{
         /// <summary>
-        /// Shared by every row: holds the selected contacts, matched by Id. A contact moves between
-        /// this list and UnSelectedSocContacts as it is selected or unselected.
+        /// Shared by every row: holds the selected contacts, matched by FullPhonePlus. A contact
+        /// moves between this list and UnSelectedSocContacts as it is selected or unselected.
         /// </summary>
         public static List<SocialContact> AllSocContacts = new List<SocialContact>();
         public static List<SocialContact> UnSelectedSocContacts = new List<SocialContact>();
 
         public SocViewModel(SocialContact socContact)
 		{
-            SocContact = socContact;
+            SocialContact = socContact;
             UnselectCmd = new Command(UnDoInvite);
             SelectCmd = new Command(DoInvite);
-            TextCmd = new Command(DoTextInvite);
             TapCmd = new Command(DoTapInvite);
             // A row rebuilt for a contact already in the shared selection comes back selected.
             if (Contains(socContact))
@@ -41,13 +40,26 @@ namespace SocialCam.ViewModels
         {
             foreach (var c in AllSocContacts)
             {
-                if (c.Id == socContact.Id)
+                if (c.FullPhonePlus == socContact.FullPhonePlus)
                     return true;
             }
             return false;
         }
 
-        public SocialContact SocContact { get; set; }
+        public SocialContact SocialContact { get; set; }
+
+        /// <summary>
+        /// The row itself, handed to the tap of the contact list.
+        /// </summary>
+        public SocViewModel Me { get { return this; } }
+
+        public string ShortFirstName { get { return SocialContact.FirstName; } }
+
+        public string FullName { get { return SocialContact.FullName; } }
+
+        public string FullPhonePlus { get { return SocialContact.FullPhonePlus; } }
+
+        public string Email { get { return SocialContact.Email; } }
 
         public Command UnselectCmd { get; set; }
 
@@ -55,7 +67,7 @@ namespace SocialCam.ViewModels
         public bool IsMutliSelectionMode
         {
             // On while at least one contact is selected. A tap then toggles selection; otherwise
-            // it texts an invite straight away.
+            // it selects the contact.
             get { return AllSocContacts.Count > 0; }
         }
         void DoTapInvite()
@@ -66,12 +78,8 @@ namespace SocialCam.ViewModels
             }
             else
             {
-                DoTextInvite();
+                IsSelected = true;
             }
-        }
-        void DoTextInvite()
-        {
-            App.Services.InviteSocContact(SocContact);
         }
 
         public bool IsSelected
@@ -83,11 +91,11 @@ namespace SocialCam.ViewModels
                 // Runs the list update even when the value has not changed.
                 if (value==false)
                 {
-                    RemoveSocContact(SocContact);
+                    RemoveSocContact(SocialContact);
                 }
                 if (value==true)
                 {
-                    AddSocContact(SocContact);
+                    AddSocContact(SocialContact);
                 }
                 RaisePropertyChanged();
                 // The mode is computed from the shared list's count, so listeners must re-read it
@@ -100,10 +108,10 @@ namespace SocialCam.ViewModels
         {
             SocViewModel.UnSelectedSocContacts.Add(c);
             List<SocialContact> newList = new List<SocialContact>();
-            // Drops every entry with the same Id, not only the first.
+            // Drops every entry with the same number, not only the first.
             foreach (var sc in AllSocContacts)
             {
-                if (sc.Id != c.Id)
+                if (sc.FullPhonePlus != c.FullPhonePlus)
                 {
                     newList.Add(sc);
                 }
@@ -117,7 +125,7 @@ namespace SocialCam.ViewModels
             List<SocialContact> newList = new List<SocialContact>();
             foreach (var sc in UnSelectedSocContacts)
             {
-                if (sc.Id != c.Id)
+                if (sc.FullPhonePlus != c.FullPhonePlus)
                 {
                     newList.Add(sc);
                 }
@@ -128,7 +136,6 @@ namespace SocialCam.ViewModels
         }
 
         public Command SelectCmd { get; set; }
-        public Command TextCmd { get; set; }
 
 
         public Command TapCmd { get; set; }

@@ -1,0 +1,54 @@
+using System;
+using SocialCam.ViewModels;
+
+namespace SocialCam.Services
+{
+    /// <summary>
+    /// The near-by subscription of the view model: while subscribed it keeps the GPS on, so the
+    /// location this phone tells the near-by users stays current; asleep, it leaves the GPS to
+    /// whatever else needs it. It also answers whether the phone and the app may locate.
+    /// </summary>
+    public class NearBySuscriber : IDisposable
+    {
+        private readonly MainViewModel viewModel;
+
+        public NearBySuscriber(MainViewModel viewModel)
+        {
+            this.viewModel = viewModel;
+            IsSleeping = true;
+        }
+
+        /// <summary>
+        /// True until Suscribe and again after Dispose.
+        /// </summary>
+        public bool IsSleeping { get; private set; }
+
+        public void Suscribe()
+        {
+            IsSleeping = false;
+            if (!viewModel.IsGpsON)
+                viewModel.GpsSwitch(true);
+        }
+
+        /// <summary>
+        /// Whether the location service of the phone is on.
+        /// </summary>
+        public static bool DeviceLocationPrermission()
+        {
+            return SuperUtil.IsPositionAvailable();
+        }
+
+        /// <summary>
+        /// Whether this app may use the location.
+        /// </summary>
+        public bool AppLocPermission()
+        {
+            return SuperUtil.CheckLocationPermission().Result;
+        }
+
+        public void Dispose()
+        {
+            IsSleeping = true;
+        }
+    }
+}
