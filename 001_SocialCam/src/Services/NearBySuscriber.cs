@@ -1,12 +1,15 @@
 using System;
 using SocialCam.ViewModels;
+using Xamarin.Forms;
+using Xamarin.Forms.Labs.Services.Geolocation;
 
 namespace SocialCam.Services
 {
     /// <summary>
     /// The near-by subscription of the view model: while subscribed it keeps the GPS on, so the
     /// location this phone tells the near-by users stays current; asleep, it leaves the GPS to
-    /// whatever else needs it. It also answers whether the phone and the app may locate.
+    /// whatever else needs it. It also answers, through the geolocator, whether the phone and the
+    /// app may locate.
     /// </summary>
     public class NearBySuscriber : IDisposable
     {
@@ -31,19 +34,19 @@ namespace SocialCam.Services
         }
 
         /// <summary>
-        /// Whether the location service of the phone is on.
+        /// Whether the location of the phone is switched on.
         /// </summary>
         public static bool DeviceLocationPrermission()
         {
-            return SuperUtil.IsPositionAvailable();
+            return DependencyService.Get<IGeolocator>().IsGeolocationEnabled;
         }
 
         /// <summary>
-        /// Whether this app may use the location.
+        /// Whether this app has a location provider to use.
         /// </summary>
         public bool AppLocPermission()
         {
-            return SuperUtil.CheckLocationPermission().Result;
+            return DependencyService.Get<IGeolocator>().IsGeolocationAvailable;
         }
 
         public void Dispose()
