@@ -15,7 +15,7 @@ namespace SocialCam.ViewModels
 
         public SocViewModel(SocialContact socContact)
 		{
-            SocialContact = socContact;
+            SocContact = socContact;
             UnselectCmd = new Command(UnDoInvite);
             SelectCmd = new Command(DoInvite);
             TapCmd = new Command(DoTapInvite);
@@ -46,20 +46,22 @@ namespace SocialCam.ViewModels
             return false;
         }
 
-        public SocialContact SocialContact { get; set; }
+        public SocialContact SocContact { get; set; }
+
+        public SocialContact SocialContact { get { return SocContact; } }
 
         /// <summary>
         /// The row itself, handed to the tap of the contact list.
         /// </summary>
         public SocViewModel Me { get { return this; } }
 
-        public string ShortFirstName { get { return SocialContact.FirstName; } }
+        public string ShortFirstName { get { return SocContact.FirstName; } }
 
-        public string FullName { get { return SocialContact.FullName; } }
+        public string FullName { get { return SocContact.FullName; } }
 
-        public string FullPhonePlus { get { return SocialContact.FullPhonePlus; } }
+        public string FullPhonePlus { get { return SocContact.FullPhonePlus; } }
 
-        public string Email { get { return SocialContact.Email; } }
+        public string Email { get { return SocContact.Email; } }
 
         public Command UnselectCmd { get; set; }
 
@@ -91,11 +93,11 @@ namespace SocialCam.ViewModels
                 // Runs the list update even when the value has not changed.
                 if (value==false)
                 {
-                    RemoveSocContact(SocialContact);
+                    RemoveSocContact(SocContact);
                 }
                 if (value==true)
                 {
-                    AddSocContact(SocialContact);
+                    AddSocContact(SocContact);
                 }
                 RaisePropertyChanged();
                 // The mode is computed from the shared list's count, so listeners must re-read it
