@@ -1,6 +1,7 @@
-// Stand-in for Mono.Android's Android.App, Android.Content(.Res), Android.Net and Android.Service.Notification:
-// the activity, contexts and intents, system services, notifications, the clipboard and resources, as far as
-// SocialCam calls them. The phone (stubs/PhoneHost) creates the launcher activity and calls OnCreate. Broadcasts, notifications and the clipboard are written to the phone's log.
+// Stand-in for Mono.Android's Android.App, Android.Content(.Res), Android.Net and Android.Service.Notification: the
+// activity, contexts and intents, system services, notifications, the clipboard and resources, as far as SocialCam
+// calls them. The phone (stubs/PhoneHost) creates the launcher activity and calls OnCreate. Broadcasts,
+// notifications and the clipboard are written to the phone's log.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -3,9 +3,10 @@
 // ExportRendererAttribute and ColorExtensions. Forms.Init is the Forms platform of the phone: it sets
 // Device.PlatformServices (the main thread is the main looper; timers; RuntimePlatform "Android"), Device.Info, the
 // system resources and the local notifications (Plugin.LocalNotifications), registers the exported renderers and the
-// dependencies, and answers DisplayAlert and DisplayActionSheet through the phone. The back key goes to the shown page. LoadApplication shows the app's pages: it lays each shown page out on the
-// phone's screen and creates the registered renderer of each of its elements, calling SetElement and then Layout
-// (so OnLayout) with the element's size in pixels, on the main looper, as Android does.
+// dependencies, and answers DisplayAlert and DisplayActionSheet through the phone. The back key goes to the shown
+// page. LoadApplication shows the app's pages: it lays each shown page out on the phone's screen and creates the
+// registered renderer of each of its elements, calling SetElement and then Layout (so OnLayout) with the element's
+// size in pixels, on the main looper, as Android does.
 using System;
 using System.Collections.Generic;
 using System.IO;
