@@ -2,7 +2,6 @@ using System;
 using Microsoft.AspNet.SignalR.Client;
 using Xamarin.Forms;
 using System.Threading.Tasks;
-using SocAdmin.Views;
 using SocialCam.ViewModels;
 using System.Collections.Generic;
 using System.Net;
@@ -205,6 +204,34 @@ namespace SocialCam
                 // The callback gets back the unsent payload, so the caller can queue or report it.
                 if (ErrorSending != null)
                     ErrorSending(jsonToSend);
+            }
+        }
+
+        /// <summary>
+        /// Calls a hub method that answers with a string (JSON text); null when the call fails.
+        /// </summary>
+        internal async Task<string> GetFromServer(string InvokeOn, params object[] args)
+        {
+            try
+            {
+                return await SocialCamHub.Invoke<string>(InvokeOn, args);
+            }
+            catch
+            { }
+            return null;
+        }
+
+        /// <summary>
+        /// Reconnects after a failed send: starts the connection again while it stays down, waiting
+        /// 1, 2, 4, 8 and 16 s between the tries.
+        /// </summary>
+        internal async void Reconnect_ExponentialDelay()
+        {
+            for (int n = 0; n < MaxTry && !IsConnected; n++)
+            {
+                if (!IsRunning)
+                    RunAsync();
+                await Task.Delay(1000 << n);
             }
         }
 

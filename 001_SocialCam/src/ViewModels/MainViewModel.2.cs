@@ -400,7 +400,7 @@ namespace SocialCam.ViewModels
 
         #region "Broadcast Button Command"
 
-        public ICommand BroadcastingCmd
+        public ICommand StartStopBroadcastingCmd
         {
             get
             {
@@ -419,7 +419,7 @@ namespace SocialCam.ViewModels
                         }
 
                         // Collect Subscriber
-                        var selectedContacts = ContactSearchVM.CurrentSelectedSocialContact;
+                        var selectedContacts = ContactSearchVM.SelectedContactsFullPhone;
 
 
                         // Start Broadcast,
@@ -453,13 +453,13 @@ namespace SocialCam.ViewModels
                         {
                             // Stopping forwards the command parameter as it is, for example
                             // "#StopBroadcasting#" from BroadcastPopupCmd.
-                            Client.SendToServer("StartStopBroadcasting", obj);
+                            Client.SendToServer("StartStopBroadcasting", obj.ToString());
                         }
 
                     }
                     catch (Exception e)
                     {
-                        await OnN((e.Message + e.StackTrace) + " broadcast issue" + JsonConvert.SerializeObject(MyBroadcastObj));
+                        DisplayInAppToastMessage((e.Message + e.StackTrace) + " broadcast issue" + JsonConvert.SerializeObject(MyBroadcastObj), InfoType.imp, 10);
                     }
                     finally
                     {
@@ -815,7 +815,7 @@ namespace SocialCam.ViewModels
             }
         }
 
-        public ICommand CreateGroupCmd
+        public ICommand CreateGroupByMethodCmd
         {
             get
             {
@@ -829,7 +829,7 @@ namespace SocialCam.ViewModels
                     else
                     {
                         IsProcessing = true;
-                        await ProcessGroup("CreateGroup", NewGroup);                                                
+                        await ProcessGroupByMethod("CreateGroup", NewGroup);                                                
 
                         CloseBlindGrid();
                         IsProcessing = false;
@@ -838,7 +838,7 @@ namespace SocialCam.ViewModels
             }
         }
 
-        public ICommand EnterGroupCmd
+        public ICommand EnterGroupByMethodCmd
         {
             get
             {
@@ -848,9 +848,9 @@ namespace SocialCam.ViewModels
                     // The parameter chooses the server method. "ReJoin" maps to ReJoinGroup, and
                     // any other value maps to EnterGroup.
                     if (obj.ToString() != "ReJoin")
-                       await ProcessGroup("EnterGroup", NewGroup);
+                       await ProcessGroupByMethod("EnterGroup", NewGroup);
                     else
-                       await ProcessGroup("ReJoinGroup", NewGroup);
+                       await ProcessGroupByMethod("ReJoinGroup", NewGroup);
 
                     CloseBlindGrid();
                     IsProcessing = false;
@@ -858,7 +858,7 @@ namespace SocialCam.ViewModels
             }
         }
         
-        public ICommand RemoveGroupCmd
+        public ICommand RemoveNewGroupByMethodCmd
         {
             get
             {
@@ -873,7 +873,7 @@ namespace SocialCam.ViewModels
 
         public async Task DeleteGroup(GroupViewModel grp)
         {
-            await ProcessGroup("RemoveGroup", grp);
+            await UserDeleteSelectedGroup(grp);
         }
 
         public ICommand EnaDisGroupCmd
@@ -895,7 +895,7 @@ namespace SocialCam.ViewModels
             }
         }
         
-        public ICommand AddSocialCamGrpCmd
+        public ICommand AddSocialCamGrpByDialogCmd
         {
             get
             {
@@ -910,9 +910,9 @@ namespace SocialCam.ViewModels
                                 // group.
                                 var result = await DependencyService.Get<IGeneric>(DependencyFetchTarget.NewInstance).Confirm_YN_Dialog("Join Group", "Wanna enroll into [Social Camera Group]?", "YES", "NO");
                                 if (result == true)
-                                    AddSocialCamGrpCmd.Execute("YES");
+                                    AddSocialCamGrpByDialogCmd.Execute("YES");
                                 else
-                                    AddSocialCamGrpCmd.Execute("NO");
+                                    AddSocialCamGrpByDialogCmd.Execute("NO");
                             }
                             break;
                         case "NO":
@@ -928,7 +928,7 @@ namespace SocialCam.ViewModels
                             await DependencyService.Get<IGeneric>(DependencyFetchTarget.NewInstance).Dialog("Info", "You are about to join [Social Camera Group]. This group is for general announcement and " +
                                 "news related to all users in square brackets.", "Join");                            
                             // Uses the fixed SocialCamGrpId, not NewGroup's own Id.
-                            await ProcessGroup("EnterGroup", NewGroup, SystemConstants.SocialCamGrpId);
+                            await ProcessGroupByMethod("EnterGroup", NewGroup, SystemConstants.SocialCamGrpId);
                             break;                                                    
                     }
 
@@ -963,7 +963,7 @@ namespace SocialCam.ViewModels
 
         #endregion
 
-        protected async Task<TransactionArgs> ProcessGroup(string Method, GroupViewModel grp, string arg1 = null)
+        protected async Task<TransactionArgs> ProcessGroupByMethod(string Method, GroupViewModel grp, string arg1 = null)
         {
             try
             {
@@ -1030,102 +1030,6 @@ namespace SocialCam.ViewModels
         private IEnumerable<IChat> OnlyGroups
         {
             get { return AllGroupsAndUsers.Where(ss => ss.Type == ItemType.Group); }
-        }
-
-        public async void LoadGroups1()
-        {
-            SocialCam.Models.SocialContact grpSC = new SocialCam.Models.SocialContact { ID = 0, FullPhone = "ReadyForGroup" };
-            var args = new TransactionArgs() { Args = JsonConvert.SerializeObject(grpSC) };
-            var jsonstr = JsonConvert.SerializeObject(args);
-            bool Isinternet = Xamarin.Forms.DependencyService.Get<INetworkConnectivity>(DependencyFetchTarget.NewInstance).IsConnected;
-
-            string JsonObjStr = "";
-            // The server is called only when both the device network and the client are connected.
-            // Otherwise nothing changes.
-            if (Isinternet && Client.IsConnected)
-            {
-                    var client = Client;
-                    System.Linq.Expressions.Expression<Func<SocialCam.Wrapper.SocialCamService, System.Threading.Tasks.Task<string>>> myMethodCall = (s) => s.ReadyForGroups(jsonstr, 50);
-                    JsonObjStr = await client.AsyncProxy.InvokeInstanceMethodAsync<string>(myMethodCall);
-            }
-            if (string.IsNullOrWhiteSpace(JsonObjStr)) return;
-
-            Device.BeginInvokeOnMainThread(() =>
-            {
-                if (!string.IsNullOrWhiteSpace(JsonObjStr))
-                {
-                    var reqRes = JsonConvert.DeserializeObject<TransactionArgs>(JsonObjStr);
-                    if (reqRes != null)
-                    {
-                        var allgrps = JsonConvert.DeserializeObject<List<GroupViewModel>>(reqRes.Obj.ToString());
-                        SocialGroups.Clear();
-                        foreach (var g in allgrps)
-                        {
-                            g.IsOnline = true;
-                            g.IsEnabled = true;
-                            g.CreatedOn = g.CreatedOn.ToLocalTime();
-                            g.Message = "In";
-                            ProcessIChatOperation(g, EntityOperation.ADD, false);
-                        }
-                    }
-                }
-            });         
-        }
-
-        public async void LoadGroups()
-        {
-            #region"Get group from server"
-            string JsonObjStr = "";
-            if (Client != null)
-            {
-                // ---------- wait to see whether you got suggestion before sending permission ------------------
-                int prevcnt = Client.CurrentCount;
-
-                // Waits for the client's receive count to change twice, once per server reply,
-                // before asking for groups. There is no timeout, so if the count never moves this
-                // loop never ends and the groups are never loaded.
-                while (Client.CurrentCount == prevcnt) // wait to server back your info.
-                    await Task.Delay(1000);
-
-                prevcnt = Client.CurrentCount;
-                while (Client.CurrentCount == prevcnt)
-                    await Task.Delay(500);
-
-                SocialCam.Models.SocialContact grpSC = new SocialCam.Models.SocialContact { ID = 0, FullPhone = "ReadyForGroup" };
-                var args = new TransactionArgs() { Args = JsonConvert.SerializeObject(grpSC) };
-                var jsonstr = JsonConvert.SerializeObject(args);
-                var client = Client;
-                System.Linq.Expressions.Expression<Func<SocialCam.Wrapper.SocialCamService, System.Threading.Tasks.Task<string>>> myMethodCall = (s) => s.ReadyForGroups(jsonstr, 500);
-                JsonObjStr = await client.AsyncProxy.InvokeInstanceMethodAsync<string>(myMethodCall);                
-            }
-            #endregion
-
-            Device.BeginInvokeOnMainThread(() =>
-            {
-                if (!string.IsNullOrWhiteSpace(JsonObjStr))
-                {
-                    var reqRes = JsonConvert.DeserializeObject<TransactionArgs>(JsonObjStr);
-                    if (reqRes != null)
-                    {
-                        var allgrps = JsonConvert.DeserializeObject<List<GroupViewModel>>(reqRes.Obj.ToString());
-                        // The list is rebuilt only when the server's group count differs from the
-                        // groups already shown. A group that was renamed or replaced with the same
-                        // total count keeps its old entry.
-                        if(OnlyGroups.Count() != allgrps.Count)
-                        {
-                            SocialGroups.Clear();
-                            foreach (var g in allgrps)
-                            {
-                                g.IsOnline = true;
-                                g.IsEnabled = true;
-                                g.CreatedOn = g.CreatedOn.ToLocalTime();
-                                g.Message = "In";
-                                ProcessIChatOperation(g, EntityOperation.ADD, false);
-                            }
-                        }
-                    }
-                }
-            });            
         }
 
         internal void WarnBeforeCapture()

@@ -99,10 +99,6 @@ namespace SocialCam.ViewModels
             {
                 LockPreview = true;
 
-                var homesocialImages = from imgs in SocialImages
-                                       where !imgs.IsLock && imgs != CurrentSocialImage
-                                       && (imgs.HaveShared || imgs.IsReceived) && File.Exists(imgs.LocalPreviewPath)
-                                       select imgs;
                 CurrentSocialImage = thisImage;
                 ShowCamPreviewBtn = showPreviewBtns;
                 EnableOverlapMode = true;
@@ -131,65 +127,9 @@ namespace SocialCam.ViewModels
         {
             get
             {
-                return new Command(async obj =>
-                {
-                    if(EnableTouch == false)
-                    {
-                        return;
-                    }
-                    EnableTouch = false;
-                    if (await Application.Current.MainPage.DisplayAlert("SocialCam", "This message will be deleted permanently", "Cancel", "Delete"))
-                    {
-                        return;
-                    }
-
-                    var oldImage = CurrentSocialImage;
-
-                    if (ConfirmationBoxObj != null)
-                    {
-                        var AllExpItems1 = from et in AllGroupsAndUsers
-                                           let b = new
-                                           {
-                                               et,
-                                               msg = from bl in et.ChatMessageList
-                                                     where !(bl is DeletedMsgViewModel)
-                                                     from sks in bl.SocialImageModels
-                                                     where sks == oldImage
-                                                     select bl
-                                           }
-                                           where b.msg.FirstOrDefault() != null
-                                           select new
-                                           {
-                                               b.et,
-                                               Msg = b.msg.FirstOrDefault()
-                                           };
-
-
-                        var obj1 = new
-                        {
-                            ConfirmationBoxMsg = "Confirm Saving",
-                            ConfirmationBoxDesc = "The message will also be deleted to others. Do you want to continue?",
-                            ConfirmationBoxConfirm = new Action(() =>
-                            {
-                                EnableTouch = false;
-                                OnViewChangeRequest?.Invoke("");
-                                OnDeleteThisImage(oldImage);
-                                EnableTouch = true;
-                            }),
-                            ConfirmationBoxCancel = new Action(() =>
-                            {
-                                EnableTouch = true;
-                            }),
-                            ConfirmationMsgList = AllExpItems1,
-                            ShowGroupnUserList = true,
-                            ExpMsgCommand = GoToIchatCmd
-                        };
-                        ConfirmationBoxObj(obj1);
-                    }
-                }, obj => EnableTouch);
+                return new Command(OnCamOn);
             }
         }
-
 
         public ICommand ShareFrmPreviewCmd
         {
@@ -225,27 +165,6 @@ namespace SocialCam.ViewModels
             {
                 return new Command(async obj =>
                 {
-
-                    if (!EnableOverlapMode)
-                    {
-                        var homesocialImages = from imgs in SocialImages
-                                               where imgs != CurrentSocialImage
-                                               && (imgs.HaveShared || imgs.IsReceived) && File.Exists(imgs.LocalPreviewPath)
-                                               select imgs;
-                        foreach (var imgs in homesocialImages)
-                        {
-                            try
-                            {
-                                if (controlstack.Count > 5)
-                                {
-                                    break;
-                                }
-                                controlstack.Push(imgs);
-                            }
-                            catch { }
-                        }
-                    }
-
                     EnableOverlapMode = !EnableOverlapMode;
                 },
                 obj => EnableTouch);
@@ -314,187 +233,21 @@ namespace SocialCam.ViewModels
         {
             get
             {
-                return new Command(async para =>
-                {
-                    try
-                    {
-                        if (!MyGroupIds.Any() && !NearByUsers.Any())
-                        {
-                            ToastMessageCommand.Execute("Make sure you are connected to the internet and you have at least 1 contact in your circle");
-                            if (Device.RuntimePlatform != global::Xamarin.Forms.Device.UWP)
-                                MessagingCenter.Send<string>(string.Empty, "StopCamPreview");
-                            return;
-                        }
-                        if (isCamPopup)
-                        {
-                            IsChatPopup = IsCamPopup = false;
-                            if (Device.RuntimePlatform != Device.UWP)
-                                MessagingCenter.Send<string>(string.Empty, "ShowCamPreview");
-                            return;
-                        }
-                        if (!isCamOnPersist)
-                        {
-                            CamOn_CheckTimer();
-                            CloseCameraStream.Execute("On");
-                            OpenCameraStream.Execute("");
-                            return;
-                        }
-                        EnableTouch = false;
-
-                        ImageViewModel socialImage = null;
-
-                        Color currentColor = Xamarin.Forms.Color.Default, brgtColor;
-
-                        var stillCamera = para as IStillCameraModel;
-                        if (stillCamera != null)
-                        {
-                            ShowCameraBar = false;
-                            InfoViewModel.CameraParameters = stillCamera.CameraParameters;
-                            Color(out currentColor, out brgtColor, 1000, 3);
-                            SocialCam.Models.Color color = new Models.Color { R = currentColor.R, B = currentColor.B, G = currentColor.G, A = 0.2 };
-                            socialImage = await stillCamera.CaptureNativeImage(color);
-                            InfoViewModel.CameraParameters = null;
-                            if (socialImage == null)
-                            {
-                                ToastMessageCommand.Execute("Picture could not be taken. Please try again");
-                                EnableTouch = true;
-                                return;
-                            }
-                        }
-                        else
-                        {
-                            MessagingCenter.Send<Color>(currentColor, Constants.OnFrontCam);
-                            await Task.Delay(600); await Task.Delay(400);
-                            MessagingCenter.Send<Color>(currentColor, Constants.OnBackCam);
-
-                            await Task.Delay(800);
-                            var camCaptureImage = para as IMedia;
-                            if (camCaptureImage == null)
-                            {
-                                ToastMessageCommand.Execute("Picture could not be taken. Please try again");
-                                EnableTouch = true;
-                                return;
-                            }
-                            socialImage = await camCaptureImage.CaptureAsync(currentColor, false);
-                        }
-                        if (socialImage != null)
-                            OnImageTakenByMe(socialImage);
-                        else
-                            ToastMessageCommand.Execute("Picture could not be taken. Please try again");
-                    }
-                    catch (Exception Ex)
-                    {
-                        ToastMessageCommand.Execute(Ex.Message);
-                    }
-                });
+                return new Command(GotToCamera);
             }
         }
         public ICommand SelectPictureCmd
         {
             get
             {
-                return new Command(async para =>
-                {
-                    try
-                    {
-                        EnableTouch = false;
-                        if (!MyGroupIds.Any() && !NearByUsers.Any())
-                        {
-                            if (Device.RuntimePlatform != global::Xamarin.Forms.Device.UWP)
-                                MessagingCenter.Send<string>(string.Empty, "StopCamPreview");
-                            ToastMessageCommand.Execute("Make sure you are connected to the internet and you have at least 1 contact in your circle");
-                            return;
-                        }
-                        ImageViewModel socialImage = null;
-                        var camGallery = para as IMedia;
-                        if (camGallery == null)
-                        {
-                            ToastMessageCommand.Execute("We are not able to open your gallery. Please try again");
-                            EnableTouch = true;
-                            return;
-                        }
-                        socialImage = await camGallery.PickPhotoAsync();
-                        if (socialImage != null)
-                            OnImageTakenByMe(socialImage);
-                        else
-                            ToastMessageCommand.Execute("Picture could not be taken. Please try again");
-                    }
-                    catch (Exception Ex)
-                    {
-                        ToastMessageCommand.Execute(Ex.Message);
-                    }
-                });
+                return new Command(GoToGallery);
             }
         }
         public ICommand RemoveImageCmd
         {
             get
             {
-                return new Command(async obj =>
-                {
-                    EnableTouch = false;
-                    if (await Application.Current.MainPage.DisplayAlert("SocialCam", "All pictures will be permanently removed", "Cancel", "Delete"))
-                    {
-                        return;
-                    }
-
-                    try
-                    {
-                        IMessageItem receivedMsgIt = null;
-
-                        foreach (var socImg in SocialImages)
-                        {
-                            try
-                            {
-                                socImg.IsRemoved = true;
-                                DeleteFileCommand.Execute(socImg.DevicePath);
-                            }
-                            catch { }
-                        }
-
-                        foreach (var chat in AllGroupsAndUsers)
-                        {
-                            if (chat == null)
-                                continue;
-
-                            foreach (var msgVM in chat.ChatMessageList)
-                            {
-                                if (msgVM is YourMsgViewModel)
-                                {
-                                    msgVM.IsDeleted = true;
-                                    continue;
-                                }
-
-                                var recivedItm = msgVM as ReceivedMsgViewModel;
-
-                                int timeElapsed = (int)(DateTime.Now - recivedItm.DateTime).TotalMilliseconds;
-
-                                recivedItm.IsSaved = false;
-                                receivedMsgIt = recivedItm;
-                                recivedItm.ImageReceivedPath = string.Empty;
-                                recivedItm.Thumb = null;
-                                recivedItm.MessageStatusEnum = MessageStatusEnum.ReadAndDeleted;
-                                recivedItm.DateTime = DateTime.Now.AddMilliseconds(-(timeElapsed));
-                                recivedItm.IsDeleted = true;
-                            }
-                            chat.ChatMessageList.Clear();
-                            chat.ActivitPersist(); chat.NotifyPersist();
-                        }
-
-                        if (receivedMsgIt != null)
-                        {
-                            SendAck(receivedMsgIt.BelongsTo, receivedMsgIt, false, MyInfo.FullPhone, needToUpdate: false);
-                        }
-                    }
-                    catch (Exception Ex)
-                    {
-                        ToastMessageCommand.Execute(Ex.Message);
-                    }
-                    SocialImages.Clear();
-
-                    await Task.Delay(1000);
-                    EnableTouch = true;
-                }, obj => EnableTouch);
+                return new Command(OnDeleteBtnClicked);
             }
         }
 
@@ -620,70 +373,6 @@ namespace SocialCam.ViewModels
         }
         #endregion
 
-        public async void OnImageTakenByMe(ImageViewModel newImage)
-        {
-            try
-            {
-                SocialImages.Add(newImage);
-                if (CurrentSocialImage != null)
-                    CurrentSocialImage.IsCurrentDisplayed = false;
-                newImage.IsCurrentDisplayed = true;
-                CurrentSocialImage = newImage;
-
-                if (await DependencyService.Get<IPreference>().GetSettingBool(IPreference.AutoSharePicPersist))
-                    OnImageShared(newImage);
-                else
-                {
-                    OnWhomToShareCmd.Execute(new object());
-                }
-
-                Task.Run(() =>
-                {
-                    try
-                    {
-                        int val = 0;
-                        while (Client.GetConnectionId == null)
-                        {
-                            ConnectServer();
-                            if (val > 3600 && IsConnected == false)
-                            {
-                                ToastMessageCommand?.Execute("You seems to be not connected to the internet. Please check you are connected to internet.");
-                                break;
-                            }
-                            else if (val > 5)
-                            {
-                                ToastMessageCommand.Execute("Facing temporary connection issue, we are trying to connect you back to server. Click OK and do Pull To Refresh in your profile page once you are connected");
-                                break;
-                            }
-                            val++;
-                            Thread.Sleep(50);
-                        }
-                        if (Client.GetConnectionId != null)
-                        {
-                            if (!MyGroupIds.Any())
-                                QueryMyGroupByConnectionId();
-                            if (!NearByUsers.Any())
-                                QueryAllUsers();
-                        }
-
-                    }
-                    catch { }
-                });
-
-
-                await Task.Delay(3000);
-                Longitude = newImage.Longitude;
-                Latitude = newImage.Latitude;
-                CamMessage = "The picture is saved";
-                if (!IsCamOnPersist)
-                    CamOffCmd.Execute(null);
-
-            }
-            catch (Exception e)
-            {
-                ToastMessageCommand.Execute(e.Message);
-            }
-        }
         public delegate void ConfirmationBoxDelegate(dynamic args);
         public event ConfirmationBoxDelegate ConfirmationBoxObj;
         public void OnImageSaved(ImageViewModel receivedImage, IMessageItem msgItm)
@@ -708,37 +397,7 @@ namespace SocialCam.ViewModels
         public async void StartUploadProcess(ImageViewModel newImage)
         {
             await Task.Delay(2000);
-            await ResizeAndUpload(newImage).ConfigureAwait(false);
-        }
-        private async Task ResizeAndUpload(ImageViewModel newImage, bool CheckSize = true)
-        {
-            bool isPassed = false;
-            using (System.IO.Stream ms = await newImage.GetStream())
-            {
-                if (CheckSize && ms.Length >= Constants.MaxImageSizeInKB)
-                {
-                    try
-                    {
-                        if (Device.RuntimePlatform == Device.Android)
-                            DependencyService.Get<IImageConversion>().CreateThumb(ms, 1200);
-                        do
-                        {
-                            int quality = (int)(1200 / ((float)ms.Length / Constants.MaxImageSizeInKB));
-                            if (quality > 10)
-                            {
-                                isPassed = true;
-                            }
-                            else
-                            {
-                                return;
-                            }
-                        }
-                        while (!isPassed);
-                    }
-                    catch { }
-                }       //upload image here.              
-                newImage.SetImageLoc(FILE_SERVER_LOC, await UploadImage(ms));
-            }
+            OnSharingSelectedImage(newImage);
         }
         public async Task<string> UploadImage(byte[] image, string imgExt = "jpg")
         {
@@ -751,18 +410,6 @@ namespace SocialCam.ViewModels
                     return result;
                 }
             return "";
-        }
-        public async Task<string> UploadImage(Stream ms, string imgExt = "jpg")
-        {
-            try
-            {
-                UploadIt client = new UploadIt();
-                var fileUploadPath = await client.UploadSocialCamImage(FILE_SERVER_LOC, ms, imgExt);
-                if (client != null)
-                    return client.uploadPath;
-            }
-            catch { }
-            return "ERROR";
         }
 
         public void SendImageToFriends(ImageViewModel socialImage)
@@ -778,12 +425,9 @@ namespace SocialCam.ViewModels
         #endregion
 
         #region SignalR Hub
-        public delegate void OnLocationChangedHandled(SpanPosition newPos);
         public static event OnLocationChangedHandled OwnerLocationChanged;
 
-        public delegate void OnBroadcastTriggerHandled();
         public event OnBroadcastTriggerHandled OnBroadcastTriggerChanged;
-        public delegate void OnViewerAppearHandled();
         public event OnViewerAppearHandled OnViewerChanged;
         public event EventHandler OnDisposed;
         public static event NotifyCollectionChangedEventHandler OnReceivedLocSubscription;
@@ -1019,11 +663,11 @@ namespace SocialCam.ViewModels
                         Task.Run(async () =>
                         {
                             await Task.Delay(2000);
-                            QueryMyGroupByConnectionId();
+                            ReconnectedGroups();
 
                             if (SocialImages.Count > 0)
                             {
-                                QueryAllUsers().ConfigureAwait(false);
+                                SendGroupStatus().ConfigureAwait(false);
                             }
                         }).ConfigureAwait(false);
                     }

@@ -21,7 +21,6 @@ namespace SocialCam.ViewModels
     {
         static object _addLock = new Object();
         static object _listLock = new Object();
-        static object _UsersLock = new Object();
         static object _dis = new Object();
         private Dictionary<string, LocBroadcast> LocBroadcasterDic = new Dictionary<string, LocBroadcast>();
         public Dictionary<string, MyInfoViewModel> LocationHolderDic = new Dictionary<string, MyInfoViewModel>();
@@ -139,13 +138,12 @@ namespace SocialCam.ViewModels
             {
                 DependencyService.Get<IReporting>().TrackEvent("NearBy", "Initialization1", "Entities Loaded");
 
-                // The collection made in the constructor is kept, so loaded entities are not
-                // copied into it here.
-                if (!(AllGroupsAndUsers is ObservableCollection<IChat>))
-                    AllGroupsAndUsers = new ObservableCollection<IChat>(Dataloader.AllGroupsAndUsers);
+                // The collection made in the constructor is kept, as the pages bind it, and the
+                // loaded entities are added to it.
+                foreach (var chat in Dataloader.AllGroupsAndUsers)
+                    AllGroupsAndUsers.Add(chat);
 
                 SocDic = Dataloader.SocDic;
-                LoadImages();
 
                 ContactSearchVM.SetAllChat(AllGroupsAndUsers);
 
@@ -202,40 +200,6 @@ namespace SocialCam.ViewModels
 
         }
 
-        private void LoadImages()
-        {
-            if (Dataloader.MsgImages.Count > 0)
-            {
-                Task.Run(async () =>
-                {
-                    ((List<ImageViewModel>)Dataloader.MsgImages).ForEach(im =>
-                    {
-                        if (im.ItemType == ItemType.Group)
-                        {
-                            if (im.ParentId != Constants.PhoneNumber.Demo)
-                            {
-
-                                var g = ((List<GroupViewModel>)Dataloader.Groups).FirstOrDefault(gp => gp.GroupKey == im.ParentId);
-                                if (g != null)
-                                {
-                                    g.LoadImagesFromFile(im);
-                                }
-                            }
-                        }
-                        else
-                        {
-                            var c = ((List<Contact>)Dataloader.MyContacts).FirstOrDefault(gp => gp.ContactId == im.ParentId);
-                            if (c != null)
-                            {
-                                c.LoadImagesFromFile(im);
-                            }
-                        }
-
-
-                    });
-                });
-            }
-        }
         #endregion Life Cycle Event
         #region Command
 
@@ -623,41 +587,6 @@ namespace SocialCam.ViewModels
 
 
 
-        public async Task<bool> UpdateMyInfomGroup()
-        {
-            if (Client == null)
-                return false;
-
-            // Nothing is sent until this device belongs to at least one group; the short delay
-            // comes before the send.
-            if ((MyGroupIds.Count == 0) )
-                return false;
-
-            if (MyInfo == null)
-                return false;
-
-            try
-            {
-                await Task.Delay(300);
-
-                MyInformationObj ci = new MyInformationObj
-                {
-                    MyInfo = MyInfo,
-                };
-                var My_Info = JsonConvert.SerializeObject(ci);
-
-                await Client.SendToGroups(MyGroupIds, InvokMethod.hi, My_Info);
-                LogMessage("UpdateMyInfomGroup");
-                return true;
-            }
-            catch (Exception ex)
-            {
-                string mseg = string.Format("UpdateMyInfomGroup Method Error {0}", ex.Message);
-                LogMessage(mseg);
-                return false;
-            }
-        }
-
         #endregion
 
         #region Server Outgoing Parameters
@@ -668,7 +597,7 @@ namespace SocialCam.ViewModels
 
             Device.BeginInvokeOnMainThread(() =>
             {
-                AddFriend(user);
+                LetsSayHeyToAll(user);
             });
 
 
@@ -698,6 +627,7 @@ namespace SocialCam.ViewModels
                         NearByUsers.Add(u);
 
                     LocationHolderDic.Add(u.Id, u);
+                    return true;
                 }
                 else //OLD USER BUT GROUP IS NEW
                 {
@@ -982,65 +912,9 @@ namespace SocialCam.ViewModels
             if (string.IsNullOrWhiteSpace(json))
                 return;
 
-            // Each name in the list is a notice whose payload was stored in local settings under
-            // that same name; the payloads are read and handled in list order, with a short pause
-            // between them.
+            // Each name in the list is a request of the server, handled in list order.
             var Methods = JsonConvert.DeserializeObject<List<string>>(json);
-            Task.Run(async () =>
-            {
-
-                await Task.Run(async () =>
-                {
-                    foreach (var item in Methods)
-                    {
-                        await Task.Delay(4);
-                        // Names not listed here are skipped without any action.
-                        if (item == InvokMethod.OnPicFriend2.ToString())
-                        {
-                            var j_pic = VaultPreference.Get_LocalSetting("OnPicFriend2");
-                            OnReceivedPicFriend(j_pic);
-                        }
-                        else if (item == InvokMethod.hiFriend.ToString())
-                        {
-                            var j_hiFriend = VaultPreference.Get_LocalSetting("hiFriend");
-                            OnhiFriend(j_hiFriend);
-                        }
-                        else if (item == InvokMethod.hiGroup.ToString())
-                        {
-                            var j_hiGroup = VaultPreference.Get_LocalSetting("hiGroup");
-                            OnhelloGroup(j_hiGroup);
-                        }
-                        else if (item == InvokMethod.byeFriend.ToString())
-                        {
-                            var j_byeFriend = VaultPreference.Get_LocalSetting("byeFriend");
-                            OnbyeFriend(j_byeFriend);
-                        }
-                        else if (item == InvokMethod.BroadcastLoc.ToString())
-                        {
-                            var j_LocBroadcast = VaultPreference.Get_LocalSetting("BroadcastLoc");
-                            OnInvokeLocBroadcast(j_LocBroadcast);
-                        }
-                        else if (item == InvokMethod.UpdateLocation.ToString())
-                        {
-                            var j_UpdateLocation = VaultPreference.Get_LocalSetting("UpdateLocation");
-                            OnUpdateLocation(j_UpdateLocation);
-                        }
-                        else if (item == InvokMethod.UpdateRemoteControl.ToString())
-                        {
-                            var j_RemoteControl = VaultPreference.Get_LocalSetting("UpdateRemoteControl");
-                            OnUpdateRemoteControl(j_RemoteControl);
-                        }
-
-                        else if (item == InvokMethod.UpdateRemoteClick.ToString())
-                        {
-                            var j_RemoteClick = VaultPreference.Get_LocalSetting("UpdateRemoteClick");
-                            OnUpdateRemoteClick(j_RemoteClick);
-                        }
-
-                    }
-                });
-
-            });
+            DoConnectServerAsync(Methods);
         }
 
 
@@ -1090,7 +964,7 @@ namespace SocialCam.ViewModels
 
                     if (!IsCamOnPersist)
                     {
-                        CrossLocalNotifications.Current.Show(Constants.TurnOnCamera,"Your camera is off. Turn it on.");                    
+                        CrossLocalNotifications.Current.Show(ON_CAMERA,"Your camera is off. Turn it on.");                    
                         return;
                     }
 
@@ -1172,7 +1046,6 @@ namespace SocialCam.ViewModels
 
             AllGroupsAndUsers.CollectionChanged += AllGroupsAndUsers_CollectionChanged;
             NearByUsers.CollectionChanged += NearByUsers_CollectionChanged;
-            LoadImages();
             ContactSearchVM.SetAllChat(AllGroupsAndUsers);
             ConnectServer();
             return true;

@@ -270,59 +270,11 @@ namespace SocialCam.ViewModels
 			}
         }
   
-        void ProcessOnGivenLink(string json)
-        {
-            Device.BeginInvokeOnMainThread(() =>
-                {
-                    try
-                    {
-                        var dynObj = JsonConvert.DeserializeObject<dynamic>(json);
-                     
-                        // With no matching message, CurrentChannel becomes null and is handled
-                        // just below.
-                        CurrentChannel = GetThisMessage(dynObj, CurrentChannel)?.BelongsTo;
-
-                        if (CurrentChannel == null)
-                        {
-                            IsCurrentChannelGroup = false;
-                            DisplayInAppToastMessage("Sorry, the origial of this message is no longer accessible.", InfoType.info, 4);
-                            return;
-                        } 
-                        IsCurrentChannelGroup = CurrentChannel is GroupViewModel;
-                        // IM is opened as the one-to-one page. Any other chat is treated as a
-                        // group. A chat that is not a GroupViewModel ends up as a null
-                        // CurrentChannel.
-                        if (CurrentChannel == IM)
-                        {
-                            GotoIndividualPage();
-                        }
-                        else 
-                        {
-                            CurrentChannel = SelectedGroup = (CurrentChannel as GroupViewModel);
-                            GotoGroupPage();
-                        }
-
-                    }
-                    catch (Exception ex)
-                    { }
-                });
-        }
-
-		async void RenameThisEntity(dynamic obj, IChat thisChat)
-		{
-			await Task.Delay (800);
-
-            string editedMsg = GetThisMessage(obj, thisChat)?.Message;
-            DisplayInAppToastMessage(string.Format("This message cannot be sent{0}{1}{2}so copied.", 
-                Environment.NewLine, editedMsg, Environment.NewLine), InfoType.delete, 5);
-            CopyFormContentCmd.Execute(editedMsg);
-        }
-
 		/// <summary>
 		/// Moves the chat to the top of the list and flags it as the only one on top. Index 0 is
 		/// already on top and -1 means not listed, so both are skipped.
 		/// </summary>
-		async void ScrollListToThis(IChat thisChat)
+		async void ShuffleList(IChat thisChat)
 		{
 			await Task.Delay (500);
             var fromPos = AllGroupsAndUsers.IndexOf(thisChat);
@@ -340,41 +292,5 @@ namespace SocialCam.ViewModels
 
 
 
-        /// <summary>
-        /// Location is refreshed before contacts sync. If the permission state differs from the
-        /// stored one and ActivateLoaction returns true, the contacts sync is skipped.
-        /// </summary>
-        async Task ScanContactsVoid()
-        {
-            var deviceLocPer1 = IsLocationAvailable();
-            // When nothing is stored, the current device state is the default, so the first run
-            // takes the else branch.
-            var appLocPer1 = await SimpleStoring.Get(LocPermKey, deviceLocPer1.ToString()).ToBool();
-
-
-
-            if (deviceLocPer1 != appLocPer1)
-            {
-                Action action = async () =>
-                    {
-                        var status2 = ContactHelper.RequestPermissionsResult(new Unit());
-                        // Storing the new result keeps the next call from asking again while the
-                        // permission stays unchanged.
-                        await SimpleStoring.Set(LocPermKey, status2.ToInvString());
-
-                        if (status2)await UpdateLocationInfo( ForceUpdate : false,changeMapView : true);
-                        else await UpdateLocationInfo(true, true, true);
-                    };
-                var status1 = ContactHelper.ActivateLoaction(action);
-                if (status1)
-                    return;
-            }
-            else
-            {
-                await UpdateLocationInfo( ForceUpdate : false,changeMapView : true);
-            }
-            await ContactHelper.StartSyncingContacts(true);
-         
-        }
     }
 }

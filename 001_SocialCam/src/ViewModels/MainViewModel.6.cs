@@ -8,13 +8,11 @@ using Xamarin.Forms;
 
 using SocialCam.Models;
 using SocialCam.Helpers;
-using SocialCam.HubClient;
 using Newtonsoft.Json;
 using Xamarin.Forms.Labs.Services;
 using Xamarin.Forms.Extended;
 using Xamarin.Forms.Labs.Services.Media;
 
-using SocialCam.Pages;
 using Xamarin.Forms.Labs.Services.Geolocation;
 using System.Dynamic;
 
@@ -27,8 +25,8 @@ namespace SocialCam.ViewModels
 
         public async Task AppLocationChangePermission()
         {
-            bool deviceLocPer1 = SuperUtil.IsPositionAvailable();
-            bool appLocPer1 = await SuperUtil.CheckLocationPermission();
+            bool deviceLocPer1 = NearBySuscriber.DeviceLocationPrermission();
+            bool appLocPer1 = NearByChecker.AppLocPermission();
             await Task.Delay(301);
             Device.BeginInvokeOnMainThread(() =>
             {
@@ -70,93 +68,6 @@ namespace SocialCam.ViewModels
                 DisplayInAppToastMessage(BCMS, InfoType.broadcast, 7);
                 SendUpdateLocOnMyBroadcast();
             }
-        }
-
-        public async void OpenBroacastPopup(string input)
-        {
-            var ans = await ProcessGroup("New", null, input);
-
-            DisplayInAppToastMessage(string.Format("{0}", ans.Region), InfoType.broadcast, 5);
-            if (ans.IsSuccess)
-            {
-                // The broadcasting state changes only after the server accepts the new broadcast.
-                // The region text is shown in either case.
-                IsBroadCasting = true;
-
-                BroadcastPopupCmd.Execute("#InPopup#");
-                var BroadCastJson = JsonConvert.SerializeObject(MyBroadcastObj.GetObjectToSerialize());
-
-                // The broadcast is persisted under "MyBK123", the same key CancelBroadcastLocation
-                // removes once the server confirms deletion.
-                DependencyService.Get<IPreference>().UpdateLocalSetting("MyBK123", BroadCastJson);
-                string summary = "";
-                foreach (var contact in MyBroadcastObj.Subscriber)
-                {
-                    if (!string.IsNullOrWhiteSpace(contact))
-                    {
-                        // Dashes are removed before searching, the same way the server reply is
-                        // cleaned in EndCreatingGroup.
-                        var matchedContact = ContactSearchVM.SeachContact(contact.Replace("-", "")).FirstOrDefault();
-                        if (matchedContact != null)
-                        {
-                            // string.Join puts each new name in front of the text built so far, so
-                            // names come out in reverse order with a trailing separator. Contacts
-                            // A then B give "A, " and then "B, A, ".
-                            summary = string.Join(", ", matchedContact.ShortFirstName, summary);
-                        }
-                        else
-                        {
-                            summary = string.Join(", ", contact, summary);
-                        }
-                    }
-                }
-                summary = "Infom To: " + summary;
-                DisplayInAppToastMessage(summary, InfoType.info, 7);
-            }
-        }
-
-        public async void CancelBroadcastLocation()
-        {
-            var ans = await ProcessGroup("DELETE", null, MyBroadcastObj.ID.ToString());
-
-            DisplayInAppToastMessage(string.Format("{0}", ans.Region), InfoType.info, 5);
-            if (ans.IsSuccess)
-            {
-                IsBroadCasting = false;
-                DependencyService.Get<IPreference>().RemoveLocalSettingKey("MyBK123");
-            }
-        }
-
-        public async void EndCreatingGroup(bool insertMode)
-        {
-            var ans = await ProcessGroup(insertMode == true ? "New" : "UPDATE", GroupCreation, null);
-            if (ans.IsSuccess)
-            {
-                // The server reply is reduced to a comma list of numbers. "Notified
-                // 555-12,\r\n555-34" becomes "555 12" style pieces without dashes or line breaks,
-                // which are then split on commas.
-                var Summary = ans.Region.Replace("Notified", "").Replace("-", "").Replace("\n", "").Replace("\r", "").Split(',');
-                string summary = "";
-                foreach (var contact in Summary)
-                {
-                    if (!string.IsNullOrWhiteSpace(contact))
-                    {
-                        var matchedContact = ContactSearchVM.SeachContact(contact).FirstOrDefault();
-                        if (matchedContact != null)
-                        {
-                            summary = string.Join(", ", matchedContact.ShortFirstName, summary);
-                        }
-                        else
-                        {
-                            summary = string.Join(", ", contact, summary);
-                        }
-                    }
-                }
-                summary = "Notified To: " + summary;
-                DisplayInAppToastMessage(summary, InfoType.info, 5);
-            }
-            else
-                DisplayInAppToastMessage(string.Format("{0}", ans.Region), InfoType.info, 5);
         }
 
         public async Task UserDeleteSelectedGroup(GroupViewModel grp)
@@ -278,7 +189,7 @@ namespace SocialCam.ViewModels
             WarnBeforeCapture();
         }
 
-        public async Task<TransactionArgs> ProcessGroup(string Method, GroupViewModel grp, string arg1)
+        public async Task<TransactionArgs> ProcessGroup(string Method, GroupViewModel grp, string arg1 = null)
         {
             // IsProcessing stays true for the whole round trip and is cleared on both the
             // connected and the disconnected path.
@@ -322,7 +233,7 @@ namespace SocialCam.ViewModels
             OnViewChangeRequest.Invoke("GalleryPage");
         }
 
-        public async void ProcessCapturedImage(ImageViewModel newImage)
+        public async void OnImageTakenByMe(ImageViewModel newImage)
         {
             // The capture time is recorded before any work that might throw.
             latestTaken = DateTime.Now;

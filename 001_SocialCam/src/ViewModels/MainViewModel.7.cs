@@ -41,11 +41,11 @@ namespace SocialCam.ViewModels
 
                 // The upload runs off the calling thread so the UI stays responsive while the
                 // stream is read and posted.
-                await Task.Run(() => SendImg(newImage));
+                await Task.Run(() => ResizeAndUpload(newImage));
             }
         }
 
-        private async Task SendImg(ImageViewModel newImage, bool CheckSize = true)
+        private async Task ResizeAndUpload(ImageViewModel newImage, bool CheckSize = true)
         {
             Stream ms = newImage.ThisMediaFile.Source;
             // Converts bytes to megabytes for comparison with UPLOAD_SIZE_LIMIT, e.g. 3,145,728

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Windows.Input;
 using Newtonsoft.Json;
 using SocialCam.Models;
 using Xamarin.Forms;
@@ -16,7 +17,7 @@ namespace SocialCam.ViewModels
         /// Handles each entry of Methods in order, with a 50 ms pause between entries. Entries that
         /// match no case are shown to the user as toast text.
         /// </summary>
-        private async Task DoConnectServerAsync()
+        private async Task DoConnectServerAsync(List<string> Methods)
         {
             await Task.Delay(50);
             foreach (var Method in Methods)
@@ -48,7 +49,35 @@ namespace SocialCam.ViewModels
                 await Task.Delay(50);
             }
         }
+
+        /// <summary>
+        /// The view model the workers report to: this one.
+        /// </summary>
+        private MainViewModel _Caller { get { return this; } }
         #endregion
+
+        /// <summary>
+        /// "#StartBroadcast#", "#StopBroadcasting#" or "#NotifyBroadcast#" (MapPage).
+        /// </summary>
+        public ICommand BroadcastingCmd
+        {
+            get
+            {
+                return new Command(InvokeBroadcastFunc, (a) => { return allowTap; });
+            }
+        }
+
+        /// <summary>
+        /// "saveCmd" creates the group of the form; any other parameter opens or closes the form.
+        /// </summary>
+        public ICommand CreateGroupCmd
+        {
+            get
+            {
+                return new Command(CreateGroupFunc);
+            }
+        }
+
         async void SendMessageFunc()
         {
             if (SelectedEntity == null)

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Windows.Input;
 using Xamarin.Forms;
 using Xamarin.Forms.Labs.Controls;
 using Xamarin.Forms.Labs.Mvvm;
@@ -15,6 +16,39 @@ namespace SocialCam.ViewModels
 
     public partial class MainViewModel : ViewModelBase
     {
+        /// <summary>
+        /// "saveCmd" enters the group of the form; any other parameter opens or closes the form.
+        /// </summary>
+        public ICommand EnterGroupCmd
+        {
+            get
+            {
+                return new Command(OnCreateGroup);
+            }
+        }
+
+        /// <summary>
+        /// The group of the tile (GroupBox) is deleted, or left when it is someone else's.
+        /// </summary>
+        public ICommand RemoveGroupCmd
+        {
+            get
+            {
+                return new Command(OnDeleteGroup);
+            }
+        }
+
+        /// <summary>
+        /// "BUTTON" or "STARTUP" asks the page to confirm; its "Yes" joins the Social Camera Group.
+        /// </summary>
+        public ICommand AddSocialCamGrpCmd
+        {
+            get
+            {
+                return new Command(OnAddGroup);
+            }
+        }
+
         /// <summary>
         /// Any parameter other than "saveCmd" skips validation and just clears the form and toggles
         /// the enter-group panel; a failed save returns early and leaves the panel open.

@@ -16,6 +16,8 @@ using SocialCam.Controls;
 using Newtonsoft.Json.Linq;
 using System.Diagnostics;
 using System.Windows.Input;
+using SocialCam.Services;
+using Xamarin.Forms.Labs.Services.Geolocation;
 #endregion
 
 namespace SocialCam.ViewModels
@@ -86,6 +88,59 @@ namespace SocialCam.ViewModels
                 return false;
             }
         }
+
+        /// <summary>
+        /// The carousel's view name that leaves a locked preview for the page that opened it.
+        /// </summary>
+        public const string DISCARD = "";
+
+        /// <summary>
+        /// URLs of the uploaded and downloaded pictures, with their files on this phone.
+        /// </summary>
+        public UrlPathMap DevicePathToUrlMap { get; } = new UrlPathMap();
+
+        /// <summary>
+        /// Status of each sent message, by id, as the hub reports it.
+        /// </summary>
+        Dictionary<MessageID, string> AppMessages { get; } = new Dictionary<MessageID, string>();
+
+        public IGeolocator Locator { get { return DependencyService.Get<IGeolocator>(); } }
+
+        MapPersist LocationManager { get { return Dataloader.LocationManager; } }
+
+        void LogMessage(string message)
+        {
+            Debug.WriteLine(message);
+        }
+
+        /// <summary>
+        /// Stores the chat under key, in the form PersistAll stores it.
+        /// </summary>
+        void UpdateLocalSetting(string key, IChat chat)
+        {
+            DependencyService.Get<IPreference>().UpdateLocalSetting(key, JsonConvert.SerializeObject(chat.SerializeObject(false)));
+        }
+
+        #region Back key
+        bool isDirty = true;
+
+        /// <summary>
+        /// True while a back key is to be warned about before the app is left.
+        /// </summary>
+        public bool IsDirty()
+        {
+            return isDirty;
+        }
+
+        /// <summary>
+        /// After the warning the next back key leaves; 2 s later it is warned about again.
+        /// </summary>
+        public void ClearDirty()
+        {
+            isDirty = false;
+            Device.StartTimer(TimeSpan.FromSeconds(2), () => { isDirty = true; return false; });
+        }
+        #endregion
 
         #region SendBtn
 
@@ -477,37 +532,16 @@ namespace SocialCam.ViewModels
             
             Task.Run(async () =>
             {
-                // Only files over 1.1 MB are recompressed. The result is written next to the
-                // original with ".jpg" appended, e.g. a.png becomes a.png.jpg, and the path is
-                // switched to that new file.
-                if (ImageCompress > 0)
+                // A picture not uploaded yet is uploaded first (recompressed over 1.1 MB); the
+                // message carries its URL, which the receiver downloads.
+                if (string.IsNullOrWhiteSpace(capturedImage.URL))
+                    await ResizeAndUpload(capturedImage);
+                string thumbUrl = capturedImage.URL;
+                if (string.IsNullOrWhiteSpace(thumbUrl))
                 {
-                    String originFile = capturedImage.DevicePath;
-                    var fileInfo = new FileInfo(originFile);
-                    double fileLenMB = fileInfo.Length / (1024.0 * 1024.0);
-                    if (fileLenMB > UPLOAD_SIZE_LIMIT)
-                    {
-                        ISelectSavePicture imageProcessor = DependencyService.Get<ISelectSavePicture>();
-                        await imageProcessor.LoadImgUsingBase64(originFile, string.Format("{0}.jpg", originFile), ImageCompress);
-                        capturedImage.DevicePath = string.Format("{0}.jpg", originFile);
-                    }
+                    Device.BeginInvokeOnMainThread(() => DisplayInAppToastMessage("Sorry, problem sharing the image.", InfoType.info, 5));
+                    return;
                 }
-                ImageViewModel thumbImgvm ;
-                // When the chat has a last received activity, its link is passed along to the save
-                // call.
-                if (tempSelectedEntity.GetLastActivityReceive != null)
-                {
-                    thumbImgvm = await DependencyService.Get<ISelectSavePicture>().SavePictureToDisk(capturedImage.DevicePath, null,
-                                                            tempSelectedEntity.GetLastActivityReceive.Link);
-                }
-                else {
-                    thumbImgvm = await DependencyService.Get<ISelectSavePicture>().SavePictureToDisk(capturedImage.DevicePath, null);
-                }
-
-
-                
-
-                string thumbUrl = thumbImgvm.DevicePath;
 
                 Device.BeginInvokeOnMainThread(() =>
                 {
@@ -533,11 +567,7 @@ namespace SocialCam.ViewModels
                                 Tt2 = MyInfo.FirstName,
                                 Hed = newMsgVM.Header,
                                 Msg = newMsgVM.Message,
-                                Lnk =
-                                BitConverter.ToString(
-                                    System.Security.Cryptography.MD5.Create()
-                                        .ComputeHash(System.Text.Encoding.UTF8.GetBytes(capturedImage.DevicePath))).Replace("-",
-                                        String.Empty).ToLower(),
+                                Lnk = newMsgVM.Link,
                                 Con = newMsgVM.CreatedDate.ToUniversalTime(),
                                 IsGrp = (tempSelectedEntity.Type == ItemType.Group),
                                 RId = tempSelectedEntity.Id
@@ -546,6 +576,7 @@ namespace SocialCam.ViewModels
                     });
                     // The activity is added to the chat before the delayed send completes.
                     Add_NewActivity_On_Entity(tempSelectedEntity, newMsgVM);
+                    capturedImage.AddReceiver(tempSelectedEntity.Id, tempSelectedEntity.Title, tempSelectedEntity is GroupViewModel);
 
                 });
             });//task                 
@@ -634,7 +665,7 @@ namespace SocialCam.ViewModels
                         return;
                     }
                     await Task.Delay(500);
-                    this.Client.Reconnect_ExponentialDelay();
+                    Client.Reconnect_ExponentialDelay();
                 }
                 catch
                 {
@@ -645,7 +676,7 @@ namespace SocialCam.ViewModels
 
         public void SendLocation(GpsLocation loc)
         {
-            if (!this.Client.IsConnected)
+            if (!Client.IsConnected)
             {
                 Device.BeginInvokeOnMainThread(() =>
                 {
@@ -833,7 +864,7 @@ namespace SocialCam.ViewModels
             Task.Run(() =>
             {
                 Debug.WriteLine(string.Format("HandleOnUnreachedMessage\t{0}", json));
-                this.ProcessRecevicedMsgPacket(json, false);
+                this.ProcessUnreachedMessages(json);
             });
         }
 

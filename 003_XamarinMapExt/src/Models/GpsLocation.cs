@@ -35,5 +35,18 @@ namespace XamarinMapExt.Models
         /// In metres; 0 if not available
         /// </summary>
         public Double Accuracy { get; set; }
+
+        /// <summary>
+        /// Splits the coordinate named "Latitude" or "Longitude" into degrees (with its sign),
+        /// minutes and seconds.
+        /// </summary>
+        public void ConvertDegreeToDegMinSec(String coordinate, out int degrees, out int minutes, out double seconds)
+        {
+            double value = coordinate == "Latitude" ? Latitude : Longitude;
+            degrees = (int)value;
+            double rest = Math.Abs(value - degrees) * 60;
+            minutes = (int)rest;
+            seconds = Math.Round((rest - minutes) * 60, 2);
+        }
     }
 }
