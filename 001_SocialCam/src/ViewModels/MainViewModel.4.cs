@@ -13,6 +13,7 @@ using System.Collections.Specialized;
 using Xamarin.Forms;
 using XamarinMapExt.Models;
 using System.Text.RegularExpressions;
+using Plugin.LocalNotifications;
 
 
 namespace SocialCam.ViewModels
@@ -725,7 +726,7 @@ namespace SocialCam.ViewModels
             {
 
                 var requestObj = JsonConvert.SerializeObject(new { ParentId= NearByGroup.Id, PhN = id } );
-                await Client.SendToServer(Constants.ChannelName[1], InvokMethod.LocSubscribeToThisUser, requestObj);
+                await Client.SendToServer(SystemConstants.ChannelName[1], InvokMethod.LocSubscribeToThisUser, requestObj);
           
 
                 var b = NearByUsers.First(s => s.MyPhoneNo == id);
@@ -745,7 +746,7 @@ namespace SocialCam.ViewModels
             try
             {
                 string JsonStr = JsonConvert.SerializeObject(obj);
-                await Client.SendToServer(Constants.ChannelName[1], InvokMethod.LocSubscribeToThisUser, JsonStr);
+                await Client.SendToServer(SystemConstants.ChannelName[1], InvokMethod.LocSubscribeToThisUser, JsonStr);
             }
             catch
             {

@@ -9,9 +9,6 @@ using Xamarin.Forms;
 using SocialCam.Models;
 using SocialCam.Helpers;
 using Newtonsoft.Json;
-using Xamarin.Forms.Labs.Services;
-using Xamarin.Forms.Extended;
-using Xamarin.Forms.Labs.Services.Media;
 
 using Xamarin.Forms.Labs.Services.Geolocation;
 using System.Dynamic;

@@ -6,8 +6,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Xamarin.Forms;
-using Xamarin.Forms.Labs.Controls;
-using Xamarin.Forms.Labs.Mvvm;
 
 namespace SocialCam.ViewModels
 {
