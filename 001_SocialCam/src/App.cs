@@ -85,7 +85,7 @@ namespace SocialCam
 			if (string.IsNullOrWhiteSpace (AppInfo.OwnerInfoStr)) {
 				ViewModel = new LoginViewModel ();
 				ViewModel.OnOwnerSet += Viewmodel_OnOwnerSet;
-				MainPage = new LoginVerificationPage(viewmodel : ViewModel);
+				MainPage = new LoginVerificationPage(Viewmodel : ViewModel);
 			} 
 			else {
 				HasOwner = true;
@@ -95,7 +95,7 @@ namespace SocialCam
 				// Must follow setting MainPage, since adding pages may select the previous page.
 				carouselpage.AddAllView();
 
-				MainViewModel.Instance.InitializeContacts (0);
+				MainViewModel.Instance.InitializeContacts (timeDelay : 0);
 			}
 		}
 

@@ -10,6 +10,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SocialCam.Models;
 using SocialCam.Helpers;
+using SocialCam.Services;
 using System.Net.Http;
 
 using XamarinMapExt.Models;

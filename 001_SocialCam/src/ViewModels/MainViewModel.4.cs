@@ -59,7 +59,7 @@ namespace SocialCam.ViewModels
         {
             // Windows and UWP keep fewer saved activities per chat (15) than the other platforms
             // (50).
-            if (Device.RuntimePlatform == Device.Windows  || Device.RuntimePlatform == Device.UWP)
+            if (Device.RuntimePlatform == "Windows"  || Device.RuntimePlatform == Device.UWP)
             { MAX_SAVE_ITEM = 15; }
             else
             { MAX_SAVE_ITEM = 50; }
@@ -726,7 +726,7 @@ namespace SocialCam.ViewModels
             {
 
                 var requestObj = JsonConvert.SerializeObject(new { ParentId= NearByGroup.Id, PhN = id } );
-                await Client.SendToServer(SystemConstants.ChannelName[1], InvokMethod.LocSubscribeToThisUser, requestObj);
+                await Client.SendToServer<TransactionArgs>(SystemConstants.ChannelName[1], InvokMethod.LocSubscribeToThisUser, requestObj);
           
 
                 var b = NearByUsers.First(s => s.MyPhoneNo == id);
@@ -746,7 +746,7 @@ namespace SocialCam.ViewModels
             try
             {
                 string JsonStr = JsonConvert.SerializeObject(obj);
-                await Client.SendToServer(SystemConstants.ChannelName[1], InvokMethod.LocSubscribeToThisUser, JsonStr);
+                await Client.SendToServer<TransactionArgs>(SystemConstants.ChannelName[1], InvokMethod.LocSubscribeToThisUser, JsonStr);
             }
             catch
             {

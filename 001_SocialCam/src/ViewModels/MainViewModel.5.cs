@@ -7,11 +7,9 @@ using System.Threading.Tasks;
 using Microsoft.AspNet.SignalR.Client;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SocialCam.CustomControls;
 using SocialCam.Helpers;
 using SocialCam.Models;
 using SocialCam.Services;
-using SocialCam.Utilities;
 using Xamarin.Forms;
 
 namespace SocialCam.ViewModels

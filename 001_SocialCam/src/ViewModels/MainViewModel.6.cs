@@ -8,6 +8,7 @@ using Xamarin.Forms;
 
 using SocialCam.Models;
 using SocialCam.Helpers;
+using SocialCam.Services;
 using Newtonsoft.Json;
 
 using Xamarin.Forms.Labs.Services.Geolocation;

@@ -167,7 +167,6 @@ namespace SocialCam.ViewModels
                     ChatLoadFailed = false;
 
                 });
-                LoadImages();
                 ContactSearchVM.SetAllChat(AllGroupsAndUsers);
                 await Task.Delay(delayConnectServer);
                 ConnectServer();

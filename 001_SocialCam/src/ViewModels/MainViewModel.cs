@@ -12,7 +12,6 @@ using Newtonsoft.Json;
 using SocialCam.Views;
 using System.Collections.ObjectModel;
 using System.IO;
-using SocialCam.Controls;
 using Newtonsoft.Json.Linq;
 using System.Diagnostics;
 using System.Windows.Input;
@@ -405,6 +404,14 @@ namespace SocialCam.ViewModels
                     };
                     Client.SendToServer("IsTyping", JsonConvert.SerializeObject(json));
                 });
+            }
+        }
+
+        public ICommand IsFriendTypingCmd
+        {
+            get
+            {
+                return new Command(obj => SendTyping());
             }
         }
 
