@@ -81,7 +81,7 @@ namespace SocialCamServer
                 if (c.Phone == null)
                     return;
                 if (Unreached.Remove(c.Phone, out var missed))
-                    missed.ForEach(p => c.Call("getUnreachedMessage", p.ToString(Formatting.None)));
+                    c.Call("getUnreachedMessage", new JArray(missed.Select(p => p.ToString(Formatting.None))).ToString(Formatting.None));
                 if (Statuses.TryGetValue(c.Phone, out var statuses))
                     foreach (var s in statuses.Values)
                         c.Call("getMessageStatus", s);
