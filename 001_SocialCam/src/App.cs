@@ -85,7 +85,7 @@ namespace SocialCam
 			if (string.IsNullOrWhiteSpace (AppInfo.OwnerInfoStr)) {
 				ViewModel = new LoginViewModel ();
 				ViewModel.OnOwnerSet += Viewmodel_OnOwnerSet;
-				MainPage = new LoginVerificationPage(Viewmodel : ViewModel);
+				MainPage = new LoginVerificationPage(viewmodel : ViewModel);
 			} 
 			else {
 				HasOwner = true;
@@ -95,7 +95,7 @@ namespace SocialCam
 				// Must follow setting MainPage, since adding pages may select the previous page.
 				carouselpage.AddAllView();
 
-				MainViewModel.Instance.InitializeContacts (timeDelay : 0);
+				MainViewModel.Instance.InitializeContacts (ContactCount : 0);
 			}
 		}
 

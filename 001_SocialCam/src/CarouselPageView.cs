@@ -100,6 +100,7 @@ namespace SocialCam
                         this.CurrentPage = MapPage;
                         break;
 
+                    case "Preview":
                     case "GalleryPage":
                         // Remembers the page that opened the gallery so a locked preview can
                         // return to it.

@@ -7,56 +7,6 @@ namespace SocialCam
 {
 	public partial class LoginVerificationPage : ContentPage
 	{
-        private async Task ResendNow()
-        {
-            try
-            {
-                // The indicator is shown only in the forgot-password flow, so every hide below
-                // checks the same flag.
-                if(Common.LoginFlag == Common.LoginForgotPassword)
-                    await SystemFuncs.ShowLoading(this);
-                using (MultipartFormDataContent httpContent = new MultipartFormDataContent())
-                {
-                    //Email Field
-                    httpContent.Add(new StringContent(Common.User.Email), "email");
-                    var httpClient = new System.Net.Http.HttpClient();
-                    var response = await httpClient.PostAsync(Common.WEB_URL + Common.RESENDEMAIL_METHOD, httpContent);
-
-                    string responseString = await response.Content.ReadAsStringAsync();
-                    // A reply that does not parse as JSON is shown raw.
-                    if (SystemFuncs.CheckJsonParse(responseString))
-                    {
-                        await this.DisplayAlert("Alert", JSONHelper.GetOptionStatus(responseString), "Got it");
-
-						// Here the loading indicator stays up until the alert is dismissed; in the
-						// other branches it is hidden first.
-						if(Common.LoginFlag == Common.LoginForgotPassword)
-						{
-							SystemFuncs.HideLoading(this);
-						}
-                    }
-                    else
-                    {
-						if(Common.LoginFlag == Common.LoginForgotPassword)
-						{
-							SystemFuncs.HideLoading(this);
-						}
-                        await this.DisplayAlert("Alert", responseString, "Got it");
-                    }
-                }
-            }
-            catch (Exception ae)
-            {
-				if(Common.LoginFlag == Common.LoginForgotPassword)
-				{
-					SystemFuncs.HideLoading(this);
-				}
-                // The full exception text, stack trace included, reaches the user.
-                await this.DisplayAlert("Alert", ae.ToString(), "Got it");
-            }
-
-        }
-
         private static object LoadUserCellTemplate()
         {
             var layout = new Grid { RowSpacing = 0 };

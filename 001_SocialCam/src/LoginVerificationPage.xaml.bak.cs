@@ -6,6 +6,10 @@ using SocialCam.Converters;
 
 namespace SocialCam {
     public partial class LoginVerificationPage : ContentPage {
+        Label sampleLabel, sampleLabel1, sampleLabel2, sampleLabel3;
+        StackLayout SelectCountyCode;
+        ListView lstCounty;
+
         /// <summary>
         /// Builds the whole page in code and must run before anything reads sampleLabel,
         /// sampleLabel1-3, SelectCountyCode or lstCounty, because those fields are assigned only
@@ -150,7 +154,7 @@ namespace SocialCam {
                 MinimumHeightRequest = 0d,
                 HeightRequest = 700d
             };
-            var countryCodeTemplate = new DataTemplate ();
+            var countryCodeTemplate = CreateCountryTemplate ();
             // RecycleElement reuses row views, so cell templates must get all their data from
             // bindings, not from per-row state.
             lstCounty = new ListView (ListViewCachingStrategy.RecycleElement) {
@@ -168,13 +172,6 @@ namespace SocialCam {
             // visibility binding, so they always render and depend on AvailableContacts being
             // empty to take no space.
             lstCounty.SetBinding (VisualElement.IsVisibleProperty, "ShowCountryCodeList");
-            var countryCodeCellTemplate = new CountryCodeCellTemplate ();
-            // The cell template is handed the chain of enclosing objects, from its own
-            // DataTemplate outward to the page itself, in this order. Keep the order if the
-            // nesting changes.
-            countryCodeCellTemplate.parentValues = new object[] { countryCodeTemplate, lstCounty, countryCodeGrid, firstPageLayout, contentGrid, rootLayout, this };
-            countryCodeCellTemplate.root = this;
-            ((IDataTemplate)countryCodeTemplate).LoadTemplate = countryCodeCellTemplate.LoadDataTemplate;
             lstCounty.ItemTemplate = countryCodeTemplate;
             countryCodeGrid.Children.Add (lstCounty);
             firstPageLayout.Children.Add (countryCodeGrid);
@@ -185,7 +182,7 @@ namespace SocialCam {
                 WidthRequest = 350d,
                 MinimumHeightRequest = 0d
             };
-            var contactTemplate = new DataTemplate ();
+            var contactTemplate = new DataTemplate (LoadUserCellTemplate);
             var contactsList = new ListView (ListViewCachingStrategy.RecycleElement) {
                 HasUnevenRows = true,
                 BackgroundColor = pageColor,
@@ -194,12 +191,6 @@ namespace SocialCam {
             };
             contactsList.SetBinding (ListView.ItemsSourceProperty, "AvailableContacts");
             contactsList.SetBinding (ListView.SelectedItemProperty, "SelectedContact");
-            var contactCellTemplate = new ContactCellTemplate ();
-            // Same ordered chain as for the country list, but with the contact template, the
-            // contacts list and its grid in the first three slots.
-            contactCellTemplate.parentValues = new object[] { contactTemplate, contactsList, contactsGrid, firstPageLayout, contentGrid, rootLayout, this };
-            contactCellTemplate.root = this;
-            ((IDataTemplate)contactTemplate).LoadTemplate = contactCellTemplate.LoadDataTemplate;
             contactsList.ItemTemplate = contactTemplate;
             contactsGrid.Children.Add (contactsList);
             firstPageLayout.Children.Add (contactsGrid);

@@ -4,34 +4,16 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using Xamarin.Forms.Labs.Services;
 using System.Linq;
+using XLabs.Forms.Controls;
 
 namespace SocialCam.Views
 {
     public partial class CamView : ContentPage
     {
-        private CameraFrame m_eCamFrame;
-
-        public CamView()
-        {
-            InitializeComponent();
-            // These values are set again after InitializeComponent and overwrite the ones assigned
-            // there. The resource dictionary is replaced too, so the converter instances used in
-            // the layout bindings are not the ones left in Resources.
-            this.BackgroundColor = new OnPlatform<Color> { Android = Color.FromRgb(11, 33, 97), WinPhone = Color.FromRgb(11, 33, 97), iOS = Color.FromRgb(65, 76, 112) };
-            this.Padding = new OnPlatform<Thickness> { Android = new Thickness(0, 0, 0, 0), WinPhone = new Thickness(0, 0, 0, 0), iOS = new Thickness(0, 20, 0, 0) };
-            this.Resources = new ResourceDictionary{{ "ConnToColor",
-                    new Converters.StringToColorConverter ()},
-                    {"boolToInverse", new Converters.BoolToInverse ()}
-                };
-        }
-
-        /// <summary>
-        /// invalidate the bindings
-        /// </summary>
-        private void invalidateBindings()
-        {
-            InfoViewModel.Instance.RefreshBinding();
-        }
+        private Grid btnPersonalize;
+        private GestureFrame GestFrame1;
+        private PersonalizeControl PersonalizeCtrl;
+        private CamView xCamView => this;
 
         #region layout
 
@@ -221,9 +203,7 @@ namespace SocialCam.Views
             nearByStack.SetBinding(VisualElement.IsVisibleProperty, "ShowFriendList");
             var nearByList = CreateTransparentList(LayoutOptions.Start);
             nearByList.SetBinding(ListView.ItemsSourceProperty, "NearByUsers");
-            var nearByLoader = new bp { root = this };
-            var nearByTemplate = new DataTemplate(nearByLoader.LoadDataTemplate);
-            nearByLoader.parentValues = new object[] { nearByTemplate, nearByList, nearByStack, friendsColumn, gestureGrid, GestFrame1, mainGrid, rootGrid, this };
+            var nearByTemplate = new DataTemplate(LoadFriendRowTemplate);
             nearByList.ItemTemplate = nearByTemplate;
             nearByStack.Children.Add(nearByList);
             friendsColumn.Children.Add(nearByStack);
@@ -251,9 +231,7 @@ namespace SocialCam.Views
             groupsStack.SetBinding(VisualElement.IsVisibleProperty, "ShowFriendList");
             var groupsList = CreateTransparentList(LayoutOptions.End);
             groupsList.SetBinding(ListView.ItemsSourceProperty, "SocialGroups");
-            var groupsLoader = new bq { root = this };
-            var groupsTemplate = new DataTemplate(groupsLoader.LoadDataTemplate);
-            groupsLoader.parentValues = new object[] { groupsTemplate, groupsList, groupsStack, gestureGrid, GestFrame1, mainGrid, rootGrid, this };
+            var groupsTemplate = new DataTemplate(LoadGroupRowTemplate);
             groupsList.ItemTemplate = groupsTemplate;
             groupsStack.Children.Add(groupsList);
             gestureGrid.Children.Add(groupsStack);
@@ -423,127 +401,5 @@ namespace SocialCam.Views
         }
 
         #endregion
-
-        #region Camera Related operations
-
-        /// <summary>
-        /// Create a camera frame if DNE
-        /// </summary>
-        private void createCamdFrame()
-        {
-            // Converts the display height from pixels to layout units by dividing by the stored
-            // density, e.g. 1920 / 3.0 = 640.
-            var height = DeviceDisplay.MainDisplayInfo.Height / this.Resources["myDisplayDencity"].ToDouble();
-            this.Padding = new Thickness(0, 0, 0, 0);
-            this.HeightRequest = height;
-            this.BackgroundColor = Color.FromRgb(11, 33, 97);
-            m_eCamFrame = new CameraFrame()
-            {
-                InputTransparent = false,
-                VerticalOptions = LayoutOptions.StartAndExpand,
-                BackgroundColor = Color.Transparent,
-                AllowToTakePicture = false,
-                CaptureMode = CameraFrame.CaptureModes.Photo,
-                HorizontalOptions = LayoutOptions.CenterAndExpand,
-                Position = CameraFrame.CameraPosition.Rear,
-                FlashMode = CameraFrame.FlashModes.Off,
-                DesiredHeight = Convert.ToInt32(height)
-            };
-            m_eCamFrame.DesiredHeight = Convert.ToInt32(height);
-
-            m_eCamFrame.BindingContext = InfoViewModel.Instance;
-            m_eCamFrame.SetBinding(VisualElement.IsVisibleProperty, "IsCamOnPersist");
-            // Inserting at index 0 puts the preview first in the children, so it is drawn beneath
-            // every later child.
-            relLayout.Children.Insert(0, m_eCamFrame);
-            mStack.Layout(new Rectangle(0, 0, mStack.WidthRequest, mStack.HeightRequest));
-        }
-
-        #endregion
-
-        #region camera related operations
-
-        /// <summary>
-        /// dispose the camera
-        /// </summary>
-        public async Task DisposeCamera()
-        {
-            try
-            {
-                // Clearing the persisted flag first hides every view bound to IsCamOnPersist
-                // before the frame is torn down.
-                InfoViewModel.Instance.IsCamOnPersist = false;
-                if (m_eCamFrame != null)
-                {
-                    // The camera is detached before the binding context and capture command are
-                    // cleared and Dispose is awaited, so nothing can capture during teardown.
-                    m_eCamFrame.DetachCamera();
-                    m_eCamFrame.BindingContext = null;
-                    m_eCamFrame.IsVisible = false;
-                    m_eCamFrame.ImageCapturedCommand = null;
-                    if (await m_eCamFrame.Dispose())
-                        System.Diagnostics.Debug.WriteLine("resources removed SUCCESSFULLY!");
-                    else
-                        System.Diagnostics.Debug.WriteLine("resources NOT released!");
-                    // This only checks whether the frame is still a child of relLayout and logs
-                    // the result. It never removes the frame.
-                    var lRemoved = relLayout.Children.Where(x => x == m_eCamFrame)
-                        .ToList();
-                    if (lRemoved.Any())
-                        System.Diagnostics.Debug.WriteLine("resources are still referenced!");
-                    else
-                        System.Diagnostics.Debug.WriteLine("resources NOT referenced!");
-                    // Resetting to null lets OnSizeAllocated recreate the frame and makes a
-                    // repeated DisposeCamera call do nothing.
-                    m_eCamFrame = null;
-                }
-            }
-            catch (Exception ex)
-            {
-                // Any exception during teardown is swallowed. Execution breaks only when a
-                // debugger is attached.
-                if (System.Diagnostics.Debugger.IsAttached)
-                    System.Diagnostics.Debugger.Break();
-            }
-        }
-
-#endregion
-
-#region override
-
-        /// <summary>
-        /// layout children
-        /// </summary>
-        protected override void OnSizeAllocated(double pWidth, double pHeight)
-        {
-            base.OnSizeAllocated(pWidth, pHeight);
-            // The camera frame is created lazily on the first size allocation. Because
-            // DisposeCamera sets the field back to null, the next size allocation builds a new
-            // frame.
-            if (null == m_eCamFrame)
-            {
-                createCamdFrame();
-                var height = DeviceDisplay.MainDisplayInfo.Height / this.Resources["myDisplayDencity"].ToDouble();
-                this.HeightRequest = height;
-                rowCam.Height = height;
-            }
-            if (relLayout == null)
-                return;
-            var width = pWidth;
-            var dispHeight = DeviceDisplay.MainDisplayInfo.Height / this.Resources["myDisplayDencity"].ToDouble();
-            // With a positive height the containers animate to their new bounds. Otherwise they
-            // are laid out immediately with that height.
-            if (dispHeight > 0.0) {
-                relLayout.LayoutTo(new Xamarin.Forms.Rectangle(0, 0, width, dispHeight));
-                gridLayout.Layout(new Xamarin.Forms.Rectangle(0, 0, width, dispHeight));
-                mStack.LayoutTo(new Xamarin.Forms.Rectangle(0, 0, width, dispHeight));
-            } else {
-                relLayout.Layout(new Xamarin.Forms.Rectangle(0, 0, width, dispHeight));
-                gridLayout.Layout(new Xamarin.Forms.Rectangle(0, 0, width, dispHeight));
-                mStack.Layout(new Xamarin.Forms.Rectangle(0, 0, width, dispHeight));
-            }
-
-        }
-#endregion
     }
 }

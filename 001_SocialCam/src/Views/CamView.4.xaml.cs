@@ -8,7 +8,7 @@ namespace SocialCam.Views
 		/// <summary>
 		/// Builds the cell shown for each member of the friends list.
 		/// </summary>
-		private object LoadDataTemplate ()
+		private object LoadFriendRowTemplate ()
 		{
 			ViewCell cell = new ViewCell();
 

@@ -5,7 +5,7 @@ namespace SocialCam.Views
 {
     public partial class CamView
     {
-        private object LoadDataTemplate()
+        private object LoadGroupRowTemplate()
         {
             var groupTap = new TapGestureRecognizer();
             // The command comes from the page's BindingContext, reached through the element named

@@ -5,7 +5,6 @@ using Xamarin.Forms.Xaml;
 
 using SocialCam.ViewModels;
 
-using SocialCam.CommonObjects;
 using XLabs.Forms.Services;
 using INavigationService = XLabs.Forms.Services.INavigationService;
 
@@ -83,17 +82,17 @@ namespace SocialCam.Views
             }
             // These handlers are attached to a shared view model instance, so they are detached
             // again when it raises its disposed event.
-            ViewModel.ConfirmationBoxObj += Instance_MessageBoxObj;
+            ViewModel.ConfirmationBoxObj += Instance_DisplayMessage_New;
             ViewModel.OnDisposed += ViewModel_OnDisposed;
 
             // Assigned rather than added, so the most recently built view replaces any earlier
             // handler.
-            ViewModel.ExitOnBroadcast = ConfirmExitOnBroadcast;
+            ViewModel.ExitOnBroadcast = QuitCammy;
         }
 
         private void ViewModel_OnDisposed(object sender, EventArgs e)
         {
-            ViewModel.ConfirmationBoxObj -= Instance_MessageBoxObj;
+            ViewModel.ConfirmationBoxObj -= Instance_DisplayMessage_New;
             ViewModel.OnDisposed -= ViewModel_OnDisposed;
             
         }
@@ -106,57 +105,10 @@ namespace SocialCam.Views
         
 
 
-        private async void Instance_MessageBoxObj(object obj)
-        {
-
-            if (ViewModel.IsBroadCasting)
-            {
-
-                var ret = await DisplayAlert("Warning", "Do you want to Stop Broadcast the tag?", "Yes", "Cancle");
-            }
-            else
-            {
-                
-                var ret = await DisplayAlert("Warning", "Do you want to exit ?", "Yes", "Cancle");
-                // Only a confirmed exit resets the tag status to Created and saves it.
-                if (ret)
-                {
-                    ViewModel.PublishableTagObj.Status = (int)TagStatus.Created; ;
-                    await ViewModel.UpdateTag();
-                }
-            }
-
-        }
-
-        private async void Instance_DisplayMessage(DisplayMessage objMsg)
-        {
-            await DisplayAlert(objMsg.Title, objMsg.Message, objMsg.ButtonText);
-        }
-
         private void CamView_LayoutChanged(object sender, EventArgs e)
         {
            
         }
-
-        private async void ConfirmExitOnBroadcast()
-        {
-            ViewModel.OpenCustomMessageBoxYesNoHandler("Do you want to stop the Broadcasting?",
-            async(confirmRet) =>
-            {
-                // Anything but an explicit confirmation leaves the broadcast running.
-                if (confirmRet == YesNoConfirmState.Confirmed)
-                {
-                    // The broadcast is ended before navigating so the return to the nearby screen
-                    // happens only after the exit call completes.
-                    await ViewModel.ExitBroadcast();
-
-                    BackToNearBy("close");
-                }
-
-            });
-            return;
-        }
-
 
         /// <summary>
         /// Android back key override
@@ -179,8 +131,8 @@ namespace SocialCam.Views
             if (ViewModel.IsBroadCasting)
             {
                 // The confirmation is asynchronous; true is returned at once so the broadcast is
-                // not left by this press, and only a confirmed answer ends it and navigates away.
-                ConfirmExitOnBroadcast();
+                // not left by this press, and only a confirmed answer leaves the app.
+                QuitCammy();
 
                 return true;
             }

@@ -1,7 +1,5 @@
 using Newtonsoft.Json;
-using SocialCam.Controls;
 using SocialCam.Models;
-using SocialCam.Services;
 using SocialCam.ViewModels;
 using System;
 using System.Collections.Generic;
@@ -13,86 +11,15 @@ using Xamarin.Forms.Xaml;
 
 namespace SocialCam.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ChatManagementControl : ContentView
     {
-
-        #region Constructor
-
-        public ChatManagementControl()
-        {
-
-            InitializeComponent();
-
-
-          
-        }
-        #endregion
 
         #region ADD or Delete New Groups
         private static object _groupsLock = new object();
 
-        bool grpAvailable = false;
-        /// <summary>
-        /// Setting this always strips the JOIN cards, whatever value is assigned; only the getter
-        /// reflects the value.
-        /// </summary>
-        public bool GroupAvailable
-        {
-            set
-            {
-                grpAvailable = value;
-                
-                if (GrpPanel.Children != null)
-                {
-                    // Copies the JOIN cards into a new collection first, so removing them from
-                    // GrpPanel.Children below doesn't change the sequence being walked. Cast
-                    // throws if any child isn't a FlipCardView.
-                    ObservableCollection<SocialCam.Controls.FlipCardView> views = new ObservableCollection<Controls.FlipCardView>(GrpPanel.Children.Cast<SocialCam.Controls.FlipCardView>().Where(i => i.CardType == CardType.JOIN));
-                    if (views != null)
-                    {
-                        foreach (var item in views)
-                        {
-
-                            GrpPanel.Children.Remove(item);
-                        }
-                    }
-                    // With the JOIN cards gone, spacing is zeroed so no gaps are left between the
-                    // remaining cards.
-                    GrpPanel.Spacing = 0;
-                }
-            }
-
-            get { return grpAvailable; }
-        }
-
         #endregion
 
 
-
-        #region tapped event handlers
-
-        void GrpDefault_Tapped(object sender, EventArgs e)
-        {
-
-            Debug.WriteLine("Default group Tapped");
-            // The tapped default card is removed before the group is added, so it can't be tapped
-            // again to add the same group twice.
-            GrpPanel.Children.Remove((SocialCam.Controls.FlipCardView)sender);
-            MainViewModel.Instance.AddGroup("Default Miscellanious", "ChatWithAll");
-        }
-
-        
-
-        void ChatGrp_Tapped(object sender, EventArgs e)
-        {
-            MainViewModel.Instance.AddGroup("Default Miscellanious", "ChatWithAll");
-        }
-        void WallGrp_Tapped(object sender, EventArgs e)
-        {
-            MainViewModel.Instance.AddGroup("WallPost", "WallPost");
-        }
-        #endregion
 
         #region New group BButton handDlers
 

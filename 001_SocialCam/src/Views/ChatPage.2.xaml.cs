@@ -15,7 +15,6 @@ using XLabs.Forms.Mvvm;
 using XLabs.Validation;
 
 namespace SocialCam.Views {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class ChatPage {
 		private static object _groupsLock1 = new object();
 

@@ -1,149 +1,17 @@
 using Microsoft.AspNet.SignalR.Client;
 using Newtonsoft.Json;
-using SocialCam.ApiHelpers;
 using SocialCam.Models;
-using SocialCam.Services;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using XLabs.Forms.Controls;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace SocialCam.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ChatPage : ContentPage
     {
-        private HubService hubService;
-        private IHubProxy _cuachFace;
-        private ObservableCollection<Message> _Collection;
-        private ListView widget;
-        
-        
-        /// <summary>
-        /// Builds the list view, loads the conversation, subscribes to live messages and then wires
-        /// the entry. The list exists before the hub listener starts, so live messages always have
-        /// a collection to go into.
-        /// </summary>
-        public ChatPage(HubService hubService)
-        {
-            InitializeComponent();
-            this.hubService = hubService;
-            _cuachFace = hubService.CuachFace;
-
-            widget = new ListView
-            {
-                ItemTemplate = LoadDataTemplate()
-            };
-
-            // Blocks the constructor until the hub returns the current user's conversation, so the
-            // list is already filled when the page first shows. If the hub call fails, .Result
-            // throws an AggregateException out of the constructor.
-            var messages = hubService.CuachFace.Invoke<List<Message>>("SendConversation", new object[] { ApiConfig.User.UserID }).Result;
-            _Collection = new ObservableCollection<Message>(messages);
-            widget.ItemsSource = _Collection;
-            
-           // The handler runs on the SignalR receive thread. The add is passed to the main thread
-           // because changes to the ObservableCollection redraw the ListView, and UI work must
-           // happen there.
-           hubService.CuachFace.On<int, string>("newMessage", (ClientID, messageText) =>
-           {
-               Device.BeginInvokeOnMainThread(() =>
-               {
-                   // Each live message is built from the raw text and the sender's client id. It
-                   // is appended at the end, so the list keeps arrival order.
-                   Message msg = Message.ObtenerMensaje(messageText, ClientID);
-                   _Collection.Add(msg);
-               });
-           });
-
-            bottomLayout.Content = widget;
-
-            // Pressing the keyboard's completion key sends the message. There is no separate send
-            // button handler here.
-            InputEntry.Completed += newTextMessage;
-            OnPropertyChanged("SendMessageCommand");
-        }
-
-        private void OnRecevierUserTapped(object sender, EventArgs e)
-        {
-            BindingContext = InputEntry.BindingContext;
-            Navigation.PushAsync(new UserProfile());
-        }
-
-        public async void newTextMessage(object sender, EventArgs e)
-        {
-            var message = new JsonMessageObject
-            {
-                UserIDOrigen = ApiConfig.User.UserID,
-                UserIDDestino = ApiConfig.User.RecevierID,
-                Message = InputEntry.Text,
-                StoryID = ApiConfig.User.StoryId,
-                IsMessageLink = false
-            };
-            // The message object already holds the text, so clearing the entry before the await
-            // doesn't change what is sent.
-            InputEntry.Text = "";
-            await StorysDataService.sendMessage(message);
-        }
-
-        /// <summary>
-        /// Builds the same payload as newTextMessage, but can be called without event arguments.
-        /// </summary>
-        public async void SendTextMessage()
-        {
-            var message = new JsonMessageObject
-            {
-                UserIDOrigen = ApiConfig.User.UserID,
-                UserIDDestino = ApiConfig.User.RecevierID,
-                Message = InputEntry.Text,
-                StoryID = ApiConfig.User.StoryId,
-                IsMessageLink = false
-            };
-            InputEntry.Text = "";
-           await StorysDataService.sendMessage(message);
-        }
-        
-        public void MessageHandlingDialogBox(Object sender, EventArgs e)
-        {
-            TapGestureRecognizer senderGesture = (TapGestureRecognizer)sender;
-            Message msg = (Message)senderGesture.CommandParameter;
-
-                    // The sheet returns the text of the chosen button. Cancelling or dismissing it
-                    // gives any other value, and the switch then does nothing.
-                    var answer = DisplayActionSheet("Options", "Cancelar", null, "Copiar");
-                    answer.ContinueWith(data =>
-                    {
-                        var result = data.Result;
-                        switch(result)
-                        {
-                            case "Copiar":
-                                // The clipboard comes from a platform implementation registered
-                                // with DependencyService. It copies the tapped message's Text.
-                                var clipboardService = DependencyService.Get<IClipboardService>();
-                                clipboardService.SetText(msg.Text);
-                                break;
-                        }
-                    });
-        }
-
-        private void OpenImage(Object sender, EventArgs e)
-        {
-            // Any failure here is swallowed, so a tap on an image with a missing or malformed link
-            // does nothing. That includes a null parameter, a failed cast or an invalid URI.
-            try
-            {
-                TapGestureRecognizer s = (TapGestureRecognizer)sender;
-                String Link = (String)s.CommandParameter;
-                Device.OpenUri(new Uri(Link));
-
-            }
-            catch
-            {
-                return;
-            }
-        }
-
         private DataTemplate LoadDataTemplate()
         {
             return new DataTemplate(() =>
@@ -215,8 +83,7 @@ namespace SocialCam.Views
                 userHead.SetBinding(VisualElement.IsVisibleProperty, "ShowUserHead");
 
                 var userHeadTap = new TapGestureRecognizer { NumberOfTapsRequired = 1 };
-                // Passes the whole item as the tap parameter. The handler itself reads only
-                // InputEntry's binding context.
+                // Passes the whole item as the tap parameter.
                 userHeadTap.SetBinding(TapGestureRecognizer.CommandParameterProperty, "MySelf");
                 userHeadTap.Tapped += OnRecevierUserTapped;
                 userHead.GestureRecognizers.Add(userHeadTap);
@@ -276,7 +143,7 @@ namespace SocialCam.Views
                 };
                 Grid.SetColumn(messageFrame, 1);
 
-                // A double tap opens the copy sheet. A single tap on the same frame runs the
+                // A double tap opens the options dialog. A single tap on the same frame runs the
                 // item's OpenLinkCmd instead.
                 var messageOptionsTap = new TapGestureRecognizer { NumberOfTapsRequired = 2 };
                 messageOptionsTap.SetBinding(TapGestureRecognizer.CommandParameterProperty, "MySelf");
@@ -299,8 +166,7 @@ namespace SocialCam.Views
                 attachedImage.SetBinding(Image.SourceProperty, "ImageUrl");
 
                 var openImageTap = new TapGestureRecognizer { NumberOfTapsRequired = 1 };
-                // The image tap passes the item's Link, not ImageUrl. The browser opens whatever
-                // Link holds.
+                // The image tap passes the item's Link, not ImageUrl.
                 openImageTap.SetBinding(TapGestureRecognizer.CommandParameterProperty, "Link");
                 openImageTap.Tapped += OpenImage;
                 attachedImage.GestureRecognizers.Add(openImageTap);

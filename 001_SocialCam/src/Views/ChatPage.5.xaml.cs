@@ -3,10 +3,10 @@ using Newtonsoft.Json.Linq;
 using SocialCam.Models;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using XLabs.Forms.Controls;
 
 namespace SocialCam.Views
 {
-	[XamlCompilation (XamlCompilationOptions.Compile)]
 	public partial class ChatPage : ContentPage
 	{
 		/// <summary>

@@ -39,6 +39,12 @@ namespace SocialCam.Views
 		{
 			ViewModel = MainViewModel.Instance;
 			InitializeComponent ();
+			ActivityViewList.ItemTemplate = new PersonDataTemplateSelector {
+				SentTemplate = new DataTemplate (LoadOwnMessageTemplate),
+				ReceiveTemplate = LoadDataTemplate (),
+				InfoMessageTemplate = new DataTemplate (new HighlightedMessageTemplate { root = this }.LoadDataTemplate),
+				DeliveredTemplate = new DataTemplate (new GrayMessageTemplate { root = this }.LoadDataTemplate)
+			};
 			ViewModel.SocialImages.CollectionChanged += SocialImages_CollectionChanged;
 			ViewModel.NewGroup = new GroupViewModel(DisplayType.Regular)
 			{
@@ -192,7 +198,7 @@ namespace SocialCam.Views
 		}
 
 		bool isTypingSent = false;
-		void TypeMsgEntry_TextChanged_SendTyping(object sender, TextChangedEventArgs e)
+		void TypeMsgEntry_TextChanged_IsFriendTyping(object sender, TextChangedEventArgs e)
 		{
 			// Fires only when the text grows and no notice went out in the last 5 seconds, so
 			// deleting characters never sends a typing notice and fast typing sends at most one

@@ -3,11 +3,17 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 using SocialCam.Converters;
+using XLabs.Forms.Controls;
 
 namespace SocialCam.Views
 {
 	public partial class GalleryPage : ContentPage
 	{
+		Image ImgView;
+		Grid xGrid, SetProfilePicBtn;
+		StackLayout DeleteBtn, ShareBtn, relativeLayout;
+		Frame GalleryBtn;
+
 		/// <summary>
 		/// Builds the whole page in code. The named fields are created first because later steps
 		/// add children to them and set their properties.

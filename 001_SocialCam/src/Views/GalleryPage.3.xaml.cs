@@ -21,11 +21,6 @@ namespace SocialCam.Views
     {
         #region private instances
 		private static object _groupsLock1 = new object();
-        public GalleryPage()
-        {
-            InitializeComponent();
-        }
-
         private async void ScaleButton_Clicked(View xxx,double scale , uint TimeMili)
         {
             // Any failure during the animation is swallowed, since an async void handler cannot
@@ -40,7 +35,7 @@ namespace SocialCam.Views
         }
         #endregion
 
-        private object LoadChatCell()
+        private object LoadReceiverTemplate()
         {
             var cellGrid = new Grid
             {

@@ -17,7 +17,6 @@ using XamarinMapExt;
 
 namespace SocialCam.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class MapPage : ContentPage
     {
         async void Handle_Clicked(object sender, System.EventArgs e)
@@ -74,13 +73,6 @@ namespace SocialCam.Views
                 TappedUser(sender, new TappedEventArgs(currentPin));
                 MyMap.MapCenter = location;
             }
-        }
-
-
-        private void ShowPosition_Tapped(object sender, EventArgs e)
-        {
-            DoAnimate(sender as View);
-            FilterClicked();
         }
 
 

@@ -32,7 +32,7 @@ namespace SocialCam.Views
         {
             InitializeComponent();
             geoCoder = new Geocoder();
-            OwnerPin = new MyCustomPin { Id = MainViewModel.MyInfo.FullPhone, Type = MyPinType.MyLocation, Title = "ME" };
+            OwnerPin = new MyCustomPin { Id = MainViewModel.MyInfo.FullPhone, Type = MyPinType.Location, Title = "ME" };
             broadcastObj = new InfomLocation { MyId = MainViewModel.MyInfo.FullPhone };
             MyMap.OnMapReady += MyMap_OnMapReady;
             if (isApperedAlready)
@@ -119,14 +119,14 @@ namespace SocialCam.Views
                 MainViewModel.OwnerLocationChanged += OnMyLocationChanged_BroadcastIt;
                 // While broadcasting, the owner pin uses the SOS pin type. It goes back to the
                 // normal type when broadcasting stops.
-                OwnerPin.Type = MyPinType.MyLocationSos;
+                OwnerPin.Type = MyPinType.BroadcastLocation;
             }
             else
             {
                 MainViewModel.OwnerLocationChanged -= OnMyLocationChanged_BroadcastIt;
-                if (OwnerPin.Type != MyPinType.MyLocation)
+                if (OwnerPin.Type != MyPinType.Location)
                 {
-                    OwnerPin.Type = MyPinType.MyLocation;
+                    OwnerPin.Type = MyPinType.Location;
                 }
             }
         }
@@ -227,20 +227,6 @@ namespace SocialCam.Views
         {
             ViewModel.GoToIchatCmd?.Execute(currentPin.Id);
         }
-        async void OnAddPinClicked(object sender, EventArgs e)
-        {
-            if (ViewModel.IsSecNumVerified == false)
-            {
-                var result = await ViewModel.DisplayPrompt("Enter verifaction code",
-                                            string.Format("Please enter the verification code sent to [{0}]", MainViewModel.MyInfo.SecPhone));
-                if (result != null)
-                {
-                    await ViewModel.VerifySecNum(result);
-                }
-            }
-            ViewModel.PinCameraSelected = false;
-            ViewModel.AddPinCameraCmd.Execute(false);
-        }
         async void OnGoToClicked(object sender, EventArgs e)
         {
             var address = EntryLocation.Text;
@@ -337,7 +323,7 @@ namespace SocialCam.Views
                 {
                     FrmUnsubscribe.IsVisible = false;
                 }
-                else if (currentPin.Type == MyPinType.PinCamera)
+                else if (currentPin.Type == MyPinType.Camera)
                 {
                     FrmUnsubscribe.IsVisible = false;
                     lblSelected.Text = selectedUser.StartupMessage;
@@ -421,7 +407,7 @@ namespace SocialCam.Views
                     }
                     // Every trail dot shares the Id "R1". Each timer captures its own pin
                     // instance, so removal does not depend on the Id.
-                    var pin = new MyCustomPin { Id = "R1", Address = "", Title = "", Type = MyPinType.AtrailDot };
+                    var pin = new MyCustomPin { Id = "R1", Address = "", Title = "", Type = MyPinType.RouteMediumDot };
                     pin.UpdatePostion(CurrentLocation);
                     MyMap.CustomPins.Add(pin);
                     // Returning false makes each timer fire once only.
@@ -429,7 +415,7 @@ namespace SocialCam.Views
                     {
                         try
                         {
-                            pin.Type = MyPinType.AtrailDotLarge;
+                            pin.Type = MyPinType.RouteLargeDot;
                             return false;
                         }
                         catch { return false; }
@@ -438,7 +424,7 @@ namespace SocialCam.Views
                     {
                         try
                         {
-                            pin.Title = ""; pin.Type = MyPinType.AtrailDotBlank;
+                            pin.Title = ""; pin.Type = MyPinType.RouteSmallestDot;
                             return false;
                         }
                         catch { return false; }
@@ -484,7 +470,7 @@ namespace SocialCam.Views
                         var user = e.NewItems[0] as MyInfoViewModel;
                         if (user.MyPin == null)
                         {
-                            var pinType = user.IsLocBroadcasting ? MyPinType.ContactSharing : MyPinType.ContactOnline;
+                            var pinType = user.IsLocBroadcasting ? MyPinType.UserBroadcast : MyPinType.User;
                             ViewModel.LocationHolderDic[user.Id] = user;
                             user.MyPin = new MyCustomPin { Id = user.Id, Type = pinType, Title = user.Title, StartupMessage = String.Format("[{0}]", user.MyLocation.DateTime.ToLocalTime().DateTimeString()) };
                             user.MyPin.UpdatePostion(user.MyLocation);
@@ -492,7 +478,7 @@ namespace SocialCam.Views
                         }
                         else
                         {
-                            user.MyPin.Type = user.IsLocBroadcasting ? MyPinType.ContactSharing : MyPinType.ContactOnline;
+                            user.MyPin.Type = user.IsLocBroadcasting ? MyPinType.UserBroadcast : MyPinType.User;
                             user.MyPin.UpdatePostion(user.MyLocation);
                         }
                         if (user.IsLocBroadcasting)
@@ -515,7 +501,7 @@ namespace SocialCam.Views
                         // pin is removed only when both are false.
                         if (user.IsOnline || user.IsLocBroadcasting)
                         {
-                            user.MyPin.Type = user.IsLocBroadcasting ? MyPinType.ContactSharing : MyPinType.ContactOnline;
+                            user.MyPin.Type = user.IsLocBroadcasting ? MyPinType.UserBroadcast : MyPinType.User;
                         }
                         else
                         {
@@ -540,68 +526,6 @@ namespace SocialCam.Views
                     ViewModel.RaisePropertyChanged("LocationHolders");
                     ViewModel.RaisePropertyChanged("IsAnyLocationHolders");
                 }
-            });
-        }
-        void PinCamers_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
-        {
-            Device.BeginInvokeOnMainThread(() =>
-            {
-                try
-                {
-                    if (e.Action == NotifyCollectionChangedAction.Add)
-                    {
-                        var newPinCam = e.NewItems[0] as PinCamViewModel;
-                        if (newPinCam.MyPin == null)
-                        {
-                            newPinCam.MyPin = new MyCustomPin
-                            {
-                                Id = newPinCam.PinCamId,
-                                Type = MyPinType.PinCamera,
-                                Title = newPinCam.Title,
-                                StartupMessage = newPinCam.Descp,
-                            };
-                            newPinCam.MyPin.UpdatePostion(newPinCam.Location);
-                            // Camera pins draw no radius circle.
-                            newPinCam.MyPin.Radius = 0;
-                            newPinCam.MyPin.CenterDelegate = CenterMe;
-                            MyMap.CustomPins.Add(newPinCam.MyPin);
-                            // Notifies bindings because MyPin is assigned after the item is
-                            // already in the collection.
-                            newPinCam.RaisePropertyChanged("MyPin");
-                        }
-                    }
-                    else if (e.Action == NotifyCollectionChangedAction.Remove)
-                    {
-                        var pinCam = e.OldItems[0] as PinCamViewModel;
-                        // Same deselection as for contacts, done before the camera pin leaves the
-                        // map.
-                        if (currentPin != null && currentPin.Id == pinCam.MyPin.Id)
-                        {
-                            TappedUser(sender, new Xamarin.Forms.TappedEventArgs(currentPin));
-                        }
-                        MyMap.CustomPins.Remove(pinCam.MyPin);
-                        pinCam.MyPin = null;
-                    }
-                }
-                catch { }
-                finally
-                {
-                    ViewModel.RaisePropertyChanged("IsAnyPinCamers");
-                }
-            });
-        }
-        void DoAnimate(View xxx, double scale = 0.9, uint TimeMili = 25)
-        {
-            if (xxx == null)
-            {
-                return;
-            }
-            // The second scale is not awaited, so the method returns before the view has grown
-            // back.
-            Device.BeginInvokeOnMainThread(async () =>
-            {
-                await xxx.ScaleTo(scale, TimeMili);
-                xxx.ScaleTo(1, TimeMili);
             });
         }
     }
