@@ -2,7 +2,6 @@ using System;
 using Xamarin.Forms;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using Xamarin.Forms.Labs.Services;
 using System.Linq;
 using XLabs.Forms.Controls;
 

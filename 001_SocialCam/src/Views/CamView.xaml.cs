@@ -5,8 +5,6 @@ using Xamarin.Forms.Xaml;
 
 using SocialCam.ViewModels;
 
-using XLabs.Forms.Services;
-using INavigationService = XLabs.Forms.Services.INavigationService;
 
 // cam view class
 namespace SocialCam.Views
