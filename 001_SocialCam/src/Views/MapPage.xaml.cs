@@ -217,11 +217,8 @@ namespace SocialCam.Views
         {
             // Passing currentPin itself makes TappedUser take its unselect branch, which deselects
             // the contact just unsubscribed.
-            var result = await ViewModel.UnsubscribeBroadcaster.Invoke(currentPin.Id);
-            if (result)
-            {
-                TappedUser(sender, new Xamarin.Forms.TappedEventArgs(currentPin));
-            }
+            await ViewModel.UnsubscribeThisUser(currentPin.Id);
+            TappedUser(sender, new Xamarin.Forms.TappedEventArgs(currentPin));
         }
         void OnGotoChatClicked(object sender, EventArgs e)
         {
