@@ -7,7 +7,6 @@ using Xamarin.Forms.Xaml;
 using XamarinMapExt.Models;
 
 namespace SocialCam.Views {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class ChatPage {
 		private static object _groupsLock1 = new object();
 
