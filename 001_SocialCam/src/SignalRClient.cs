@@ -207,6 +207,34 @@ namespace SocialCam
             }
         }
 
+        /// <summary>
+        /// Calls a hub method that answers with a string (JSON text); null when the call fails.
+        /// </summary>
+        internal async Task<string> GetFromServer(string InvokeOn, params object[] args)
+        {
+            try
+            {
+                return await SocialCamHub.Invoke<string>(InvokeOn, args);
+            }
+            catch
+            { }
+            return null;
+        }
+
+        /// <summary>
+        /// Reconnects after a failed send: starts the connection again while it stays down, waiting
+        /// 1, 2, 4, 8 and 16 s between the tries.
+        /// </summary>
+        internal async void Reconnect_ExponentialDelay()
+        {
+            for (int n = 0; n < MaxTry && !IsConnected; n++)
+            {
+                if (!IsRunning)
+                    RunAsync();
+                await Task.Delay(1000 << n);
+            }
+        }
+
         internal async Task SendToServerAsync(string InvokeOn, string jsonToSend)
         {
             try

@@ -22,7 +22,6 @@ namespace SocialCam.ViewModels
     {
         static object _addLock = new Object();
         static object _listLock = new Object();
-        static object _UsersLock = new Object();
         static object _dis = new Object();
         private Dictionary<string, LocBroadcast> LocBroadcasterDic = new Dictionary<string, LocBroadcast>();
         public Dictionary<string, MyInfoViewModel> LocationHolderDic = new Dictionary<string, MyInfoViewModel>();
@@ -60,7 +59,7 @@ namespace SocialCam.ViewModels
         {
             // Windows and UWP keep fewer saved activities per chat (15) than the other platforms
             // (50).
-            if (Device.RuntimePlatform == Device.Windows  || Device.RuntimePlatform == Device.UWP)
+            if (Device.RuntimePlatform == "Windows"  || Device.RuntimePlatform == Device.UWP)
             { MAX_SAVE_ITEM = 15; }
             else
             { MAX_SAVE_ITEM = 50; }
@@ -140,13 +139,12 @@ namespace SocialCam.ViewModels
             {
                 DependencyService.Get<IReporting>().TrackEvent("NearBy", "Initialization1", "Entities Loaded");
 
-                // The collection made in the constructor is kept, so loaded entities are not
-                // copied into it here.
-                if (!(AllGroupsAndUsers is ObservableCollection<IChat>))
-                    AllGroupsAndUsers = new ObservableCollection<IChat>(Dataloader.AllGroupsAndUsers);
+                // The collection made in the constructor is kept, as the pages bind it, and the
+                // loaded entities are added to it.
+                foreach (var chat in Dataloader.AllGroupsAndUsers)
+                    AllGroupsAndUsers.Add(chat);
 
                 SocDic = Dataloader.SocDic;
-                LoadImages();
 
                 ContactSearchVM.SetAllChat(AllGroupsAndUsers);
 
@@ -203,40 +201,6 @@ namespace SocialCam.ViewModels
 
         }
 
-        private void LoadImages()
-        {
-            if (Dataloader.MsgImages.Count > 0)
-            {
-                Task.Run(async () =>
-                {
-                    ((List<ImageViewModel>)Dataloader.MsgImages).ForEach(im =>
-                    {
-                        if (im.ItemType == ItemType.Group)
-                        {
-                            if (im.ParentId != Constants.PhoneNumber.Demo)
-                            {
-
-                                var g = ((List<GroupViewModel>)Dataloader.Groups).FirstOrDefault(gp => gp.GroupKey == im.ParentId);
-                                if (g != null)
-                                {
-                                    g.LoadImagesFromFile(im);
-                                }
-                            }
-                        }
-                        else
-                        {
-                            var c = ((List<Contact>)Dataloader.MyContacts).FirstOrDefault(gp => gp.ContactId == im.ParentId);
-                            if (c != null)
-                            {
-                                c.LoadImagesFromFile(im);
-                            }
-                        }
-
-
-                    });
-                });
-            }
-        }
         #endregion Life Cycle Event
         #region Command
 
@@ -624,41 +588,6 @@ namespace SocialCam.ViewModels
 
 
 
-        public async Task<bool> UpdateMyInfomGroup()
-        {
-            if (Client == null)
-                return false;
-
-            // Nothing is sent until this device belongs to at least one group; the short delay
-            // comes before the send.
-            if ((MyGroupIds.Count == 0) )
-                return false;
-
-            if (MyInfo == null)
-                return false;
-
-            try
-            {
-                await Task.Delay(300);
-
-                MyInformationObj ci = new MyInformationObj
-                {
-                    MyInfo = MyInfo,
-                };
-                var My_Info = JsonConvert.SerializeObject(ci);
-
-                await Client.SendToGroups(MyGroupIds, InvokMethod.hi, My_Info);
-                LogMessage("UpdateMyInfomGroup");
-                return true;
-            }
-            catch (Exception ex)
-            {
-                string mseg = string.Format("UpdateMyInfomGroup Method Error {0}", ex.Message);
-                LogMessage(mseg);
-                return false;
-            }
-        }
-
         #endregion
 
         #region Server Outgoing Parameters
@@ -669,7 +598,7 @@ namespace SocialCam.ViewModels
 
             Device.BeginInvokeOnMainThread(() =>
             {
-                AddFriend(user);
+                LetsSayHeyToAll(user);
             });
 
 
@@ -699,6 +628,7 @@ namespace SocialCam.ViewModels
                         NearByUsers.Add(u);
 
                     LocationHolderDic.Add(u.Id, u);
+                    return true;
                 }
                 else //OLD USER BUT GROUP IS NEW
                 {
@@ -796,7 +726,7 @@ namespace SocialCam.ViewModels
             {
 
                 var requestObj = JsonConvert.SerializeObject(new { ParentId= NearByGroup.Id, PhN = id } );
-                await Client.SendToServer(SystemConstants.ChannelName[1], InvokMethod.LocSubscribeToThisUser, requestObj);
+                await Client.SendToServer<TransactionArgs>(SystemConstants.ChannelName[1], InvokMethod.LocSubscribeToThisUser, requestObj);
           
 
                 var b = NearByUsers.First(s => s.MyPhoneNo == id);
@@ -816,7 +746,7 @@ namespace SocialCam.ViewModels
             try
             {
                 string JsonStr = JsonConvert.SerializeObject(obj);
-                await Client.SendToServer(SystemConstants.ChannelName[1], InvokMethod.LocSubscribeToThisUser, JsonStr);
+                await Client.SendToServer<TransactionArgs>(SystemConstants.ChannelName[1], InvokMethod.LocSubscribeToThisUser, JsonStr);
             }
             catch
             {
@@ -983,65 +913,9 @@ namespace SocialCam.ViewModels
             if (string.IsNullOrWhiteSpace(json))
                 return;
 
-            // Each name in the list is a notice whose payload was stored in local settings under
-            // that same name; the payloads are read and handled in list order, with a short pause
-            // between them.
+            // Each name in the list is a request of the server, handled in list order.
             var Methods = JsonConvert.DeserializeObject<List<string>>(json);
-            Task.Run(async () =>
-            {
-
-                await Task.Run(async () =>
-                {
-                    foreach (var item in Methods)
-                    {
-                        await Task.Delay(4);
-                        // Names not listed here are skipped without any action.
-                        if (item == InvokMethod.OnPicFriend2.ToString())
-                        {
-                            var j_pic = VaultPreference.Get_LocalSetting("OnPicFriend2");
-                            OnReceivedPicFriend(j_pic);
-                        }
-                        else if (item == InvokMethod.hiFriend.ToString())
-                        {
-                            var j_hiFriend = VaultPreference.Get_LocalSetting("hiFriend");
-                            OnhiFriend(j_hiFriend);
-                        }
-                        else if (item == InvokMethod.hiGroup.ToString())
-                        {
-                            var j_hiGroup = VaultPreference.Get_LocalSetting("hiGroup");
-                            OnhelloGroup(j_hiGroup);
-                        }
-                        else if (item == InvokMethod.byeFriend.ToString())
-                        {
-                            var j_byeFriend = VaultPreference.Get_LocalSetting("byeFriend");
-                            OnbyeFriend(j_byeFriend);
-                        }
-                        else if (item == InvokMethod.BroadcastLoc.ToString())
-                        {
-                            var j_LocBroadcast = VaultPreference.Get_LocalSetting("BroadcastLoc");
-                            OnInvokeLocBroadcast(j_LocBroadcast);
-                        }
-                        else if (item == InvokMethod.UpdateLocation.ToString())
-                        {
-                            var j_UpdateLocation = VaultPreference.Get_LocalSetting("UpdateLocation");
-                            OnUpdateLocation(j_UpdateLocation);
-                        }
-                        else if (item == InvokMethod.UpdateRemoteControl.ToString())
-                        {
-                            var j_RemoteControl = VaultPreference.Get_LocalSetting("UpdateRemoteControl");
-                            OnUpdateRemoteControl(j_RemoteControl);
-                        }
-
-                        else if (item == InvokMethod.UpdateRemoteClick.ToString())
-                        {
-                            var j_RemoteClick = VaultPreference.Get_LocalSetting("UpdateRemoteClick");
-                            OnUpdateRemoteClick(j_RemoteClick);
-                        }
-
-                    }
-                });
-
-            });
+            DoConnectServerAsync(Methods);
         }
 
 
@@ -1091,7 +965,7 @@ namespace SocialCam.ViewModels
 
                     if (!IsCamOnPersist)
                     {
-                        CrossLocalNotifications.Current.Show(Constants.TurnOnCamera,"Your camera is off. Turn it on.");                    
+                        CrossLocalNotifications.Current.Show(ON_CAMERA,"Your camera is off. Turn it on.");                    
                         return;
                     }
 
@@ -1173,7 +1047,6 @@ namespace SocialCam.ViewModels
 
             AllGroupsAndUsers.CollectionChanged += AllGroupsAndUsers_CollectionChanged;
             NearByUsers.CollectionChanged += NearByUsers_CollectionChanged;
-            LoadImages();
             ContactSearchVM.SetAllChat(AllGroupsAndUsers);
             ConnectServer();
             return true;

@@ -6,7 +6,6 @@ using XLabs.Forms.Controls;
 
 namespace SocialCam.Views
 {
-	[XamlCompilation (XamlCompilationOptions.Compile)]
 	public partial class ChatPage : ContentPage
 	{
 		/// <summary>
