@@ -190,6 +190,14 @@ namespace Android.Content
             }
         }
 
+        /// <summary>
+        /// The phone has no other activity to start, so it writes the intent to its log.
+        /// </summary>
+        public void StartActivity(Intent intent)
+        {
+            Phone.Write("ACTIVITY", "start " + intent.Action);
+        }
+
         public ISharedPreferences GetSharedPreferences(string name, FileCreationMode mode) => new SharedPreferences(name);
 
         /// <summary>

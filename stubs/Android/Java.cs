@@ -77,5 +77,13 @@ namespace Java.IO
         }
 
         public string AbsolutePath => System.IO.Path.GetFullPath(path);
+
+        public bool Delete()
+        {
+            if (!System.IO.File.Exists(path))
+                return false;
+            System.IO.File.Delete(path);
+            return true;
+        }
     }
 }

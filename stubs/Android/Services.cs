@@ -1,7 +1,7 @@
-// Stand-in for Mono.Android's Android.Telephony, Android.Provider, Android.Database, CursorLoader (Android.Content),
-// Android.Media and Android.Locations: the phone's SIM (phone.json), its SMS, its contacts provider (contacts.json
-// in the phone's folder), sounds and its GPS (phone.json latitude and longitude). An SMS and a sound are written to
-// the phone's log.
+// Stand-in for Mono.Android's Android.Telephony, Android.Provider (contacts, settings), Android.Database,
+// CursorLoader (Android.Content), Android.Media and Android.Locations: the phone's SIM (phone.json), its SMS, its
+// contacts provider (contacts.json in the phone's folder), sounds and its GPS (phone.json latitude and longitude).
+// An SMS and a sound are written to the phone's log.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -48,6 +48,11 @@ namespace Android.Telephony
 
 namespace Android.Provider
 {
+    public static class Settings
+    {
+        public const string ActionLocationSourceSettings = "android.settings.LOCATION_SOURCE_SETTINGS";
+    }
+
     public static class ContactsContract
     {
         public static class CommonDataKinds

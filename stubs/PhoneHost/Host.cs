@@ -339,7 +339,7 @@ namespace PhoneHost
         {
             switch (element)
             {
-                case Label label when !string.IsNullOrEmpty(label.Text ?? label.FormattedText?.ToString()):
+                case Label label when !string.IsNullOrWhiteSpace(label.Text ?? label.FormattedText?.ToString()):
                     return "label " + (label.Text ?? label.FormattedText.ToString());
                 case Entry entry:
                     return "entry [" + entry.Text + "]" + (string.IsNullOrEmpty(entry.Placeholder) ? "" : " " + entry.Placeholder);
@@ -351,6 +351,8 @@ namespace PhoneHost
                     return "switch " + (toggle.IsToggled ? "on" : "off");
                 case Image image when image.Source != null:
                     return "image " + Name(image.Source);
+                case Xamarin.Forms.Maps.Map map:
+                    return "map " + map.MapType;
                 default:
                     return null;
             }

@@ -1,0 +1,47 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Runtime.Loader;
+
+namespace SocialCam.Tests
+{
+    /// <summary>
+    /// The phone (stubs/PhoneHost) booted in this process on a new folder. Each phone loads the app's assemblies
+    /// anew, as its own process would, so the main looper, Forms and the view model of one test are not another's.
+    /// </summary>
+    sealed class TestPhone : AssemblyLoadContext, IDisposable
+    {
+        readonly object host;
+        readonly MethodInfo run;
+
+        /// <summary>
+        /// Boots the phone once prepare has filled its folder.
+        /// </summary>
+        public TestPhone(Action<string> prepare = null) : base("phone")
+        {
+            Folder = Directory.CreateTempSubdirectory("phone").FullName;
+            prepare?.Invoke(Folder);
+            var type = LoadFromAssemblyName(new AssemblyName("PhoneHost")).GetType("PhoneHost.Host");
+            host = type.GetMethod("Boot").Invoke(null, new object[] { Folder });
+            run = type.GetMethod("Run");
+        }
+
+        public string Folder { get; }
+
+        /// <summary>
+        /// Runs a phone command; returns what the phone shows then.
+        /// </summary>
+        public string Run(string command) => (string)run.Invoke(host, new object[] { command });
+
+        protected override Assembly Load(AssemblyName name)
+        {
+            var path = Path.Combine(AppContext.BaseDirectory, name.Name + ".dll");
+            return File.Exists(path) ? LoadFromAssemblyPath(path) : null;
+        }
+
+        public void Dispose()
+        {
+            Run("quit");
+        }
+    }
+}
