@@ -118,8 +118,19 @@ namespace PhoneHost
                     case "quit":
                         Looper.MainLooper.Quit();
                         return "";
-                    default:
+                    case "tap":
+                    case "type":
+                    case "toggle":
+                    case "select":
+                    case "page":
+                    case "swipe":
+                    case "back":
+                    case "answer":
+                    case "push":
                         reply = OnMain(() => Act(words[0], rest));
+                        break;
+                    default:
+                        reply = "unknown command " + words[0];
                         break;
                 }
             }
