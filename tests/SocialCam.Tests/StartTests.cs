@@ -25,12 +25,7 @@ namespace SocialCam.Tests
         [Fact]
         public void StoredOwnerShowsCarousel()
         {
-            using (var phone = new TestPhone(folder =>
-            {
-                Directory.CreateDirectory(Path.Combine(folder, "shared_prefs"));
-                File.WriteAllText(Path.Combine(folder, "shared_prefs", "SocialCam.xml"),
-                    "<map><string name=\"OwnerInfo\">{\"FirstName\":\"Ann\",\"CountryCode\":\"+1\",\"Phone\":\"5550100\"}</string></map>");
-            }))
+            using (var phone = new TestPhone(TestPhone.Owner("Ann", "5550100")))
             {
                 var screen = phone.Run("show");
                 Assert.Contains("pages: 0 ChatPage | [1 CamView] | 2 GalleryPage | 3 MapPage", screen);

@@ -19,6 +19,7 @@ namespace SocialCam.Tests
         /// </summary>
         public TestPhone(Action<string> prepare = null) : base("phone")
         {
+            TestServer.WaitReady();
             Folder = Directory.CreateTempSubdirectory("phone").FullName;
             prepare?.Invoke(Folder);
             var type = LoadFromAssemblyName(new AssemblyName("PhoneHost")).GetType("PhoneHost.Host");
@@ -27,6 +28,16 @@ namespace SocialCam.Tests
         }
 
         public string Folder { get; }
+
+        /// <summary>
+        /// Prepares a phone whose owner "+1 phone" is stored, as a login leaves it.
+        /// </summary>
+        public static Action<string> Owner(string firstName, string phone) => folder =>
+        {
+            Directory.CreateDirectory(Path.Combine(folder, "shared_prefs"));
+            File.WriteAllText(Path.Combine(folder, "shared_prefs", "SocialCam.xml"), "<map><string name=\"OwnerInfo\">{\"FirstName\":\""
+                + firstName + "\",\"CountryCode\":\"+1\",\"Phone\":\"" + phone + "\"}</string></map>");
+        };
 
         /// <summary>
         /// Runs a phone command; returns what the phone shows then.
