@@ -44,6 +44,18 @@ namespace SocialCam.Tests
         /// </summary>
         public string Run(string command) => (string)run.Invoke(host, new object[] { command });
 
+        /// <summary>
+        /// Runs a command, then lets the phone run until its screen (with what happened since) shows the text, for at
+        /// most the given time; returns all it showed.
+        /// </summary>
+        public string RunUntil(string command, string text, int ms = 10000)
+        {
+            var screen = Run(command);
+            for (var waited = 0; !screen.Contains(text) && waited < ms; waited += 100)
+                screen += Run("wait 100");
+            return screen;
+        }
+
         protected override Assembly Load(AssemblyName name)
         {
             var path = Path.Combine(AppContext.BaseDirectory, name.Name + ".dll");

@@ -3,6 +3,10 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using Xunit;
+
+// The phones of one test share the machine's two cores; tests run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SocialCam.Tests
 {
