@@ -211,6 +211,9 @@ namespace PhoneHost
                     case ("type", Editor editor):
                         editor.Text = text;
                         break;
+                    case ("type", Stepper stepper):
+                        stepper.Value = double.Parse(text, CultureInfo.InvariantCulture);
+                        break;
                     case ("toggle", Switch toggle):
                         toggle.IsToggled = !toggle.IsToggled;
                         break;
@@ -286,7 +289,8 @@ namespace PhoneHost
         static string Title(Page page) => string.IsNullOrEmpty(page.Title) ? page.GetType().Name : page.Title;
 
         /// <summary>
-        /// Numbers the visible elements under element; inside a list row (texts not null) the texts go to the row.
+        /// Numbers the visible elements under element; inside a list row (texts not null) the texts go to the row, and what
+        /// can be tapped there is numbered too.
         /// </summary>
         void Walk(Element element, List<string> texts)
         {
@@ -296,7 +300,7 @@ namespace PhoneHost
             var tappable = element is Button || element is GestureFrame || (element is View view && Taps(view).Any());
             if (what != null && texts != null)
                 texts.Add(what.Substring(what.IndexOf(' ') + 1));
-            else if (what != null || tappable)
+            if (what != null && texts == null || tappable)
                 lines.Add(new Line { Target = element, Text = what ?? (element is GestureFrame ? "gesture frame" : "tap area " + element.GetType().Name), Mark = tappable ? '*' : ' ' });
             if (element is ListView list)
             {
@@ -360,13 +364,35 @@ namespace PhoneHost
                     return "button " + (string.IsNullOrEmpty(button.Text) ? Name(button.ImageSource) : button.Text);
                 case Switch toggle:
                     return "switch " + (toggle.IsToggled ? "on" : "off");
+                case Stepper stepper:
+                    return "stepper " + stepper.Value.ToString(CultureInfo.InvariantCulture);
                 case Image image when image.Source != null:
                     return "image " + Name(image.Source);
                 case Xamarin.Forms.Maps.Map map:
-                    return "map " + map.MapType;
+                    return "map " + map.MapType + Camera(map);
                 default:
                     return null;
             }
+        }
+
+        /// <summary>
+        /// Where the map's native view looks, then its visible markers (title, icon, position, info window shown) and
+        /// circles, a line each.
+        /// </summary>
+        static string Camera(VisualElement element)
+        {
+            var map = ((Xamarin.Forms.Platform.Android.Screen.NativeView(element) as Android.Views.ViewGroup)?.Children.OfType<Android.Gms.Maps.MapView>().FirstOrDefault())?.Map;
+            if (map == null)
+                return "";
+            string At(Android.Gms.Maps.Model.LatLng p) => string.Format(CultureInfo.InvariantCulture, "{0:0.#####},{1:0.#####}", p.Latitude, p.Longitude);
+            var text = new StringBuilder(string.Format(CultureInfo.InvariantCulture, " at {0} zoom {1:0.#}", At(map.CameraPosition.Target), map.CameraPosition.Zoom));
+            lock (map.Markers)
+                foreach (var marker in map.Markers.Where(m => m.Visible))
+                    text.Append("\nmarker " + marker.Title + " (" + marker.Icon + ") " + At(marker.Position) + (marker.InfoWindowShown ? " info" : ""));
+            lock (map.Circles)
+                foreach (var circle in map.Circles)
+                    text.Append(string.Format(CultureInfo.InvariantCulture, "\ncircle {0} m at {1}", circle.Radius, At(circle.Center)));
+            return text.ToString();
         }
 
         static string Name(ImageSource source)

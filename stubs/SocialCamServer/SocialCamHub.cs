@@ -159,6 +159,9 @@ namespace SocialCamServer
                     YourGroups(c);
                     return null;
                 case "channel1":
+                    // [InfomGroup] or [LocSubscribeToThisUser, {ParentId, PhN} or a LocBroadcast]
+                    if (Arg(a, 0) == "LocSubscribeToThisUser")
+                        return Unsubscribe(me, Parse(Arg(a, 1)));
                     return Channel1(c, Parse(Arg(a, 0)));
                 case "channel2":
                     // {MyInfo, ToConnectionId}
@@ -405,6 +408,18 @@ namespace SocialCamServer
             Watchers(id).Clear();
             SendViewers(id);
             return Answer(true, "Broadcast stopped.");
+        }
+
+        /// <summary>The phone stops viewing the broadcast of PhN (or BroadcasterId) and leaves its subscribers.</summary>
+        static JObject Unsubscribe(string me, JObject p)
+        {
+            var id = (string)p["PhN"] ?? (string)p["BroadcasterId"] ?? "";
+            if (!Broadcasts.TryGetValue(id, out var b))
+                return Answer(false, "No broadcast.");
+            b["Subscriber"] = new JArray(Subscribers(b).Where(s => s != me));
+            Watchers(id).RemoveWhere(x => x.Phone == me);
+            SendViewers(id);
+            return Answer(true, "Unsubscribed.");
         }
 
         /// <summary>Sends invokeLocBroadcast to the subscribers' connections not told yet; answers the subscribers.</summary>

@@ -70,6 +70,7 @@ namespace SocialCam.ViewModels
             MyGroupIds = new ObservableCollection<string>();
             AllGroupsAndUsers = new ObservableCollection<IChat>();
             SocialGroups = new ObservableCollection<GroupViewModel>();
+            SocialGroups.CollectionChanged += SocialGroups_CollectionChanged;
             NearByUsers = new ObservableCollection<MyInfoViewModel>();
             SocialImages = new ObservableCollection<ImageViewModel>();
             SocDic = new Dictionary<string, ItemType>();
@@ -628,6 +629,7 @@ namespace SocialCam.ViewModels
                         NearByUsers.Add(u);
 
                     LocationHolderDic.Add(u.Id, u);
+                    UserConnectionIds.Add(u.MyConnectionId);
                     return true;
                 }
                 else //OLD USER BUT GROUP IS NEW

@@ -248,5 +248,17 @@ namespace SocialCam.ViewModels
 
             return false;
         }
+
+        /// <summary>
+        /// The groups listed are the groups this phone is in: on each change they become MyGroupIds
+        /// and the groups to join on the hub, whose users are told hello there.
+        /// </summary>
+        private void SocialGroups_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
+        {
+            MyGroupIds.Clear();
+            SocialGroups.ForEach(g => MyGroupIds.Add(g.Id));
+            MyInfomGroup = new InfomGroup { MyInfo = MyInfo, AddMeToGroups = MyGroupIds.ToList() };
+            SendGroupStatus().ConfigureAwait(false);
+        }
     }
 }

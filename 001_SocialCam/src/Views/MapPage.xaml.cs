@@ -35,6 +35,7 @@ namespace SocialCam.Views
             OwnerPin = new MyCustomPin { Id = MainViewModel.MyInfo.FullPhone, Type = MyPinType.Location, Title = "ME" };
             broadcastObj = new InfomLocation { MyId = MainViewModel.MyInfo.FullPhone };
             MyMap.OnMapReady += MyMap_OnMapReady;
+            LocationHolderList.ItemTemplate = new DataTemplate(LoadUserCell);
             if (isApperedAlready)
             {
                 MyMap_OnMapReady(isApperedAlready);
