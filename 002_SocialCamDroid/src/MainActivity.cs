@@ -84,6 +84,7 @@ namespace SocialCam.Droid
                     Locations.RemoveUpdates(this);
             });
             viewModel.OpenLocSettingCmd = new Command(() => StartActivity(new Intent(Android.Provider.Settings.ActionLocationSourceSettings)));
+            await viewModel.AppLocationChangePermission();
 
             await viewModel.Initialization1();
             await viewModel.Initialization2();

@@ -61,7 +61,10 @@ namespace Xamarin.Forms.Labs.Droid.Services.Geolocation
     {
         public bool IsGeolocationAvailable => true;
 
-        public bool IsGeolocationEnabled => true;
+        /// <summary>
+        /// The phone's location is on unless phone.json sets locationEnabled to false.
+        /// </summary>
+        public bool IsGeolocationEnabled => Phone.Setting("locationEnabled") != "false";
 
         /// <summary>
         /// The phone's GPS fix; without one the task waits for the phone to move, and is cancelled after timeout ms.

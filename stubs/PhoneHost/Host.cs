@@ -3,7 +3,7 @@
 // app's pages as text: after each command, the shown page with its visible elements numbered (* marks what can be
 // tapped, > a list row; the buttons of native views too) and its open dialogs (? an alert, action sheet or picture
 // picker, to answer), then what the phone's log got since (toasts, notifications, SMS, sounds, broadcasts, ...).
-// Commands: show, tap N, type N text, toggle N, select N, page N, swipe N up|down, back, answer TEXT, gps LAT LON,
+// Commands: show, tap N, type N text (or value), toggle N, select N, page N, swipe N up|down, back, answer TEXT, gps LAT LON,
 // push key=value ..., wait MS, quit.
 using System;
 using System.Collections.Generic;
@@ -185,6 +185,8 @@ namespace PhoneHost
                 var n = int.Parse(arguments[0]);
                 var target = n > 0 && n <= lines.Count ? lines[n - 1].Target : throw new ArgumentException("no element " + n);
                 var text = arguments.Length > 1 ? arguments[1] : "";
+                if (target is VisualElement { IsEnabled: false })
+                    return n + " is disabled";
                 switch (verb, target)
                 {
                     case ("tap", Button button):
@@ -194,7 +196,12 @@ namespace PhoneHost
                         button.PerformClick();
                         break;
                     case ("tap", GestureFrame frame):
-                        frame.SendSingleTap(EventArgs.Empty);
+                        // A tap at the frame's centre, in the screen's pixels, as the platform reports it.
+                        var scale = (float)activity.Resources.DisplayMetrics.DensityDpi / 160;
+                        var centre = new Point(frame.Width / 2, frame.Height / 2);
+                        for (Element e = frame; e is VisualElement v && !(e is Page); e = e.Parent)
+                            centre = centre.Offset(v.X, v.Y);
+                        frame.SendSingleTap(new SocialCam.DataObjects.TapPt { x = (float)centre.X * scale, y = (float)centre.Y * scale });
                         break;
                     case ("tap", View view) when Taps(view).Any():
                         foreach (var tap in Taps(view).ToList())
@@ -210,6 +217,9 @@ namespace PhoneHost
                         break;
                     case ("type", Editor editor):
                         editor.Text = text;
+                        break;
+                    case ("type", Slider slider):
+                        slider.Value = double.Parse(text, CultureInfo.InvariantCulture);
                         break;
                     case ("toggle", Switch toggle):
                         toggle.IsToggled = !toggle.IsToggled;
@@ -360,6 +370,8 @@ namespace PhoneHost
                     return "button " + (string.IsNullOrEmpty(button.Text) ? Name(button.ImageSource) : button.Text);
                 case Switch toggle:
                     return "switch " + (toggle.IsToggled ? "on" : "off");
+                case Slider slider:
+                    return "slider " + slider.Value.ToString(CultureInfo.InvariantCulture);
                 case Image image when image.Source != null:
                     return "image " + Name(image.Source);
                 case Xamarin.Forms.Maps.Map map:

@@ -16,7 +16,10 @@ namespace XLabs.Forms.Controls
 
         public event EventHandler SwipeDown;
 
-        public void SendSingleTap(EventArgs e) => SingleTap?.Invoke(this, e);
+        /// <summary>
+        /// The platform raises the single tap with the tap's position as the sender.
+        /// </summary>
+        public void SendSingleTap(object tap) => SingleTap?.Invoke(tap, EventArgs.Empty);
 
         public void SendSwipeTop() => SwipeTop?.Invoke(this, EventArgs.Empty);
 
