@@ -84,11 +84,11 @@ namespace SocialCam.Droid
                     Locations.RemoveUpdates(this);
             });
             viewModel.OpenLocSettingCmd = new Command(() => StartActivity(new Intent(Android.Provider.Settings.ActionLocationSourceSettings)));
-            await viewModel.AppLocationChangePermission();
 
             await viewModel.Initialization1();
             await viewModel.Initialization2();
             viewModel.Initialization3();
+            await viewModel.AppLocationChangePermission();
         }
 
         private static GpsLocation ToGpsLocation(Location location)

@@ -3,7 +3,7 @@
 // app's pages as text: after each command, the shown page with its visible elements numbered (* marks what can be
 // tapped, > a list row; the buttons of native views too) and its open dialogs (? an alert, action sheet or picture
 // picker, to answer), then what the phone's log got since (toasts, notifications, SMS, sounds, broadcasts, ...).
-// Commands: show, tap N, type N text (or value), toggle N, select N, page N, swipe N up|down, back, answer TEXT, gps LAT LON,
+// Commands: show, tap N, type N text, toggle N, select N, page N, swipe N up|down, back, answer TEXT, gps LAT LON,
 // push key=value ..., wait MS, quit.
 using System;
 using System.Collections.Generic;
