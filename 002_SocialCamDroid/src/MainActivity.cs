@@ -88,6 +88,7 @@ namespace SocialCam.Droid
             await viewModel.Initialization1();
             await viewModel.Initialization2();
             viewModel.Initialization3();
+            await viewModel.AppLocationChangePermission();
         }
 
         private static GpsLocation ToGpsLocation(Location location)
