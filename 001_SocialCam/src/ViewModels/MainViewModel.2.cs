@@ -201,10 +201,15 @@ namespace SocialCam.ViewModels
                     // Saved as the text "True" or "False" under the key "AllowedGPS".
                     DependencyService.Get<IPreference>().UpdateLocalSetting("AllowedGPS", value.ToString());
                                         
+                    // Off, the users in this phone's groups are told bye and the groups are left; on,
+                    // they are joined again.
                     if(!value)
                     {
                         OnTurnoffNearBy();
+                        TurnOffGroupsFunc();
                     }
+                    else
+                        SocialGroups_CollectionChanged(this, null);
                     
                 }
             }

@@ -1,0 +1,305 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace SocialCam.Tests
+{
+    /// <summary>
+    /// The map page (MapPage on the map renderer), the near-by friends and the location broadcast between two phones
+    /// in one group.
+    /// </summary>
+    public class MapTests
+    {
+        internal static string Find(string screen, string text) => CameraTests.Find(screen, text);
+
+        /// <summary>
+        /// The number of the first element that can be tapped after the text, such as a list row's.
+        /// </summary>
+        internal static string After(string screen, string text) => (int.Parse(CameraTests.Find(screen, text, "")) + 1).ToString();
+
+        /// <summary>
+        /// A phone of the owner "+1 phone" whose GPS is at lat,lon, with the friend in its contacts, its folder prepared
+        /// further by more.
+        /// </summary>
+        static TestPhone Phone(string name, string phone, string lat, string lon, string friend, string friendPhone, Action<string> more = null)
+        {
+            return new TestPhone(folder =>
+            {
+                TestPhone.Owner(name, phone)(folder);
+                File.WriteAllText(Path.Combine(folder, "phone.json"), "{\"latitude\":\"" + lat + "\",\"longitude\":\"" + lon + "\"}");
+                File.WriteAllText(Path.Combine(folder, "contacts.json"), "[{\"display_name\":\"" + friend + "\",\"data4\":\"+1" + friendPhone + "\"}]");
+                more?.Invoke(folder);
+            });
+        }
+
+        /// <summary>
+        /// Ann and Bob, each the other's contact, both in the group SocialCamGrp: Ann has seen Bob appear.
+        /// </summary>
+        internal static (TestPhone Ann, TestPhone Bob) Friends(string ann, string bob, Action<string> moreAnn = null, Action<string> moreBob = null)
+        {
+            var a = Phone("Ann", ann, "40.7", "-74", "Bob Lee", bob, moreAnn);
+            var b = Phone("Bob", bob, "40.75", "-74.05", "Ann Lee", ann, moreBob);
+            foreach (var phone in new[] { a, b })
+            {
+                phone.RunUntil("show", "Add Group: SocialCamGrp");
+                phone.Run("answer Yes");
+            }
+            Assert.Contains("TOAST: Bob appeared.", a.RunUntil("show", "Bob appeared."));
+            return (a, b);
+        }
+
+        /// <summary>
+        /// Bob, on his map, broadcasts his location to Ann and closes the popup; returns what he saw once Ann views it.
+        /// </summary>
+        static string Broadcast(TestPhone bob)
+        {
+            var screen = bob.RunUntil("page 3", "label Broadcast");
+            screen = bob.Run("tap " + Find(screen, "label Broadcast"));
+            screen = bob.Run("tap " + After(screen, "row Ann Lee | +1"));
+            screen = bob.RunUntil("tap " + Find(screen, "label Broadcast"), "Viewer: [1]");
+            return screen + bob.Run("tap " + Find(screen, "label Cancel"));
+        }
+
+        [Fact]
+        public void MapShowsMeWhereMyGpsIs()
+        {
+            using (var phone = Phone("Ann", "5556000", "40.7", "-74", "Bob Lee", "5556001"))
+            {
+                var screen = phone.RunUntil("page 3", "(currentLocation) 40.7,-74");
+                Assert.Contains("map Hybrid at 40.7,-74 zoom 15\n      marker  (currentLocation) 40.7,-74", screen);
+                screen = phone.RunUntil("gps 40.71 -74.01", "(currentLocation) 40.71,-74.01");
+                Assert.Contains("map Hybrid at 40.71,-74.01 zoom 15", screen);
+            }
+        }
+
+        [Fact]
+        public void CenterTogglesFollowingMe()
+        {
+            using (var phone = Phone("Ann", "5556002", "40.7", "-74", "Bob Lee", "5556003"))
+            {
+                var screen = phone.RunUntil("page 3", "(currentLocation) 40.7,-74");
+                // The owner starts out selected, and the map follows him: the first tap lets go.
+                screen = phone.Run("tap " + Find(screen, "centerlocation.png"));
+                Assert.DoesNotContain(" info", screen);
+                phone.Run("type 1 48.85,2.35");
+                phone.Run("tap 2");
+                Assert.Contains("map Hybrid at 48.85,2.35", phone.Run("gps 40.71 -74.01"));
+                screen = phone.Run("tap " + Find(screen, "centerlocation.png"));
+                Assert.Contains("map Hybrid at 40.71,-74.01 zoom 15\n      marker  (currentLocation) 40.71,-74.01 info", screen);
+            }
+        }
+
+        [Fact]
+        public void GoToMovesTheMapToTheAddressFound()
+        {
+            using (var phone = Phone("Ann", "5556004", "40.7", "-74", "Bob Lee", "5556005"))
+            {
+                phone.RunUntil("page 3", "(currentLocation) 40.7,-74");
+                phone.Run("type 1 nowhere");
+                Assert.Contains("map Hybrid at 40.7,-74", phone.Run("tap 2"));
+                phone.Run("type 1 48.85,2.35");
+                Assert.Contains("map Hybrid at 48.85,2.35 zoom 15", phone.Run("tap 2"));
+            }
+        }
+
+        [Fact]
+        public void ZoomAndMapTypeChangeTheMap()
+        {
+            using (var phone = Phone("Ann", "5556006", "40.7", "-74", "Bob Lee", "5556007"))
+            {
+                var screen = phone.RunUntil("page 3", "(currentLocation) 40.7,-74");
+                screen = phone.Run("type " + CameraTests.Find(screen, "stepper 15", "stepper") + " 12");
+                Assert.Contains("map Hybrid at 40.7,-74 zoom 12", screen);
+                Assert.Contains("label 12", screen);
+                Assert.Contains("map Street", phone.Run("tap " + Find(screen, "label Street")));
+                Assert.Contains("map Hybrid", phone.Run("tap " + Find(screen, "label Hybrid")));
+                Assert.Contains("\"Zoom\":12.0", File.ReadAllText(Path.Combine(phone.Folder, "shared_prefs", "SocialCam.xml")));
+            }
+        }
+
+        [Fact]
+        public void NearByFriendsAppearAndDisappear()
+        {
+            var (ann, bob) = Friends("5556010", "5556011");
+            using (ann)
+            using (bob)
+            {
+                var screen = ann.Run("show");
+                Assert.Contains("label NearBy Friend(1)", screen);
+                Assert.Contains("row Bob | ---", screen);
+                screen = bob.Run("show");
+                Assert.Contains("label NearBy Friend(1)", screen);
+                // Near By off hides Bob from the users of his groups, on shows him again.
+                bob.Run("toggle " + CameraTests.Find(screen, "Near By", "switch"));
+                Assert.Contains("label No Friend", ann.RunUntil("show", "Bob disappeared."));
+                bob.Run("answer ACK");
+                bob.Run("toggle " + CameraTests.Find(screen, "Near By", "switch"));
+                Assert.Contains("label NearBy Friend(1)", ann.RunUntil("show", "Bob appeared."));
+                bob.Run("back");
+                Assert.Contains("ACTIVITY: finish", bob.Run("back"));
+                screen = ann.RunUntil("show", "Bob disappeared.");
+                Assert.Contains("TOAST: Bob disappeared.", screen);
+                Assert.Contains("label No Friend", screen);
+            }
+        }
+
+        [Fact]
+        public void SelectingAFriendCentersTheMapOnHim()
+        {
+            var (ann, bob) = Friends("5556012", "5556013");
+            using (ann)
+            using (bob)
+            {
+                var screen = ann.RunUntil("page 3", "row Bob");
+                Assert.Contains("marker Bob (userLoc) 40.75,-74.05\n", screen);
+                screen = ann.Run("tap " + After(screen, "row Bob"));
+                Assert.Contains("map Hybrid at 40.75,-74.05 zoom 15\n      marker  (currentLocation) 40.7,-74\n      marker Bob (userLoc) 40.75,-74.05 info", screen);
+                Assert.Contains("label Bob\n      [Today ", screen);
+                Assert.Contains("label Unsubscribe", screen);
+            }
+        }
+
+        [Fact]
+        public void ChatWithTheSelectedFriend()
+        {
+            var (ann, bob) = Friends("5556014", "5556015", folder => File.WriteAllText(Path.Combine(folder, "shared_prefs", "SocialCam.xml"),
+                File.ReadAllText(Path.Combine(folder, "shared_prefs", "SocialCam.xml")).Replace("</map>", "<string name=\"SocDic\">{\"1-5556015\":0}</string>"
+                + "<string name=\"1-5556015\">{\"MyInfo\":{\"MyContact\":{\"FirstName\":\"Bob\",\"CountryCode\":\"+1\",\"Phone\":\"5556015\"}},\"ENB\":true,\"LAT\":\"2026-01-01T00:00:00\"}</string></map>")));
+            using (ann)
+            using (bob)
+            {
+                var screen = ann.RunUntil("page 3", "row Bob");
+                screen = ann.Run("tap " + After(screen, "row Bob"));
+                screen = ann.Run("tap " + Find(screen, "Chat50.png"));
+                Assert.Contains("[0 ChatPage]", screen);
+                Assert.Contains("label Bob", screen);
+            }
+        }
+
+        [Fact]
+        public void UnsubscribeStopsViewingAFriendsBroadcast()
+        {
+            var (ann, bob) = Friends("5556016", "5556017");
+            using (ann)
+            using (bob)
+            {
+                Broadcast(bob);
+                var screen = ann.RunUntil("page 3", "marker Bob (userBroadcastLoc)");
+                screen = ann.Run("tap " + After(screen, "row Bob"));
+                screen = ann.Run("tap " + Find(screen, "label Unsubscribe"));
+                Assert.Contains("TOAST: Bob disappeared.", screen);
+                Assert.DoesNotContain("label Unsubscribe", screen);
+                Assert.Contains("label Viewer: [0]", bob.RunUntil("show", "Viewer: [0]"));
+            }
+        }
+
+        [Fact]
+        public void BroadcastGoesLiveToTheChosenFriend()
+        {
+            var (ann, bob) = Friends("5556018", "5556019");
+            using (ann)
+            using (bob)
+            {
+                var screen = Broadcast(bob);
+                Assert.Contains("Broadcasting Now", screen);
+                Assert.Contains("label Broadcasting", screen);
+                Assert.Contains("marker  (broadcastLocation) 40.75,-74.05", screen);
+                ann.RunUntil("page 3", "marker Bob (userBroadcastLoc) 40.75,-74.05");
+                bob.Run("gps 40.76 -74.06");
+                Assert.Contains("marker Bob (userBroadcastLoc) 40.76,-74.06", ann.RunUntil("show", "(userBroadcastLoc) 40.76,-74.06"));
+            }
+        }
+
+        [Fact]
+        public void BroadcasterSeesViewersNotifiesThemAndStops()
+        {
+            var (ann, bob) = Friends("5556020", "5556021");
+            using (ann)
+            using (bob)
+            {
+                var screen = Broadcast(bob);
+                screen = bob.Run("tap " + Find(screen, "Viewer: [1]"));
+                Assert.Contains("label [Viewer]\n      ➩Ann", screen);
+                Assert.Contains("NOTIFICATION SENT", bob.RunUntil("tap " + Find(screen, "bell32.png"), "NOTIFICATION SENT"));
+                ann.RunUntil("page 3", "marker Bob (userBroadcastLoc)");
+                screen = bob.RunUntil("tap " + Find(screen, "label Broadcasting"), "BROADCAST OFF.");
+                Assert.Contains("label Broadcast\n", screen);
+                Assert.Contains("marker  (currentLocation) 40.75,-74.05", screen);
+                Assert.Contains("marker Bob (userLoc)", ann.RunUntil("show", "marker Bob (userLoc)"));
+            }
+        }
+
+        [Fact]
+        public void BroadcastStateFollowsTheServerOnConnect()
+        {
+            using (var phone = Phone("Ann", "5556022", "40.7", "-74", "Bob Lee", "5556023", folder => File.WriteAllText(Path.Combine(folder, "shared_prefs", "SocialCam.xml"),
+                File.ReadAllText(Path.Combine(folder, "shared_prefs", "SocialCam.xml")).Replace("</map>", "<string name=\"LocPersist\">{\"Zoom\":15.0,\"Radius\":150.0,\"IsBroadcasting\":true}</string></map>"))))
+            {
+                Assert.Contains("label Broadcast\n", phone.RunUntil("page 3", "label Broadcast\n"));
+                Assert.Contains("\"IsBroadcasting\":false", File.ReadAllText(Path.Combine(phone.Folder, "shared_prefs", "SocialCam.xml")));
+            }
+        }
+
+        [Fact]
+        public void BackKeyClosesThePopupThenAsksBeforeLeaving()
+        {
+            using (var phone = Phone("Bob", "5556024", "40.75", "-74.05", "Ann Lee", "5556025"))
+            {
+                var screen = phone.RunUntil("page 3", "label Broadcast");
+                phone.Run("tap " + Find(screen, "label Broadcast"));
+                Assert.DoesNotContain("Select your friends", phone.Run("back"));
+                Assert.Contains("TOAST: Press back again to exit.", phone.Run("back"));
+                Assert.Contains("ACTIVITY: finish", phone.Run("back"));
+            }
+            using (var phone = Phone("Bob", "5556026", "40.75", "-74.05", "Ann Lee", "5556027"))
+            {
+                var screen = phone.RunUntil("page 3", "label Broadcast");
+                screen = phone.Run("tap " + Find(screen, "label Broadcast"));
+                screen = phone.Run("tap " + After(screen, "row Ann Lee | +1"));
+                screen = phone.RunUntil("tap " + Find(screen, "label Broadcast"), "label Broadcasting");
+                phone.Run("back");
+                Assert.Contains("You are sharing your location.", phone.Run("back"));
+                Assert.DoesNotContain("ACTIVITY: finish", phone.Run("answer No"));
+                Assert.Contains("ACTIVITY: finish", phone.Run("back") + phone.Run("answer Yes"));
+            }
+        }
+    }
+
+    /// <summary>
+    /// Remote click: a friend in the group triggers this phone's camera while it lets him.
+    /// </summary>
+    public class RemoteClickTests
+    {
+        [Fact]
+        public void RemoteControlShowsOnTheFriendsRowForItsTime()
+        {
+            var (ann, bob) = MapTests.Friends("5556030", "5556031", moreBob: folder => File.WriteAllText(Path.Combine(folder, "shared_prefs", "SocialCam.xml"),
+                File.ReadAllText(Path.Combine(folder, "shared_prefs", "SocialCam.xml")).Replace("</map>", "<string name=\"RemoteTimeInSec\">2</string></map>")));
+            using (ann)
+            using (bob)
+            {
+                var screen = bob.RunUntil("tap " + MapTests.Find(bob.Run("show"), "RemoteOff.png"), "label Remote for ");
+                Assert.Contains("image SocialCam.Images.RemoteOn.png", screen);
+                Assert.Contains("row Bob | --- | SocialCam.Images.camlogoBorder160.png", ann.RunUntil("show", "camlogoBorder160"));
+                Assert.Contains("label Remote Click", bob.RunUntil("show", "label Remote Click"));
+                Assert.Contains("row Bob | ---\n", ann.RunUntil("show", "row Bob | ---\n"));
+            }
+        }
+
+        [Fact]
+        public void RemoteClickTakesTheFriendsPicture()
+        {
+            var (ann, bob) = MapTests.Friends("5556032", "5556033");
+            using (ann)
+            using (bob)
+            {
+                bob.Run("tap " + MapTests.Find(bob.Run("show"), "RemoteOff.png"));
+                var screen = ann.RunUntil("show", "camlogoBorder160");
+                Assert.Contains("Sending the Tap", ann.Run("tap " + MapTests.Find(screen, "image SocialCam.Images.camlogoBorder160.png")));
+                screen = bob.RunUntil("show", "TOAST: Saved");
+                Assert.Contains("== GalleryPage ==", screen);
+                Assert.Single(Directory.GetFiles(Path.Combine(bob.Folder, "storage", "DCIM", "Camera"), "SOC_*.jpg"));
+            }
+        }
+    }
+}
