@@ -73,7 +73,7 @@ namespace SocialCamServer
             return result.ToString(Formatting.None);
         }
 
-        /// <summary>On start: what the phone missed, the statuses it has not acked, the broadcasts it subscribes to.</summary>
+        /// <summary>On start: what the phone missed, the statuses it has not acked, the viewers of its broadcast.</summary>
         public static void OnConnected(Conn c)
         {
             lock (L)
@@ -85,8 +85,6 @@ namespace SocialCamServer
                 if (Statuses.TryGetValue(c.Phone, out var statuses))
                     foreach (var s in statuses.Values)
                         c.Call("getMessageStatus", s);
-                foreach (var b in Broadcasts.Values.Where(b => (bool)b["IsBroadCasting"] && Subscribers(b).Contains(c.Phone)).ToList())
-                    Tell((string)b["BroadcasterId"]);
                 if (Broadcasts.ContainsKey(c.Phone))
                     SendViewers(c.Phone);
             }
@@ -167,7 +165,7 @@ namespace SocialCamServer
                     // {MyInfo, ToConnectionId}
                     p = Parse(Arg(a, 0));
                     if (Transport.Conns.TryGetValue((string)p["ToConnectionId"] ?? "", out var friend))
-                        friend.Call("hiFriend", Text(p["MyInfo"]));
+                        Introduce(friend, "hiFriend", me, Text(p["MyInfo"]));
                     return null;
                 case "channel3":
                     // [InformRemoteClick | InformRemoteControl, connection ids, {MyId, ...}]
@@ -371,9 +369,17 @@ namespace SocialCamServer
                     to.Call("byeFriend", bye.ToString(Formatting.None));
             var joined = Strings(p["AddMeToGroups"]).ToList();
             joined.ForEach(g => c.Groups.Add(g));
-            foreach (var x in Transport.Conns.Values.Where(x => x != c && joined.Any(x.Groups.Contains)))
-                x.Call("helloGroup", Text(p["MyInfo"]));
+            foreach (var x in Transport.Conns.Values.Where(x => x != c && joined.Any(x.Groups.Contains)).ToList())
+                Introduce(x, "helloGroup", c.Phone, Text(p["MyInfo"]));
             return true;
+        }
+
+        /// <summary>Sends the connection a user's MyInfo; once it knows a broadcaster it subscribes to, it is told of the broadcast.</summary>
+        static void Introduce(Conn x, string handler, string phone, string myInfo)
+        {
+            x.Call(handler, myInfo);
+            if (phone != null && x.Knows.Add(phone) && Broadcasts.TryGetValue(phone, out var b) && (bool)b["IsBroadCasting"] && Subscribers(b).Contains(x.Phone))
+                Tell(phone);
         }
 
         static string Bye(string to, string gone, string group)
@@ -422,12 +428,13 @@ namespace SocialCamServer
             return Answer(true, "Unsubscribed.");
         }
 
-        /// <summary>Sends invokeLocBroadcast to the subscribers' connections not told yet; answers the subscribers.</summary>
+        /// <summary>Sends invokeLocBroadcast to the subscribers' connections not told yet that know the broadcaster (the app
+        /// follows only a user it knows); answers the subscribers.</summary>
         static List<string> Tell(string id)
         {
             var b = Broadcasts[id];
             var subscribers = Subscribers(b);
-            foreach (var x in subscribers.SelectMany(Of).ToList())
+            foreach (var x in subscribers.SelectMany(Of).Where(x => x.Knows.Contains(id)).ToList())
                 if (Watchers(id).Add(x))
                     x.Call("invokeLocBroadcast", b.ToString(Formatting.None));
             SendViewers(id);

@@ -18,6 +18,8 @@ namespace SocialCamServer
         public DateTime Seen = DateTime.UtcNow;
         /// <summary>The groups this connection is present in (SocialCam groups and those joined by Channel1).</summary>
         public readonly HashSet<string> Groups = new HashSet<string>();
+        /// <summary>The phones whose MyInfo this connection was sent (helloGroup, hiFriend): the users its app knows.</summary>
+        public readonly HashSet<string> Knows = new HashSet<string>();
 
         readonly List<KeyValuePair<long, string>> buffer = new List<KeyValuePair<long, string>>();
         long last;

@@ -211,6 +211,27 @@ namespace SocialCam.Tests
         }
 
         [Fact]
+        public void BroadcastToAFriendNotYetNearIsFollowedOnceHeAppears()
+        {
+            using (var bob = Phone("Bob", "5556028", "40.75", "-74.05", "Ann Lee", "5556029"))
+            {
+                bob.RunUntil("show", "Add Group: SocialCamGrp");
+                bob.Run("answer Yes");
+                var screen = bob.RunUntil("page 3", "label Broadcast");
+                screen = bob.Run("tap " + Find(screen, "label Broadcast"));
+                screen = bob.Run("tap " + After(screen, "row Ann Lee | +1"));
+                Assert.Contains("Broadcasting Now", bob.RunUntil("tap " + Find(screen, "label Broadcast"), "Broadcasting Now"));
+                using (var ann = Phone("Ann", "5556029", "40.7", "-74", "Bob Lee", "5556028"))
+                {
+                    ann.RunUntil("show", "Add Group: SocialCamGrp");
+                    ann.Run("answer Yes");
+                    Assert.Contains("marker Bob (userBroadcastLoc) 40.75,-74.05", ann.RunUntil("page 3", "(userBroadcastLoc)"));
+                    Assert.Contains("label Viewer: [1]", bob.RunUntil("show", "Viewer: [1]"));
+                }
+            }
+        }
+
+        [Fact]
         public void BroadcasterSeesViewersNotifiesThemAndStops()
         {
             var (ann, bob) = Friends("5556020", "5556021");

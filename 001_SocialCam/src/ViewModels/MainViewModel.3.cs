@@ -550,7 +550,7 @@ namespace SocialCam.ViewModels
 
             Client.SocialCamHub.On<string>("invokeLocBroadcast", (data) =>
             {
-                OnInvokeLocBroadcast(data);
+                Device.BeginInvokeOnMainThread(() => { OnInvokeLocBroadcast(data); });
             });
 
             Client.SocialCamHub.On<string>("updateLocation", (data) =>
