@@ -101,7 +101,7 @@ namespace SocialCam
         /// hold several entries, and "sCurrencyISOCode" may be an empty string.
         /// </summary>
         private static string CountryCodeJsonStr ="["
-+"\r\n"+"{\"sISOCode\":\"AD\", \"sName\":\"Andorra\", \"sCapitalCity\":\"Andorra La Ville\", \"sPhoneCode\":\"371\", \"sContinentCode\":\"EU\", \"sCurrencyISOCode\":\"EUR\", \"sCountryFlag\":\"SocialCam.Images.CountryFlags.Andorra.jpg\", \"Languages\":[{\"sISOCode\":\"cat\", \"sName\":\"Catalan\"}]},"
++"\r\n"+"{\"sISOCode\":\"AD\", \"sName\":\"Andorra\", \"sCapitalCity\":\"Andorra La Ville\", \"sPhoneCode\":\"376\", \"sContinentCode\":\"EU\", \"sCurrencyISOCode\":\"EUR\", \"sCountryFlag\":\"SocialCam.Images.CountryFlags.Andorra.jpg\", \"Languages\":[{\"sISOCode\":\"cat\", \"sName\":\"Catalan\"}]},"
 +"\r\n"+"{\"sISOCode\":\"AE\",\"sName\":\"United Arab Emirates\",\"sCapitalCity\":\"Abu Dhabi\",\"sPhoneCode\":\"971\",\"sContinentCode\":\"AS\",\"sCurrencyISOCode\":\"AED\",\"sCountryFlag\":\"SocialCam.Images.CountryFlags.United_Arab_Emirates.jpg\",\"Languages\":[{\"sISOCode\":\"ara\",\"sName\":\"Arabic\"}]},"
 +"\r\n"+"{\"sISOCode\":\"AF\",\"sName\":\"Afghanistan\",\"sCapitalCity\":\"Kabul\",\"sPhoneCode\":\"93\",\"sContinentCode\":\"AS\",\"sCurrencyISOCode\":\"AFA\",\"sCountryFlag\":\"SocialCam.Images.CountryFlags.Afghanistan.jpg\",\"Languages\":[{\"sISOCode\":\"pus\",\"sName\":\"Pushto\"}]},"
 +"\r\n"+"{\"sISOCode\":\"AG\",\"sName\":\"Antigua & Barbuda\",\"sCapitalCity\":\"St. John's\",\"sPhoneCode\":\"1\",\"sContinentCode\":\"AM\",\"sCurrencyISOCode\":\"XCD\",\"sCountryFlag\":\"SocialCam.Images.CountryFlags.Antigua.jpg\",\"Languages\":[{\"sISOCode\":\"eng\",\"sName\":\"English\"}]},"

@@ -35,6 +35,20 @@ namespace Android.App
         }
 
         /// <summary>
+        /// The activity leaves the screen (the home key).
+        /// </summary>
+        protected internal virtual void OnPause()
+        {
+        }
+
+        /// <summary>
+        /// The activity is on the screen again.
+        /// </summary>
+        protected internal virtual void OnResume()
+        {
+        }
+
+        /// <summary>
         /// The back key: the activity finishes.
         /// </summary>
         public virtual void OnBackPressed()

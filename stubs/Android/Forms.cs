@@ -87,6 +87,16 @@ namespace Xamarin.Forms.Platform.Android
             if (Application.Current?.MainPage?.SendBackButtonPressed() != true)
                 base.OnBackPressed();
         }
+
+        protected internal override void OnPause()
+        {
+            Application.Current?.SendSleep();
+        }
+
+        protected internal override void OnResume()
+        {
+            Application.Current?.SendResume();
+        }
     }
 
     public class ElementChangedEventArgs<TElement> : EventArgs where TElement : Element

@@ -3,8 +3,8 @@
 // app's pages as text: after each command, the shown page with its visible elements numbered (* marks what can be
 // tapped, > a list row; the buttons of native views too) and its open dialogs (? an alert, action sheet or picture
 // picker, to answer), then what the phone's log got since (toasts, notifications, SMS, sounds, broadcasts, ...).
-// Commands: show, tap N, type N text, toggle N, select N, page N, swipe N up|down, back, answer TEXT, gps LAT LON,
-// push key=value ..., wait MS, quit.
+// Commands: show, tap N, type N text, toggle N, select N, page N, swipe N up|down, back, home (the app goes to the
+// background), open (it comes back), answer TEXT, gps LAT LON, push key=value ..., wait MS, quit.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -125,6 +125,8 @@ namespace PhoneHost
                     case "page":
                     case "swipe":
                     case "back":
+                    case "home":
+                    case "open":
                     case "answer":
                     case "push":
                         reply = OnMain(() => Act(words[0], rest));
@@ -170,6 +172,10 @@ namespace PhoneHost
         {
             if (verb == "back")
                 activity.OnBackPressed();
+            else if (verb == "home")
+                activity.OnPause();
+            else if (verb == "open")
+                activity.OnResume();
             else if (verb == "answer")
                 return Phone.Answer(rest) ? null : "no open question has the choice " + rest;
             else if (verb == "push")

@@ -1,0 +1,113 @@
+using System;
+using System.IO;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace SocialCam.Tests
+{
+    /// <summary>
+    /// The login page of a new phone: the dialling code, the number looked up in the contacts, the SMS code or the
+    /// plain confirmation, and the owner it stores.
+    /// </summary>
+    public class LoginTests
+    {
+        /// <summary>
+        /// A new phone whose address book holds Ann Lee +1 5551000 and whose phone.json holds settings.
+        /// </summary>
+        static Action<string> NewPhone(string settings) => folder =>
+        {
+            File.WriteAllText(Path.Combine(folder, "contacts.json"), "[{\"display_name\": \"Ann Lee\", \"data4\": \"+15551000\"}]");
+            if (settings != null)
+                File.WriteAllText(Path.Combine(folder, "phone.json"), settings);
+        };
+
+        /// <summary>
+        /// The number of the screen's first line that holds the text.
+        /// </summary>
+        internal static string Number(string screen, string text) =>
+            Regex.Match(screen, @"^ *(\d+)[* >] [^\n]*" + Regex.Escape(text), RegexOptions.Multiline).Groups[1].Value;
+
+        [Fact]
+        public void CountryListSetsTheDiallingCode()
+        {
+            using (var phone = new TestPhone(NewPhone(null)))
+            {
+                Assert.Contains("image SocialCam.Images.CountryFlags.Andorra.jpg\n  5  label +376", phone.Run("show"));
+                var screen = phone.Run("select " + Number(phone.Run("tap 3"), "| Albania (+355)"));
+                Assert.Contains("image SocialCam.Images.CountryFlags.Albania.jpg\n  5  label +355", screen);
+                Assert.DoesNotContain("> row", screen);
+            }
+        }
+
+        [Fact]
+        public void FoundContactVerifiedBySmsBecomesTheOwner()
+        {
+            using (var phone = new TestPhone(NewPhone("{\"line1Number\": \"+15551099\", \"simCountryIso\": \"us\"}")))
+            {
+                Assert.Contains("label +1\n  6  label Phone Number:\n  7  entry [5551099]", phone.Run("wait 1000"));
+                Assert.Contains("9> row Ann", phone.Run("type 7 5551000"));
+                var screen = phone.Run("tap 8");
+                Assert.Contains("label Found this contact.\n 11  image SocialCam.Images.CountryFlags.USA.jpg\n 12  label Ann Lee", screen);
+                screen = phone.Run("tap " + Number(screen, "button Send Code"));
+                var code = Regex.Match(screen, @"SMS: to \+15551000: (\d{4}) is verification code for Social Cam\.").Groups[1].Value;
+                Assert.Contains("ALERT: : Type the code sent to +15551000. [ok]", screen);
+                phone.Run("answer ok");
+                phone.Run("type " + Number(screen, "Verification Code") + " " + (code == "0000" ? "1111" : "0000"));
+                Assert.Contains("ALERT: : The code is wrong. [ok]", phone.Run("tap " + Number(screen, "button Verify")));
+                phone.Run("answer ok");
+                phone.Run("type " + Number(screen, "Verification Code") + " " + code);
+                Assert.Contains("pages: 0 ChatPage | [1 CamView] | 2 GalleryPage | 3 MapPage", phone.Run("tap " + Number(screen, "button Verify")));
+                Assert.Contains("\"FirstName\":\"Ann\",\"LastName\":\"Lee\",\"FullName\":\"Ann Lee\",\"CountryCode\":\"+1\",\"Phone\":\"5551000\"",
+                    File.ReadAllText(Path.Combine(phone.Folder, "shared_prefs", "SocialCam.xml")));
+            }
+        }
+
+        [Fact]
+        public void PhoneWithoutTelephonyConfirmsTheNumberWithAName()
+        {
+            using (var phone = new TestPhone(NewPhone(null)))
+            {
+                phone.Run("show");
+                Assert.Contains("ALERT: : Please type your phone number, digits only. [ok]", phone.Run("tap 8"));
+                phone.Run("answer ok");
+                phone.Run("select " + Number(phone.Run("tap 4"), "| United States (+1)"));
+                phone.Run("type 8 5551001");
+                var screen = phone.Run("tap 9");
+                Assert.Contains("ALERT: : Is +15551001 your number? [ok]", screen);
+                Assert.Contains("label Cannot find you in your contact book.\n 11  entry [] Type your name.", screen);
+                Assert.Contains("13* button ❌\n 14* button ✔\n 15  label Note: Make sure the number you typed is yours.", screen);
+                Assert.DoesNotContain("Send Code", screen);
+                phone.Run("answer ok");
+                Assert.Contains("ALERT: : Please type your name. [ok]", phone.Run("tap 14"));
+                phone.Run("answer ok");
+                phone.Run("type 11 Bo Ray");
+                Assert.Contains("[1 CamView]", phone.Run("tap 14"));
+                Assert.Contains("\"FirstName\":\"Bo\",\"LastName\":\"Ray\",\"FullName\":\"Bo Ray\",\"CountryCode\":\"+1\",\"Phone\":\"5551001\"",
+                    File.ReadAllText(Path.Combine(phone.Folder, "shared_prefs", "SocialCam.xml")));
+            }
+        }
+
+        [Fact]
+        public void NoGoesBackToTheNumber()
+        {
+            using (var phone = new TestPhone(NewPhone("{\"line1Number\": \"+15551099\", \"simCountryIso\": \"us\"}")))
+            {
+                phone.Run("wait 1000");
+                phone.Run("type 7 5551000");
+                var screen = phone.Run("tap " + Number(phone.Run("tap 8"), "button No"));
+                Assert.DoesNotContain("Found this contact.", screen);
+                Assert.Contains("  8* button Next\n  9> row Ann", screen);
+            }
+        }
+
+        [Fact]
+        public void PrivacyPolicyOpens()
+        {
+            using (var phone = new TestPhone(NewPhone(null)))
+            {
+                phone.Run("show");
+                Assert.Contains("OPEN: https://socialcam.example/privacy", phone.Run("tap 9"));
+            }
+        }
+    }
+}
