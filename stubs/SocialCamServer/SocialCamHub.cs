@@ -73,7 +73,7 @@ namespace SocialCamServer
             return result.ToString(Formatting.None);
         }
 
-        /// <summary>On start: what the phone missed, the statuses it has not acked, the broadcasts it subscribes to.</summary>
+        /// <summary>On start: what the phone missed, the statuses it has not acked, the broadcasts it subscribes to, and what it has not told.</summary>
         public static void OnConnected(Conn c)
         {
             lock (L)
@@ -89,6 +89,10 @@ namespace SocialCamServer
                     Tell((string)b["BroadcasterId"]);
                 if (Broadcasts.ContainsKey(c.Phone))
                     SendViewers(c.Phone);
+                // What the phone has not told through UpdateThisInfo yet is asked for: its name and its push id.
+                var asks = new[] { "UserInfo", "GetPushRegIds" }.Where(m => !Infos.ContainsKey(c.Phone + "|" + (m == "UserInfo" ? m : "ManagePushReg"))).ToList();
+                if (asks.Count > 0)
+                    c.Call("getInfo", JsonConvert.SerializeObject(asks));
             }
         }
 
