@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
-using System.Threading;
 using SocialCamServer;
 using Xunit;
 using static SocialCam.Tests.LoginTests;
@@ -19,13 +17,14 @@ namespace SocialCam.Tests
     public class AppTests : IDisposable
     {
         const string Connected = "  1* label Groups";
+        static readonly IWebProxy Server = HttpClient.DefaultProxy;
 
         /// <summary>
-        /// The phones reach the server through the process's proxy: down, they reach nothing.
+        /// The phones reach the server through the process's proxy (HTTP_PROXY): down, they reach nothing.
         /// </summary>
         static void Network(bool up)
         {
-            HttpClient.DefaultProxy = new WebProxy(up ? TestServer.Url : "http://127.0.0.1:9");
+            HttpClient.DefaultProxy = up ? Server : new WebProxy("http://127.0.0.1:9");
         }
 
         /// <summary>
