@@ -1121,7 +1121,8 @@ namespace SocialCam.ViewModels
                 IChat Ichat = e.NewItems[0] as IChat;                
                 if (Ichat.Type == ItemType.Group)
                 {
-                    this.SocialGroups.Insert(0, Ichat as GroupViewModel);
+                    // Appended, as the group tiles are laid out: a tile's Index is its place in SocialGroups.
+                    this.SocialGroups.Add(Ichat as GroupViewModel);
                 }
                 else
                 {
