@@ -79,6 +79,25 @@ namespace SocialCam.Tests
         }
 
         [Fact]
+        public void NeverAskAgainStopsTheStartPrompt()
+        {
+            string folder;
+            using (var phone = Boot("Joe", "5555021"))
+            {
+                Until(phone, "show", "ACTION SHEET");
+                Run(phone, "answer Never ask me again.");
+                folder = phone.Folder;
+            }
+            using (var again = Boot("Joe", "5555021", folder))
+            {
+                Run(again, "page 0");
+                Do(again, "tap", "label Groups");
+                Until(again, "show", "label You have no any group.");
+                Assert.DoesNotContain("ACTION SHEET", Run(again, "wait 300"));
+            }
+        }
+
+        [Fact]
         public void GroupFormClosesOnBlindTapAndBackKey()
         {
             using (var phone = Boot("Dan", "5555015"))
