@@ -3,8 +3,8 @@
 // app's pages as text: after each command, the shown page with its visible elements numbered (* marks what can be
 // tapped, > a list row; the buttons of native views too) and its open dialogs (? an alert, action sheet or picture
 // picker, to answer), then what the phone's log got since (toasts, notifications, SMS, sounds, broadcasts, ...).
-// Commands: show, tap N, type N text, toggle N, select N, page N, swipe N up|down, back, answer TEXT, gps LAT LON,
-// push key=value ..., wait MS, quit.
+// Commands: show, tap N, type N text, toggle N, select N, page N, swipe N up|down, pinch N SCALE, back, answer TEXT,
+// gps LAT LON, push key=value ..., wait MS, quit.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -124,6 +124,7 @@ namespace PhoneHost
                     case "select":
                     case "page":
                     case "swipe":
+                    case "pinch":
                     case "back":
                     case "answer":
                     case "push":
@@ -219,6 +220,15 @@ namespace PhoneHost
                             frame.SendSwipeTop();
                         else
                             frame.SendSwipeDown();
+                        break;
+                    case ("pinch", View view) when view.GestureRecognizers.OfType<PinchGestureRecognizer>().Any():
+                        var centre = new Point(0.5, 0.5);
+                        foreach (var pinch in view.GestureRecognizers.OfType<PinchGestureRecognizer>().ToList())
+                        {
+                            pinch.SendPinchStarted(view, centre);
+                            pinch.SendPinch(view, double.Parse(text, CultureInfo.InvariantCulture), centre);
+                            pinch.SendPinchEnded(view);
+                        }
                         break;
                     default:
                         return "cannot " + verb + " " + n;
