@@ -232,11 +232,11 @@ namespace PhoneHost
                             frame.SendSwipeDown();
                         break;
                     case ("pinch", View view) when view.GestureRecognizers.OfType<PinchGestureRecognizer>().Any():
-                        var centre = new Point(0.5, 0.5);
+                        var origin = new Point(0.5, 0.5);
                         foreach (var pinch in view.GestureRecognizers.OfType<PinchGestureRecognizer>().ToList())
                         {
-                            pinch.SendPinchStarted(view, centre);
-                            pinch.SendPinch(view, double.Parse(text, CultureInfo.InvariantCulture), centre);
+                            pinch.SendPinchStarted(view, origin);
+                            pinch.SendPinch(view, double.Parse(text, CultureInfo.InvariantCulture), origin);
                             pinch.SendPinchEnded(view);
                         }
                         break;
