@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using SkiaSharp;
 using Xunit;
 
 namespace SocialCam.Tests
@@ -60,6 +61,15 @@ namespace SocialCam.Tests
             return phone.RunUntil("tap 1", "BackIcon.png");
         }
 
+        /// <summary>
+        /// Answers the question about the SocialCam group that a new phone asks at start: yes, join it.
+        /// </summary>
+        static void JoinSocialCamGroup(TestPhone phone)
+        {
+            phone.RunUntil("show", "ACTION SHEET: Add Group: SocialCamGrp?");
+            phone.Run("answer Yes");
+        }
+
         static string[] Pictures(TestPhone phone, string folder = "DCIM/Camera") =>
             Directory.GetFiles(Path.Combine(phone.Folder, "storage", folder), "*.jpg");
 
@@ -69,11 +79,8 @@ namespace SocialCam.Tests
             using (var ann = new TestPhone(TestPhone.Owner("Ann", "5553010")))
             using (var bob = new TestPhone(TestPhone.Owner("Bob", "5553011")))
             {
-                foreach (var phone in new[] { ann, bob })
-                {
-                    phone.RunUntil("show", "ACTION SHEET: Add Group: SocialCamGrp?");
-                    phone.Run("answer Yes");
-                }
+                JoinSocialCamGroup(ann);
+                JoinSocialCamGroup(bob);
                 Tap(ann, TakePicture(ann), "BackIcon");
                 var gallery = ann.Run("page 2");
                 Assert.DoesNotContain("Shared with", gallery);
@@ -88,6 +95,35 @@ namespace SocialCam.Tests
                 var chat = Tap(ann, shared, "row SocialCamGrp");
                 Assert.Contains("[0 ChatPage]", chat);
                 Assert.Matches(@"label SocialCamGrp\n(.*\n)*.*> row Me \| .* \| http://images-\w+\.example/uploads/\w+\.jpg", chat);
+            }
+        }
+
+        /// <summary>
+        /// A picture over the upload limit (1.1 MB) goes out recompressed at the share quality.
+        /// </summary>
+        [Fact]
+        public void LargePictureIsRecompressedForSharing()
+        {
+            var big = new SKBitmap(1600, 1600);
+            var random = new Random(1);
+            big.Pixels = Enumerable.Range(0, 1600 * 1600).Select(_ => new SKColor((uint)random.Next() | 0xFF000000)).ToArray();
+            var bytes = big.Encode(SKEncodedImageFormat.Jpeg, 100).ToArray();
+            using (var ann = new TestPhone(folder =>
+            {
+                TestPhone.Owner("Ann", "5553090")(folder);
+                Directory.CreateDirectory(Path.Combine(folder, "storage", "Pictures"));
+                File.WriteAllBytes(Path.Combine(folder, "storage", "Pictures", "Big.jpg"), bytes);
+            }))
+            using (var bob = new TestPhone(TestPhone.Owner("Bob", "5553091")))
+            {
+                JoinSocialCamGroup(ann);
+                JoinSocialCamGroup(bob);
+                Tap(ann, ann.Run("page 2"), "Load Picture");
+                Tap(ann, Pick(ann, "Pictures/Big.jpg", 1), "Share24");
+                bob.RunUntil("show", "SOR_", 30000);
+                var received = File.ReadAllBytes(Pictures(bob, "DCIM").Single());
+                Assert.InRange(received.Length, 1, bytes.Length - 1);
+                Assert.Equal(1600, SKBitmap.Decode(received).Width);
             }
         }
 
