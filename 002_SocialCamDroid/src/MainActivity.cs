@@ -85,9 +85,10 @@ namespace SocialCam.Droid
             });
             viewModel.OpenLocSettingCmd = new Command(() => StartActivity(new Intent(Android.Provider.Settings.ActionLocationSourceSettings)));
 
-            await viewModel.Initialization1();
+            var loaded = await viewModel.Initialization1();
             await viewModel.Initialization2();
-            viewModel.Initialization3();
+            if (loaded)
+                viewModel.Initialization3();
             await viewModel.AppLocationChangePermission();
         }
 

@@ -296,7 +296,8 @@ namespace PhoneHost
         static string Title(Page page) => string.IsNullOrEmpty(page.Title) ? page.GetType().Name : page.Title;
 
         /// <summary>
-        /// Numbers the visible elements under element; inside a list row (texts not null) the texts go to the row.
+        /// Numbers the visible elements under element; inside a list row (texts not null) the texts go to the row, and what
+        /// can be tapped there is numbered too.
         /// </summary>
         void Walk(Element element, List<string> texts)
         {
@@ -306,7 +307,7 @@ namespace PhoneHost
             var tappable = element is Button || element is GestureFrame || (element is View view && Taps(view).Any());
             if (what != null && texts != null)
                 texts.Add(what.Substring(what.IndexOf(' ') + 1));
-            else if (what != null || tappable)
+            if ((what != null && texts == null) || tappable)
                 lines.Add(new Line { Target = element, Text = what ?? (element is GestureFrame ? "gesture frame" : "tap area " + element.GetType().Name), Mark = tappable ? '*' : ' ' });
             if (element is ListView list)
             {

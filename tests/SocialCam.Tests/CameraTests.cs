@@ -14,7 +14,7 @@ namespace SocialCam.Tests
         /// The number of the last shown element that the text is on or after: the nearest line before it, or its own,
         /// that can be tapped (kind "*") or that begins with kind ("switch", "entry", "slider").
         /// </summary>
-        static string Find(string screen, string text, string kind = "*")
+        internal static string Find(string screen, string text, string kind = "*")
         {
             var lines = screen.Split('\n').Select(l => Regex.Match(l, @"^ *(\d+)(.) (.*)")).ToList();
             for (var i = lines.FindLastIndex(l => l.Success && l.Value.Contains(text)); ; i--)

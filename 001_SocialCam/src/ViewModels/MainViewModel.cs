@@ -202,7 +202,7 @@ namespace SocialCam.ViewModels
 
 
 
-        private string typedMessage;
+        private string typedMessage = string.Empty;
         public event IChatChangedDelegate OnSelectedIChatChanged;
         
         
