@@ -85,12 +85,10 @@ namespace SocialCam.Tests
                 Assert.Contains("row Ann Adams | Hello Bob", bob.RunUntil("show", "Hello Bob"));
                 Assert.Contains("> row Seen", ann.RunUntil("show", "row Seen"));
 
-                // With the chat closed the message comes as a toast and a sound, and is only delivered.
+                // With the chat closed the message is counted unseen, and only delivered.
                 Assert.DoesNotContain("Hello Bob", bob.Run("tap " + Find(bob.Run("show"), "button Close")));
                 Send(ann, "Later");
-                var screen = bob.RunUntil("show", "Message from Ann Adams");
-                Assert.Contains("SOUND: Photo_Effect", screen);
-                Assert.Contains("> row Ann Adams | 1", screen);
+                Assert.Contains("> row Ann Adams | 1", bob.RunUntil("show", "> row Ann Adams | 1"));
                 Assert.Contains("> row Delivered", ann.RunUntil("show", "row Delivered"));
             }
         }
@@ -271,6 +269,17 @@ namespace SocialCam.Tests
                 Assert.Matches(@"label SOC_\w+\n", screen);
                 Assert.DoesNotContain("Search in your contacts", screen);
             }
+        }
+
+        [Fact]
+        public void AnUnreadableAddressBookIsSaid()
+        {
+            using (var phone = new TestPhone(folder =>
+            {
+                TestPhone.Owner("Fay", "5554036")(folder);
+                File.WriteAllText(Path.Combine(folder, "contacts.json"), "{");
+            }))
+                Assert.Contains("Problem accessing the contact list.", phone.RunUntil("show", "Problem accessing the contact list."));
         }
 
         [Fact]
