@@ -326,7 +326,7 @@ namespace PhoneHost
             var tappable = element is Button || element is GestureFrame || (element is View view && Taps(view).Any());
             if (what != null && texts != null)
                 texts.Add(what.Substring(what.IndexOf(' ') + 1));
-            if (what != null && texts == null || tappable)
+            if ((what != null && texts == null) || tappable)
                 lines.Add(new Line { Target = element, Text = what ?? (element is GestureFrame ? "gesture frame" : "tap area " + element.GetType().Name), Mark = tappable ? '*' : ' ' });
             if (element is ListView list)
             {
@@ -404,8 +404,8 @@ namespace PhoneHost
         }
 
         /// <summary>
-        /// Where the map's native view looks, then its visible markers (title, icon, position, info window shown) and
-        /// circles, a line each.
+        /// Where the map's native view looks, then its visible markers (title, icon, position, info window shown), a line
+        /// each.
         /// </summary>
         static string Camera(VisualElement element)
         {
@@ -417,9 +417,6 @@ namespace PhoneHost
             lock (map.Markers)
                 foreach (var marker in map.Markers.Where(m => m.Visible))
                     text.Append("\nmarker " + marker.Title + " (" + marker.Icon + ") " + At(marker.Position) + (marker.InfoWindowShown ? " info" : ""));
-            lock (map.Circles)
-                foreach (var circle in map.Circles)
-                    text.Append(string.Format(CultureInfo.InvariantCulture, "\ncircle {0} m at {1}", circle.Radius, At(circle.Center)));
             return text.ToString();
         }
 
