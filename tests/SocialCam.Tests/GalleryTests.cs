@@ -118,7 +118,7 @@ namespace SocialCam.Tests
             {
                 JoinSocialCamGroup(ann);
                 JoinSocialCamGroup(bob);
-                Tap(ann, ann.Run("page 2"), "Load Picture");
+                Tap(ann, ann.Run("page 2"), "Load Picture", until: "GALLERY: Select a picture");
                 Tap(ann, Pick(ann, "Pictures/Big.jpg", 1), "Share24");
                 bob.RunUntil("show", "SOR_", 30000);
                 var received = File.ReadAllBytes(Pictures(bob, "DCIM").Single());
@@ -160,11 +160,11 @@ namespace SocialCam.Tests
             using (var phone = new TestPhone(Owner("Ann", "5553030")))
             {
                 Tap(phone, TakePicture(phone), "BackIcon");
-                Assert.Contains("ALERT: Profile Picture: Set this profile picture ? [Yes] [No]", Tap(phone, phone.Run("page 2"), "tap area Grid"));
-                Assert.Contains("Pic has not uploaded yet.", phone.Run("answer Yes"));
+                Assert.Contains("ALERT: Profile Picture: Set this profile picture ? [Yes] [No]", Tap(phone, phone.Run("page 2"), "tap area Grid", until: "ALERT"));
+                Assert.Contains("Pic has not uploaded yet.", phone.RunUntil("answer Yes", "Pic has not uploaded yet."));
                 Tap(phone, phone.Run("show"), "Share24");
-                Tap(phone, phone.RunUntil("show", "Shared with...."), "tap area Grid");
-                var url = Regex.Match(phone.Run("answer Yes"), @"image (http://images-\w+\.example/uploads/\w+\.jpg)").Groups[1].Value;
+                Tap(phone, phone.RunUntil("show", "Shared with...."), "tap area Grid", until: "ALERT");
+                var url = Regex.Match(phone.RunUntil("answer Yes", "image http"), @"image (http://images-\w+\.example/uploads/\w+\.jpg)").Groups[1].Value;
                 Assert.NotEmpty(url);
                 Assert.Contains("\"ProfilePicStr\":\"" + url + "\"", File.ReadAllText(Path.Combine(phone.Folder, "shared_prefs", "SocialCam.xml")));
             }
@@ -179,19 +179,19 @@ namespace SocialCam.Tests
                 var own = Pictures(phone).Single();
                 var received = Path.Combine(phone.Folder, "storage", "DCIM", "SOR_20260101_120000_000.jpg");
                 File.Copy(own, received);
-                Tap(phone, phone.Run("page 2"), "Load Picture");
-                var gallery = Tap(phone, Pick(phone, "DCIM/SOR_20260101_120000_000.jpg", 2), "Delete24");
+                Tap(phone, phone.Run("page 2"), "Load Picture", until: "GALLERY: Select a picture");
+                var gallery = Tap(phone, Pick(phone, "DCIM/SOR_20260101_120000_000.jpg", 2), "Delete24", until: "TOAST: Deleted");
                 Assert.DoesNotContain("ALERT", gallery);
                 Assert.Contains("TOAST: Deleted", gallery);
                 Assert.False(File.Exists(received));
 
-                Assert.Contains("ALERT: Delete Image: Do you want to delete this image ? [Yes] [No]", gallery = Tap(phone, gallery, "Delete24"));
+                Assert.Contains("ALERT: Delete Image: Do you want to delete this image ? [Yes] [No]", gallery = Tap(phone, gallery, "Delete24", until: "ALERT"));
                 Assert.Contains("BackIcon", gallery);
                 gallery = phone.Run("answer No");
                 Assert.DoesNotContain("BackIcon", gallery);
                 Assert.True(File.Exists(own));
-                Tap(phone, gallery, "Delete24");
-                gallery = phone.Run("answer Yes");
+                Tap(phone, gallery, "Delete24", until: "ALERT");
+                gallery = phone.RunUntil("answer Yes", "TOAST: Deleted");
                 Assert.Contains("TOAST: Deleted", gallery);
                 Assert.False(File.Exists(own));
                 Assert.DoesNotContain("image (picture)", gallery);
@@ -209,9 +209,9 @@ namespace SocialCam.Tests
                 File.Copy(Pictures(phone).Single(), Path.Combine(phone.Folder, "storage", "Pictures", "Beach.jpg"));
                 var gallery = phone.Run("page 2");
                 Assert.Equal(1, Thumbnails(gallery));
-                Assert.Contains("GALLERY: Select a picture [" + taken + "] [Pictures/Beach.jpg] [Cancel]", Tap(phone, gallery, "Load Picture"));
+                Assert.Contains("GALLERY: Select a picture [" + taken + "] [Pictures/Beach.jpg] [Cancel]", Tap(phone, gallery, "Load Picture", until: "GALLERY: Select a picture"));
                 Assert.Equal(2, Thumbnails(gallery = Pick(phone, "Pictures/Beach.jpg", 2)));
-                Tap(phone, gallery, "Load Picture");
+                Tap(phone, gallery, "Load Picture", until: "GALLERY: Select a picture");
                 gallery = phone.RunUntil("answer " + taken, "This image is already in the list");
                 Assert.Contains("This image is already in the list", gallery);
                 Assert.Equal(2, Thumbnails(gallery));
