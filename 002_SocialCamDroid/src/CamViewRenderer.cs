@@ -29,6 +29,7 @@ using Button = Android.Widget.Button;
 using View = Android.Views.View;
 using Size = Android.Util.Size;
 using CameraDevice = Android.Hardware.Camera2.CameraDevice;
+using Rect = Android.Graphics.Rect;
 using SocialCam.Models;
 using Java.Lang;
 using System.Windows.Input;
@@ -228,7 +229,7 @@ namespace SocialCam.Droid
                         // else makes pt null, and the outer catch swallows the resulting
                         // exception.
                         var pt = obj as TapPt;
-                        Android.Graphics.Rect focus = calculateTapArea(pt.x, pt.y, 1f);
+                        Rect focus = calculateTapArea(pt.x, pt.y, 1f);
                         MeteringRectangle meteringRectangle = new MeteringRectangle(focus, 0);
                         // some LG devices only respond to set AE_REGIONS not AF_REGIONS
                         // (this also influences the brightness of the photos)
@@ -303,7 +304,7 @@ namespace SocialCam.Droid
         /// = 0 and top = 463, giving (0, 463, 75, 538) before mapping. If viewMatrix is still null,
         /// the exception yields an empty Rect.
         /// </summary>
-        private Android.Graphics.Rect calculateTapArea(float x, float y, float coefficient)
+        private Rect calculateTapArea(float x, float y, float coefficient)
         {
             try
             {
@@ -315,7 +316,7 @@ namespace SocialCam.Droid
 
                 RectF viewImageRect = new RectF(left, top, left + areaSize, top + areaSize);
                 viewMatrix.MapRect(viewImageRect);
-                Android.Graphics.Rect ret = new Android.Graphics.Rect((int)System.Math.Round(viewImageRect.Left),
+                Rect ret = new Rect((int)System.Math.Round(viewImageRect.Left),
                                      (int)System.Math.Round(viewImageRect.Top),
                                      (int)System.Math.Round(viewImageRect.Right),
                                      (int)System.Math.Round(viewImageRect.Bottom));
@@ -323,7 +324,7 @@ namespace SocialCam.Droid
             }
             catch
             {
-                return new Android.Graphics.Rect();
+                return new Rect();
             }
         }
 
