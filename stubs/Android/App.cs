@@ -70,13 +70,7 @@ namespace Android.App
             Phone.Write("ACTIVITY", "finish");
         }
 
-        public void RunOnUiThread(Action action)
-        {
-            if (Looper.MainLooper.IsCurrentThread)
-                action();
-            else
-                Looper.MainLooper.Post(action);
-        }
+        public void RunOnUiThread(Action action) => Looper.MainLooper.Run(action);
     }
 
     public abstract class IntentService : Context

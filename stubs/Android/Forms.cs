@@ -185,24 +185,14 @@ namespace Xamarin.Forms.Platform.Android
     {
         static readonly ConditionalWeakTable<VisualElement, IVisualElementRenderer> renderers = new ConditionalWeakTable<VisualElement, IVisualElementRenderer>();
 
-        static double Density => Phone.Dpi / 160.0;
-
         /// <summary>
         /// The native view of the element's renderer, if it has one.
         /// </summary>
         internal static AView NativeView(VisualElement element) => renderers.TryGetValue(element, out var renderer) ? renderer.View : null;
 
-        static void OnMainThread(Action action)
-        {
-            if (Looper.MainLooper.IsCurrentThread)
-                action();
-            else
-                Looper.MainLooper.Post(action);
-        }
-
         internal static void Show(Application application)
         {
-            application.DescendantAdded += (sender, e) => OnMainThread(() => CreateRenderers(e.Element));
+            application.DescendantAdded += (sender, e) => Looper.MainLooper.Run(() => CreateRenderers(e.Element));
             application.PropertyChanging += (sender, e) =>
             {
                 if (e.PropertyName == nameof(Application.MainPage))
@@ -211,9 +201,9 @@ namespace Xamarin.Forms.Platform.Android
             application.PropertyChanged += (sender, e) =>
             {
                 if (e.PropertyName == nameof(Application.MainPage))
-                    OnMainThread(() => ShowPage(application.MainPage));
+                    Looper.MainLooper.Run(() => ShowPage(application.MainPage));
             };
-            OnMainThread(() =>
+            Looper.MainLooper.Run(() =>
             {
                 CreateRenderers(application.MainPage);
                 ShowPage(application.MainPage);
@@ -224,7 +214,7 @@ namespace Xamarin.Forms.Platform.Android
         {
             if (page == null)
                 return;
-            page.Layout(new Rectangle(0, 0, Phone.ScreenWidth / Density, Phone.ScreenHeight / Density));
+            page.Layout(new Rectangle(Point.Zero, Device.Info.ScaledScreenSize));
             page.SendAppearing();
         }
 
@@ -245,9 +235,9 @@ namespace Xamarin.Forms.Platform.Android
                 void Layout()
                 {
                     if (element.Width > 0 && element.Height > 0)
-                        renderer.View.Layout(0, 0, (int)(element.Width * Density), (int)(element.Height * Density));
+                        renderer.View.Layout(0, 0, (int)(element.Width * Phone.Density), (int)(element.Height * Phone.Density));
                 }
-                element.SizeChanged += (sender, e) => OnMainThread(Layout);
+                element.SizeChanged += (sender, e) => Looper.MainLooper.Run(Layout);
                 Layout();
             }
         }
@@ -368,7 +358,7 @@ namespace Xamarin.Forms.Platform.Android
 
         public override Size ScaledScreenSize => new Size(Phone.ScreenWidth / ScalingFactor, Phone.ScreenHeight / ScalingFactor);
 
-        public override double ScalingFactor => Phone.Dpi / 160.0;
+        public override double ScalingFactor => Phone.Density;
     }
 
     sealed class SystemResourcesProvider : ISystemResourcesProvider

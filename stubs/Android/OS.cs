@@ -26,19 +26,12 @@ namespace Android.OS
     {
         [ThreadStatic]
         static Looper current;
-        static Looper main;
+        static readonly Looper main = new Looper();
 
         readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
         Thread thread;
 
-        public static Looper MainLooper
-        {
-            get
-            {
-                Interlocked.CompareExchange(ref main, new Looper(), null);
-                return main;
-            }
-        }
+        public static Looper MainLooper => main;
 
         public static Looper MyLooper() => current;
 
@@ -79,6 +72,17 @@ namespace Android.OS
         }
 
         internal bool IsCurrentThread => thread == Thread.CurrentThread;
+
+        /// <summary>
+        /// Runs the action at once on this looper's thread; from another thread, posts it.
+        /// </summary>
+        internal void Run(Action action)
+        {
+            if (IsCurrentThread)
+                action();
+            else
+                Post(action);
+        }
 
         internal void Post(Action action)
         {

@@ -16,6 +16,7 @@ namespace Android.Runtime
     public static class Phone
     {
         internal const int ScreenWidth = 1080, ScreenHeight = 1920, Dpi = 480;
+        internal const double Density = Dpi / 160.0;
 
         static readonly object gate = new object();
         static readonly List<string> log = new List<string>();
@@ -111,11 +112,10 @@ namespace Android.Runtime
 
         public sealed class Question
         {
-            public string Kind { get; internal set; }
-
-            public string Title { get; internal set; }
-
-            public string Message { get; internal set; }
+            /// <summary>
+            /// The question as the log has it.
+            /// </summary>
+            public string Line { get; internal set; }
 
             public string[] Choices { get; internal set; }
 
@@ -129,10 +129,12 @@ namespace Android.Runtime
 
         internal static void Ask(string kind, string title, string message, IEnumerable<string> choices, Action<string> answered)
         {
-            var question = new Question { Kind = kind, Title = title, Message = message, Choices = choices.Where(c => c != null).ToArray(), Answered = answered };
+            var question = new Question { Choices = choices.Where(c => c != null).ToArray(), Answered = answered };
+            var text = title + (message == null ? "" : ": " + message) + string.Concat(question.Choices.Select(c => " [" + c + "]"));
+            question.Line = kind + ": " + text;
             lock (gate)
                 questions.Add(question);
-            Write(kind, title + (message == null ? "" : ": " + message) + string.Concat(question.Choices.Select(c => " [" + c + "]")));
+            Write(kind, text);
         }
 
         /// <summary>

@@ -144,7 +144,7 @@ namespace PhoneHost
             var screen = Settle();
             var log = Phone.Lines;
             var text = new StringBuilder(reply == null ? "" : "! " + reply + "\n").Append(screen);
-            var dialogs = Phone.Questions.Select(Dialog).ToList();
+            var dialogs = Phone.Questions.Select(q => q.Line).ToList();
             foreach (var entry in log.Skip(logShown).Where(l => !dialogs.Contains(l)))
                 text.AppendLine("  " + string.Join("\n    ", entry.Split('\n').Take(4)));
             logShown = log.Length;
@@ -301,16 +301,10 @@ namespace PhoneHost
                 Walk(page, null);
             for (int i = 0; i < lines.Count; i++)
                 text.AppendLine($"{i + 1,3}{lines[i].Mark} {lines[i].Text.Replace("\n", "\n      ")}");
-            foreach (var question in Phone.Questions.Select(Dialog))
+            foreach (var question in Phone.Questions.Select(q => q.Line))
                 text.AppendLine("  ? " + question);
             return text.ToString();
         }
-
-        /// <summary>
-        /// An open question as the phone's log has it.
-        /// </summary>
-        static string Dialog(Phone.Question question) =>
-            question.Kind + ": " + question.Title + (question.Message == null ? "" : ": " + question.Message) + string.Concat(question.Choices.Select(c => " [" + c + "]"));
 
         static string Title(Page page) => string.IsNullOrEmpty(page.Title) ? page.GetType().Name : page.Title;
 

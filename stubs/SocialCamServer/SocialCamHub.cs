@@ -196,11 +196,11 @@ namespace SocialCamServer
                 case "invokenotification":
                     // {InvokeId: the broadcaster, InvokeOn, Message}
                     p = Parse(Arg(a, 0));
-                    return Broadcasts.TryGetValue((string)p["InvokeId"] ?? me, out var b) && (bool)b["IsBroadCasting"]
+                    return Live((string)p["InvokeId"] ?? me, out var b)
                         ? Answer(true, "Notified " + string.Join(",\r\n", Tell((string)b["BroadcasterId"])))
                         : Answer(false, "No broadcast.");
                 case "checkmybroadcasterobj":
-                    return Broadcasts.TryGetValue(Arg(a, 0) ?? me, out b) && (bool)b["IsBroadCasting"]
+                    return Live(Arg(a, 0) ?? me, out b)
                         ? Answer(true, "Broadcasting.") : Answer(false, "No broadcast.");
                 case "checkmybroadcasterifexists":
                     return (Broadcasts.TryGetValue(me, out b) ? b : new JObject { ["BroadcasterId"] = me, ["IsBroadCasting"] = false }).ToString(Formatting.None);
@@ -382,7 +382,7 @@ namespace SocialCamServer
         static void Introduce(Conn x, string handler, string phone, string myInfo)
         {
             x.Call(handler, myInfo);
-            if (phone != null && x.Knows.Add(phone) && Broadcasts.TryGetValue(phone, out var b) && (bool)b["IsBroadCasting"] && Subscribers(b).Contains(x.Phone))
+            if (phone != null && x.Knows.Add(phone) && Live(phone, out var b) && Subscribers(b).Contains(x.Phone))
                 Tell(phone);
         }
 
@@ -468,6 +468,9 @@ namespace SocialCamServer
                 Viewers[id] = set = new HashSet<Conn>();
             return set;
         }
+
+        /// <summary>The broadcaster's broadcast, when it is on.</summary>
+        static bool Live(string broadcaster, out JObject b) => Broadcasts.TryGetValue(broadcaster, out b) && (bool)b["IsBroadCasting"];
 
         static List<string> Subscribers(JObject b)
         {
