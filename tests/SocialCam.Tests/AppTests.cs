@@ -35,8 +35,6 @@ namespace SocialCam.Tests
             Network(true);
         }
 
-        static string Prefs(TestPhone phone) => File.ReadAllText(Path.Combine(phone.Folder, "shared_prefs", "SocialCam.xml"));
-
         /// <summary>
         /// An owner phone with the hub down until the app has given up its tries, on the chat page.
         /// </summary>
@@ -56,10 +54,10 @@ namespace SocialCam.Tests
         {
             using (var phone = new TestPhone(TestPhone.Owner("Ann", "5551020")))
             {
-                for (var i = 0; i < 60 && !Prefs(phone).Contains("PushRegId"); i++)
+                for (var i = 0; i < 60 && !phone.Prefs.Contains("PushRegId"); i++)
                     phone.Run("wait 200");
                 var id = File.ReadAllText(Path.Combine(phone.Folder, "phone.json")).Split('"')[3];
-                Assert.Contains("<string name=\"PushRegId\">{\"RegId\":\"" + id + "\",\"NeedToPushUpdate\":false}", Prefs(phone));
+                Assert.Contains("<string name=\"PushRegId\">{\"RegId\":\"" + id + "\",\"NeedToPushUpdate\":false}", phone.Prefs);
             }
         }
 
@@ -144,13 +142,11 @@ namespace SocialCam.Tests
         [Fact]
         public void LastPageComesBack()
         {
-            Action<string> onMap = folder => File.WriteAllText(Path.Combine(folder, "shared_prefs", "SocialCam.xml"),
-                File.ReadAllText(Path.Combine(folder, "shared_prefs", "SocialCam.xml")).Replace("</map>", "<string name=\"FirstView\">MapPage</string></map>"));
-            using (var phone = new TestPhone(TestPhone.Owner("Ann", "5551027") + onMap))
+            using (var phone = new TestPhone(TestPhone.Owner("Ann", "5551027") + TestPhone.Pref("FirstView", "MapPage")))
             {
                 Assert.Contains("pages: 0 ChatPage | 1 CamView | 2 GalleryPage | [3 MapPage]", phone.Run("show"));
                 phone.Run("page 2");
-                Assert.Contains("<string name=\"FirstView\">GalleryPage</string>", Prefs(phone));
+                Assert.Contains("<string name=\"FirstView\">GalleryPage</string>", phone.Prefs);
             }
         }
 

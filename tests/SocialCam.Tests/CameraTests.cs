@@ -36,8 +36,6 @@ namespace SocialCam.Tests
             return camera;
         }
 
-        static string Preferences(TestPhone phone) => File.ReadAllText(Path.Combine(phone.Folder, "shared_prefs", "SocialCam.xml"));
-
         [Fact]
         public void LivePreviewRunsOnTheBackCamera()
         {
@@ -144,11 +142,11 @@ namespace SocialCam.Tests
                 screen = phone.RunUntil("show", "Near By");
                 screen = phone.Run("toggle " + Find(screen, "Near By", "switch"));
                 Assert.Contains("ALERT: Device Location: You have stopped location sharing", screen);
-                Assert.Contains("<string name=\"AllowedGPS\">False</string>", Preferences(phone));
+                Assert.Contains("<string name=\"AllowedGPS\">False</string>", phone.Prefs);
                 phone.Run("answer ACK");
                 screen = phone.Run("toggle " + Find(screen, "Near By", "switch"));
                 Assert.Matches(@"switch on\n.*Near By", screen);
-                Assert.Contains("<string name=\"AllowedGPS\">True</string>", Preferences(phone));
+                Assert.Contains("<string name=\"AllowedGPS\">True</string>", phone.Prefs);
             }
         }
         [Fact]
@@ -214,7 +212,7 @@ namespace SocialCam.Tests
             {
                 screen = phone.Run("toggle " + Find(screen, " Preview ", "switch"));
                 Assert.Matches(@"switch off\n.*label  Preview ", screen);
-                Assert.Contains("<string name=\"ShowPreview\">False</string>", Preferences(phone));
+                Assert.Contains("<string name=\"ShowPreview\">False</string>", phone.Prefs);
                 screen = phone.RunUntil("tap " + Find(screen, "takePhotoButton"), "TOAST: Saved");
                 Assert.Contains("[1 CamView]", screen.Substring(screen.LastIndexOf("pages:")));
             }
@@ -230,7 +228,7 @@ namespace SocialCam.Tests
                 var slider = Find(screen, "label LOW", "slider");
                 screen = phone.Run("type " + slider + " 85");
                 Assert.Matches(@"slider 85\n.*label SAME", screen);
-                Assert.Contains("<string name=\"PicQuality\">85</string>", Preferences(phone));
+                Assert.Contains("<string name=\"PicQuality\">85</string>", phone.Prefs);
                 screen = phone.Run("type " + slider + " 20");
                 Assert.Matches(@"slider 85\n.*label SAME", screen);
             }
@@ -244,11 +242,11 @@ namespace SocialCam.Tests
                 screen = phone.Run("tap " + Find(screen, "Personalize.png"));
                 var entry = Find(screen, "entry [30]", "entry");
                 Assert.Contains("entry [120]", phone.Run("type " + entry + " 200"));
-                Assert.Contains("<string name=\"RemoteTimeInSec\">120</string>", Preferences(phone));
+                Assert.Contains("<string name=\"RemoteTimeInSec\">120</string>", phone.Prefs);
                 phone.Run("type " + entry + " 10");
-                Assert.Contains("<string name=\"RemoteTimeInSec\">120</string>", Preferences(phone));
+                Assert.Contains("<string name=\"RemoteTimeInSec\">120</string>", phone.Prefs);
                 phone.Run("type " + entry + " 45");
-                Assert.Contains("<string name=\"RemoteTimeInSec\">45</string>", Preferences(phone));
+                Assert.Contains("<string name=\"RemoteTimeInSec\">45</string>", phone.Prefs);
             }
         }
 

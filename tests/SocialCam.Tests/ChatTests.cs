@@ -118,7 +118,7 @@ namespace SocialCam.Tests
                 var screen = ann.Run("show");
                 ann.Run("type " + Find(screen, "editor [", "editor") + " Hi");
                 Assert.Contains("is typing...", bob.RunUntil("show", "is typing..."));
-                Assert.Contains("row Me | Hi👍", ann.Run("tap " + Find(screen, "label 👍")));
+                Assert.Contains("row Me | Hi👍", ann.RunUntil("tap " + Find(screen, "label 👍"), "row Me | Hi👍"));
                 Assert.Contains("Hi👍", bob.RunUntil("show", "Hi👍"));
             }
         }
@@ -157,7 +157,7 @@ namespace SocialCam.Tests
             {
                 var screen = ann.RunUntil("tap " + Find(ann.Run("show"), "button Camera"), "SymbolCheck");
                 Assert.Contains("label 1\n", screen);
-                Assert.Contains("image http://images-eu.example/uploads/", ann.Run("tap " + Find(screen, "Images.Send51")));
+                Assert.Contains("image http://images-eu.example/uploads/", ann.RunUntil("tap " + Find(screen, "Images.Send51"), "image http://images-eu.example/uploads/"));
                 screen = bob.RunUntil("show", "storage/DCIM/SOR_");
                 Assert.Contains("== GalleryPage ==", bob.Run("tap " + Find(screen, "storage/DCIM/SOR_")));
 
@@ -218,12 +218,7 @@ namespace SocialCam.Tests
         [Fact]
         public void ReloadAfterTheStoredChatsFailToLoad()
         {
-            using (var phone = new TestPhone(folder =>
-            {
-                TestPhone.Owner("Eve", "5554026")(folder);
-                var preferences = Path.Combine(folder, "shared_prefs", "SocialCam.xml");
-                File.WriteAllText(preferences, File.ReadAllText(preferences).Replace("</map>", "<string name=\"SocDic\">{broken</string></map>"));
-            }))
+            using (var phone = new TestPhone(TestPhone.Owner("Eve", "5554026") + TestPhone.Pref("SocDic", "{broken")))
             {
                 var screen = phone.RunUntil("page 0", "ACTION SHEET");
                 Assert.Contains("button Reload", screen);

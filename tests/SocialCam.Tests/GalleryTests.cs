@@ -18,12 +18,8 @@ namespace SocialCam.Tests
         /// <summary>
         /// An owner who was asked once about the SocialCam group and said never again.
         /// </summary>
-        static Action<string> Owner(string firstName, string phone) => folder =>
-        {
-            TestPhone.Owner(firstName, phone)(folder);
-            var prefs = Path.Combine(folder, "shared_prefs", "SocialCam.xml");
-            File.WriteAllText(prefs, File.ReadAllText(prefs).Replace("</map>", "<string name=\"NeverAskForSocialCamGrp\">True</string></map>"));
-        };
+        static Action<string> Owner(string firstName, string phone) =>
+            TestPhone.Owner(firstName, phone) + TestPhone.Pref("NeverAskForSocialCamGrp", "True");
 
         /// <summary>
         /// Taps the nth element of the last screen in screen whose line has the text: itself or the tap area it lies in,
@@ -41,13 +37,8 @@ namespace SocialCam.Tests
         /// <summary>
         /// Answers the picture picker; lets the phone run until the gallery shows the number of thumbnails.
         /// </summary>
-        static string Pick(TestPhone phone, string choice, int thumbnails)
-        {
-            var screen = phone.Run("answer " + choice);
-            for (var waited = 0; Thumbnails(screen) != thumbnails && waited < 10000; waited += 100)
-                screen += phone.Run("wait 100");
-            return screen;
-        }
+        static string Pick(TestPhone phone, string choice, int thumbnails) =>
+            phone.RunUntil("answer " + choice, screen => Thumbnails(screen) == thumbnails);
 
         static int Thumbnails(string screen) =>
             Regex.Matches(screen.Substring(screen.LastIndexOf("pages:")), @"image \(picture\)").Count - 1;
@@ -166,7 +157,7 @@ namespace SocialCam.Tests
                 Tap(phone, phone.RunUntil("show", "Shared with...."), "tap area Grid", until: "ALERT");
                 var url = Regex.Match(phone.RunUntil("answer Yes", "image http"), @"image (http://images-\w+\.example/uploads/\w+\.jpg)").Groups[1].Value;
                 Assert.NotEmpty(url);
-                Assert.Contains("\"ProfilePicStr\":\"" + url + "\"", File.ReadAllText(Path.Combine(phone.Folder, "shared_prefs", "SocialCam.xml")));
+                Assert.Contains("\"ProfilePicStr\":\"" + url + "\"", phone.Prefs);
             }
         }
 

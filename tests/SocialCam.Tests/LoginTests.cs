@@ -45,7 +45,7 @@ namespace SocialCam.Tests
             using (var phone = new TestPhone(NewPhone("{\"line1Number\": \"+15551099\", \"simCountryIso\": \"us\"}")))
             {
                 Assert.Contains("label +1\n  6  label Phone Number:\n  7  entry [5551099]", phone.Run("wait 1000"));
-                Assert.Contains("9> row Ann", phone.Run("type 7 5551000"));
+                Assert.Contains("9> row Ann", phone.RunUntil("type 7 5551000", "9> row Ann"));
                 var screen = phone.Run("tap 8");
                 Assert.Contains("label Found this contact.\n 11  image SocialCam.Images.CountryFlags.USA.jpg\n 12  label Ann Lee", screen);
                 screen = phone.Run("tap " + Number(screen, "button Send Code"));
@@ -58,7 +58,7 @@ namespace SocialCam.Tests
                 phone.Run("type " + Number(screen, "Verification Code") + " " + code);
                 Assert.Contains("pages: 0 ChatPage | [1 CamView] | 2 GalleryPage | 3 MapPage", phone.Run("tap " + Number(screen, "button Verify")));
                 Assert.Contains("\"FirstName\":\"Ann\",\"LastName\":\"Lee\",\"FullName\":\"Ann Lee\",\"CountryCode\":\"+1\",\"Phone\":\"5551000\"",
-                    File.ReadAllText(Path.Combine(phone.Folder, "shared_prefs", "SocialCam.xml")));
+                    phone.Prefs);
             }
         }
 
@@ -83,7 +83,7 @@ namespace SocialCam.Tests
                 phone.Run("type 11 Bo Ray");
                 Assert.Contains("[1 CamView]", phone.Run("tap 14"));
                 Assert.Contains("\"FirstName\":\"Bo\",\"LastName\":\"Ray\",\"FullName\":\"Bo Ray\",\"CountryCode\":\"+1\",\"Phone\":\"5551001\"",
-                    File.ReadAllText(Path.Combine(phone.Folder, "shared_prefs", "SocialCam.xml")));
+                    phone.Prefs);
             }
         }
 

@@ -113,7 +113,7 @@ namespace SocialCam.Tests
                 Assert.Contains("label 12", screen);
                 Assert.Contains("map Street", phone.Run("tap " + Find(screen, "label Street")));
                 Assert.Contains("map Hybrid", phone.Run("tap " + Find(screen, "label Hybrid")));
-                Assert.Contains("\"Zoom\":12.0", File.ReadAllText(Path.Combine(phone.Folder, "shared_prefs", "SocialCam.xml")));
+                Assert.Contains("\"Zoom\":12.0", phone.Prefs);
             }
         }
 
@@ -162,9 +162,8 @@ namespace SocialCam.Tests
         [Fact]
         public void ChatWithTheSelectedFriend()
         {
-            var (ann, bob) = Friends("5556014", "5556015", folder => File.WriteAllText(Path.Combine(folder, "shared_prefs", "SocialCam.xml"),
-                File.ReadAllText(Path.Combine(folder, "shared_prefs", "SocialCam.xml")).Replace("</map>", "<string name=\"SocDic\">{\"1-5556015\":0}</string>"
-                + "<string name=\"1-5556015\">{\"MyInfo\":{\"MyContact\":{\"FirstName\":\"Bob\",\"CountryCode\":\"+1\",\"Phone\":\"5556015\"}},\"ENB\":true,\"LAT\":\"2026-01-01T00:00:00\"}</string></map>")));
+            var (ann, bob) = Friends("5556014", "5556015", TestPhone.Pref("SocDic", "{\"1-5556015\":0}")
+                + TestPhone.Pref("1-5556015", "{\"MyInfo\":{\"MyContact\":{\"FirstName\":\"Bob\",\"CountryCode\":\"+1\",\"Phone\":\"5556015\"}},\"ENB\":true,\"LAT\":\"2026-01-01T00:00:00\"}"));
             using (ann)
             using (bob)
             {
@@ -253,11 +252,10 @@ namespace SocialCam.Tests
         [Fact]
         public void BroadcastStateFollowsTheServerOnConnect()
         {
-            using (var phone = Phone("Ann", "5556022", "40.7", "-74", "Bob Lee", "5556023", folder => File.WriteAllText(Path.Combine(folder, "shared_prefs", "SocialCam.xml"),
-                File.ReadAllText(Path.Combine(folder, "shared_prefs", "SocialCam.xml")).Replace("</map>", "<string name=\"LocPersist\">{\"Zoom\":15.0,\"Radius\":150.0,\"IsBroadcasting\":true}</string></map>"))))
+            using (var phone = Phone("Ann", "5556022", "40.7", "-74", "Bob Lee", "5556023", TestPhone.Pref("LocPersist", "{\"Zoom\":15.0,\"Radius\":150.0,\"IsBroadcasting\":true}")))
             {
                 Assert.Contains("label Broadcast\n", phone.RunUntil("page 3", "label Broadcast\n"));
-                Assert.Contains("\"IsBroadcasting\":false", File.ReadAllText(Path.Combine(phone.Folder, "shared_prefs", "SocialCam.xml")));
+                Assert.Contains("\"IsBroadcasting\":false", phone.Prefs);
             }
         }
 
@@ -294,8 +292,7 @@ namespace SocialCam.Tests
         [Fact]
         public void RemoteControlShowsOnTheFriendsRowForItsTime()
         {
-            var (ann, bob) = MapTests.Friends("5556030", "5556031", moreBob: folder => File.WriteAllText(Path.Combine(folder, "shared_prefs", "SocialCam.xml"),
-                File.ReadAllText(Path.Combine(folder, "shared_prefs", "SocialCam.xml")).Replace("</map>", "<string name=\"RemoteTimeInSec\">2</string></map>")));
+            var (ann, bob) = MapTests.Friends("5556030", "5556031", moreBob: TestPhone.Pref("RemoteTimeInSec", "2"));
             using (ann)
             using (bob)
             {

@@ -30,14 +30,27 @@ namespace SocialCam.Tests
         public string Folder { get; }
 
         /// <summary>
+        /// The app's settings as stored now.
+        /// </summary>
+        public string Prefs => File.ReadAllText(PrefsFile(Folder));
+
+        static string PrefsFile(string folder) => Path.Combine(folder, "shared_prefs", "SocialCam.xml");
+
+        /// <summary>
         /// Prepares a phone whose owner "+1 phone" is stored, as a login leaves it.
         /// </summary>
         public static Action<string> Owner(string firstName, string phone) => folder =>
         {
             Directory.CreateDirectory(Path.Combine(folder, "shared_prefs"));
-            File.WriteAllText(Path.Combine(folder, "shared_prefs", "SocialCam.xml"), "<map><string name=\"OwnerInfo\">{\"FirstName\":\""
+            File.WriteAllText(PrefsFile(folder), "<map><string name=\"OwnerInfo\">{\"FirstName\":\""
                 + firstName + "\",\"CountryCode\":\"+1\",\"Phone\":\"" + phone + "\"}</string></map>");
         };
+
+        /// <summary>
+        /// Prepares a phone whose stored settings (an owner's) also hold the setting.
+        /// </summary>
+        public static Action<string> Pref(string name, string value) => folder => File.WriteAllText(PrefsFile(folder),
+            File.ReadAllText(PrefsFile(folder)).Replace("</map>", "<string name=\"" + name + "\">" + value + "</string></map>"));
 
         /// <summary>
         /// Runs a phone command; returns what the phone shows then.
@@ -48,10 +61,16 @@ namespace SocialCam.Tests
         /// Runs a command, then lets the phone run until its screen (with what happened since) shows the text, for at
         /// most the given time; returns all it showed.
         /// </summary>
-        public string RunUntil(string command, string text, int ms = 10000)
+        public string RunUntil(string command, string text, int ms = 10000) => RunUntil(command, screen => screen.Contains(text), ms);
+
+        /// <summary>
+        /// Runs a command, then lets the phone run until what it showed is done, for at most the given time; returns
+        /// all it showed.
+        /// </summary>
+        public string RunUntil(string command, Func<string, bool> done, int ms = 10000)
         {
             var screen = Run(command);
-            for (var waited = 0; !screen.Contains(text) && waited < ms; waited += 100)
+            for (var waited = 0; !done(screen) && waited < ms; waited += 100)
                 screen += Run("wait 100");
             return screen;
         }
