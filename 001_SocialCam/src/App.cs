@@ -57,13 +57,16 @@ namespace SocialCam
 					}
 					catch 
 					{
-						// Short pause before the toast, then marshalled to the main thread because
-						// it touches the UI.
+						// Short pause before the message (an in-app toast for an owner, an alert on
+						// the login page), then marshalled to the main thread because it touches the UI.
 						await System.Threading.Tasks.Task.Delay (500);
 						Device.BeginInvokeOnMainThread (() =>
 							{
 								var message = string.Format ("Problem accessing the contact list.{0}Please close completely and reopen.", Environment.NewLine);
-								MainViewModel.Instance.DisplayInAppToastMessage (message, InfoType.contact, 7);
+								if (HasOwner)
+									MainViewModel.Instance.DisplayInAppToastMessage (message, InfoType.contact, 7);
+								else
+									MainPage.DisplayAlert (null, message, "ok");
 							});
 					}
 				});
@@ -135,6 +138,9 @@ namespace SocialCam
 			AppInfo.IsAppVisible = true;
 			// Reconnects on every resume, not only the first start.
 			MainViewModel.ConnectServer ();
+			// The location may have been turned on or off in the settings meanwhile.
+			if (HasOwner)
+				MainViewModel.Instance.AppLocationChangePermission ();
         }
     }
 }

@@ -19,11 +19,11 @@ using XamarinMapExt.Models;
 namespace SocialCam.Droid
 {
     /// <summary>
-    /// The launcher activity: starts Forms and the app with the Android implementations of its
-    /// services, registers for push and, once there is an owner, gives the view model its
-    /// platform commands, loads the stored chats and connects the hub.
+    /// The app's activity, started by the splash: starts Forms and the app with the Android
+    /// implementations of its services and, once there is an owner, gives the view model its
+    /// platform commands, registers for push, loads the stored chats and connects the hub.
     /// </summary>
-    [Activity(Label = "Social Cam", MainLauncher = true)]
+    [Activity(Label = "Social Cam")]
     public class MainActivity : FormsApplicationActivity, ILocationListener
     {
         public static Context MainContext;
@@ -46,8 +46,6 @@ namespace SocialCam.Droid
             DependencyService.Register<IMediaPicker, MediaPicker>();
             DependencyService.Register<IGeolocator, Geolocator>();
 
-            GcmClient.Register(this, PushHandlerBroadcastReceiver.SENDER_IDS);
-
             var app = new App();
             // After a login the app has connected the hub; the rest is done here.
             app.OnLoadingMainView += (sender, e) => InitializeOwner();
@@ -62,7 +60,8 @@ namespace SocialCam.Droid
         }
 
         /// <summary>
-        /// The platform commands of the view model, then the stored chats and the hub.
+        /// The platform commands of the view model, the push registration (its id goes to the
+        /// owner's hub), then the stored chats and the hub.
         /// </summary>
         private async void InitializeOwner()
         {
@@ -84,6 +83,7 @@ namespace SocialCam.Droid
                     Locations.RemoveUpdates(this);
             });
             viewModel.OpenLocSettingCmd = new Command(() => StartActivity(new Intent(Android.Provider.Settings.ActionLocationSourceSettings)));
+            GcmClient.Register(this, PushHandlerBroadcastReceiver.SENDER_IDS);
 
             var loaded = await viewModel.Initialization1();
             await viewModel.Initialization2();

@@ -1,7 +1,8 @@
 // Stand-in for Mono.Android's Android.App, Android.Content(.Res), Android.Net and Android.Service.Notification: the
 // activity, contexts and intents, system services, notifications, the clipboard and resources, as far as SocialCam
-// calls them. The phone (stubs/PhoneHost) creates the launcher activity and calls OnCreate. Broadcasts,
-// notifications and the clipboard are written to the phone's log.
+// calls them. The phone (stubs/PhoneHost) creates the launcher activity and calls OnCreate, as StartActivity does for
+// an activity of the app, which is then on the screen. Broadcasts, notifications and the clipboard are written to the
+// phone's log.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -67,7 +68,7 @@ namespace Android.App
         public void Finish()
         {
             IsFinishing = true;
-            Phone.Write("ACTIVITY", "finish");
+            Phone.Write("ACTIVITY", "finish " + GetType().Name);
         }
 
         public void RunOnUiThread(Action action) => Looper.MainLooper.Run(action);
@@ -199,11 +200,17 @@ namespace Android.Content
         }
 
         /// <summary>
-        /// The phone has no other activity to start, so it writes the intent to its log.
+        /// Writes the intent to the phone's log. An activity of the app is created and comes on the screen; its
+        /// OnCreate runs on the main looper once the caller is done, as Android does. The phone has no other apps.
         /// </summary>
         public void StartActivity(Intent intent)
         {
-            Phone.Write("ACTIVITY", "start " + intent.Action);
+            Phone.Write("ACTIVITY", "start " + (intent.Component?.Name ?? intent.Action));
+            if (intent.Component == null)
+                return;
+            var activity = (Android.App.Activity)Activator.CreateInstance(intent.Component);
+            Phone.Activity = activity;
+            Looper.MainLooper.Post(() => activity.OnCreate(null));
         }
 
         public ISharedPreferences GetSharedPreferences(string name, FileCreationMode mode) => new SharedPreferences(name);
@@ -251,13 +258,16 @@ namespace Android.Content
         }
 
         /// <summary>
-        /// An intent for a component of this app; the phone runs the one activity, so the type is not kept.
+        /// An intent for a component of this app.
         /// </summary>
         public Intent(Context packageContext, Type type)
         {
+            Component = type;
         }
 
         public string Action { get; }
+
+        internal Type Component { get; }
 
         public Android.Net.Uri Data { get; private set; }
 

@@ -80,6 +80,11 @@ namespace Android.Runtime
             }
         }
 
+        /// <summary>
+        /// The activity on the screen: the launcher, then the last one started.
+        /// </summary>
+        public static Android.App.Activity Activity { get; set; }
+
         internal static event Action Moved;
 
         /// <summary>

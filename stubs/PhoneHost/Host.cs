@@ -44,17 +44,15 @@ namespace PhoneHost
             public int Index;
         }
 
-        readonly Activity activity;
         List<Line> lines = new List<Line>();
         int logShown;
+        string launcherPage;
 
-        Host(Activity activity)
-        {
-            this.activity = activity;
-        }
+        static Activity activity => Phone.Activity;
 
         /// <summary>
         /// Starts the phone on its folder: the main thread, then the app's launcher activity, created there with OnCreate.
+        /// Where it starts another activity, the first command shows the launcher's page before that one's.
         /// </summary>
         public static Host Boot(string folder)
         {
@@ -68,9 +66,12 @@ namespace PhoneHost
             var launcher = Phone.AppTypes().Single(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
             return OnMain(() =>
             {
-                var activity = (Activity)Activator.CreateInstance(launcher);
+                var activity = Phone.Activity = (Activity)Activator.CreateInstance(launcher);
                 activity.OnCreate(null);
-                return new Host(activity);
+                var host = new Host();
+                if (Phone.Activity != activity)
+                    host.launcherPage = host.Render();
+                return host;
             });
         }
 
@@ -143,7 +144,8 @@ namespace PhoneHost
             }
             var screen = Settle();
             var log = Phone.Lines;
-            var text = new StringBuilder(reply == null ? "" : "! " + reply + "\n").Append(screen);
+            var text = new StringBuilder(launcherPage).Append(reply == null ? "" : "! " + reply + "\n").Append(screen);
+            launcherPage = null;
             var dialogs = Phone.Questions.Select(q => q.Line).ToList();
             foreach (var entry in log.Skip(logShown).Where(l => !dialogs.Contains(l)))
                 text.AppendLine("  " + string.Join("\n    ", entry.Split('\n').Take(4)));

@@ -62,6 +62,24 @@ namespace SocialCam.Tests
         }
 
         [Fact]
+        public void PushIdOfTheFirstLoginReachesTheHub()
+        {
+            using (var phone = new TestPhone(folder =>
+                File.WriteAllText(Path.Combine(folder, "phone.json"), "{\"line1Number\": \"+15551030\", \"simCountryIso\": \"us\"}")))
+            {
+                phone.Run("wait 6000");
+                var screen = phone.Run("tap " + Number(phone.Run("show"), "button Next"));
+                phone.Run("answer ok");
+                screen = phone.Run("type " + Number(screen, "Type your name.") + " Ann Lee");
+                phone.RunUntil("tap " + Number(screen, "button ✔"), "[1 CamView]");
+                for (var i = 0; i < 60 && !phone.Prefs.Contains("PushRegId"); i++)
+                    phone.Run("wait 200");
+                var id = File.ReadAllText(Path.Combine(phone.Folder, "phone.json")).Split('"')[^2];
+                Assert.Contains("<string name=\"PushRegId\">{\"RegId\":\"" + id + "\",\"NeedToPushUpdate\":false}", phone.Prefs);
+            }
+        }
+
+        [Fact]
         public void PushMessageIsNotified()
         {
             using (var phone = new TestPhone())

@@ -188,6 +188,11 @@ namespace SocialCam.Tests
                 Assert.DoesNotContain("Near By", screen);
                 screen = phone.Run("tap " + Find(screen, "Location Setting"));
                 Assert.Contains("ACTIVITY: start android.settings.LOCATION_SOURCE_SETTINGS", screen);
+                var settings = Path.Combine(phone.Folder, "phone.json");
+                File.WriteAllText(settings, File.ReadAllText(settings).Replace("false", "true"));
+                phone.Run("home");
+                screen = phone.RunUntil("open", "is allowed for this app.");
+                Assert.Matches(@"switch on\n.*Near By", screen);
             }
         }
 
@@ -256,7 +261,8 @@ namespace SocialCam.Tests
             using (var phone = Camera("5552016", out var screen))
             {
                 screen = phone.Run("tap " + Find(screen, "Personalize.png"));
-                Assert.Contains("OPEN: https://itunes.apple.com/", phone.Run("tap " + Find(screen, "IOS_PHONE.png")));
+                screen = phone.Run("tap " + Find(screen, "IOS_PHONE.png"));
+                Assert.Contains("OPEN: https://itunes.apple.com/", screen);
                 Assert.Contains("OPEN: https://www.microsoft.com/", phone.Run("tap " + Find(screen, "WINDOWS_PHONE.png")));
             }
         }

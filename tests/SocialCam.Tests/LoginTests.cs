@@ -63,6 +63,54 @@ namespace SocialCam.Tests
         }
 
         [Fact]
+        public void PickedContactCountsOnlyForItsOwnNumber()
+        {
+            using (var phone = new TestPhone(NewPhone("{\"line1Number\": \"+15551099\", \"simCountryIso\": \"us\"}")))
+            {
+                phone.Run("wait 1000");
+                var screen = phone.RunUntil("type 7 55510", "9> row Ann");
+                screen = phone.Run("select " + Number(screen, "row Ann"));
+                screen = phone.Run("tap " + Number(screen, "button Next"));
+                Assert.Contains("label Cannot find you in your contact book.", screen);
+                Assert.DoesNotContain("Found this contact.", screen);
+            }
+        }
+
+        [Fact]
+        public void NameIsAskedBeforeTheCodeIsSent()
+        {
+            using (var phone = new TestPhone(NewPhone("{\"line1Number\": \"+15551099\", \"simCountryIso\": \"us\"}")))
+            {
+                phone.Run("wait 1000");
+                var screen = phone.Run("type 7 5551002");
+                screen = phone.Run("tap " + Number(screen, "button Next"));
+                screen = phone.Run("tap " + Number(screen, "button Send Code"));
+                Assert.Contains("ALERT: : Please type your name. [ok]", screen);
+                Assert.DoesNotContain("SMS:", screen);
+                phone.Run("answer ok");
+                screen = phone.Run("show");
+                screen = phone.Run("type " + Number(screen, "Type your name.") + " Cy Doe");
+                screen = phone.Run("tap " + Number(screen, "button Send Code"));
+                var code = Regex.Match(screen, @"SMS: to \+15551002: (\d{4})").Groups[1].Value;
+                phone.Run("answer ok");
+                screen = phone.Run("type " + Number(screen, "Verification Code") + " " + code);
+                Assert.Contains("[1 CamView]", phone.Run("tap " + Number(screen, "button Verify")));
+                Assert.Contains("\"FirstName\":\"Cy\",\"LastName\":\"Doe\"", phone.Prefs);
+            }
+        }
+
+        [Fact]
+        public void UnreadableAddressBookIsSaidOnANewPhone()
+        {
+            using (var phone = new TestPhone(folder => File.WriteAllText(Path.Combine(folder, "contacts.json"), "{")))
+            {
+                var screen = phone.RunUntil("show", "Problem accessing the contact list.");
+                Assert.Contains("ALERT: : Problem accessing the contact list.", screen);
+                Assert.DoesNotContain("EXCEPTION", screen);
+            }
+        }
+
+        [Fact]
         public void PhoneWithoutTelephonyConfirmsTheNumberWithAName()
         {
             using (var phone = new TestPhone(NewPhone(null)))

@@ -3,16 +3,18 @@ using Xunit;
 namespace SocialCam.Tests
 {
     /// <summary>
-    /// The start: MainActivity on the phone shows the login page to a new phone and the carousel to a stored owner.
+    /// The start: the splash, then MainActivity on the phone shows the login page to a new phone and the carousel to a
+    /// stored owner.
     /// </summary>
     public class StartTests
     {
         [Fact]
-        public void NewPhoneShowsLogin()
+        public void NewPhoneShowsSplashThenLogin()
         {
             using (var phone = new TestPhone())
             {
                 var screen = phone.Run("show");
+                Assert.StartsWith("== ContentPage ==\n  1  image SocialCam.Images.SocialCam71.png\n  2  label Social Cam\n== LoginVerificationPage ==", screen);
                 Assert.Contains("== LoginVerificationPage ==", screen);
                 Assert.Contains("entry [] Enter your phone number.", screen);
                 Assert.Matches(@"\* tap area StackLayout\n.*image SocialCam\.Images\.CountryFlags\.", screen);

@@ -137,9 +137,9 @@ namespace SocialCam.ViewModels
         }
 
         /// <summary>
-        /// "Next": takes the contact picked from the list, or looks the number up in the contacts,
-        /// and opens the second page, where the number is proven by SMS, or only confirmed when it
-        /// is this phone's own line or the phone has no SMS.
+        /// "Next": takes the contact picked from the list while its number is the one typed, or looks
+        /// the number up in the contacts, and opens the second page, where the number is proven by
+        /// SMS, or only confirmed when it is this phone's own line or the phone has no SMS.
         /// </summary>
         public ICommand GoSecondPageCmd
         {
@@ -152,7 +152,7 @@ namespace SocialCam.ViewModels
                         SearchMessage = "Please type your phone number, digits only.";
                         return;
                     }
-                    if (selectedContact == null)
+                    if (selectedContact?.FullPhonePlus != FullPhonePlus)
                         SelectedContact = await DependencyService.Get<IContactInfo>().GetContact(selectedCountryCode.sPhoneCode, enterPhoneNumber);
                     IhaveNoTelephony = telephony == null || !telephony.IsSmsCapable;
                     NoVerification = IhaveNoTelephony || telephony.FullPhonePlus == FullPhonePlus;
@@ -220,6 +220,11 @@ namespace SocialCam.ViewModels
             {
                 return new Command(async obj =>
                 {
+                    if (selectedContact == null && string.IsNullOrWhiteSpace(EnterName))
+                    {
+                        SearchMessage = "Please type your name.";
+                        return;
+                    }
                     IsBusy = true;
                     sentCode = await DependencyService.Get<IContactInfo>().SendSMS(FullPhonePlus);
                     IsBusy = false;
