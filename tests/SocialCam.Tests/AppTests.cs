@@ -69,7 +69,7 @@ namespace SocialCam.Tests
             {
                 phone.Run("wait 6000");
                 var screen = phone.Run("tap " + Number(phone.Run("show"), "button Next"));
-                phone.Run("answer ok");
+                screen = phone.Run("answer ok");
                 screen = phone.Run("type " + Number(screen, "Type your name.") + " Ann Lee");
                 phone.RunUntil("tap " + Number(screen, "button ✔"), "[1 CamView]");
                 for (var i = 0; i < 60 && !phone.Prefs.Contains("PushRegId"); i++)
@@ -106,16 +106,16 @@ namespace SocialCam.Tests
             {
                 ann.Run("show");
                 var screen = bob.RunUntil("page 0", "ACTION SHEET");
-                bob.Run("answer No");
+                screen = bob.Run("answer No");
                 screen = bob.Run("tap " + Number(bob.Run("tap " + Number(screen, "button Search")), "tap area Grid"));
-                bob.Run("type " + Number(screen, "editor []") + " Hi Ann");
+                screen = bob.Run("type " + Number(screen, "editor []") + " Hi Ann");
                 ann.Run("home");
                 screen = bob.Run("tap " + Number(screen, "image SocialCam.Images.Send50.png"));
                 var shown = ann.RunUntil("show", "NOTIFICATION: SocialCam: Message from Bob");
                 Assert.Contains("NOTIFICATION: SocialCam: Message from Bob", shown);
                 Assert.Contains("SOUND: Photo_Effect", shown);
                 ann.Run("open");
-                bob.Run("type " + Number(screen, "editor []") + " Hi again");
+                screen = bob.Run("type " + Number(bob.Run("show"), "editor []") + " Hi again");
                 bob.Run("tap " + Number(screen, "image SocialCam.Images.Send50.png"));
                 shown = ann.RunUntil("show", "> row SocialCam.Images.Noti.message.png | Message from Bob");
                 Assert.Contains("> row SocialCam.Images.Noti.message.png | Message from Bob", shown);

@@ -124,11 +124,10 @@ namespace SocialCam.Tests
             {
                 phone.RunUntil("show", "Add Group: SocialCamGrp?");
                 screen = phone.RunUntil("answer Yes", "> row SocialCamGrp");
-                var groupRow = int.Parse(Find(screen, "row SocialCamGrp", "row"));
-                screen = phone.Run("tap " + (groupRow + 1));
+                screen = phone.Run("tap " + (int.Parse(Find(screen, "row SocialCamGrp", "row")) + 1));
                 Assert.Contains("> row SocialCamGrp | ------------", screen);
                 Assert.Contains("Group SocialCamGrp is disabled.", screen);
-                screen = phone.Run("tap " + (groupRow + 1));
+                screen = phone.Run("tap " + (int.Parse(Find(screen, "row SocialCamGrp", "row")) + 1));
                 Assert.Contains("> row SocialCamGrp | SocialCam.Images.CheckMark32.png", screen);
                 Assert.Contains("Group SocialCamGrp is enabled.", screen);
             }
@@ -143,7 +142,7 @@ namespace SocialCam.Tests
                 screen = phone.Run("toggle " + Find(screen, "Near By", "switch"));
                 Assert.Contains("ALERT: Device Location: You have stopped location sharing", screen);
                 Assert.Contains("<string name=\"AllowedGPS\">False</string>", phone.Prefs);
-                phone.Run("answer ACK");
+                screen = phone.Run("answer ACK");
                 screen = phone.Run("toggle " + Find(screen, "Near By", "switch"));
                 Assert.Matches(@"switch on\n.*Near By", screen);
                 Assert.Contains("<string name=\"AllowedGPS\">True</string>", phone.Prefs);

@@ -51,11 +51,11 @@ namespace SocialCam.Tests
                 screen = phone.Run("tap " + Number(screen, "button Send Code"));
                 var code = Regex.Match(screen, @"SMS: to \+15551000: (\d{4}) is verification code for Social Cam\.").Groups[1].Value;
                 Assert.Contains("ALERT: : Type the code sent to +15551000. [ok]", screen);
-                phone.Run("answer ok");
-                phone.Run("type " + Number(screen, "Verification Code") + " " + (code == "0000" ? "1111" : "0000"));
+                screen = phone.Run("answer ok");
+                screen = phone.Run("type " + Number(screen, "Verification Code") + " " + (code == "0000" ? "1111" : "0000"));
                 Assert.Contains("ALERT: : The code is wrong. [ok]", phone.Run("tap " + Number(screen, "button Verify")));
-                phone.Run("answer ok");
-                phone.Run("type " + Number(screen, "Verification Code") + " " + code);
+                screen = phone.Run("answer ok");
+                screen = phone.Run("type " + Number(screen, "Verification Code") + " " + code);
                 Assert.Contains("pages: 0 ChatPage | [1 CamView] | 2 GalleryPage | 3 MapPage", phone.Run("tap " + Number(screen, "button Verify")));
                 Assert.Contains("\"FirstName\":\"Ann\",\"LastName\":\"Lee\",\"FullName\":\"Ann Lee\",\"CountryCode\":\"+1\",\"Phone\":\"5551000\"",
                     phone.Prefs);
@@ -87,12 +87,11 @@ namespace SocialCam.Tests
                 screen = phone.Run("tap " + Number(screen, "button Send Code"));
                 Assert.Contains("ALERT: : Please type your name. [ok]", screen);
                 Assert.DoesNotContain("SMS:", screen);
-                phone.Run("answer ok");
-                screen = phone.Run("show");
+                screen = phone.Run("answer ok");
                 screen = phone.Run("type " + Number(screen, "Type your name.") + " Cy Doe");
                 screen = phone.Run("tap " + Number(screen, "button Send Code"));
                 var code = Regex.Match(screen, @"SMS: to \+15551002: (\d{4})").Groups[1].Value;
-                phone.Run("answer ok");
+                screen = phone.Run("answer ok");
                 screen = phone.Run("type " + Number(screen, "Verification Code") + " " + code);
                 Assert.Contains("[1 CamView]", phone.Run("tap " + Number(screen, "button Verify")));
                 Assert.Contains("\"FirstName\":\"Cy\",\"LastName\":\"Doe\"", phone.Prefs);
@@ -125,11 +124,11 @@ namespace SocialCam.Tests
                 Assert.Contains("label Cannot find you in your contact book.\n 11  entry [] Type your name.", screen);
                 Assert.Contains("13* button ❌\n 14* button ✔\n 15  label Note: Make sure the number you typed is yours.", screen);
                 Assert.DoesNotContain("Send Code", screen);
-                phone.Run("answer ok");
-                Assert.Contains("ALERT: : Please type your name. [ok]", phone.Run("tap 14"));
-                phone.Run("answer ok");
-                phone.Run("type 11 Bo Ray");
-                Assert.Contains("[1 CamView]", phone.Run("tap 14"));
+                screen = phone.Run("answer ok");
+                Assert.Contains("ALERT: : Please type your name. [ok]", phone.Run("tap " + Number(screen, "button ✔")));
+                screen = phone.Run("answer ok");
+                screen = phone.Run("type " + Number(screen, "Type your name.") + " Bo Ray");
+                Assert.Contains("[1 CamView]", phone.Run("tap " + Number(screen, "button ✔")));
                 Assert.Contains("\"FirstName\":\"Bo\",\"LastName\":\"Ray\",\"FullName\":\"Bo Ray\",\"CountryCode\":\"+1\",\"Phone\":\"5551001\"",
                     phone.Prefs);
             }
