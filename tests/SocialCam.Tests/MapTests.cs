@@ -176,6 +176,20 @@ namespace SocialCam.Tests
         }
 
         [Fact]
+        public void ChatWithANearFriendWithNoChatYetMakesIt()
+        {
+            var (ann, bob) = Friends("5556034", "5556035");
+            using (ann)
+            using (bob)
+            {
+                var screen = ann.RunUntil("page 3", "row Bob");
+                screen = ann.Run("tap " + After(screen, "row Bob"));
+                screen = ann.RunUntil("tap " + Find(screen, "Chat50.png"), "[0 ChatPage]");
+                Assert.Contains("label Bob Lee", screen);
+            }
+        }
+
+        [Fact]
         public void UnsubscribeStopsViewingAFriendsBroadcast()
         {
             var (ann, bob) = Friends("5556016", "5556017");
