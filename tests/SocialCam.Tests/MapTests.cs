@@ -203,6 +203,12 @@ namespace SocialCam.Tests
                 Assert.Contains("TOAST: Bob disappeared.", screen);
                 Assert.DoesNotContain("label Unsubscribe", screen);
                 Assert.Contains("label Viewer: [0]", bob.RunUntil("show", "Viewer: [0]"));
+                Assert.Contains("marker Bob (userLoc)", ann.RunUntil("show", "marker Bob (userLoc)"));
+                // Bob stops and broadcasts to her again (she is still chosen): she follows him anew.
+                screen = bob.RunUntil("tap " + Find(bob.Run("show"), "label Broadcasting"), "BROADCAST OFF.");
+                screen = bob.Run("tap " + Find(screen, "label Broadcast"));
+                bob.Run("tap " + Find(screen, "label Broadcast"));
+                Assert.Contains("marker Bob (userBroadcastLoc)", ann.RunUntil("show", "marker Bob (userBroadcastLoc)"));
             }
         }
 

@@ -733,6 +733,10 @@ namespace SocialCam.ViewModels
 
                 var b = NearByUsers.First(s => s.MyPhoneNo == id);
                 b.IsEnabled = false;
+                // His broadcast is no longer followed: cleared as RemoveBroadcaster does, so the
+                // map drops his broadcast pin and a later broadcast of his is added again.
+                b.IsLocBroadcasting = false;
+                LocBroadcasterDic.Remove(id);
                 lock (_UsersLock)
                     NearByUsers.Remove(b);
             }
