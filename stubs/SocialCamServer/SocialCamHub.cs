@@ -73,7 +73,7 @@ namespace SocialCamServer
             return result.ToString(Formatting.None);
         }
 
-        /// <summary>On start: what the phone missed, the statuses it has not acked, the viewers of its broadcast, and what it has not told.</summary>
+        /// <summary>On start: what the phone missed, the statuses it has not acked, and what it has not told.</summary>
         public static void OnConnected(Conn c)
         {
             lock (L)
@@ -85,8 +85,6 @@ namespace SocialCamServer
                 if (Statuses.TryGetValue(c.Phone, out var statuses))
                     foreach (var s in statuses.Values)
                         c.Call("getMessageStatus", s);
-                if (Broadcasts.ContainsKey(c.Phone))
-                    SendViewers(c.Phone);
                 // What the phone has not told through UpdateThisInfo yet is asked for: its name and its push id.
                 var asks = new[] { "UserInfo", "GetPushRegIds" }.Where(m => !Infos.ContainsKey(c.Phone + "|" + (m == "UserInfo" ? m : "ManagePushReg"))).ToList();
                 if (asks.Count > 0)
@@ -203,6 +201,9 @@ namespace SocialCamServer
                     return Live(Arg(a, 0) ?? me, out b)
                         ? Answer(true, "Broadcasting.") : Answer(false, "No broadcast.");
                 case "checkmybroadcasterifexists":
+                    // The viewers follow the answer a moment later: the app takes them only of a broadcast it knows, and it
+                    // takes in the answer on another thread than the viewers.
+                    Task.Delay(1000).ContinueWith(_ => { lock (L) if (Broadcasts.ContainsKey(me)) SendViewers(me); });
                     return (Broadcasts.TryGetValue(me, out b) ? b : new JObject { ["BroadcasterId"] = me, ["IsBroadCasting"] = false }).ToString(Formatting.None);
                 case "updateloconmybroadcast":
                     // {BroadcasterId, InitalLocation}: kept, and sent on to the viewers.

@@ -270,6 +270,30 @@ namespace SocialCam.Tests
         }
 
         [Fact]
+        public void BroadcasterWhoRestartsKeepsHisViewers()
+        {
+            var (ann, bob) = Friends("5556036", "5556037");
+            using (ann)
+            {
+                using (bob)
+                    Broadcast(bob);
+                ann.RunUntil("page 3", "marker Bob (userBroadcastLoc)");
+                // Bob starts again with what his phone kept.
+                using (var again = new TestPhone(folder =>
+                {
+                    Directory.CreateDirectory(Path.Combine(folder, "shared_prefs"));
+                    foreach (var file in new[] { "phone.json", "contacts.json", "shared_prefs/SocialCam.xml" })
+                        File.Copy(Path.Combine(bob.Folder, file), Path.Combine(folder, file));
+                }))
+                {
+                    Assert.Contains("label Viewer: [1]", again.RunUntil("page 3", "Viewer: [1]"));
+                    Assert.Contains("[You are broadcasting your location]", again.RunUntil("gps 40.76 -74.06", "[You are broadcasting your location]"));
+                    Assert.Contains("marker Bob (userBroadcastLoc) 40.76,-74.06", ann.RunUntil("show", "(userBroadcastLoc) 40.76,-74.06"));
+                }
+            }
+        }
+
+        [Fact]
         public void BroadcastStateFollowsTheServerOnConnect()
         {
             using (var phone = Phone("Ann", "5556022", "40.7", "-74", "Bob Lee", "5556023", TestPhone.Pref("LocPersist", "{\"Zoom\":15.0,\"Radius\":150.0,\"IsBroadcasting\":true}")))

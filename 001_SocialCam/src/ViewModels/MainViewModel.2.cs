@@ -396,6 +396,13 @@ namespace SocialCam.ViewModels
                 // The local broadcasting flag is synced from the server's answer, so GPS and the
                 // persisted state follow the server.
                 IsBroadCasting = MyBroadcastObj.IsBroadCasting;
+                // A broadcast still on (the app restarted) sends each fix again, as a broadcast
+                // started by hand does.
+                if (IsBroadCasting)
+                {
+                    MessagingCenter.Unsubscribe<GpsLocation>(this, "BackgroundTaskCompleted");
+                    MessagingCenter.Subscribe<GpsLocation>(this, "BackgroundTaskCompleted", (loc) => BroadcastFunc(loc));
+                }
             }));
         }
 
