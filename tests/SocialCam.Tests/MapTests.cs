@@ -294,6 +294,15 @@ namespace SocialCam.Tests
         }
 
         [Fact]
+        public void FriendsRowShowsHowFarHeIs()
+        {
+            var (ann, bob) = Friends("5556038", "5556039");
+            using (ann)
+            using (bob)
+                Assert.Contains("row Bob | 7.0 km", ann.RunUntil("page 3", "row Bob"));
+        }
+
+        [Fact]
         public void BroadcastStateFollowsTheServerOnConnect()
         {
             using (var phone = Phone("Ann", "5556022", "40.7", "-74", "Bob Lee", "5556023", TestPhone.Pref("LocPersist", "{\"Zoom\":15.0,\"Radius\":150.0,\"IsBroadcasting\":true}")))

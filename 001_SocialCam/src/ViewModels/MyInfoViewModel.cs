@@ -14,7 +14,6 @@ namespace SocialCam.ViewModels
     {
         private bool isLocBroadcasting;
         private MyCustomPin myPin;
-        private readonly MapPersist locationManager;
 
         /// <summary>
         /// Raised with the user's new location and pin by UpdateLocation.
@@ -27,12 +26,11 @@ namespace SocialCam.ViewModels
         }
 
         /// <summary>
-        /// A user the hub announced: online, and measured from this phone's location in
-        /// locationManager.
+        /// A user the hub announced: online. The persisted locationManager is not read: Distance
+        /// measures from this phone's current position.
         /// </summary>
         public MyInfoViewModel(MapPersist locationManager, MyInfo user) : this(user)
         {
-            this.locationManager = locationManager;
             IsOnline = true;
         }
 
@@ -125,14 +123,14 @@ namespace SocialCam.ViewModels
         }
 
         /// <summary>
-        /// How far the user is from this phone's last location, such as "1.2 km"; empty while
+        /// How far the user is from this phone's current position, such as "1.2 km"; empty while
         /// either location is unknown.
         /// </summary>
         public string Distance
         {
             get
             {
-                var me = locationManager?.Location;
+                var me = MainViewModel.MyInfo?.MyLocation;
                 var you = MyLocation;
                 if (me == null || you == null)
                     return "";
