@@ -176,6 +176,20 @@ namespace SocialCam.Tests
         }
 
         [Fact]
+        public void ChatWithANearFriendWithNoChatYetMakesIt()
+        {
+            var (ann, bob) = Friends("5556034", "5556035");
+            using (ann)
+            using (bob)
+            {
+                var screen = ann.RunUntil("page 3", "row Bob");
+                screen = ann.Run("tap " + After(screen, "row Bob"));
+                screen = ann.RunUntil("tap " + Find(screen, "Chat50.png"), "[0 ChatPage]");
+                Assert.Contains("label Bob Lee", screen);
+            }
+        }
+
+        [Fact]
         public void UnsubscribeStopsViewingAFriendsBroadcast()
         {
             var (ann, bob) = Friends("5556016", "5556017");
@@ -189,6 +203,12 @@ namespace SocialCam.Tests
                 Assert.Contains("TOAST: Bob disappeared.", screen);
                 Assert.DoesNotContain("label Unsubscribe", screen);
                 Assert.Contains("label Viewer: [0]", bob.RunUntil("show", "Viewer: [0]"));
+                Assert.Contains("marker Bob (userLoc)", ann.RunUntil("show", "marker Bob (userLoc)"));
+                // Bob stops and broadcasts to her again (she is still chosen): she follows him anew.
+                screen = bob.RunUntil("tap " + Find(bob.Run("show"), "label Broadcasting"), "BROADCAST OFF.");
+                screen = bob.Run("tap " + Find(screen, "label Broadcast"));
+                bob.Run("tap " + Find(screen, "label Broadcast"));
+                Assert.Contains("marker Bob (userBroadcastLoc)", ann.RunUntil("show", "marker Bob (userBroadcastLoc)"));
             }
         }
 
@@ -247,6 +267,39 @@ namespace SocialCam.Tests
                 Assert.Contains("marker  (currentLocation) 40.75,-74.05", screen);
                 Assert.Contains("marker Bob (userLoc)", ann.RunUntil("show", "marker Bob (userLoc)"));
             }
+        }
+
+        [Fact]
+        public void BroadcasterWhoRestartsKeepsHisViewers()
+        {
+            var (ann, bob) = Friends("5556036", "5556037");
+            using (ann)
+            {
+                using (bob)
+                    Broadcast(bob);
+                ann.RunUntil("page 3", "marker Bob (userBroadcastLoc)");
+                // Bob starts again with what his phone kept.
+                using (var again = new TestPhone(folder =>
+                {
+                    Directory.CreateDirectory(Path.Combine(folder, "shared_prefs"));
+                    foreach (var file in new[] { "phone.json", "contacts.json", "shared_prefs/SocialCam.xml" })
+                        File.Copy(Path.Combine(bob.Folder, file), Path.Combine(folder, file));
+                }))
+                {
+                    Assert.Contains("label Viewer: [1]", again.RunUntil("page 3", "Viewer: [1]"));
+                    Assert.Contains("[You are broadcasting your location]", again.RunUntil("gps 40.76 -74.06", "[You are broadcasting your location]"));
+                    Assert.Contains("marker Bob (userBroadcastLoc) 40.76,-74.06", ann.RunUntil("show", "(userBroadcastLoc) 40.76,-74.06"));
+                }
+            }
+        }
+
+        [Fact]
+        public void FriendsRowShowsHowFarHeIs()
+        {
+            var (ann, bob) = Friends("5556038", "5556039");
+            using (ann)
+            using (bob)
+                Assert.Contains("row Bob | 7.0 km", ann.RunUntil("page 3", "row Bob"));
         }
 
         [Fact]
