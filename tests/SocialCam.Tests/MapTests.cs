@@ -83,7 +83,8 @@ namespace SocialCam.Tests
                 Assert.DoesNotContain(" info", screen);
                 phone.Run("type 1 48.85,2.35");
                 phone.Run("tap 2");
-                Assert.Contains("map Hybrid at 48.85,2.35", phone.Run("gps 40.71 -74.01"));
+                screen = phone.Run("gps 40.71 -74.01");
+                Assert.Contains("map Hybrid at 48.85,2.35", screen);
                 screen = phone.Run("tap " + Find(screen, "centerlocation.png"));
                 Assert.Contains("map Hybrid at 40.71,-74.01 zoom 15\n      marker  (currentLocation) 40.71,-74.01 info", screen);
             }
@@ -111,7 +112,8 @@ namespace SocialCam.Tests
                 screen = phone.Run("type " + CameraTests.Find(screen, "stepper 15", "stepper") + " 12");
                 Assert.Contains("map Hybrid at 40.7,-74 zoom 12", screen);
                 Assert.Contains("label 12", screen);
-                Assert.Contains("map Street", phone.Run("tap " + Find(screen, "label Street")));
+                screen = phone.Run("tap " + Find(screen, "label Street"));
+                Assert.Contains("map Street", screen);
                 Assert.Contains("map Hybrid", phone.Run("tap " + Find(screen, "label Hybrid")));
                 Assert.Contains("\"Zoom\":12.0", phone.Prefs);
             }
@@ -132,7 +134,7 @@ namespace SocialCam.Tests
                 // Near By off hides Bob from the users of his groups, on shows him again.
                 bob.Run("toggle " + CameraTests.Find(screen, "Near By", "switch"));
                 Assert.Contains("label No Friend", ann.RunUntil("show", "Bob disappeared."));
-                bob.Run("answer ACK");
+                screen = bob.Run("answer ACK");
                 bob.Run("toggle " + CameraTests.Find(screen, "Near By", "switch"));
                 Assert.Contains("label NearBy Friend(1)", ann.RunUntil("show", "Bob appeared."));
                 bob.Run("back");
@@ -260,7 +262,8 @@ namespace SocialCam.Tests
                 var screen = Broadcast(bob);
                 screen = bob.Run("tap " + Find(screen, "Viewer: [1]"));
                 Assert.Contains("label [Viewer]\n      ➩Ann", screen);
-                Assert.Contains("NOTIFICATION SENT", bob.RunUntil("tap " + Find(screen, "bell32.png"), "NOTIFICATION SENT"));
+                screen = bob.RunUntil("tap " + Find(screen, "bell32.png"), "NOTIFICATION SENT");
+                Assert.Contains("NOTIFICATION SENT", screen);
                 ann.RunUntil("page 3", "marker Bob (userBroadcastLoc)");
                 screen = bob.RunUntil("tap " + Find(screen, "label Broadcasting"), "BROADCAST OFF.");
                 Assert.Contains("label Broadcast\n", screen);
