@@ -1,6 +1,10 @@
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
+using SkiaSharp;
 using Xunit;
 using static SocialCam.Tests.CameraTests;
 
@@ -93,6 +97,58 @@ namespace SocialCam.Tests
             }
         }
 
+        /// <summary>
+        /// A message that made its chat on the receiver, closed, gets no receipt; opening the chat there tells the
+        /// sender it is seen.
+        /// </summary>
+        [Fact]
+        public void OpeningTheChatLaterSendsSeen()
+        {
+            using (var ann = Phone("Ann", "5554040", "Bob Brown=5554041"))
+            using (var bob = Phone("Bob", "5554041", "Ann Adams=5554040"))
+            {
+                Open(ann, "Bob Brown");
+                Send(ann, "Hello Bob");
+                var screen = bob.RunUntil("show", "row Ann Adams | 1");
+                Assert.DoesNotContain("row Seen", ann.Run("show"));
+                bob.Run("tap " + Next(screen, "row Ann Adams"));
+                Assert.Contains("> row Seen", ann.RunUntil("show", "row Seen"));
+            }
+        }
+
+        /// <summary>
+        /// A message moves its chat to the top of the list. The list and the chats' on-top flags change on the main
+        /// thread, where the move is: the flags' loop beside the move crashed the phone ("Collection was modified").
+        /// The flags are watched in the view model, as the screen does not show them.
+        /// </summary>
+        [Fact]
+        public void MessageMovesItsChatUpOnTheMainThread()
+        {
+            using (var ann = Phone("Ann", "5554042", "Bob Brown=5554043", "Cat Cole=5554044"))
+            using (var bob = Phone("Bob", "5554043", "Ann Adams=5554042"))
+            {
+                Open(ann, "Bob Brown");
+                Open(ann, "Cat Cole");
+                Open(bob, "Ann Adams");
+                var threads = new List<string>();
+                foreach (INotifyPropertyChanged chat in ann.Model.AllGroupsAndUsers)
+                    chat.PropertyChanged += (_, e) =>
+                    {
+                        if (e.PropertyName == "IsOnTop")
+                            lock (threads)
+                                threads.Add(Thread.CurrentThread.Name);
+                    };
+                Send(bob, "Hi Ann");
+                var moved = @"row Bob Brown \| 1\n(.*\n)*.*row Cat Cole";
+                Assert.Matches(moved, ann.RunUntil("show", screen => Regex.IsMatch(screen, moved)));
+                lock (threads)
+                {
+                    Assert.NotEmpty(threads);
+                    Assert.All(threads, thread => Assert.Equal("main", thread));
+                }
+            }
+        }
+
         [Fact]
         public void MessageToAnOfflinePhoneIsDeliveredWhenItConnects()
         {
@@ -169,6 +225,23 @@ namespace SocialCam.Tests
         }
 
         [Fact]
+        public void PictureFromTheChatPickGoesToThePartner()
+        {
+            var (ann, bob) = Talking("5554045", "5554046");
+            using (ann)
+            using (bob)
+            {
+                Directory.CreateDirectory(Path.Combine(ann.Folder, "storage", "Pictures"));
+                File.WriteAllBytes(Path.Combine(ann.Folder, "storage", "Pictures", "Pick.jpg"), new SKBitmap(64, 64).Encode(SKEncodedImageFormat.Jpeg, 90).ToArray());
+                ann.RunUntil("tap " + Find(ann.Run("show"), "button Pick"), "GALLERY: Select a picture");
+                var screen = ann.RunUntil("answer Pictures/Pick.jpg", "Images.Send51");
+                Assert.Contains("label 1\n", screen);
+                ann.Run("tap " + Find(screen, "Images.Send51"));
+                Assert.Contains("storage/DCIM/SOR_", bob.RunUntil("show", "storage/DCIM/SOR_"));
+            }
+        }
+
+        [Fact]
         public void SendLocationPutsMyPositionInTheDraft()
         {
             using (var ann = Phone("Ann", "5554020", "Bob Brown=5554021"))
@@ -215,6 +288,9 @@ namespace SocialCam.Tests
             }
         }
 
+        /// <summary>
+        /// The stored chats unreadable at the start; once the store is mended (a chat with Dan Dale), Reload shows them.
+        /// </summary>
         [Fact]
         public void ReloadAfterTheStoredChatsFailToLoad()
         {
@@ -222,7 +298,12 @@ namespace SocialCam.Tests
             {
                 var screen = phone.RunUntil("page 0", "ACTION SHEET");
                 Assert.Contains("button Reload", screen);
-                Assert.Contains(".....Reloading....", phone.Run("tap " + Find(screen, "button Reload")));
+                File.WriteAllText(Path.Combine(phone.Folder, "shared_prefs", "SocialCam.xml"), phone.Prefs.Replace("{broken", "{\"1-5554047\":0}"));
+                TestPhone.Pref("1-5554047", "{\"MyInfo\":{\"MyContact\":{\"FirstName\":\"Dan\",\"LastName\":\"Dale\",\"CountryCode\":\"+1\",\"Phone\":\"5554047\"}},\"ENB\":false,\"LAT\":\"2026-01-01T00:00:00\"}")(phone.Folder);
+                screen = phone.RunUntil("tap " + Find(screen, "button Reload"), "row Dan Dale");
+                Assert.Contains(".....Reloading....", screen);
+                Assert.Contains("> row Dan Dale", screen);
+                Assert.DoesNotContain("button Reload", phone.Run("show"));
             }
         }
 

@@ -53,6 +53,12 @@ namespace SocialCam.Tests
             File.ReadAllText(PrefsFile(folder)).Replace("</map>", "<string name=\"" + name + "\">" + value + "</string></map>"));
 
         /// <summary>
+        /// The app's view model (MainViewModel.Instance), for what the screen does not show.
+        /// </summary>
+        public dynamic Model =>
+            LoadFromAssemblyName(new AssemblyName("SocialCam")).GetType("SocialCam.ViewModels.MainViewModel").GetProperty("Instance").GetValue(null);
+
+        /// <summary>
         /// Runs a phone command; returns what the phone shows then.
         /// </summary>
         public string Run(string command) => (string)run.Invoke(host, new object[] { command });

@@ -279,10 +279,9 @@ namespace SocialCam.ViewModels
 				Device.BeginInvokeOnMainThread(() =>
                     {
                         AllGroupsAndUsers.Move(fromPos, 0);
+                        (AllGroupsAndUsers).ForEach(a => a.IsOnTop = false);
+                        thisChat.IsOnTop = true;
                     });
-
-				(AllGroupsAndUsers).ForEach(a => a.IsOnTop = false);
-				thisChat.IsOnTop = true;
 			}
 		}
 

@@ -152,11 +152,17 @@ namespace SocialCam.ViewModels
                     SocDic = Dataloader.SocDic;
                     await Task.Delay(50);
                 }
+                // A load that fails again keeps Reload offered, and only connects.
+                else
+                {
+                    ConnectServer();
+                    return;
+                }
                 
-                // Handlers are attached after the collection is replaced, so they are bound to the
-                // loaded collection rather than the one it replaced.
+                // The handler is attached after the collection is replaced, so it is bound to the
+                // loaded collection rather than the one it replaced; NearByUsers keeps the one the
+                // start attached.
                 AllGroupsAndUsers.CollectionChanged += AllGroupsAndUsers_CollectionChanged;
-                NearByUsers.CollectionChanged += NearByUsers_CollectionChanged;
                 
                 await Task.Delay(100);
                 // The property change is raised on the main thread because bound Xamarin.Forms

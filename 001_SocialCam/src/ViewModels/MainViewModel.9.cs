@@ -329,6 +329,9 @@ namespace SocialCam.ViewModels
 		    if (para != null && para.ToString().Equals("CalledByChat"))
 		    {
 			inProcessImage.IsOnMultiSelect = true;
+
+			if (!IsGalleryVisible)
+			    IsGalleryVisible = true;
 		    }
 		}
 	    }

@@ -258,7 +258,13 @@ namespace SocialCam.ViewModels
                 oldEntity.IsOpened = false;
 
             if (newEntity != null)
+            {
+                // The sender of each unseen message in a friend's chat is told it is seen now.
+                if (newEntity is MyInfoViewModel)
+                    foreach (var item in newEntity.Activities.Where(a => a.MessageType == MessageItemType.Received && !a.IsSeen))
+                        SentSeenStatus(item.ID.ToString(), false, newEntity.Id, item.SenderID);
                 newEntity.IsOpened = true;
+            }
         }
 
         public ICommand SelectThisEntityCmd
@@ -1168,7 +1174,7 @@ namespace SocialCam.ViewModels
                     if (Dataloader.SocDic.Count == 0)
                     {
                         DisplayInAppToastMessage(".....Reloading....", InfoType.info, 7);
-                        this.Load_IChatActivity(500);
+                        this.InitializeData(500);
                     }
                 });
             }

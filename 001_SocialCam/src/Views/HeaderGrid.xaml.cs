@@ -12,11 +12,11 @@ namespace SocialCam.Views
             InitializeComponent();
             var ConnectLayoutClick = new TapGestureRecognizer() { NumberOfTapsRequired = 1 };
             ConnectLayoutClick.Command = new Command((dd) => {
-                // A failed chat load is retried instead of reconnecting, so one tap never does
-                // both.
+                // A failed chat load is retried, with the connect after it, instead of only
+                // reconnecting.
                 if (MainViewModel.Instance.ChatLoadFailed)
                 {
-                    MainViewModel.Instance.Load_IChatActivity(100);
+                    MainViewModel.Instance.InitializeData(100);
                 }
                 else
                     MainViewModel.ConnectServer();
