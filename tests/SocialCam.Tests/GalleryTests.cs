@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using SkiaSharp;
 using Xunit;
@@ -86,6 +85,58 @@ namespace SocialCam.Tests
                 var chat = Tap(ann, shared, "row SocialCamGrp");
                 Assert.Contains("[0 ChatPage]", chat);
                 Assert.Matches(@"label SocialCamGrp\n(.*\n)*.*> row Me \| .* \| http://images-\w+\.example/uploads/\w+\.jpg", chat);
+            }
+        }
+
+        /// <summary>
+        /// Ann and Bob in the SocialCam group, Bob near Ann and enabled there for sharing.
+        /// </summary>
+        static (TestPhone, TestPhone) Near(string ann, string bob)
+        {
+            var phones = (new TestPhone(TestPhone.Owner("Ann", ann)), new TestPhone(TestPhone.Owner("Bob", bob)));
+            JoinSocialCamGroup(phones.Item1);
+            JoinSocialCamGroup(phones.Item2);
+            Tap(phones.Item1, phones.Item1.RunUntil("page 1", "row Bob"), "row Bob", until: "Bob is enabled.");
+            return phones;
+        }
+
+        [Fact]
+        public void PictureSharedWithANearbyFriendIsInTheirChat()
+        {
+            var (ann, bob) = Near("5553100", "5553101");
+            using (ann)
+            using (bob)
+            {
+                Tap(ann, TakePicture(ann), "Share24");
+                var chat = Tap(ann, ann.RunUntil("page 2", "row Bob"), "row Bob");
+                Assert.Contains("[0 ChatPage]", chat);
+                Assert.Matches(@"label Bob\n(.*\n)*.*> row Me \| .* \| http://images-\w+\.example/uploads/\w+\.jpg", chat);
+            }
+        }
+
+        /// <summary>
+        /// The receipt of the picture's message turns the friend's row under it green: Bob's chat with Ann is made by
+        /// the first picture, the second's receipt comes back. The colour is read from the view model, as the screen
+        /// does not show it.
+        /// </summary>
+        [Fact]
+        public void FriendsReceiptAcknowledgesTheirRow()
+        {
+            var (ann, bob) = Near("5553102", "5553103");
+            using (ann)
+            using (bob)
+            {
+                Tap(ann, TakePicture(ann), "Share24");
+                bob.RunUntil("show", "SOR_");
+                Tap(ann, TakePicture(ann), "Share24");
+                Func<string, bool> acknowledged = _ =>
+                {
+                    foreach (dynamic receiver in ann.Model.CurrentSocialImage.Receivers)
+                        if (receiver.Name == "Bob")
+                            return receiver.IsAcknowledge;
+                    return false;
+                };
+                Assert.True(acknowledged(ann.RunUntil("page 2", acknowledged)));
             }
         }
 
@@ -221,7 +272,7 @@ namespace SocialCam.Tests
                 Tap(phone, TakePicture(phone), "BackIcon");
                 Tap(phone, TakePicture(phone), "BackIcon");
                 Assert.Equal(2, Thumbnails(phone.Run("page 2")));
-                dynamic model = phone.LoadFromAssemblyName(new AssemblyName("SocialCam")).GetType("SocialCam.ViewModels.MainViewModel").GetProperty("Instance").GetValue(null);
+                dynamic model = phone.Model;
                 dynamic shown = model.CurrentSocialImage;
                 shown.UI.RemoveCmd.Execute(shown);
                 Assert.Equal(1, Thumbnails(phone.Run("show")));

@@ -106,15 +106,21 @@ namespace SocialCam.ViewModels
     /// <summary>
     /// A chat a picture went to; ID is the chat's Id.
     /// </summary>
-    public class ImageReceiver
+    public class ImageReceiver : ViewModelBase
     {
+        private bool isAcknowledge;
+
         public string ID { get; set; }
 
         public string Name { get; set; }
 
         /// <summary>
-        /// Whether the receiver has confirmed the picture.
+        /// Whether the receiver has confirmed the picture: its receipt came back.
         /// </summary>
-        public bool IsAcknowledge { get; set; }
+        public bool IsAcknowledge
+        {
+            get { return isAcknowledge; }
+            set { isAcknowledge = value; RaisePropertyChanged(); }
+        }
     }
 }

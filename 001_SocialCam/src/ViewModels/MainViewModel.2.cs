@@ -46,7 +46,7 @@ namespace SocialCam.ViewModels
             return;
         }
 
-        private void ProcessSelectedContact(SocialContact sc, ReceivedMsgViewModel rMsgVM = null)
+        private void ProcessSelectedContact(SocialContact sc, IMessageItem rMsgVM = null)
         {
             var mInfo = new MyInfo() { MyContact = sc };
             MyInfoViewModel userVM = new MyInfoViewModel(mInfo) { LastUpdate = DateTime.Now };

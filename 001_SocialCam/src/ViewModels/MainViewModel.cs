@@ -587,8 +587,15 @@ namespace SocialCam.ViewModels
                             }), HandleOnErrorSending);
                         newMsgVM.OwnerImageSource = (string.IsNullOrWhiteSpace(MyInfo.ProfilePicStr)) ? null : MyInfo.ProfilePicStr;
                     });
-                    // The activity is added to the chat before the delayed send completes.
-                    Add_NewActivity_On_Entity(tempSelectedEntity, newMsgVM);
+                    // The activity is added to the chat before the delayed send completes: to the listed chat
+                    // with the receiver (a nearby friend is another object), one made as for a received message
+                    // where there is none yet.
+                    var listed = AllGroupsAndUsers.FirstOrDefault(a => a.Id == tempSelectedEntity.Id);
+                    if (listed != null)
+                        Add_NewActivity_On_Entity(listed, newMsgVM);
+                    else
+                        ProcessSelectedContact(ContactSearchVM.SeachContact(tempSelectedEntity.Id.Replace("-", "")).FirstOrDefault()?.SocialContact
+                            ?? (tempSelectedEntity as MyInfoViewModel).MyInfo.MyContact, newMsgVM);
                     capturedImage.AddReceiver(tempSelectedEntity.Id, tempSelectedEntity.Title, tempSelectedEntity is GroupViewModel);
 
                 });
@@ -813,6 +820,14 @@ namespace SocialCam.ViewModels
                 else if (receiver is MyInfoViewModel)
                 {
                     (receiver as MyInfoViewModel).UpdateMessageStatus(lst[0], lst[1]);
+                    // The receipt of a picture's message acknowledges the receiver under that picture.
+                    var link = receiver.GetThisActivity(lst[0])?.Link;
+                    if (!string.IsNullOrWhiteSpace(link))
+                        Device.BeginInvokeOnMainThread(() =>
+                        {
+                            foreach (var row in SocialImages.Where(i => i.URL == link).SelectMany(i => i.Receivers).Where(r => r.ID == receiver.Id))
+                                row.IsAcknowledge = true;
+                        });
                 }
             }
             // The server is told to drop this status entry whether or not a matching chat or
