@@ -62,8 +62,7 @@ namespace SocialCam.Tests
         /// </summary>
         static string Send(TestPhone phone, string text)
         {
-            var screen = phone.Run("show");
-            phone.Run("type " + Find(screen, "editor [", "editor") + " " + text);
+            var screen = phone.Run("type " + Find(phone.Run("show"), "editor [", "editor") + " " + text);
             return phone.Run("tap " + Find(screen, "Images.Send5"));
         }
 
@@ -171,8 +170,7 @@ namespace SocialCam.Tests
             using (ann)
             using (bob)
             {
-                var screen = ann.Run("show");
-                ann.Run("type " + Find(screen, "editor [", "editor") + " Hi");
+                var screen = ann.Run("type " + Find(ann.Run("show"), "editor [", "editor") + " Hi");
                 Assert.Contains("is typing...", bob.RunUntil("show", "is typing..."));
                 Assert.Contains("row Me | Hi👍", ann.RunUntil("tap " + Find(screen, "label 👍"), "row Me | Hi👍"));
                 Assert.Contains("Hi👍", bob.RunUntil("show", "Hi👍"));
@@ -262,8 +260,8 @@ namespace SocialCam.Tests
                 {
                     var screen = phone.RunUntil("tap " + Find(phone.Run("show"), "label Groups"), "button " + form);
                     screen = phone.RunUntil("tap " + Find(screen, "button " + form), "Pass key");
-                    phone.Run("type " + Find(screen, "Group name", "entry") + " J4Members");
-                    phone.Run("type " + Find(screen, "Pass key", "entry") + " 4321");
+                    screen = phone.Run("type " + Find(screen, "Group name", "entry") + " J4Members");
+                    screen = phone.Run("type " + Find(screen, "Pass key", "entry") + " 4321");
                     screen = phone.RunUntil("tap " + Find(screen, "button " + form.Split(' ')[0]), "row J4Members");
                     screen = phone.Run("tap " + Find(screen, "label Back"));
                     phone.Run("tap " + Next(screen, "row J4Members"));
@@ -364,7 +362,7 @@ namespace SocialCam.Tests
             using (var ann = Phone("Ann", "5554033", "Bob Brown=5554034", "Cat Cole=5554035"))
             {
                 var screen = ann.Run("tap " + Find(ann.Run("page 3"), "label Broadcast"));
-                ann.Run("tap " + Next(screen, "row Bob Brown"));
+                screen = ann.Run("tap " + Next(screen, "row Bob Brown"));
                 screen = ann.Run("tap " + Next(screen, "row Cat Cole"));
                 Assert.Contains("label Bob Brown, Cat Cole", screen);
                 screen = ann.Run("tap " + Find(screen, "button Unselect All"));

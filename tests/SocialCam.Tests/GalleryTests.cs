@@ -82,7 +82,7 @@ namespace SocialCam.Tests
                 Assert.Contains("> row SocialCamGrp | 1", bob.Run("page 0"));
                 Assert.Contains("label Ann", bob.Run("page 2"));
 
-                var chat = Tap(ann, shared, "row SocialCamGrp");
+                var chat = Tap(ann, ann.Run("show"), "row SocialCamGrp");
                 Assert.Contains("[0 ChatPage]", chat);
                 Assert.Matches(@"label SocialCamGrp\n(.*\n)*.*> row Me \| .* \| http://images-\w+\.example/uploads/\w+\.jpg", chat);
             }
@@ -275,7 +275,7 @@ namespace SocialCam.Tests
                 dynamic model = phone.Model;
                 dynamic shown = model.CurrentSocialImage;
                 shown.UI.RemoveCmd.Execute(shown);
-                Assert.Equal(1, Thumbnails(phone.Run("show")));
+                Assert.Equal(1, Thumbnails(phone.RunUntil("show", screen => Thumbnails(screen) == 1)));
                 Assert.Same(model.SocialImages[0], model.CurrentSocialImage);
                 Assert.Equal(2, Pictures(phone).Length);
             }
