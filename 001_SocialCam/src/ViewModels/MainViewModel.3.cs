@@ -225,11 +225,11 @@ namespace SocialCam.ViewModels
                         SelectedEntity = chat;
                         OnViewChangeRequest.Invoke("ChatPage");
                     }
-                    else if (NearByUsers.Any(u => u.Id == Id))
+                    else if (NearByUsers.FirstOrDefault(u => u.Id == Id) is MyInfoViewModel friend)
                     {
                         // No chat with this friend yet: made (and selected) as the contact search
                         // does, on the UI thread ahead of the page change.
-                        FigureOutSC(NearByUsers.First(u => u.Id == Id).MyInfo.MyContact);
+                        FigureOutSC(friend.MyInfo.MyContact);
                         OnViewChangeRequest.Invoke("ChatPage");
                     }
                     EnableTouch = true;
