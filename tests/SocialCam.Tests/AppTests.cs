@@ -68,7 +68,7 @@ namespace SocialCam.Tests
                 File.WriteAllText(Path.Combine(folder, "phone.json"), "{\"line1Number\": \"+15551030\", \"simCountryIso\": \"us\"}")))
             {
                 phone.Run("wait 6000");
-                var screen = phone.Run("tap " + Number(phone.Run("show"), "button Next"));
+                var screen = phone.RunUntil("tap " + Number(phone.Run("show"), "button Next"), "Type your name.");
                 screen = phone.Run("answer ok");
                 screen = phone.Run("type " + Number(screen, "Type your name.") + " Ann Lee");
                 phone.RunUntil("tap " + Number(screen, "button ✔"), "[1 CamView]");

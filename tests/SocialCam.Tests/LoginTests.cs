@@ -46,9 +46,9 @@ namespace SocialCam.Tests
             {
                 Assert.Contains("label +1\n  6  label Phone Number:\n  7  entry [5551099]", phone.Run("wait 1000"));
                 Assert.Contains("9> row Ann", phone.RunUntil("type 7 5551000", "9> row Ann"));
-                var screen = phone.Run("tap 8");
+                var screen = phone.RunUntil("tap 8", "Found this contact.");
                 Assert.Contains("label Found this contact.\n 11  image SocialCam.Images.CountryFlags.USA.jpg\n 12  label Ann Lee", screen);
-                screen = phone.Run("tap " + Number(screen, "button Send Code"));
+                screen = phone.RunUntil("tap " + Number(screen, "button Send Code"), "SMS: to");
                 var code = Regex.Match(screen, @"SMS: to \+15551000: (\d{4}) is verification code for Social Cam\.").Groups[1].Value;
                 Assert.Contains("ALERT: : Type the code sent to +15551000. [ok]", screen);
                 screen = phone.Run("answer ok");
@@ -70,7 +70,7 @@ namespace SocialCam.Tests
                 phone.Run("wait 1000");
                 var screen = phone.RunUntil("type 7 55510", "9> row Ann");
                 screen = phone.Run("select " + Number(screen, "row Ann"));
-                screen = phone.Run("tap " + Number(screen, "button Next"));
+                screen = phone.RunUntil("tap " + Number(screen, "button Next"), "Cannot find you in your contact book.");
                 Assert.Contains("label Cannot find you in your contact book.", screen);
                 Assert.DoesNotContain("Found this contact.", screen);
             }
@@ -83,13 +83,13 @@ namespace SocialCam.Tests
             {
                 phone.Run("wait 1000");
                 var screen = phone.Run("type 7 5551002");
-                screen = phone.Run("tap " + Number(screen, "button Next"));
+                screen = phone.RunUntil("tap " + Number(screen, "button Next"), "button Send Code");
                 screen = phone.Run("tap " + Number(screen, "button Send Code"));
                 Assert.Contains("ALERT: : Please type your name. [ok]", screen);
                 Assert.DoesNotContain("SMS:", screen);
                 screen = phone.Run("answer ok");
                 screen = phone.Run("type " + Number(screen, "Type your name.") + " Cy Doe");
-                screen = phone.Run("tap " + Number(screen, "button Send Code"));
+                screen = phone.RunUntil("tap " + Number(screen, "button Send Code"), "SMS: to");
                 var code = Regex.Match(screen, @"SMS: to \+15551002: (\d{4})").Groups[1].Value;
                 screen = phone.Run("answer ok");
                 screen = phone.Run("type " + Number(screen, "Verification Code") + " " + code);
