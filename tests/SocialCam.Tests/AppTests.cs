@@ -54,7 +54,7 @@ namespace SocialCam.Tests
         {
             using (var phone = new TestPhone(TestPhone.Owner("Ann", "5551020")))
             {
-                for (var i = 0; i < 60 && !phone.Prefs.Contains("PushRegId"); i++)
+                for (var i = 0; i < 60 && !phone.Prefs.Contains("\"NeedToPushUpdate\":false"); i++)
                     phone.Run("wait 200");
                 var id = File.ReadAllText(Path.Combine(phone.Folder, "phone.json")).Split('"')[3];
                 Assert.Contains("<string name=\"PushRegId\">{\"RegId\":\"" + id + "\",\"NeedToPushUpdate\":false}", phone.Prefs);
@@ -72,7 +72,7 @@ namespace SocialCam.Tests
                 screen = phone.Run("answer ok");
                 screen = phone.Run("type " + Number(screen, "Type your name.") + " Ann Lee");
                 phone.RunUntil("tap " + Number(screen, "button ✔"), "[1 CamView]");
-                for (var i = 0; i < 60 && !phone.Prefs.Contains("PushRegId"); i++)
+                for (var i = 0; i < 60 && !phone.Prefs.Contains("\"NeedToPushUpdate\":false"); i++)
                     phone.Run("wait 200");
                 var id = File.ReadAllText(Path.Combine(phone.Folder, "phone.json")).Split('"')[^2];
                 Assert.Contains("<string name=\"PushRegId\">{\"RegId\":\"" + id + "\",\"NeedToPushUpdate\":false}", phone.Prefs);
