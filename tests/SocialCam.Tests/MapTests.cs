@@ -281,17 +281,39 @@ namespace SocialCam.Tests
                 using (bob)
                     Broadcast(bob);
                 ann.RunUntil("page 3", "marker Bob (userBroadcastLoc)");
-                // Bob starts again with what his phone kept.
-                using (var again = new TestPhone(folder =>
-                {
-                    Directory.CreateDirectory(Path.Combine(folder, "shared_prefs"));
-                    foreach (var file in new[] { "phone.json", "contacts.json", "shared_prefs/SocialCam.xml" })
-                        File.Copy(Path.Combine(bob.Folder, file), Path.Combine(folder, file));
-                }))
+                using (var again = Again(bob))
                 {
                     Assert.Contains("label Viewer: [1]", again.RunUntil("page 3", "Viewer: [1]"));
                     Assert.Contains("[You are broadcasting your location]", again.RunUntil("gps 40.76 -74.06", "[You are broadcasting your location]"));
                     Assert.Contains("marker Bob (userBroadcastLoc) 40.76,-74.06", ann.RunUntil("show", "(userBroadcastLoc) 40.76,-74.06"));
+                }
+            }
+        }
+
+        /// <summary>
+        /// The phone, stopped, starts again with what it kept.
+        /// </summary>
+        static TestPhone Again(TestPhone phone) => new TestPhone(folder =>
+        {
+            Directory.CreateDirectory(Path.Combine(folder, "shared_prefs"));
+            foreach (var file in new[] { "phone.json", "contacts.json", "shared_prefs/SocialCam.xml" })
+                File.Copy(Path.Combine(phone.Folder, file), Path.Combine(folder, file));
+        });
+
+        [Fact]
+        public void FriendWhoStartsAgainIsGreetedAndSeenLeaving()
+        {
+            var (ann, bob) = Friends("5556040", "5556041");
+            using (ann)
+            {
+                bob.Dispose();
+                using (var again = Again(bob))
+                {
+                    Assert.Contains("row Ann", again.RunUntil("page 3", "row Ann"));
+                    // The server's bye names Bob's new connection.
+                    again.Run("back");
+                    again.Run("back");
+                    Assert.Contains("TOAST: Bob disappeared.", ann.RunUntil("show", "Bob disappeared."));
                 }
             }
         }

@@ -634,6 +634,15 @@ namespace SocialCam.ViewModels
                 }
                 else //OLD USER BUT GROUP IS NEW
                 {
+                    // Back on a new connection (he started again): byes name the new one, and he is greeted anew.
+                    var isBack = obl.MyConnectionId != user.MyConnectionId;
+                    if (isBack)
+                    {
+                        UserConnectionIds.Remove(obl.MyConnectionId);
+                        obl.MyInfo.MyConnectionId = user.MyConnectionId;
+                        UserConnectionIds.Add(user.MyConnectionId);
+                        obl.IsOnline = true;
+                    }
 
                     if (NearByGroup.IsEnabled)
                     {
@@ -646,6 +655,8 @@ namespace SocialCam.ViewModels
                         // empty InGroups.
                         obl.AddNewGroup(user.InGroups.First());
                     }
+                    if (isBack)
+                        return true;
                 }
 
             }
