@@ -8,9 +8,9 @@ namespace SocialCam
         {
             string _dtString = "";
             var _now = DateTime.Now;
-            if (dt.Year == _now.Year && dt.Month == _now.Month)
+            if (dt.Year == _now.Year && dt.Month == _now.Month || dt.Date == _now.Date.AddDays(-1))
             {
-                var i = _now.Day - dt.Day;
+                var i = (_now.Date - dt.Date).Days;
                 if (i == 0)
                 {
                     _dtString = " Today ";
@@ -34,9 +34,9 @@ namespace SocialCam
         {
             string _dtString = "";
             var _now = DateTime.Now;
-            if (dt.Year == _now.Year && dt.Month == _now.Month)
+            if (dt.Year == _now.Year && dt.Month == _now.Month || dt.Date == _now.Date.AddDays(-1))
             {
-                var i = _now.Day - dt.Day;
+                var i = (_now.Date - dt.Date).Days;
                 if (i == 0)
                 {
                     _dtString = "Today";

@@ -219,6 +219,7 @@ namespace SocialCam.ViewModels
     {
       try
       {
+        MsgImages.Clear();
         foreach (var chat in AllGroupsAndUsers)
         {
           if (chat is MyInfoViewModel)
@@ -387,6 +388,7 @@ namespace SocialCam.ViewModels
     {
       try
       {
+        MsgImages.Clear();
         var itemList = new List<IChat>();
         var socStr = DependencyService.Get<IPreference>().GetLocalSettingValue("SocDic");
         if (string.IsNullOrWhiteSpace(socStr))

@@ -989,6 +989,7 @@ namespace SocialCam.ViewModels
             }
             catch
             {
+                DisplayInAppToastMessage("Server Busy. Try Later.", InfoType.imp, 5);
                 return null;
             }
         }

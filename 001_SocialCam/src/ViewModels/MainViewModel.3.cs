@@ -413,7 +413,7 @@ namespace SocialCam.ViewModels
                 {
                     var result = await UploadImage(ms, imgExt);
                     if (result == "ERROR")
-                        return await UploadImage(ms, imgExt);
+                        return await UploadImage(new MemoryStream(image), imgExt);
                     return result;
                 }
             return "";

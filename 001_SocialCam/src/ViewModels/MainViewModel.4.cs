@@ -426,10 +426,10 @@ namespace SocialCam.ViewModels
             {
                 return new Command(obj =>
                 {
-                    IsMyFrnRmtClicked = true;
                     var phNum = obj.ToString();
                     if (string.IsNullOrWhiteSpace(phNum))
                         return;
+                    IsMyFrnRmtClicked = true;
 
 
                     DisplayInAppToastMessage("Sending the Tap.....", InfoType.info, 2);

@@ -255,6 +255,7 @@ namespace SocialCam.ViewModels
             }
             catch
             {
+                DisplayInAppToastMessage("Ops, Something wrong happened.", InfoType.imp, 5);
             }
         }
 

@@ -81,7 +81,7 @@ namespace SocialCam.ViewModels
                 ImageViewModel falsified = newImage;
                 falsified.URL = await UploadImage(bit, newImage.FileExtension);
                 falsified = null;
-                newImage.RecivedByText = "Done.";
+                newImage.RecivedByText = string.IsNullOrWhiteSpace(newImage.URL) ? "Sorry, problem sharing the image." : "Done.";
             }
         }
 

@@ -265,9 +265,12 @@ namespace SocialCam.ViewModels
 		    DisplayInAppToastMessage("Ops, Something wrong happened.", InfoType.imp, 5);
 		}
 	    }
+	    catch (TaskCanceledException)
+	    {
+	    }
 	    catch
 	    {
-	       
+		DisplayInAppToastMessage("Ops, Something wrong happened.", InfoType.imp, 5);
 	    }
 	}
 
@@ -314,6 +317,11 @@ namespace SocialCam.ViewModels
 		    if (inProcessImage == null)
 		    {
 			inProcessImage = await DependencyService.Get<ISelectSavePicture>().ProcessImage(file, ME, false);
+			if (inProcessImage == null)
+			{
+			    DisplayInAppToastMessage("Ops, Something wrong happened.", InfoType.imp, 5);
+			    continue;
+			}
 			inProcessImage.URL = DevicePathToUrlMap.GetKey(inProcessImage.DevicePath);
 
 			Add_New_SocialImage(inProcessImage, tooHowToDelete);
@@ -335,9 +343,12 @@ namespace SocialCam.ViewModels
 		    }
 		}
 	    }
+	    catch (TaskCanceledException)
+	    {
+	    }
 	    catch
 	    {
-		
+		DisplayInAppToastMessage("Ops, Something wrong happened.", InfoType.imp, 5);
 	    }
 	    finally
 	    {

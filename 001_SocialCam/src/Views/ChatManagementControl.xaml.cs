@@ -113,9 +113,12 @@ namespace SocialCam.Views
 					else if (e.Action == NotifyCollectionChangedAction.Reset)
 					{
 						// Reset clears every tile and resets the cursor to the row start.
-						relativeLayout.Children.Clear();
-						currentIndex = 0;
-						this.xoffset = 0;
+						Device.BeginInvokeOnMainThread(() =>
+						{
+							relativeLayout.Children.Clear();
+							currentIndex = 0;
+							this.xoffset = 0;
+						});
 					}
 					// This is raised after every change, including Reset.
 					MainViewModel.Instance.RaisePropertyChanged("NoSocialCamGrp");

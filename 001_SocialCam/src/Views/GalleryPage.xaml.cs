@@ -141,15 +141,14 @@ namespace SocialCam.Views
         }
 
 		/// <summary>
-		/// Both ScaleTo calls start at once, so the 0.9 shrink and the return to 1 each run over 25
-		/// ms rather than one after the other.
+		/// The 0.9 shrink and the return to 1 run one after the other, each over 25 ms.
 		/// </summary>
 		void DoAnimate(View xxx,double scale =0.9,UInt32 TimeMili=25)
 		{
-			Device.BeginInvokeOnMainThread(() =>
+			Device.BeginInvokeOnMainThread(async () =>
 			                               {
-				xxx.ScaleTo(scale, TimeMili);
-				xxx.ScaleTo(1, TimeMili);
+				await xxx.ScaleTo(scale, TimeMili);
+				await xxx.ScaleTo(1, TimeMili);
 		});
 		}
 		/// <summary>
