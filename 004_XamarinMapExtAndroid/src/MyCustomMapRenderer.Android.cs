@@ -159,9 +159,9 @@ namespace XamarinMapExt.Android
 			{
 				Device.BeginInvokeOnMainThread ( () =>
 				{
-					// This changes only the stored copy of the camera position; nothing here
-					// applies it to the map.
-					camPos.Bearing = (Float) FormsMap.Heading;
+					// The map's camera turns to the heading, keeping where it looks and its zoom.
+					camPos = new CameraPosition.Builder ( _googleMap.CameraPosition ).Bearing ( (Float) FormsMap.Heading ).Build ();
+					_googleMap.MoveCamera ( CameraUpdateFactory.NewCameraPosition ( camPos ) );
 				} );
 			}
 		}
@@ -211,7 +211,7 @@ namespace XamarinMapExt.Android
 		{
 			try
 			{
-				if ( e.Action == NotifyCollectionChangedAction.Add )         // Add     
+				if ( e.Action == NotifyCollectionChangedAction.Add || e.Action == NotifyCollectionChangedAction.Replace )         // Add, and the new pin of a Replace
 				{
 					foreach ( MyCustomPin pin in e.NewItems )
 					{
@@ -230,7 +230,7 @@ namespace XamarinMapExt.Android
 						}
 					}
 				}
-				else if ( e.Action == NotifyCollectionChangedAction.Remove )   // Remove
+				if ( e.Action == NotifyCollectionChangedAction.Remove || e.Action == NotifyCollectionChangedAction.Replace )   // Remove, and the old pin of a Replace
 				{
 					foreach ( MyCustomPin pin in e.OldItems )
 					{
@@ -240,6 +240,11 @@ namespace XamarinMapExt.Android
 						if ( !FormsMap.CustomPins.Contains ( pin ) )
 							MarkerMapper.RemoveMarker ( pin );
 					}
+				}
+				else if ( e.Action == NotifyCollectionChangedAction.Reset )   // Reset (Clear), which names no old pins
+				{
+					foreach ( var pin in MarkerMapper.Bucket.Keys.Where ( p => !FormsMap.CustomPins.Contains ( p ) ).ToList () )
+						MarkerMapper.RemoveMarker ( pin );
 				}
 			}
 			catch ( Exception )
@@ -313,6 +318,8 @@ namespace XamarinMapExt.Android
 
 		private void DisplayInfo ( bool Show )
 		{
+			// After RemovePin the pin still holds this delegate, but there is no marker to show.
+			if ( MyMarker == null ) return;
 			if ( Show )
 				MyMarker.ShowInfoWindow ();
 			else MyMarker.HideInfoWindow ();
@@ -444,10 +451,10 @@ namespace XamarinMapExt.Android
 
 		private void CreateDeleteCircle ( LatLng thisLatLng )
 		{
-			// Each call with ShowArea on adds another circle and only the latest is kept in
-			// MyCircle, so this should only run on a real change of ShowArea.
+			// ShowArea on with a circle already drawn keeps that circle, so none is left behind.
 			if ( Pin.ShowArea )
 			{
+				if ( MyCircle != null ) return;
 				var circle = new CircleOptions ();
 				circle.InvokeCenter ( thisLatLng );
 				circle.InvokeRadius ( Pin.Radius );

@@ -53,18 +53,21 @@ namespace Android.Gms.Maps
     public sealed class CameraUpdate : Java.Lang.Object
     {
         internal readonly LatLng Target;
-        internal readonly float? Zoom;
+        internal readonly float? Zoom, Bearing;
 
-        internal CameraUpdate(LatLng target, float? zoom)
+        internal CameraUpdate(LatLng target, float? zoom, float? bearing = null)
         {
             Target = target;
             Zoom = zoom;
+            Bearing = bearing;
         }
     }
 
     public static class CameraUpdateFactory
     {
         public static CameraUpdate NewLatLng(LatLng latLng) => new CameraUpdate(latLng, null);
+
+        public static CameraUpdate NewCameraPosition(CameraPosition camera) => new CameraUpdate(camera.Target, camera.Zoom, camera.Bearing);
     }
 
     public sealed class GoogleMap : Java.Lang.Object
@@ -96,7 +99,7 @@ namespace Android.Gms.Maps
 
         public void MoveCamera(CameraUpdate update)
         {
-            CameraPosition = new CameraPosition(update.Target, update.Zoom ?? CameraPosition.Zoom);
+            CameraPosition = new CameraPosition(update.Target, update.Zoom ?? CameraPosition.Zoom, update.Bearing ?? CameraPosition.Bearing);
         }
 
         public void AnimateCamera(CameraUpdate update) => MoveCamera(update);
@@ -138,12 +141,36 @@ namespace Android.Gms.Maps.Model
     {
         internal readonly LatLng Target;
         internal readonly float Zoom;
-        public float Bearing;
+        public readonly float Bearing;
 
-        internal CameraPosition(LatLng target, float zoom)
+        internal CameraPosition(LatLng target, float zoom, float bearing = 0)
         {
             Target = target;
             Zoom = zoom;
+            Bearing = bearing;
+        }
+
+        /// <summary>
+        /// A camera position made from another, with a new bearing.
+        /// </summary>
+        public sealed class Builder : Java.Lang.Object
+        {
+            readonly CameraPosition camera;
+            float bearing;
+
+            public Builder(CameraPosition camera)
+            {
+                this.camera = camera;
+                bearing = camera.Bearing;
+            }
+
+            public Builder Bearing(float bearing)
+            {
+                this.bearing = bearing;
+                return this;
+            }
+
+            public CameraPosition Build() => new CameraPosition(camera.Target, camera.Zoom, bearing);
         }
     }
 

@@ -162,6 +162,27 @@ namespace SocialCam.Tests
         }
 
         [Fact]
+        public void UnsubscribeFromAFriendGoneFromTheMapLetsHimGo()
+        {
+            var (ann, bob) = Friends("5556042", "5556043");
+            using (ann)
+            using (bob)
+            {
+                var screen = ann.RunUntil("page 3", "row Bob");
+                ann.Run("tap " + After(screen, "row Bob"));
+                // Her Near By off takes Bob off her map while he is still selected.
+                screen = ann.Run("page 1");
+                ann.RunUntil("toggle " + CameraTests.Find(screen, "Near By", "switch"), "Device Location");
+                ann.RunUntil("answer ACK", "label No Friend");
+                screen = ann.Run("page 3");
+                Func<string, string> last = s => s.Substring(s.LastIndexOf("== MapPage =="));
+                screen = ann.RunUntil("tap " + Find(screen, "label Unsubscribe"), s => s.Contains("Failed to navigate.") || !last(s).Contains("label Unsubscribe"));
+                Assert.DoesNotContain("Failed to navigate.", screen);
+                Assert.DoesNotContain("label Bob", last(screen));
+            }
+        }
+
+        [Fact]
         public void ChatWithTheSelectedFriend()
         {
             var (ann, bob) = Friends("5556014", "5556015", TestPhone.Pref("SocDic", "{\"1-5556015\":0}")
