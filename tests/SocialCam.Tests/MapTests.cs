@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using Xunit;
 
 namespace SocialCam.Tests
@@ -73,20 +74,18 @@ namespace SocialCam.Tests
         }
 
         [Fact]
-        public void CenterTogglesFollowingMe()
+        public void CenterBringsTheMapBackToMeAndKeepsFollowing()
         {
             using (var phone = Phone("Ann", "5556002", "40.7", "-74", "Bob Lee", "5556003"))
             {
                 var screen = phone.RunUntil("page 3", "(currentLocation) 40.7,-74");
-                // The owner starts out selected, and the map follows him: the first tap lets go.
-                screen = phone.Run("tap " + Find(screen, "centerlocation.png"));
-                Assert.DoesNotContain(" info", screen);
-                phone.Run("type 1 48.85,2.35");
-                phone.Run("tap 2");
-                screen = phone.Run("gps 40.71 -74.01");
+                screen = phone.Run("type " + CameraTests.Find(screen, "search location", "entry") + " 48.85,2.35");
+                screen = phone.Run("tap " + Find(screen, "button Go To"));
                 Assert.Contains("map Hybrid at 48.85,2.35", screen);
+                // The owner starts out selected: the tap centres the map on him, and it follows him on.
                 screen = phone.Run("tap " + Find(screen, "centerlocation.png"));
-                Assert.Contains("map Hybrid at 40.71,-74.01 zoom 15\n      marker  (currentLocation) 40.71,-74.01 info", screen);
+                Assert.Contains("map Hybrid at 40.7,-74 zoom 15", screen);
+                Assert.Contains("map Hybrid at 40.71,-74.01 zoom 15", phone.Run("gps 40.71 -74.01"));
             }
         }
 
@@ -357,7 +356,12 @@ namespace SocialCam.Tests
                 phone.Run("back");
                 Assert.Contains("You are sharing your location.", phone.Run("back"));
                 Assert.DoesNotContain("ACTIVITY: finish", phone.Run("answer No"));
+                var model = phone.Model;
                 Assert.Contains("ACTIVITY: finish", phone.Run("back") + phone.Run("answer Yes"));
+                // The map, left while broadcasting, lets go of the view model's events.
+                var type = ((object)model).GetType();
+                Assert.Null(type.GetField("OwnerLocationChanged", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null));
+                Assert.Null(type.GetField("OnViewerChanged", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(model));
             }
         }
     }

@@ -63,10 +63,13 @@ namespace SocialCam.Views
         {
             var @this = sender as View;
             DoAnimate(@this);
-            // Blank or whitespace-only input skips geocoding entirely.
+            // Blank or whitespace-only input skips geocoding entirely, and an address with no
+            // position found leaves the map where it is.
             if (!string.IsNullOrWhiteSpace(EntryLocation.Text))
             {
                 var locationPositons = await geoCoder.GetPositionsForAddressAsync(EntryLocation.Text);
+                if (!locationPositons.Any())
+                    return;
                 var location = locationPositons.FirstOrDefault();
                 TappedUser(sender, new TappedEventArgs(currentPin));
                 MyMap.MapCenter = location;

@@ -54,8 +54,10 @@ namespace SocialCam.Views
             isApperedAlready = false;
             MyMap.OnMapReady -= MyMap_OnMapReady;
             MainViewModel.OwnerLocationChanged -= OnMyLocationChanged_UpdateMap;
+            MainViewModel.OwnerLocationChanged -= OnMyLocationChanged_BroadcastIt;
             MainViewModel.OnReceivedLocSubscription -= NearByUsers_LocBroadcaster_Mapit;
             ViewModel.NearByUsers.CollectionChanged -= NearByUsers_LocBroadcaster_Mapit;
+            ViewModel.OnViewerChanged -= ViewModel_OnViwerChanged;
             ViewModel.OnBroadcastTriggerChanged -= ViewModel_OnBroadcastChanged;
             ViewModel.OnDisposed -= ViewModel_OnDisposed;
         }
@@ -249,8 +251,9 @@ namespace SocialCam.Views
         }
         void MakeMeCenter(object sender, EventArgs e)
         {
-            // The sender is stored because the callback arrives later without it.
-            MakeMeCenterSender = sender;
+            // The sender is stored because the callback arrives later without it. With the owner
+            // pin already selected none is kept, so the pin stays selected and is centered again.
+            MakeMeCenterSender = currentPin == OwnerPin ? null : sender;
             DoAnimate(sender as View);
             // With GPS already running, the owner pin is centered at once. Otherwise a fresh fix
             // is requested and centering happens in the callback.
@@ -285,7 +288,7 @@ namespace SocialCam.Views
                 lblGps.Text = ""; //reset every time it is changed
                 lblSelected.Text = "";
                 // Tapping the selected pin again unselects it. A null sender skips the unselect,
-                // so re-selecting with no sender leaves the pin selected.
+                // so re-selecting with no sender leaves the pin selected and centers it again.
                 if (selectedUser == currentPin) //unselect
                 {
                     if (sender != null)
@@ -294,6 +297,8 @@ namespace SocialCam.Views
                         currentPin.CenterDelegate = null;
                         currentPin = null;
                     }
+                    else
+                        currentPin?.CenterDelegate?.Invoke(currentPin.Position);
                 }
                 else
                 {
