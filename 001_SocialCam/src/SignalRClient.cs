@@ -193,11 +193,11 @@ namespace SocialCam
             catch
             { }
         }
-        internal void SendToServer(string InvokeOn, InvokMethod MyMethod, List<string> ToConnIds, string jsonToSend,Action<string> ErrorSending=null)
+        internal async void SendToServer(string InvokeOn, InvokMethod MyMethod, List<string> ToConnIds, string jsonToSend,Action<string> ErrorSending=null)
         {
             try
             {
-                SocialCamHub.Invoke(InvokeOn, MyMethod.ToString(), ToConnIds, jsonToSend);
+                await SocialCamHub.Invoke(InvokeOn, MyMethod.ToString(), ToConnIds, jsonToSend);
             }
             catch
             {

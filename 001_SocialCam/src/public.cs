@@ -49,6 +49,13 @@ namespace SocialCam
                     OnErrorfunc(response.StatusCode.ToString(), ApiMethod);
                 }
             }
+            catch (Exception ex)
+            {
+                // An unreachable server or a timeout goes to the error callback, not out of this
+                // async void method.
+                if (OnErrorfunc != null)
+                    OnErrorfunc(ex.Message, ApiMethod);
+            }
             finally
             {
                 client.Dispose();
@@ -84,6 +91,13 @@ namespace SocialCam
                 {
                     OnErrorfunc(response.StatusCode.ToString(), ApiMethod);
                 }
+            }
+            catch (Exception ex)
+            {
+                // An unreachable server or a timeout goes to the error callback, not out of this
+                // async void method.
+                if (OnErrorfunc != null)
+                    OnErrorfunc(ex.Message, ApiMethod);
             }
             finally
             {

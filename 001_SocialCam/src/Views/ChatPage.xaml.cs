@@ -203,7 +203,7 @@ namespace SocialCam.Views
 			// Fires only when the text grows and no notice went out in the last 5 seconds, so
 			// deleting characters never sends a typing notice and fast typing sends at most one
 			// per 5 seconds.
-			if (!isTypingSent && (e.NewTextValue != null && e.NewTextValue.Length > this.typeMsgEntry.Text.Length)) {
+			if (!isTypingSent && (e.NewTextValue != null && e.NewTextValue.Length > (e.OldTextValue ?? "").Length)) {
 				isTypingSent = true;
 				// The flag is reset on a background continuation after 5 seconds, and that alone
 				// reopens the window for the next typing notice.
