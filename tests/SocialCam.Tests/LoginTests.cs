@@ -39,6 +39,25 @@ namespace SocialCam.Tests
             }
         }
 
+        /// <summary>
+        /// A Nicaraguan SIM's number is split at Nicaragua's code; the list gives each country its own code.
+        /// </summary>
+        [Fact]
+        public void EachCountryHasItsOwnDiallingCode()
+        {
+            using (var phone = new TestPhone(NewPhone("{\"line1Number\": \"+50588881234\", \"simCountryIso\": \"ni\"}")))
+            {
+                Assert.Contains("label +505\n  6  label Phone Number:\n  7  entry [88881234]", phone.Run("wait 1000"));
+                var screen = phone.Run("tap " + Number(phone.Run("show"), "tap area"));
+                foreach (var row in new[] { "Anguilla (+1)", "American Samoa (+1)", "Bermuda (+1)", "Bouvet Island (+47)", "Cocos (Keeling) Islands (+61)",
+                    "Chrismas Island (+61)", "Guam (+1)", "Guinea-Bissau (+245)", "Cayman Islands (+1)", "Northern Mariana Islands (+1)", "Montserrat (+1)",
+                    "Nicaragua (+505)", "French Polynesia (+689)", "Pitcairn (+64)", "Puerto Rico (+1)", "Saint Helena (+290)", "Svalbard And Jan Mayen (+47)",
+                    "Swaziland (+268)", "Turks And Caicos Islands (+1)", "United States Minor Outlying Islands (+1)", "Virgin Islands, U.S. (+1)",
+                    "Wallis And Futuna (+681)", "Mayotte (+262)" })
+                    Assert.Contains("| " + row + "\n", screen);
+            }
+        }
+
         [Fact]
         public void FoundContactVerifiedBySmsBecomesTheOwner()
         {
