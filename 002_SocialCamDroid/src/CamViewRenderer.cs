@@ -556,7 +556,7 @@ namespace SocialCam.Droid
                     // overwriting each other.
                     var fileName = "SOC_" + System.DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + ".jpg";
                     var filePath = System.IO.Path.Combine(myDir, fileName);
-                    var fileStream = new FileStream(filePath, FileMode.Create);
+                    using var fileStream = new FileStream(filePath, FileMode.Create);
                     await image.CompressAsync(Bitmap.CompressFormat.Jpeg, IMG_QUALITY, fileStream);
                     // Resizer rewinds and reads the just-written file through this stream, so it
                     // must run before the stream is closed.
@@ -598,6 +598,13 @@ namespace SocialCam.Droid
             {
                 case "OnOpened":
                     {
+                        // A camera whose open was given up (DestroyCamera ran first) or that is not
+                        // the one now chosen is closed, not kept.
+                        if (!isOpenCameraCalled || camera.Id != Camlist[(int)cameraType])
+                        {
+                            camera.Close();
+                            break;
+                        }
                         this.mCameraDevice = camera;
                         StartPreview();
                         break;
@@ -616,7 +623,9 @@ namespace SocialCam.Droid
                     }
                 case "OnClosed":
                     {
-                        this.mCameraDevice = null;
+                        // A camera closed after another was opened must not clear the new one.
+                        if (this.mCameraDevice == camera)
+                            this.mCameraDevice = null;
                         break;
                     }
 

@@ -23,10 +23,12 @@ namespace SocialCam.Droid
         }
 
         /// <summary>
-        /// Requires a prior GetHandler call, since thread is null otherwise.
+        /// Requires a prior GetHandler call, since thread is null otherwise. The looper quits once
+        /// the messages already posted have run, so its thread ends.
         /// </summary>
         public void DestroyHandler()
         {
+            thread.QuitSafely();
             thread.Dispose();
             OpenCameraHandler.Dispose();
             OpenCameraHandler = null;

@@ -128,7 +128,7 @@ namespace Android.Hardware.Camera2
         readonly StateCallback callback;
         readonly Handler handler;
         CameraCaptureSession session;
-        internal readonly string Id;
+        public string Id { get; }
         internal bool Closed;
 
         internal CameraDevice(string id, StateCallback callback, Handler handler)

@@ -146,7 +146,8 @@ namespace Android.OS
     }
 
     /// <summary>
-    /// A thread running its own looper. As on Android, Dispose does not quit it.
+    /// A thread running its own looper. As on Android, Dispose does not quit it; QuitSafely does, once the messages
+    /// already posted have run, and the thread ends.
     /// </summary>
     public class HandlerThread : Java.Lang.Object
     {
@@ -171,6 +172,12 @@ namespace Android.OS
         public void Start()
         {
             thread.Start();
+        }
+
+        public bool QuitSafely()
+        {
+            Looper.Quit();
+            return true;
         }
 
         void Run()

@@ -70,11 +70,24 @@ namespace SocialCam.Tests
             }
         }
 
+        /// <summary>
+        /// The threads named "OpenCamera" that the system lists for this process (its phones).
+        /// </summary>
+        static int CameraThreads() => Directory.GetDirectories("/proc/self/task").Count(task =>
+        {
+            try { return File.ReadAllText(Path.Combine(task, "comm")).Trim() == "OpenCamera"; }
+            catch (IOException) { return false; }
+        });
+
+        /// <summary>
+        /// Each switch closes the camera and opens the other; the looper thread of the closed one ends.
+        /// </summary>
         [Fact]
         public void TorchAndCameraSwitch()
         {
             using (var phone = Camera("5552003", out var screen))
             {
+                var threads = CameraThreads();
                 screen = phone.Run("tap " + Find(screen, "toggleFlashButton"));
                 Assert.Contains("button toggleFlashButton (flash_on)", screen);
                 Assert.Contains("CAMERA: 0 HotPixelMode=2 ControlMode=1 FlashMode=2", screen);
@@ -83,6 +96,7 @@ namespace SocialCam.Tests
                 Assert.DoesNotContain("toggleFlashButton", screen);
                 screen = phone.RunUntil("tap " + Find(screen, "switchCameraButton"), "CAMERA: 0 ");
                 Assert.Contains("button toggleFlashButton (flash_off)", screen);
+                Assert.Equal(threads, CameraThreads());
             }
         }
 
