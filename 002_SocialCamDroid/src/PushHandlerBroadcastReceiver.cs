@@ -5,6 +5,7 @@ using Android.Graphics;
 using Android.Media;
 using Android.Support.V4.App;
 using Android.OS;
+using System.Linq;
 using System.Threading.Tasks;
 using SocialCam.ViewModels;
 
@@ -111,8 +112,8 @@ namespace SocialCam.Droid
 
             //Set the notification content 
             builder.SetSound(RingtoneManager.GetDefaultUri(RingtoneType.Notification));
-            // With NoCreate this is null unless a matching PendingIntent already exists.
-            var Uiserviceintent = PendingIntent.GetService(this, 0, uiIntent, PendingIntentFlags.NoCreate);
+            // The full-screen intent opens the activity, as the content intent does.
+            var Uiserviceintent = PendingIntent.GetActivity(this, 0, uiIntent, 0);
 
             var notification = builder.SetContentIntent(PendingIntent.GetActivity(this, 0, uiIntent, 0))
                 .SetSmallIcon(Resource.Mipmap.Eye_7_LowStorage)
@@ -130,9 +131,9 @@ namespace SocialCam.Droid
             // The msg2 text is also used as the notification category.
             notification.Category = msg2;
 
-            var nom = notificationManager.GetActiveNotifications().Length;
-            // Id is the active count plus one, e.g. two showing gives 3. GetActiveNotifications
-            // needs API 23.
+            var nom = notificationManager.GetActiveNotifications().Select(n => n.Id).DefaultIfEmpty().Max();
+            // Id is the highest shown id plus one, e.g. ids 2 and 3 showing give 4, so no shown
+            // notification is replaced. GetActiveNotifications needs API 23.
             var notificationId = nom + 1;
 
             //Show the notification

@@ -105,6 +105,10 @@ namespace Android.App
         public override string ToString() => Title + ": " + Text + (string.IsNullOrEmpty(SubText) ? "" : " (" + SubText + ")");
     }
 
+    /// <summary>
+    /// Keeps the notifications shown in the status bar by id: a Notify with the id of a shown one replaces it, as on
+    /// Android, and the user can swipe one away.
+    /// </summary>
     public class NotificationManager : Java.Lang.Object
     {
         readonly Dictionary<int, Notification> active = new Dictionary<int, Notification>();
@@ -116,7 +120,7 @@ namespace Android.App
         public StatusBarNotification[] GetActiveNotifications()
         {
             lock (active)
-                return active.Keys.Select(id => new StatusBarNotification()).ToArray();
+                return active.Keys.Select(id => new StatusBarNotification(id)).ToArray();
         }
 
         public void Notify(int id, Notification notification)
@@ -124,6 +128,28 @@ namespace Android.App
             lock (active)
                 active[id] = notification;
             Phone.Write("NOTIFICATION", notification.ToString());
+        }
+
+        /// <summary>
+        /// The notifications in the status bar.
+        /// </summary>
+        internal string[] Shown
+        {
+            get { lock (active) return active.Values.Select(n => n.ToString()).ToArray(); }
+        }
+
+        /// <summary>
+        /// The user swipes away the first shown notification that has the text; false when none has it.
+        /// </summary>
+        internal bool Dismiss(string text)
+        {
+            lock (active)
+            {
+                foreach (var shown in active)
+                    if (shown.Value.ToString().Contains(text))
+                        return active.Remove(shown.Key);
+                return false;
+            }
         }
     }
 
@@ -154,9 +180,12 @@ namespace Android.Service.Notification
 {
     public class StatusBarNotification : Java.Lang.Object
     {
-        internal StatusBarNotification()
+        internal StatusBarNotification(int id)
         {
+            Id = id;
         }
+
+        public int Id { get; }
     }
 }
 

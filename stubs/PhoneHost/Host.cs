@@ -1,10 +1,12 @@
 // The phone: a stand-in for the Android device that runs SocialCam (shared/DESIGN.md, "stubs/PhoneHost"). It boots the
 // app's launcher activity on the phone's main thread (the main looper, with its SynchronizationContext) and shows the
 // app's pages as text: after each command, the shown page with its visible elements numbered (* marks what can be
-// tapped, > a list row; the buttons of native views too) and its open dialogs (? an alert, action sheet or picture
-// picker, to answer), then what the phone's log got since (toasts, notifications, SMS, sounds, broadcasts, ...).
+// tapped, > a list row; the buttons of native views too), its open dialogs (? an alert, action sheet or picture
+// picker, to answer) and the notifications in the status bar (^), then what the phone's log got since (toasts,
+// notifications, SMS, sounds, broadcasts, ...).
 // Commands: show, tap N, type N text, toggle N, select N, page N, swipe N up|down, pinch N SCALE, back, home (the app
-// goes to the background), open (it comes back), answer TEXT, gps LAT LON, push key=value ..., wait MS, quit.
+// goes to the background), open (it comes back), answer TEXT, dismiss TEXT (swipes away a notification), gps LAT LON,
+// push key=value ..., wait MS, quit.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -49,6 +51,8 @@ namespace PhoneHost
         string launcherPage;
 
         static Activity activity => Phone.Activity;
+
+        static NotificationManager Notifications => (NotificationManager)activity.GetSystemService(Context.NotificationService);
 
         /// <summary>
         /// Starts the phone on its folder: the main thread, then the app's launcher activity, created there with OnCreate.
@@ -130,6 +134,7 @@ namespace PhoneHost
                     case "home":
                     case "open":
                     case "answer":
+                    case "dismiss":
                     case "push":
                         reply = OnMain(() => Act(words[0], rest));
                         break;
@@ -181,6 +186,8 @@ namespace PhoneHost
                 activity.OnResume();
             else if (verb == "answer")
                 return Phone.Answer(rest) ? null : "no open question has the choice " + rest;
+            else if (verb == "dismiss")
+                return Notifications.Dismiss(rest) ? null : "no notification shown has " + rest;
             else if (verb == "push")
                 activity.SendBroadcast(Push(rest));
             else if (verb == "page")
@@ -305,6 +312,8 @@ namespace PhoneHost
                 text.AppendLine($"{i + 1,3}{lines[i].Mark} {lines[i].Text.Replace("\n", "\n      ")}");
             foreach (var question in Phone.Questions.Select(q => q.Line))
                 text.AppendLine("  ? " + question);
+            foreach (var notification in Notifications.Shown)
+                text.AppendLine("  ^ " + notification);
             return text.ToString();
         }
 

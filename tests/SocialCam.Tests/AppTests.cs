@@ -86,6 +86,23 @@ namespace SocialCam.Tests
                 Assert.Contains("NOTIFICATION: Social Cam: Hello there (Pic)", phone.Run("push message=Hello there msg2=Pic"));
         }
 
+        /// <summary>
+        /// Of two notifications the user swipes one away; the next push is shown beside the other.
+        /// </summary>
+        [Fact]
+        public void PushAfterADismissedNotificationKeepsTheOtherShown()
+        {
+            using (var phone = new TestPhone())
+            {
+                phone.Run("push message=One");
+                phone.Run("push message=Two");
+                phone.Run("dismiss One");
+                var screen = phone.Run("push message=Three");
+                Assert.Contains("^ Social Cam: Two", screen);
+                Assert.Contains("^ Social Cam: Three", screen);
+            }
+        }
+
         [Fact]
         public void HubAsksForTheOwnersName()
         {
