@@ -63,6 +63,7 @@ namespace SocialCam.Droid
 				SingleContact.FullPhonePlus = PhoneNumber;
 				Contacts.Add (SingleContact);
 			}
+			phones.Close ();
 			return Contacts;
 		}
 

@@ -44,9 +44,9 @@ namespace SocialCam.Droid
                     try
                     {
                         byte[] bytes = (byte[])e.Result;
-                        // The extension is the last three characters of the URL, e.g. "…/p.png"
-                        // gives "png".
-                        string ext = downloadUrl.Substring(downloadUrl.Length - 3);
+                        // The extension is that of the URL's path, e.g. "…/p.jpeg?v=1" gives
+                        // "jpeg".
+                        string ext = System.IO.Path.GetExtension(url.AbsolutePath).TrimStart('.');
                         // Millisecond timestamp keeps names distinct for saves more than a
                         // millisecond apart.
                         string filename = "SOR_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + "." + ext;
@@ -54,7 +54,11 @@ namespace SocialCam.Droid
                         // Calls the private byte[] overload, not this method recursively.
                         SavePictureToDisk(filename, bytes, rMsgVM, MainUrl);
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        // A failed or cancelled download is told to the user.
+                        MainViewModel.Instance.ToastMessageCommand.Execute(ex.GetBaseException().Message);
+                    }
                 };
                 // Returns once the download starts. The file is written later in the completed
                 // handler, so awaiting this method does not wait for the save.

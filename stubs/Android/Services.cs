@@ -82,6 +82,8 @@ namespace Android.Database
         int GetColumnIndex(string columnName);
 
         string GetString(int columnIndex);
+
+        void Close();
     }
 }
 
@@ -133,16 +135,33 @@ namespace Android.Content
             public int GetColumnIndex(string columnName) => columns.IndexOf(columnName);
 
             public string GetString(int columnIndex) => rows[position].GetValueOrDefault(columns[columnIndex]);
+
+            public void Close()
+            {
+                rows.Clear();
+            }
         }
     }
 }
 
 namespace Android.Media
 {
+    /// <summary>
+    /// A player holds the phone's audio resources until Release. As on Android, one collected without Release says so
+    /// in the log.
+    /// </summary>
     public class MediaPlayer : Java.Lang.Object
     {
+        bool released;
+
         MediaPlayer(string name) : base(name)
         {
+        }
+
+        ~MediaPlayer()
+        {
+            if (!released)
+                Phone.Write("SOUND", ToString() + ": MediaPlayer finalized without being released");
         }
 
         /// <summary>
@@ -157,6 +176,11 @@ namespace Android.Media
         public void Start()
         {
             Phone.Write("SOUND", ToString());
+        }
+
+        public void Release()
+        {
+            released = true;
         }
     }
 

@@ -138,6 +138,10 @@ namespace SocialCam.Tests
                 Assert.Contains("> row SocialCam.Images.Noti.message.png | Message from Bob", shown);
                 Assert.DoesNotContain("NOTIFICATION", shown);
                 Assert.DoesNotContain("Message from Bob", ann.Run("tap " + Number(shown, "tap area Frame")));
+                // The player of the first sound was released when the second played.
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                Assert.DoesNotContain("finalized without being released", ann.Run("show"));
             }
         }
 
