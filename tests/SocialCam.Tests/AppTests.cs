@@ -22,7 +22,7 @@ namespace SocialCam.Tests
         /// <summary>
         /// The phones reach the server through the process's proxy (HTTP_PROXY): down, they reach nothing.
         /// </summary>
-        static void Network(bool up)
+        internal static void Network(bool up)
         {
             HttpClient.DefaultProxy = up ? Server : new WebProxy("http://127.0.0.1:9");
         }

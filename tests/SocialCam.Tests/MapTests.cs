@@ -252,6 +252,49 @@ namespace SocialCam.Tests
             }
         }
 
+        /// <summary>
+        /// Ann, hidden from Near By, no longer lists Bob: his broadcast to her and its stop are passed over.
+        /// </summary>
+        [Fact]
+        public void BroadcastOfAFriendNoLongerListedIsPassedOver()
+        {
+            var (ann, bob) = Friends("5556042", "5556043");
+            using (ann)
+            using (bob)
+            {
+                ann.RunUntil("page 3", "row Bob");
+                ann.Run("toggle " + CameraTests.Find(ann.Run("page 1"), "Near By", "switch"));
+                Assert.Contains("label No Friend", ann.RunUntil("answer ACK", "label No Friend"));
+                var screen = Broadcast(bob);
+                bob.RunUntil("tap " + Find(screen, "label Broadcasting"), "BROADCAST OFF.");
+                screen = ann.Run("wait 1000") + ann.Run("page 3");
+                Assert.DoesNotContain("EXCEPTION", screen);
+                Assert.DoesNotContain("marker Bob", screen);
+            }
+        }
+
+        [Fact]
+        public void BroadcastWithTheHubDownIsNotStarted()
+        {
+            AppTests.Network(false);
+            try
+            {
+                using (var bob = Phone("Bob", "5556044", "40.75", "-74.05", "Ann Lee", "5556045"))
+                {
+                    var screen = bob.RunUntil("page 3", "label Disconnected");
+                    screen = bob.Run("tap " + Find(screen, "label Broadcast"));
+                    screen = bob.Run("tap " + After(screen, "row Ann Lee | +1"));
+                    screen = bob.RunUntil("tap " + Find(screen, "label Broadcast"), "Check your connection.");
+                    Assert.Contains("Check your connection.", screen);
+                    Assert.DoesNotContain("Broadcasting", screen);
+                }
+            }
+            finally
+            {
+                AppTests.Network(true);
+            }
+        }
+
         [Fact]
         public void BroadcasterSeesViewersNotifiesThemAndStops()
         {

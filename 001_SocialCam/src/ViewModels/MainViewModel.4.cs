@@ -775,9 +775,9 @@ namespace SocialCam.ViewModels
 
         void RemoveBroadcaster(LocBroadcast obj)
         {
-            // The indexer throws if the broadcaster was never added as a friend, so a stop message
-            // for an unknown user fails here.
-            var u = LocationHolderDic[obj.BroadcasterId];
+            // A stop for a broadcaster who is not (or no longer) a known friend has nothing to clear.
+            if (!LocationHolderDic.TryGetValue(obj.BroadcasterId, out var u))
+                return;
             u.IsLocBroadcasting = false;
             var args = new System.Collections.Specialized.NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, u);
             if (OnReceivedLocSubscription != null)
@@ -800,12 +800,13 @@ namespace SocialCam.ViewModels
             {
                 if (obj.BroadcastState == LocBroadcast.EnumBroadcastState.Start)
                 {
-                    // A start for an unknown broadcaster throws here, and a second start for the
-                    // same broadcaster throws on Add because the key already exists.
-                    var u = LocationHolderDic[obj.BroadcasterId];
+                    // A start for a broadcaster who is not a known friend is passed over; a second
+                    // start for the same broadcaster takes the place of the first.
+                    if (!LocationHolderDic.TryGetValue(obj.BroadcasterId, out var u))
+                        return;
                     u.IsLocBroadcasting = true;
                     args = new System.Collections.Specialized.NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, u);
-                    LocBroadcasterDic.Add(obj.BroadcasterId, obj);
+                    LocBroadcasterDic[obj.BroadcasterId] = obj;
                 }
                 else
                 {
@@ -814,15 +815,18 @@ namespace SocialCam.ViewModels
                 }
             }
 
-            // The NearByUsers update and event are raised after the lock is released; args is
-            // assigned only on the Start path, which is the only path that gets here.
+            // The event is raised after the lock is released, and the NearByUsers update takes
+            // it again; args is assigned only on the Start path, which is the only path that gets here.
             if (obj.BroadcastState == LocBroadcast.EnumBroadcastState.Start)
             {
-                if (NearByGroup.IsEnabled)
+                lock (_UsersLock)
                 {
-                    if (!NearByUsers.Any(sm => sm.Id == obj.BroadcasterId))
+                    if (NearByGroup.IsEnabled)
                     {
-                        NearByUsers.Add(LocationHolderDic[obj.BroadcasterId]);
+                        if (!NearByUsers.Any(sm => sm.Id == obj.BroadcasterId))
+                        {
+                            NearByUsers.Add(LocationHolderDic[obj.BroadcasterId]);
+                        }
                     }
                 }
 

@@ -296,6 +296,10 @@ namespace SocialCam.ViewModels
                         Region = "Check your connection."
                     };
 
+                // A request the server did not take changes nothing here: its reason is shown as
+                // the other failures are.
+                if (ArgResult == null || !ArgResult.IsSuccess)
+                    throw new Exception(ArgResult?.Region ?? "Server Busy on broadcast.");
                 if (OnSecResponseAction != null)
                     OnSecResponseAction();
             }
