@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
@@ -140,6 +141,37 @@ namespace SocialCam.Tests
                 Send(bob, "Hi Ann");
                 var moved = @"row Bob Brown \| 1\n(.*\n)*.*row Cat Cole";
                 Assert.Matches(moved, ann.RunUntil("show", screen => Regex.IsMatch(screen, moved)));
+                lock (threads)
+                {
+                    Assert.NotEmpty(threads);
+                    Assert.All(threads, thread => Assert.Equal("main", thread));
+                }
+            }
+        }
+
+        /// <summary>
+        /// Send empties the input box and adds the message to the chat on the main thread, where both are bound. The
+        /// changes are watched in the view model, as the screen does not show their thread.
+        /// </summary>
+        [Fact]
+        public void SendChangesTheChatOnTheMainThread()
+        {
+            using (var ann = Phone("Ann", "5554048", "Bob Brown=5554049"))
+            {
+                Open(ann, "Bob Brown");
+                var threads = new List<string>();
+                void Note()
+                {
+                    lock (threads)
+                        threads.Add(Thread.CurrentThread.Name);
+                }
+                ((INotifyPropertyChanged)ann.Model).PropertyChanged += (_, e) =>
+                {
+                    if (e.PropertyName == "TypedMessage")
+                        Note();
+                };
+                ((INotifyCollectionChanged)ann.Model.SelectedEntity.Activities).CollectionChanged += (_, _) => Note();
+                Assert.Contains("row Me | Hello Bob", Send(ann, "Hello Bob"));
                 lock (threads)
                 {
                     Assert.NotEmpty(threads);

@@ -523,19 +523,17 @@ namespace SocialCam.ViewModels
         {
             get
             {
-                return new Command(async obj =>
+                return new Command(obj =>
                 {
-                    await Task.Run(() =>
-                    {
-                        // This runs on a worker thread. TypedMessage is cleared before sending so
-                        // the input box empties straight away.
-                        string currentMessage = this.TypedMessage.Trim();
-                        this.TypedMessage = string.Empty;
-                        if (IsGalleryVisible)
-                            this.SendImageMessage(currentMessage);
-                        else
-                            this.SendPlainMessage(currentMessage);
-                    });
+                    // This runs on the main thread, where the input box, the gallery flag and the
+                    // chat's list are bound; the sends themselves go out on worker threads.
+                    // TypedMessage is cleared before sending so the input box empties straight away.
+                    string currentMessage = this.TypedMessage.Trim();
+                    this.TypedMessage = string.Empty;
+                    if (IsGalleryVisible)
+                        this.SendImageMessage(currentMessage);
+                    else
+                        this.SendPlainMessage(currentMessage);
                 });
             }
         }
@@ -652,12 +650,12 @@ namespace SocialCam.ViewModels
                             Msg = newMsgVM.Message,
                             Lnk = newMsgVM.Link,
                             Con = newMsgVM.CreatedDate.ToUniversalTime(),
-                            IsGrp = (SelectedEntity.Type == ItemType.Group),
-                            RId = SelectedEntity.Id
+                            IsGrp = (newMsgVM.BelongsTo.Type == ItemType.Group),
+                            RId = newMsgVM.BelongsTo.Id
                         }), HandleOnErrorSending);
                 newMsgVM.OwnerImageSource = (string.IsNullOrWhiteSpace(MyInfo.ProfilePicStr)) ? null : MyInfo.ProfilePicStr;
             });
-            Add_NewActivity_On_Entity(SelectedEntity, newMsgVM);            
+            Add_NewActivity_On_Entity(newMsgVM.BelongsTo, newMsgVM);            
         }
 
         public void HandleOnErrorSending(string json)
@@ -705,7 +703,7 @@ namespace SocialCam.ViewModels
                 return;     
             }
             // Each coordinate is formatted as degrees°minutes'seconds", and both are placed after
-            // the map URL with no separator between them.
+            // the map URL, separated by a comma.
             int d, m;
             double s;
             loc.ConvertDegreeToDegMinSec("Latitude", out d, out m, out s);
@@ -713,7 +711,7 @@ namespace SocialCam.ViewModels
             loc.ConvertDegreeToDegMinSec("Longitude", out d, out m, out s);
             string longitude = string.Format("{0}°{1}'{2}\"", d, m, s);
             var url = "https://www.google.com/maps/place/";
-            var msg = string.Format("{0}{1}{2}{3}I am here.", url, latitude, longitude, Environment.NewLine);
+            var msg = string.Format("{0}{1},{2}{3}I am here.", url, latitude, longitude, Environment.NewLine);
             this.SendPlainMessage(msg);
         }
 
