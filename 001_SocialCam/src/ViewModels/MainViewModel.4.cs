@@ -256,34 +256,30 @@ namespace SocialCam.ViewModels
         /// </summary>
         public void PersistAll(IChat obj = null, bool IsActivity = false)
         {
-            // The lock only covers scheduling the write; the serialization and UpdateLocalSetting
-            // run later on a pool thread, outside the lock, so two writes for the same id can
-            // still finish in either order.
+            // The serialization and UpdateLocalSetting run at once on the caller's thread, where
+            // the chat changes, inside the lock, so the writes for one id land in the order made.
             lock (_pLock)
             {
                 if (obj != null)
                 {
-                    Task.Run(() =>
+                    if (IsActivity)
                     {
-                        if (IsActivity)
-                        {
-                            // The first parameter of storing is the chat ID, the second the JSON string of activities
-                            int count = obj.Activities.Count;
-                            // Keeps only the newest MAX_SAVE_ITEM activities: with 60 activities
-                            // and a limit of 50, skipCount is 10. Info items are filtered out
-                            // before the skip, so fewer than MAX_SAVE_ITEM may be stored when info
-                            // items are among the newest.
-                            int skipCount = count > MAX_SAVE_ITEM ? count - MAX_SAVE_ITEM : 0;
+                        // The first parameter of storing is the chat ID, the second the JSON string of activities
+                        int count = obj.Activities.Count;
+                        // Keeps only the newest MAX_SAVE_ITEM activities: with 60 activities
+                        // and a limit of 50, skipCount is 10. Info items are filtered out
+                        // before the skip, so fewer than MAX_SAVE_ITEM may be stored when info
+                        // items are among the newest.
+                        int skipCount = count > MAX_SAVE_ITEM ? count - MAX_SAVE_ITEM : 0;
 
-                            string js_activities = JsonConvert.SerializeObject(obj.Activities.Where(s=>s.MessageType!= MessageItemType.Info).Skip(skipCount).Take(MAX_SAVE_ITEM).Select(s => s.SerializeObject()).ToList());
-                            DependencyService.Get<IPreference>().UpdateLocalSetting(obj.ActId, js_activities);
-                        }
-                        else
-                        {
-                            string jsonRep = JsonConvert.SerializeObject(obj.SerializeObject(false));
-                            DependencyService.Get<IPreference>().UpdateLocalSetting(obj.Id, jsonRep);
-                        }
-                    });
+                        string js_activities = JsonConvert.SerializeObject(obj.Activities.Where(s=>s.MessageType!= MessageItemType.Info).Skip(skipCount).Take(MAX_SAVE_ITEM).Select(s => s.SerializeObject()).ToList());
+                        DependencyService.Get<IPreference>().UpdateLocalSetting(obj.ActId, js_activities);
+                    }
+                    else
+                    {
+                        string jsonRep = JsonConvert.SerializeObject(obj.SerializeObject(false));
+                        DependencyService.Get<IPreference>().UpdateLocalSetting(obj.Id, jsonRep);
+                    }
                 }
 
             }

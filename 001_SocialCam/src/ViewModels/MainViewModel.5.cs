@@ -18,8 +18,8 @@ namespace SocialCam.ViewModels
     {
         /// <summary>
         /// Shows the image message in the chat at once, then uploads if needed and sends it to the
-        /// server only once a URL exists. Every failure is swallowed, so the caller never sees an
-        /// error.
+        /// server only once a URL exists. A failure is told to the user, as a missing URL is; the
+        /// caller never sees an error.
         /// </summary>
         async void UpdateCapturedImageStatus(IChat tempSelectedEntity, ImageViewModel capturedImage, int delayInMilisec)
         {
@@ -92,7 +92,11 @@ namespace SocialCam.ViewModels
             }
             catch (Exception ex)
             {
-
+                Device.BeginInvokeOnMainThread(() =>
+                    {
+                        DisplayInAppToastMessage("Sorry, problem sharing the image.", InfoType.info, 5);
+                        capturedImage.RecivedByText = string.Format("Sorry, problem sharing the image.");
+                    });
             }
         }
 
@@ -227,7 +231,7 @@ namespace SocialCam.ViewModels
 
                 // Attaches pending messages oldest first by ReceivedOn, so the chat shows them in
                 // the order they arrived and not the order the server listed them.
-                var items = rReceivedMsgVmList.OrderBy(a => a.ReceivedOn);
+                var items = rReceivedMsgVmList.OrderBy(a => a?.ReceivedOn);
                 foreach (var rMsgVM in items)
 				{
                         // A packet that parsed to null is skipped here instead of stopping the
