@@ -256,34 +256,30 @@ namespace SocialCam.ViewModels
         /// </summary>
         public void PersistAll(IChat obj = null, bool IsActivity = false)
         {
-            // The lock only covers scheduling the write; the serialization and UpdateLocalSetting
-            // run later on a pool thread, outside the lock, so two writes for the same id can
-            // still finish in either order.
+            // The serialization and UpdateLocalSetting run at once on the caller's thread, where
+            // the chat changes, inside the lock, so the writes for one id land in the order made.
             lock (_pLock)
             {
                 if (obj != null)
                 {
-                    Task.Run(() =>
+                    if (IsActivity)
                     {
-                        if (IsActivity)
-                        {
-                            // The first parameter of storing is the chat ID, the second the JSON string of activities
-                            int count = obj.Activities.Count;
-                            // Keeps only the newest MAX_SAVE_ITEM activities: with 60 activities
-                            // and a limit of 50, skipCount is 10. Info items are filtered out
-                            // before the skip, so fewer than MAX_SAVE_ITEM may be stored when info
-                            // items are among the newest.
-                            int skipCount = count > MAX_SAVE_ITEM ? count - MAX_SAVE_ITEM : 0;
+                        // The first parameter of storing is the chat ID, the second the JSON string of activities
+                        int count = obj.Activities.Count;
+                        // Keeps only the newest MAX_SAVE_ITEM activities: with 60 activities
+                        // and a limit of 50, skipCount is 10. Info items are filtered out
+                        // before the skip, so fewer than MAX_SAVE_ITEM may be stored when info
+                        // items are among the newest.
+                        int skipCount = count > MAX_SAVE_ITEM ? count - MAX_SAVE_ITEM : 0;
 
-                            string js_activities = JsonConvert.SerializeObject(obj.Activities.Where(s=>s.MessageType!= MessageItemType.Info).Skip(skipCount).Take(MAX_SAVE_ITEM).Select(s => s.SerializeObject()).ToList());
-                            DependencyService.Get<IPreference>().UpdateLocalSetting(obj.ActId, js_activities);
-                        }
-                        else
-                        {
-                            string jsonRep = JsonConvert.SerializeObject(obj.SerializeObject(false));
-                            DependencyService.Get<IPreference>().UpdateLocalSetting(obj.Id, jsonRep);
-                        }
-                    });
+                        string js_activities = JsonConvert.SerializeObject(obj.Activities.Where(s=>s.MessageType!= MessageItemType.Info).Skip(skipCount).Take(MAX_SAVE_ITEM).Select(s => s.SerializeObject()).ToList());
+                        DependencyService.Get<IPreference>().UpdateLocalSetting(obj.ActId, js_activities);
+                    }
+                    else
+                    {
+                        string jsonRep = JsonConvert.SerializeObject(obj.SerializeObject(false));
+                        DependencyService.Get<IPreference>().UpdateLocalSetting(obj.Id, jsonRep);
+                    }
                 }
 
             }
@@ -775,9 +771,9 @@ namespace SocialCam.ViewModels
 
         void RemoveBroadcaster(LocBroadcast obj)
         {
-            // The indexer throws if the broadcaster was never added as a friend, so a stop message
-            // for an unknown user fails here.
-            var u = LocationHolderDic[obj.BroadcasterId];
+            // A stop for a broadcaster who is not (or no longer) a known friend has nothing to clear.
+            if (!LocationHolderDic.TryGetValue(obj.BroadcasterId, out var u))
+                return;
             u.IsLocBroadcasting = false;
             var args = new System.Collections.Specialized.NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, u);
             if (OnReceivedLocSubscription != null)
@@ -800,12 +796,13 @@ namespace SocialCam.ViewModels
             {
                 if (obj.BroadcastState == LocBroadcast.EnumBroadcastState.Start)
                 {
-                    // A start for an unknown broadcaster throws here, and a second start for the
-                    // same broadcaster throws on Add because the key already exists.
-                    var u = LocationHolderDic[obj.BroadcasterId];
+                    // A start for a broadcaster who is not a known friend is passed over; a second
+                    // start for the same broadcaster takes the place of the first.
+                    if (!LocationHolderDic.TryGetValue(obj.BroadcasterId, out var u))
+                        return;
                     u.IsLocBroadcasting = true;
                     args = new System.Collections.Specialized.NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, u);
-                    LocBroadcasterDic.Add(obj.BroadcasterId, obj);
+                    LocBroadcasterDic[obj.BroadcasterId] = obj;
                 }
                 else
                 {
@@ -814,15 +811,18 @@ namespace SocialCam.ViewModels
                 }
             }
 
-            // The NearByUsers update and event are raised after the lock is released; args is
-            // assigned only on the Start path, which is the only path that gets here.
+            // The event is raised after the lock is released, and the NearByUsers update takes
+            // it again; args is assigned only on the Start path, which is the only path that gets here.
             if (obj.BroadcastState == LocBroadcast.EnumBroadcastState.Start)
             {
-                if (NearByGroup.IsEnabled)
+                lock (_UsersLock)
                 {
-                    if (!NearByUsers.Any(sm => sm.Id == obj.BroadcasterId))
+                    if (NearByGroup.IsEnabled)
                     {
-                        NearByUsers.Add(LocationHolderDic[obj.BroadcasterId]);
+                        if (!NearByUsers.Any(sm => sm.Id == obj.BroadcasterId))
+                        {
+                            NearByUsers.Add(LocationHolderDic[obj.BroadcasterId]);
+                        }
                     }
                 }
 
