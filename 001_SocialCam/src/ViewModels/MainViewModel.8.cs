@@ -269,8 +269,8 @@ namespace SocialCam.ViewModels
                 }
                 else if (invokeObj == "#NotifyBroadcast#")
                 {
-                    // A notification is built only while broadcasting. Otherwise jsonToSend stays
-                    // null.
+                    // A notification is built only while broadcasting. Otherwise nothing is sent
+                    // and the user is told why.
                     serverMethod = "InvokeNotification";
                     if (IsBroadCasting)
                     {
@@ -286,6 +286,8 @@ namespace SocialCam.ViewModels
                             DisplayInAppToastMessage("NOTIFICATION SENT", InfoType.info, 5);
                         };
                     }
+                    else
+                        throw new Exception("Start broadcasting to notify.");
                 }
                 if (Client.IsConnected)
                     ArgResult = await Client.SendToServer<SocialCam.Models.TransactionArgs>(serverMethod, jsonToSend);
