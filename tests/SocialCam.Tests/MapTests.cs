@@ -278,7 +278,7 @@ namespace SocialCam.Tests
         [Fact]
         public void BroadcastOfAFriendNoLongerListedIsPassedOver()
         {
-            var (ann, bob) = Friends("5556042", "5556043");
+            var (ann, bob) = Friends("5556046", "5556047");
             using (ann)
             using (bob)
             {
