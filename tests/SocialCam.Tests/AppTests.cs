@@ -17,14 +17,13 @@ namespace SocialCam.Tests
     public class AppTests : IDisposable
     {
         const string Connected = "  1* label Groups";
-        static readonly IWebProxy Server = HttpClient.DefaultProxy;
 
         /// <summary>
         /// The phones reach the server through the process's proxy (HTTP_PROXY): down, they reach nothing.
         /// </summary>
         internal static void Network(bool up)
         {
-            HttpClient.DefaultProxy = up ? Server : new WebProxy("http://127.0.0.1:9");
+            HttpClient.DefaultProxy = up ? TestServer.Proxy : new WebProxy("http://127.0.0.1:9");
         }
 
         /// <summary>

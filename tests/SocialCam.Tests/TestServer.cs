@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Threading;
@@ -19,6 +20,11 @@ namespace SocialCam.Tests
     {
         public static string Url { get; private set; }
 
+        /// <summary>
+        /// The process's proxy to the server, as HTTP_PROXY makes it.
+        /// </summary>
+        public static IWebProxy Proxy { get; private set; }
+
         [ModuleInitializer]
         internal static void Start()
         {
@@ -27,6 +33,7 @@ namespace SocialCam.Tests
             Url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             Environment.SetEnvironmentVariable("HTTP_PROXY", Url);
+            Proxy = HttpClient.DefaultProxy;
             var main = typeof(SocialCamServer.Transport).Assembly.EntryPoint;
             new Thread(() => main.Invoke(null, new object[] { new[] { "--urls", Url, "--Logging:LogLevel:Default=Warning" } })) { IsBackground = true }.Start();
         }
