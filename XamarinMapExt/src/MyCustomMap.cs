@@ -45,7 +45,7 @@ namespace XamarinMapExt
         /// <summary>
         /// Indicates to the View the heading of the map adjustement has changed; means the camera should be rotated according to this value.
         /// </summary>
-        public static readonly BindableProperty HeadingChangedProperty = BindableProperty.Create("Heading", typeof(double), typeof(MyCustomMap), 0.0);
+        public static readonly BindableProperty HeadingProperty = BindableProperty.Create("Heading", typeof(double), typeof(MyCustomMap), 0.0);
 
         #endregion Bindable Property
 
@@ -96,10 +96,10 @@ namespace XamarinMapExt
         /// </summary>
         public double Heading
         {
-            // Stored under the bindable property HeadingChangedProperty, whose registered name is
+            // Stored under the bindable property HeadingProperty, whose registered name is
             // "Heading"; bindings and property-changed checks must use that name.
-            get { return (double)GetValue(HeadingChangedProperty); }
-            set { SetValue(HeadingChangedProperty, value); }
+            get { return (double)GetValue(HeadingProperty); }
+            set { SetValue(HeadingProperty, value); }
         }
 
         /// <summary>

@@ -155,7 +155,7 @@ namespace XamarinMapExt.Android
 				MoveToCenter ();
 				return;
 			}
-			if ( e.PropertyName == MyCustomMap.HeadingChangedProperty.PropertyName )
+			if ( e.PropertyName == MyCustomMap.HeadingProperty.PropertyName )
 			{
 				Device.BeginInvokeOnMainThread ( () =>
 				{
