@@ -134,12 +134,12 @@ namespace XamarinMapExt
         /// <summary>
         /// Used to update the postion of the marker.
         /// </summary>
-        /// <param name="position1"></param>
-        public void UpdatePostion(GpsLocation position1)
+        /// <param name="position"></param>
+        public void UpdatePostion(GpsLocation position)
         {
             // No comparison with the old value, so the same position passed twice still raises a
             // change notification; null is accepted as it stands.
-            this.Position = position1;
+            this.Position = position;
         }
 
         /// <summary>
