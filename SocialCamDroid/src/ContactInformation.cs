@@ -23,7 +23,7 @@ namespace SocialCam.Droid
     /// </summary>
     public class ContactInformation : IContactInfo
 	{
-        private ContactLoader1 cl;
+        private ContactLoader cl;
         private List<Models.SocialContact> AllContacts;
         public ContactInformation()
 		{
@@ -34,7 +34,7 @@ namespace SocialCam.Droid
             try
             {
                 AllContacts = new List<Models.SocialContact>();
-                cl = new ContactLoader1();
+                cl = new ContactLoader();
                 AllContacts = cl.GetAllDeviceContacts();
                 return AllContacts.Count;
             }

@@ -14,7 +14,7 @@ using Xamarin.Forms;
 
 namespace SocialCam.Droid
 {
-	public class ContactLoader1
+	public class ContactLoader
 	{
 		public List<SocialContact> GetAllDeviceContacts ()
 		{
