@@ -18,8 +18,7 @@ namespace SocialCam.Droid
 	{
 		public List<SocialContact> GetAllDeviceContacts ()
 		{
-			var ContactsList = LoadContacts ();
-			return ContactsList;
+			return LoadContacts ();
 		}
 
 		private ICursor GetPhoneContact ()
@@ -37,7 +36,6 @@ namespace SocialCam.Droid
 		private List<SocialContact> LoadContacts ()
 		{
 			List<SocialContact> Contacts = new List<SocialContact> ();
-			var ctx = Forms.Context.ApplicationContext;
 			ICursor phones = GetPhoneContact ();
 
 			while (phones.MoveToNext ()) {
