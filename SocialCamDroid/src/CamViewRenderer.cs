@@ -574,7 +574,7 @@ namespace SocialCam.Droid
                     });
                     var nst = new FileByteStream(filePath);
                     var imgVm = new ImageViewModel(new MediaFile(filePath, () =>
-                    { return nst.OpenStreamForReadAsync(); }, (Action<bool>)null), "Me", bytes);
+                    { return nst.OpenStreamForReadAsync(); }, null), "Me", bytes);
                     MainViewModel.Instance.OnImageTakenByMe(imgVm);
                 }
                 catch

@@ -55,7 +55,7 @@ namespace SocialCam.Droid
                 // Kept in a field so the player stays referenced while it plays; the one before
                 // is released first. Any failure returns false instead of throwing.
                 _mediaPlayer?.Release();
-                _mediaPlayer = MediaPlayer.Create((Android.Content.Context)MainActivity.MainContext, Resource.Raw.Photo_Effect);
+                _mediaPlayer = MediaPlayer.Create(MainActivity.MainContext, Resource.Raw.Photo_Effect);
                 _mediaPlayer.Start();
                 return true;
             }

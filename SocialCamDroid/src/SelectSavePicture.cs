@@ -43,7 +43,7 @@ namespace SocialCam.Droid
                 {
                     try
                     {
-                        byte[] bytes = (byte[])e.Result;
+                        byte[] bytes = e.Result;
                         // The extension is that of the URL's path, e.g. "…/p.jpeg?v=1" gives
                         // "jpeg".
                         string ext = System.IO.Path.GetExtension(url.AbsolutePath).TrimStart('.');
