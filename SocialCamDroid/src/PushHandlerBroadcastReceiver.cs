@@ -56,7 +56,7 @@ namespace SocialCam.Droid
         {
             var sbMessage = new System.Text.StringBuilder();
 
-            var sbMessage2 = "";
+            var msg2 = "";
 
             if (intent != null && intent.Extras != null)
             {
@@ -73,7 +73,7 @@ namespace SocialCam.Droid
                             sbMessage.AppendLine(intent.Extras.Get(key).ToString() + ":");
                             break;
                         case "msg2":
-                            sbMessage2 = intent.Extras.Get(key).ToString();
+                            msg2 = intent.Extras.Get(key).ToString();
                             break;
 
                         default:
@@ -91,7 +91,7 @@ namespace SocialCam.Droid
                 MsgBd = MsgBd.Substring(0, MsgBd.Length - 1);
             }
 
-            createNotification("Social Cam", MsgBd, sbMessage2);
+            createNotification("Social Cam", MsgBd, msg2);
         }
 
 
@@ -113,7 +113,7 @@ namespace SocialCam.Droid
             //Set the notification content 
             builder.SetSound(RingtoneManager.GetDefaultUri(RingtoneType.Notification));
             // The full-screen intent opens the activity, as the content intent does.
-            var Uiserviceintent = PendingIntent.GetActivity(this, 0, uiIntent, 0);
+            var fullScreenIntent = PendingIntent.GetActivity(this, 0, uiIntent, 0);
 
             var notification = builder.SetContentIntent(PendingIntent.GetActivity(this, 0, uiIntent, 0))
                 .SetSmallIcon(Resource.Mipmap.Eye_7_LowStorage)
@@ -122,7 +122,7 @@ namespace SocialCam.Droid
                 .SetContentText(desc)
                 .SetSubText(msg2)
                 .SetDefaults(NotificationCompat.DefaultAll)
-                .SetFullScreenIntent(Uiserviceintent, true)
+                .SetFullScreenIntent(fullScreenIntent, true)
                 .SetSound(RingtoneManager.GetDefaultUri(RingtoneType.Notification))
                 .SetAutoCancel(true).Build();
 
