@@ -131,10 +131,9 @@ namespace SocialCam.Droid
             // The msg2 text is also used as the notification category.
             notification.Category = msg2;
 
-            var nom = notificationManager.GetActiveNotifications().Select(n => n.Id).DefaultIfEmpty().Max();
             // Id is the highest shown id plus one, e.g. ids 2 and 3 showing give 4, so no shown
             // notification is replaced. GetActiveNotifications needs API 23.
-            var notificationId = nom + 1;
+            var notificationId = notificationManager.GetActiveNotifications().Select(n => n.Id).DefaultIfEmpty().Max() + 1;
 
             //Show the notification
             notificationManager.Notify(notificationId, notification);
