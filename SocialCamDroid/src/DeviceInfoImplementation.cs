@@ -30,14 +30,14 @@ namespace SocialCam.Droid
 
             // now that we have the path where we want to save the file and its name we can 
             // initializes the stream that will be used to save the file 
-            Android.Views.View v1 = ((Android.App.Activity)MainActivity.MainContext).Window.DecorView.RootView;
+            Android.Views.View rootView = ((Android.App.Activity)MainActivity.MainContext).Window.DecorView.RootView;
             // The root view must already be laid out; a zero width or height makes CreateBitmap
             // throw.
-            using (var bitmap = Bitmap.CreateBitmap(v1.Width, v1.Height, Bitmap.Config.Argb8888))
+            using (var bitmap = Bitmap.CreateBitmap(rootView.Width, rootView.Height, Bitmap.Config.Argb8888))
             {
 
                 Canvas c = new Canvas(bitmap);
-                v1.Draw(c);
+                rootView.Draw(c);
 
 
                 using (var os = new FileStream(pathToNewFile, FileMode.Create))

@@ -37,9 +37,9 @@ namespace SocialCam.Droid
                 // Every "_thumb" is removed to turn the preview URL into the full-size one.
                 string downloadUrl = MainUrl.Replace("_thumb", "");
                 System.Uri url = new System.Uri(downloadUrl);
-                WebClient ww = new WebClient();
+                WebClient webClient = new WebClient();
 
-                ww.DownloadDataCompleted += (s, e) =>
+                webClient.DownloadDataCompleted += (s, e) =>
                 {
                     try
                     {
@@ -62,7 +62,7 @@ namespace SocialCam.Droid
                 };
                 // Returns once the download starts. The file is written later in the completed
                 // handler, so awaiting this method does not wait for the save.
-                ww.DownloadDataAsync(url);
+                webClient.DownloadDataAsync(url);
 
                 await Task.Delay(10);
             }
@@ -249,14 +249,14 @@ namespace SocialCam.Droid
 
         public async Task<ImageViewModel> LoadImage(string DevicePath)
         {
-            ImageViewModel mts = null;
+            ImageViewModel imageViewModel = null;
             if (System.IO.File.Exists(DevicePath))
             {
                 var nst = new FileByteStream(DevicePath);
                 var mediaFile = new Xamarin.Forms.Labs.Services.Media.MediaFile(DevicePath, () => { return nst.OpenStreamForReadAsync(); });
-                mts = await ProcessImage(mediaFile, "", false);
+                imageViewModel = await ProcessImage(mediaFile, "", false);
             }
-            return mts;
+            return imageViewModel;
         }
 
         private async Task<Bitmap> RotateImage(Xamarin.Forms.Labs.Services.Media.MediaFile ThisMediaFile)
