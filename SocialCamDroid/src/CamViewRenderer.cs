@@ -316,11 +316,10 @@ namespace SocialCam.Droid
 
                 RectF viewImageRect = new RectF(left, top, left + areaSize, top + areaSize);
                 viewMatrix.MapRect(viewImageRect);
-                Rect ret = new Rect((int)System.Math.Round(viewImageRect.Left),
-                                     (int)System.Math.Round(viewImageRect.Top),
-                                     (int)System.Math.Round(viewImageRect.Right),
-                                     (int)System.Math.Round(viewImageRect.Bottom));
-                return ret;
+                return new Rect((int)System.Math.Round(viewImageRect.Left),
+                                (int)System.Math.Round(viewImageRect.Top),
+                                (int)System.Math.Round(viewImageRect.Right),
+                                (int)System.Math.Round(viewImageRect.Bottom));
             }
             catch
             {
@@ -798,15 +797,13 @@ namespace SocialCam.Droid
         public int convertDpToPixel(int dp)
         {
             DisplayMetrics metrics = activity.Resources.DisplayMetrics;
-            float pixels = (dp * (((float)metrics.DensityDpi) / 160));
-            return (int)pixels;
+            return (int)(dp * (((float)metrics.DensityDpi) / 160));
         }
 
         public int convertPixelsToDp(int px)
         {
             DisplayMetrics metrics = activity.Resources.DisplayMetrics;
-            int dp = (int)(px / (((float)metrics.DensityDpi) / 160));
-            return dp;
+            return (int)(px / (((float)metrics.DensityDpi) / 160));
         }
 
         #region Private Methods
