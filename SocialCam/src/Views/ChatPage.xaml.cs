@@ -116,7 +116,7 @@ namespace SocialCam.Views
 			base.OnAppearing ();
 		}
 
-		private void DoAnimate(Xamarin.Forms.View xxx, double scale=0.9, uint TimeMili=125)
+		private void DoAnimate(Xamarin.Forms.View view, double scale=0.9, uint TimeMili=125)
 		{
             Device.BeginInvokeOnMainThread(async () =>
             {

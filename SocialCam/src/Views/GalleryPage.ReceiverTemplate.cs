@@ -12,15 +12,15 @@ namespace SocialCam.Views
     {
         #region private instances
 		private static object _groupsLock1 = new object();
-        private async void ScaleButton_Clicked(View xxx,double scale , uint TimeMili)
+        private async void ScaleButton_Clicked(View view,double scale , uint TimeMili)
         {
             // Any failure during the animation is swallowed, since an async void handler cannot
             // report it to a caller.
             try{
                 // Scales to the requested size, then snaps back to normal size in 25 ms; the
                 // second step waits for the first.
-                await xxx.ScaleTo(scale, TimeMili,Easing.CubicInOut);
-                await xxx.ScaleTo (1 , 25 , Easing.Linear);
+                await view.ScaleTo(scale, TimeMili,Easing.CubicInOut);
+                await view.ScaleTo (1 , 25 , Easing.Linear);
             }catch{
             }
         }

@@ -143,12 +143,12 @@ namespace SocialCam.Views
 		/// <summary>
 		/// The 0.9 shrink and the return to 1 run one after the other, each over 25 ms.
 		/// </summary>
-		void DoAnimate(View xxx,double scale =0.9,UInt32 TimeMili=25)
+		void DoAnimate(View view,double scale =0.9,UInt32 TimeMili=25)
 		{
 			Device.BeginInvokeOnMainThread(async () =>
 			                               {
-				await xxx.ScaleTo(scale, TimeMili);
-				await xxx.ScaleTo(1, TimeMili);
+				await view.ScaleTo(scale, TimeMili);
+				await view.ScaleTo(1, TimeMili);
 		});
 		}
 		/// <summary>

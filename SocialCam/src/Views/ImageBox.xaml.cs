@@ -103,7 +103,7 @@ namespace SocialCam.Views
             imgLayout.GestureRecognizers.Add(tgr);
 		}
 
-        void DoAnimate(View xxx,double scale = 0.9,uint TimeMili = 25)
+        void DoAnimate(View view,double scale = 0.9,uint TimeMili = 25)
         {
             // Scaling is queued on the main thread and not awaited, so allowImgTap is reset before
             // the animation finishes.
@@ -111,10 +111,10 @@ namespace SocialCam.Views
                 {
                     try
                     {
-                        await xxx.ScaleTo(scale, TimeMili, Easing.CubicInOut);
+                        await view.ScaleTo(scale, TimeMili, Easing.CubicInOut);
 
                         // Returns to full size in a fixed 25 ms whatever TimeMili was.
-                        await xxx.ScaleTo(1, 25, Easing.Linear);
+                        await view.ScaleTo(1, 25, Easing.Linear);
                     }
                     catch
                     {

@@ -77,7 +77,7 @@ namespace SocialCam.Views
         }
 
 
-        void DoAnimate(View xxx, double scale=0.9, uint TimeMili = 25)
+        void DoAnimate(View view, double scale=0.9, uint TimeMili = 25)
         {
             // Scaling runs on the main thread; any exception, such as a null view from a failed
             // cast, is swallowed so a tap never crashes the page.
@@ -85,10 +85,10 @@ namespace SocialCam.Views
             {
                 try
                 {
-                    await xxx.ScaleTo(scale, TimeMili, Easing.CubicInOut);
+                    await view.ScaleTo(scale, TimeMili, Easing.CubicInOut);
                     // Scale always returns to 1 after 25 ms, whatever the scale and duration
                     // passed in.
-                    await xxx.ScaleTo(1, 25, Easing.Linear);
+                    await view.ScaleTo(1, 25, Easing.Linear);
                 }
                 catch { }
             });
