@@ -8,7 +8,7 @@ using XamarinMapExt.Models;
 
 namespace SocialCam.Views {
 	public partial class ChatPage {
-		private static object _groupsLock1 = new object();
+		private static object _imagesLock = new object();
 
 		/// <summary>
 		/// Sends a typing notice at most about once per 4.7 seconds: the handler unhooks itself,

@@ -428,7 +428,7 @@ namespace SocialCam.Views
             // Events are taken one at a time, and only the first item of each Add or Remove is
             // mirrored in the strip. Removed boxes are found by ClassId, which holds the image ID,
             // and new images go at the front.
-            lock (_groupsLock1) {
+            lock (_imagesLock) {
 				try
 				{
 					if (e.Action == NotifyCollectionChangedAction.Remove)

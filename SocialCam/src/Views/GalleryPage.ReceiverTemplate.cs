@@ -11,7 +11,7 @@ namespace SocialCam.Views
     public partial class GalleryPage : ContentPage
     {
         #region private instances
-		private static object _groupsLock1 = new object();
+		private static object _imagesLock = new object();
         private async void ScaleButton_Clicked(View view,double scale , uint TimeMili)
         {
             // Any failure during the animation is swallowed, since an async void handler cannot

@@ -189,7 +189,7 @@ namespace SocialCam.Views
                 
              // The lock is held only while the work is queued; the list changes themselves run
              // later on the main thread, outside it.
-             lock (_groupsLock1)
+             lock (_imagesLock)
              {
                    try
                    {
