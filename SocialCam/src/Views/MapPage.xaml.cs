@@ -140,8 +140,8 @@ namespace SocialCam.Views
             isZooming = true;
             // Map span in degrees for the zoom level. Each level halves it: level 10 gives 360 /
             // 1024, about 0.35 degrees in both latitude and longitude around the current center.
-            var degreePerMeter = 360.0 / Math.Pow(2D, ViewModel.ZoomLevel);
-            MyMap.MoveToRegion(new MapSpan(MyMap.MapCenter, degreePerMeter, degreePerMeter));
+            var spanInDegrees = 360.0 / Math.Pow(2D, ViewModel.ZoomLevel);
+            MyMap.MoveToRegion(new MapSpan(MyMap.MapCenter, spanInDegrees, spanInDegrees));
             isZooming = false;
         }
         private void OnZoomChanged(object sender, ValueChangedEventArgs e)
