@@ -7,7 +7,7 @@ using Xamarin.Forms.Platform.Android;
 namespace SocialCam.Droid
 {
     /// <summary>
-    /// The launcher activity: shows the splash (App1) while it starts MainActivity, and leaves
+    /// The launcher activity: shows the splash (SplashApp) while it starts MainActivity, and leaves
     /// the back stack to it.
     /// </summary>
     [Activity(Label = "Social Cam", MainLauncher = true)]
@@ -17,7 +17,7 @@ namespace SocialCam.Droid
         {
             base.OnCreate(bundle);
             Forms.Init(this, bundle);
-            LoadApplication(new App1());
+            LoadApplication(new SplashApp());
             StartActivity(new Intent(this, typeof(MainActivity)));
             Finish();
         }

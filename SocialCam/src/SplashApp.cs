@@ -6,11 +6,11 @@ namespace SocialCam
     /// Standalone splash application with a logo, title and spinner; it holds no state beyond its
     /// indicator.
     /// </summary>
-    public class App1 : Application
+    public class SplashApp : Application
     {
         ActivityIndicator ActInd { get; set; }
 
-		public App1()
+		public SplashApp()
 		{
             ActInd = new ActivityIndicator
             {
@@ -30,9 +30,9 @@ namespace SocialCam
                     VerticalOptions = LayoutOptions.CenterAndExpand,
                     Children = {
                         new Image { 
-                            // Embedded resource lookup uses the assembly of App1, so the image
+                            // Embedded resource lookup uses the assembly of SplashApp, so the image
                             // must be compiled into that assembly under this name.
-                            Source = ImageSource.FromResource("SocialCam.Images.SocialCam71.png", typeof(App1)) ,
+                            Source = ImageSource.FromResource("SocialCam.Images.SocialCam71.png", typeof(SplashApp)) ,
                             HeightRequest = 71,
                             WidthRequest = 71,
                             Aspect = Aspect.AspectFit,
