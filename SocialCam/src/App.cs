@@ -78,8 +78,7 @@ namespace SocialCam
 			// not reloaded from preferences.
 			if (AppInfo.OwnerInfoStr == null)
 			{
-				var preferece = DependencyService.Get<IPreference>();
-				AppInfo.OwnerInfoStr = preferece.GetLocalSettingValue("OwnerInfo");
+				AppInfo.OwnerInfoStr = DependencyService.Get<IPreference>().GetLocalSettingValue("OwnerInfo");
 			}
 				
 			LoginViewModel ViewModel;

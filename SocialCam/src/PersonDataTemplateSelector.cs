@@ -21,8 +21,7 @@ namespace SocialCam
             {
                 return null;
             }
-            var num = (int)((IMessageItem)item).MessageType; ;
-            return All[num];
+            return All[(int)((IMessageItem)item).MessageType];
         }
     }
 

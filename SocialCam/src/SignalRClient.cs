@@ -161,8 +161,7 @@ namespace SocialCam
         {
             try
             {
-                T tt = await SocialCamHub.Invoke<T>(InvokeOn, jsonToSend);
-                return tt;
+                return await SocialCamHub.Invoke<T>(InvokeOn, jsonToSend);
             }
             catch
             { 
@@ -176,8 +175,7 @@ namespace SocialCam
             try
             {
                 // The hub method gets the enum member name as a string ahead of the payload.
-                T tt = await SocialCamHub.Invoke<T>(InvokeOn, MyMethod.ToString(), jsonToSend);
-                return tt;
+                return await SocialCamHub.Invoke<T>(InvokeOn, MyMethod.ToString(), jsonToSend);
             }
             catch
             { }
