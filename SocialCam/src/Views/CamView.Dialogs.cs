@@ -88,8 +88,7 @@ namespace SocialCam.Views
 			}
             else if (obj is DisplayMessage)
             {
-                var displayMessage = obj as DisplayMessage;
-                Instance_DisplayMessage(displayMessage);
+                Instance_DisplayMessage(obj as DisplayMessage);
             }
 		}
 		

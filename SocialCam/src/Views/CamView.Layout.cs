@@ -202,8 +202,7 @@ namespace SocialCam.Views
             nearByStack.SetBinding(VisualElement.IsVisibleProperty, "ShowFriendList");
             var nearByList = CreateTransparentList(LayoutOptions.Start);
             nearByList.SetBinding(ListView.ItemsSourceProperty, "NearByUsers");
-            var nearByTemplate = new DataTemplate(LoadFriendRowTemplate);
-            nearByList.ItemTemplate = nearByTemplate;
+            nearByList.ItemTemplate = new DataTemplate(LoadFriendRowTemplate);
             nearByStack.Children.Add(nearByList);
             friendsColumn.Children.Add(nearByStack);
             gestureGrid.Children.Add(friendsColumn);
@@ -230,8 +229,7 @@ namespace SocialCam.Views
             groupsStack.SetBinding(VisualElement.IsVisibleProperty, "ShowFriendList");
             var groupsList = CreateTransparentList(LayoutOptions.End);
             groupsList.SetBinding(ListView.ItemsSourceProperty, "SocialGroups");
-            var groupsTemplate = new DataTemplate(LoadGroupRowTemplate);
-            groupsList.ItemTemplate = groupsTemplate;
+            groupsList.ItemTemplate = new DataTemplate(LoadGroupRowTemplate);
             groupsStack.Children.Add(groupsList);
             gestureGrid.Children.Add(groupsStack);
 

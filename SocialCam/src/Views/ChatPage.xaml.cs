@@ -97,8 +97,7 @@ namespace SocialCam.Views
 
 			// The trailing separator leaves an empty last entry, so one blank label is added after
 			// the emojis.
-			var emojies= emoji.Split('|');
-			foreach (var item in emojies) {
+			foreach (var item in emoji.Split('|')) {
 				var lbl = new Label { Text = item, FontSize = 30, TextColor=Color.Lime };
 				lbl.GestureRecognizers.Add(new TapGestureRecognizer {
 					NumberOfTapsRequired = 1,
@@ -236,8 +235,7 @@ namespace SocialCam.Views
 				// Same sizing rule as the iOS/Android handler: one line is 40 or 70 by length, 2
 				// or 3 lines take 35 each, and anything longer is capped at 105.
 				int lines=e.NewTextValue.Split(new[] { '\n' }).Length;
-				int heightTyping= lines==1 ? (e.NewTextValue.Length < WordsPerLine ? 40 : 70) : (lines >3 ? 105 : lines*35);
-				this.typeMsgEntry.HeightRequest=heightTyping;
+				this.typeMsgEntry.HeightRequest= lines==1 ? (e.NewTextValue.Length < WordsPerLine ? 40 : 70) : (lines >3 ? 105 : lines*35);
 			}
 		}
 		private void TypeMsgEntry_TextChanged_for_IOS_Android(object sender, TextChangedEventArgs e)
@@ -248,8 +246,7 @@ namespace SocialCam.Views
                 // is 40 high, or 70 once its length reaches WordsPerLine; 2 or 3 lines take 35
                 // each (70, 105); more than 3 stay at 105.
                 int lines = e.NewTextValue.Split(new[] { '\n' }).Length;
-                int heightTyping = lines == 1 ? (e.NewTextValue.Length < WordsPerLine ? 40 : 70) : (lines > 3 ? 105 : lines * 35);
-                this.typeMsgEntry.HeightRequest = heightTyping;
+                this.typeMsgEntry.HeightRequest = lines == 1 ? (e.NewTextValue.Length < WordsPerLine ? 40 : 70) : (lines > 3 ? 105 : lines * 35);
             }
         }
 
@@ -325,8 +322,7 @@ namespace SocialCam.Views
 			// reported as the user typing, then reattached below.
 			this.typeMsgEntry.TextChanged -= TypeMsgEntry_TextChanged_SendTyping;
 
-			var input = ((sender as Label).Text);
-			ViewModel.TypedMessage  += input;
+			ViewModel.TypedMessage  += (sender as Label).Text;
 			// With the keyboard closed, tapping an emoji sends it straight away; with the keyboard
 			// open it only adds the emoji to the draft.
 			if (!IsMsgKeyboardFocused) {
@@ -365,9 +361,7 @@ namespace SocialCam.Views
                 {
                     case MessageOperation.COPY:
                         dialogBoxGrid.IsVisible = false;
-                        string copy_msg = $"{selectedMsgItem.Message} {selectedMsgItem.Link}".Replace("#Social Image#","");
-
-                        ViewModel.CopyFormContentCmd.Execute(copy_msg);
+                        ViewModel.CopyFormContentCmd.Execute($"{selectedMsgItem.Message} {selectedMsgItem.Link}".Replace("#Social Image#",""));
                         break;
 					case MessageOperation.DELETE:
 						dialogBoxGrid.IsVisible = false;

@@ -35,8 +35,7 @@ namespace SocialCam.Views
 			var boolToInverse = new BoolToInverse ();
 		    this.Resources = new ResourceDictionary ();
 			this.Resources.Add ("boolToInverse", boolToInverse);
-            var gridHeight = new OnPlatform<double> { iOS = 25, Android = 25, WinPhone = 30 };
-			this.Resources.Add ("GridHeight", gridHeight);
+			this.Resources.Add ("GridHeight", new OnPlatform<double> { iOS = 25, Android = 25, WinPhone = 30 });
 
             this.BackgroundColor = Color.Black;
 			//

@@ -61,8 +61,7 @@ namespace SocialCam.Views
 
         async void GoTo_Clicked(object sender, System.EventArgs e)
         {
-            var @this = sender as View;
-            DoAnimate(@this);
+            DoAnimate(sender as View);
             // Blank or whitespace-only input skips geocoding entirely, and an address with no
             // position found leaves the map where it is.
             if (!string.IsNullOrWhiteSpace(EntryLocation.Text))

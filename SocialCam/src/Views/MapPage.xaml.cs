@@ -102,8 +102,7 @@ namespace SocialCam.Views
                 // The handlers are attached after the initial values are set, so setting the
                 // sliders does not write back to the view model or trigger a zoom.
                 radiusSlider.ValueChanged += OnRadiusChanged;
-                double defaultZoom = ViewModel.ZoomLevel;
-                zoomSlider.Value = defaultZoom;
+                zoomSlider.Value = ViewModel.ZoomLevel;
                 zoomSlider.ValueChanged += OnZoomChanged;
                 lblSelected.Text = OwnerPin.Title;
                 lblGps.Text = String.Format("[{0}]", defaultPos.DateTime.ToLocalTime().ToString("hh:mm:ss tt"));
@@ -343,8 +342,7 @@ namespace SocialCam.Views
         {
             if (!isZooming)
             {
-                var position = new Position(CurrentLocation.Latitude, CurrentLocation.Longitude);
-                MyMap.MapCenter = position;
+                MyMap.MapCenter = new Position(CurrentLocation.Latitude, CurrentLocation.Longitude);
                 lblGps.Text = String.Format("[{0}]", CurrentLocation.DateTime.ToLocalTime().ToString("hh:mm:ss tt"));
                 if (!double.IsNaN(CurrentLocation.Speed))
                 {
