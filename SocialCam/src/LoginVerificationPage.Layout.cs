@@ -51,7 +51,7 @@ namespace SocialCam {
             // any build error.
             logoSource.Source = "SocialCam.Images.SocialCam71.png";
             var logoImage = new Image {
-                Source = (ImageSource)((IMarkupExtension)logoSource).ProvideValue (null),
+                Source = (ImageSource)logoSource.ProvideValue (null),
                 HeightRequest = 50d,
                 WidthRequest = 50d,
                 VerticalOptions = LayoutOptions.Center,

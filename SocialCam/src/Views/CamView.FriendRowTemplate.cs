@@ -161,7 +161,7 @@ namespace SocialCam.Views
 		{
 			// Loads an embedded image by its resource name, the same way the XAML ImageResource
 			// extension does.
-			return (ImageSource)((IMarkupExtension)new ImageResourceExtension { Source = pSource }).ProvideValue (null);
+			return (ImageSource)new ImageResourceExtension { Source = pSource }.ProvideValue (null);
 		}
 
 		/// <summary>

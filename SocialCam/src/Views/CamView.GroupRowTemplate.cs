@@ -109,12 +109,12 @@ namespace SocialCam.Views
 
             var checkImage = new Image
             {
-                Source = (ImageSource)((IMarkupExtension)new ImageResourceExtension
+                Source = (ImageSource)new ImageResourceExtension
                 {
                     // This is an embedded resource name, so it must match the assembly's resource
                     // path exactly.
                     Source = "SocialCam.Images.CheckMark32.png"
-                }).ProvideValue(null),
+                }.ProvideValue(null),
                 HeightRequest = 16d,
                 WidthRequest = 16d,
                 VerticalOptions = LayoutOptions.Center,

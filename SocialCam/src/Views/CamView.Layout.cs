@@ -345,7 +345,7 @@ namespace SocialCam.Views
         private static ImageSource GetImage(string pResource)
         {
             // Uses the markup extension outside XAML by passing no service provider.
-            return (ImageSource)((Xamarin.Forms.Xaml.IMarkupExtension)new ImageResourceExtension { Source = pResource }).ProvideValue(null);
+            return (ImageSource)new ImageResourceExtension { Source = pResource }.ProvideValue(null);
         }
 
         /// <summary>

@@ -485,7 +485,7 @@ namespace SocialCam.Views
 		{
 			// Resolves the image through the markup extension by its embedded resource name, so
 			// each name must match a resource in the assembly.
-			return (ImageSource)((IMarkupExtension)new ImageResourceExtension { Source = resource }).ProvideValue (null);
+			return (ImageSource)new ImageResourceExtension { Source = resource }.ProvideValue (null);
 		}
 	}
 }
