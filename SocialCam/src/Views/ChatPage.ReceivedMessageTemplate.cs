@@ -7,7 +7,6 @@ using System.Collections.ObjectModel;
 using XLabs.Forms.Controls;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using XLabs.Forms.Controls;
 
 namespace SocialCam.Views
 {

@@ -4,7 +4,6 @@ using Xamarin.Forms.Xaml;
 using XLabs.Forms.Controls;
 
 using SocialCam.Converters;
-using XLabs.Forms.Controls;
 
 namespace SocialCam.Views
 {
