@@ -213,7 +213,7 @@ namespace SocialCam.Views
                                       // branch sets, so an item added before this handler was
                                       // attached has no thumbnail to remove.
                                       relativeLayout.Children.Remove(ImgBox);
-                                      ImgBox.Dispose(); ;
+                                      ImgBox.Dispose();
                                   });
                            
                        }
@@ -228,8 +228,8 @@ namespace SocialCam.Views
 						              ImageViewModel obj = (ImageViewModel)e.NewItems[0];
 						              ImageBox ImgBox = new ImageBox(obj, false)
 						              {
-						                      HeightRequest = ITEM_HEIGHT/1,
-											  WidthRequest = ITEM_WIDTH/1,
+						                      HeightRequest = ITEM_HEIGHT,
+											  WidthRequest = ITEM_WIDTH,
 										  };
 									  ImgBox.RemoveCmd = ViewModel.RemoveImageCmd;
 	                                 obj.UI = ImgBox;
