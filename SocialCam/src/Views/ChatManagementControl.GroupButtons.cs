@@ -21,7 +21,7 @@ namespace SocialCam.Views
 
 
 
-        #region New group BButton handDlers
+        #region New group button handlers
 
         private async void btnAddSocialCamGrp_Clicked(object sender, EventArgs e)
         {
