@@ -40,18 +40,18 @@ namespace SocialCam.Views
 			//
 		    // Page properties: Specific to each platform
 		    //
-		    var x = new OnPlatform<Color>();
-		    x.Android = Color.Black;
-		    x.WinPhone = Color.Black; x.iOS=Color.Black;
-			this.BackgroundColor = x;
+		    var pageColor = new OnPlatform<Color>();
+		    pageColor.Android = Color.Black;
+		    pageColor.WinPhone = Color.Black; pageColor.iOS=Color.Black;
+			this.BackgroundColor = pageColor;
 
-			var p = new OnPlatform<Thickness>();
-			p.Android = new Thickness (0, 0, 0, 0);
-			p.WinPhone = new Thickness (0, 0, 0, 0);
+			var pagePadding = new OnPlatform<Thickness>();
+			pagePadding.Android = new Thickness (0, 0, 0, 0);
+			pagePadding.WinPhone = new Thickness (0, 0, 0, 0);
 			// On iOS the 20 top padding keeps the page content below the system status bar. The
 			// other platforms use no padding.
-			p.iOS = new Thickness (0, 20, 0, 0);
-			this.Padding = p;
+			pagePadding.iOS = new Thickness (0, 20, 0, 0);
+			this.Padding = pagePadding;
 
 			//############################  Main Grid  ##################
 			var mainGrid = new Grid ();
