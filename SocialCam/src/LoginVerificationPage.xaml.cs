@@ -21,7 +21,7 @@ namespace SocialCam
             TapGestureRecognizer tapGestureRecognizer = new TapGestureRecognizer
             {
                 NumberOfTapsRequired = 1,
-                Command = new Command((dd) =>
+                Command = new Command((obj) =>
                 {
                     viewmodel.ShowCountryCodeList = !viewmodel.ShowCountryCodeList;
                 })

@@ -54,7 +54,7 @@ namespace SocialCam.Views
                 {
                     NumberOfTapsRequired = 2,
                     Command = new Command(
-                  dd =>
+                  obj =>
                 {
                     ViewModel.ShowFriendList = !ViewModel.ShowFriendList;
             })

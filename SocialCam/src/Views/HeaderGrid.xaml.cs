@@ -11,7 +11,7 @@ namespace SocialCam.Views
         {
             InitializeComponent();
             var ConnectLayoutClick = new TapGestureRecognizer() { NumberOfTapsRequired = 1 };
-            ConnectLayoutClick.Command = new Command((dd) => {
+            ConnectLayoutClick.Command = new Command((obj) => {
                 // A failed chat load is retried, with the connect after it, instead of only
                 // reconnecting.
                 if (MainViewModel.Instance.ChatLoadFailed)

@@ -56,9 +56,9 @@ namespace SocialCam.Views
                     NumberOfTapsRequired = 1,
                     CommandParameter = BindingContext,
 
-                    Command = new Command(dd =>
+                    Command = new Command(obj =>
                     {
-                        var thisImg = dd as ImageViewModel;
+                        var thisImg = obj as ImageViewModel;
                         // A removed picture still animates nothing and never becomes the current
                         // image.
                         if (!thisImg.IsRemoved)
