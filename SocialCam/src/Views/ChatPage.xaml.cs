@@ -338,7 +338,7 @@ namespace SocialCam.Views
                 // SenderID is split on '-' into a country code and a phone number; a '+' is added
                 // to the code when it lacks one. For example, "44-12345" becomes +44 with phone
                 // 12345.
-                string[] arr = model.SenderID.ToString().Split('-');
+                string[] arr = model.SenderID.Split('-');
                 var countryCode = arr[0].Trim();
                 countryCode = countryCode.Contains("+") ? countryCode : $"+{countryCode}";
                 SocialContact contact = new SocialContact() { CountryCode = countryCode, Phone = arr[1].Trim(), FirstName = model.Title2 };
