@@ -10,25 +10,25 @@ namespace SocialCam.Views
   [XamlCompilation(XamlCompilationOptions.Compile)]
   public partial class GroupBox : ContentView
   {
-    TapGestureRecognizer tgr1;
+    TapGestureRecognizer removeTap;
     public int Index { get; set; }
     public double Left { get; set; }
     public ICommand RemoveCmd
     {
-      get { return tgr1.Command; }
+      get { return removeTap.Command; }
       set 
       { 
-        tgr1.Command = value; 
+        removeTap.Command = value; 
         // The parameter is the BindingContext at the moment the command is set, so set the command
         // after the context, or taps pass a stale or null item.
         if (value != null)
-          tgr1.CommandParameter = this.BindingContext;
+          removeTap.CommandParameter = this.BindingContext;
         else
         {
-          tgr1.CommandParameter = null;
+          removeTap.CommandParameter = null;
           // Once removed, the recognizer is never re-added, so setting a command again afterwards
           // gets no taps.
-          removeBtn.GestureRecognizers.Remove(tgr1);
+          removeBtn.GestureRecognizers.Remove(removeTap);
         }
       }
     }
@@ -36,12 +36,12 @@ namespace SocialCam.Views
     public GroupBox()
     {
       InitializeComponent();
-      tgr1 = new TapGestureRecognizer
+      removeTap = new TapGestureRecognizer
       {
         NumberOfTapsRequired = 1,
       };
 
-      removeBtn.GestureRecognizers.Add(tgr1);
+      removeBtn.GestureRecognizers.Add(removeTap);
 
     }
   }

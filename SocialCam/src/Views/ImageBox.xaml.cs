@@ -9,10 +9,10 @@ namespace SocialCam.Views
     public partial class ImageBox : ContentView
     {
         /// <summary>
-        /// tgr1 exists only in normal mode; in multi-select mode RemoveCmd throws because tgr1 is
-        /// null.
+        /// removeTap exists only in normal mode; in multi-select mode RemoveCmd throws because
+        /// removeTap is null.
         /// </summary>
-        TapGestureRecognizer tgr1;
+        TapGestureRecognizer removeTap;
         TapGestureRecognizer tgr;
 		/// <summary>
 		/// Setting a command captures the current BindingContext as its parameter, so set this
@@ -21,17 +21,17 @@ namespace SocialCam.Views
 		public System.Windows.Input.ICommand RemoveCmd
 		{
 			get{ 
-				return tgr1.Command;
+				return removeTap.Command;
 			}
 			set
 			{
-				tgr1.Command = value;
+				removeTap.Command = value;
 				if (value != null)
-					tgr1.CommandParameter = BindingContext;
+					removeTap.CommandParameter = BindingContext;
 				else
 				{
-					tgr1.CommandParameter = null;
-					tgr1.Command = null;
+					removeTap.CommandParameter = null;
+					removeTap.Command = null;
 				}
 			}
 		}
@@ -46,7 +46,7 @@ namespace SocialCam.Views
 
             if (!isMultiSelectMode)
             {
-                tgr1 = new TapGestureRecognizer
+                removeTap = new TapGestureRecognizer
                 {
                     NumberOfTapsRequired = 1,
                 };
@@ -98,8 +98,8 @@ namespace SocialCam.Views
                 };
             }
 
-            // Only one recognizer is attached to the layout; tgr1 is never added here, so
-            // RemoveCmd has an effect only if another view attaches tgr1.
+            // Only one recognizer is attached to the layout; removeTap is never added here, so
+            // RemoveCmd has an effect only if another view attaches removeTap.
             imgLayout.GestureRecognizers.Add(tgr);
 		}
 
@@ -125,8 +125,8 @@ namespace SocialCam.Views
 
         public void Dispose()
         {
-            // Guarded because tgr1 is null in multi-select mode and RemoveCmd would throw.
-            if (tgr1 != null)
+            // Guarded because removeTap is null in multi-select mode and RemoveCmd would throw.
+            if (removeTap != null)
             {
                 RemoveCmd = null;
             }
