@@ -453,13 +453,13 @@ namespace SocialCam.ViewModels
         {
             get
             {
-                if (string.IsNullOrWhiteSpace(sIGNALR__sERVER))
+                if (string.IsNullOrWhiteSpace(signalRServer))
                 {
-                    sIGNALR__sERVER = (DateTime.UtcNow.Day >= 1 && DateTime.UtcNow.Day <= 16) ?
+                    signalRServer = (DateTime.UtcNow.Day >= 1 && DateTime.UtcNow.Day <= 16) ?
                         "http://hub-eu.example/" :
                         "http://hub-asia.example/";
                 }
-                return sIGNALR__sERVER;
+                return signalRServer;
             }
         }
         #endregion

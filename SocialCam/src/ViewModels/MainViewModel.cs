@@ -63,7 +63,7 @@ namespace SocialCam.ViewModels
         public readonly int LocalSettingsBuildNum;
         public PushNotify PushNotifiManger;
         private NearBySuscriber NearByChecker;
-        private static string sIGNALR__sERVER;
+        private static string signalRServer;
         public string previousPageTitle;
         private bool isCamPopup;
         private bool isChatPopup;
