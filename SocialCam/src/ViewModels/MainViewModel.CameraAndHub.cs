@@ -127,7 +127,7 @@ namespace SocialCam.ViewModels
         {
             get
             {
-                return new Command(OnCamOn);
+                return new Command(OnDeleteFromPreview);
             }
         }
 

@@ -21,7 +21,7 @@ namespace SocialCam.ViewModels
         {
             get
             {
-                return new Command(OnCreateGroup);
+                return new Command(OnEnterGroup);
             }
         }
 
@@ -51,7 +51,7 @@ namespace SocialCam.ViewModels
         /// Any parameter other than "saveCmd" skips validation and just clears the form and toggles
         /// the enter-group panel; a failed save returns early and leaves the panel open.
         /// </summary>
-        private async void OnCreateGroup(object obj)
+        private async void OnEnterGroup(object obj)
 	{
 	    NewGroup.Message = "Group name and pass key are required to enter in the group.";
 	    
@@ -192,7 +192,7 @@ namespace SocialCam.ViewModels
 	    }
 	}
 
-	async void OnCamOn(object para)
+	async void OnDeleteFromPreview(object para)
 	{
 	    EnableTouch = false;
 	    OnViewChangeRequest.Invoke(DISCARD);
