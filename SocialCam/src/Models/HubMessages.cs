@@ -63,9 +63,9 @@ namespace SocialCam.Models
     }
 
     /// <summary>
-    /// "Channel3" remote shutter tap from MyId.
+    /// Remote shutter tap from MyId, sent on the hub method "Channel3" (updateRemoteClick).
     /// </summary>
-    public class Channel3
+    public class InfomRemoteClick
     {
         public string MyId { get; set; }
     }

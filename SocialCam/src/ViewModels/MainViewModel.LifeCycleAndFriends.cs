@@ -430,7 +430,7 @@ namespace SocialCam.ViewModels
 
                     DisplayInAppToastMessage("Sending the Tap.....", InfoType.info, 2);
                     List<string> friends = new List<string> { phNum };
-                    var my = JsonConvert.SerializeObject(new Channel3 { MyId = MyInfo.FullPhone });
+                    var my = JsonConvert.SerializeObject(new InfomRemoteClick { MyId = MyInfo.FullPhone });
                     Client.SendToServer("Channel3", InvokMethod.InformRemoteClick, friends, my);
 
 
@@ -903,7 +903,7 @@ namespace SocialCam.ViewModels
                 lock (_UsersLock)
                 {
                    
-                    var cdt = JsonConvert.DeserializeObject<Channel3>(JsonStr);
+                    var cdt = JsonConvert.DeserializeObject<InfomRemoteClick>(JsonStr);
                     // SingleOrDefault throws if the same id appears twice in NearByUsers;
                     // AddFriend and OnInvokeLocBroadcast check for an existing id before adding.
                     var myf = NearByUsers.SingleOrDefault(s => s.Id == cdt.MyId);
