@@ -13,7 +13,7 @@ namespace SocialCam.ViewModels
     /// <summary>
     /// The contact search (ContactSearchControl) over the device contacts (IContactInfo) and the
     /// users of the chats. Opened for one contact, it calls back as soon as one is tapped; opened
-    /// for several, the taps collect in SocViewModel.AllSocContacts.
+    /// for several, the taps collect in SocViewModel.SelectedSocContacts.
     /// </summary>
     public class ContactSearchViewModel : ViewModelBase
     {
@@ -65,7 +65,7 @@ namespace SocialCam.ViewModels
                 {
                     foreach (var row in AvailableContacts)
                         row.IsSelected = false;
-                    SocViewModel.AllSocContacts.Clear();
+                    SocViewModel.SelectedSocContacts.Clear();
                     RaisePropertyChanged("SelectedStatus");
                 });
             }
@@ -78,7 +78,7 @@ namespace SocialCam.ViewModels
         {
             get
             {
-                return string.Join(", ", SocViewModel.AllSocContacts.GroupBy(c => c.FullPhonePlus)
+                return string.Join(", ", SocViewModel.SelectedSocContacts.GroupBy(c => c.FullPhonePlus)
                     .Select(g => g.Select(c => c.FullName).FirstOrDefault(n => n != "") ?? g.Key));
             }
         }
@@ -88,7 +88,7 @@ namespace SocialCam.ViewModels
         /// </summary>
         public List<string> SelectedContactsFullPhone
         {
-            get { return SocViewModel.AllSocContacts.Select(c => c.FullPhone).Distinct().ToList(); }
+            get { return SocViewModel.SelectedSocContacts.Select(c => c.FullPhone).Distinct().ToList(); }
         }
 
         /// <summary>
@@ -113,9 +113,9 @@ namespace SocialCam.ViewModels
         {
             IsMultiSelectionMode = isMulti;
             this.onSelected = onSelected;
-            SocViewModel.AllSocContacts.Clear();
+            SocViewModel.SelectedSocContacts.Clear();
             if (preselected != null)
-                SocViewModel.AllSocContacts.AddRange(preselected.Select(p => new SocialContact { FullPhonePlus = "+" + p.Replace("-", "") }));
+                SocViewModel.SelectedSocContacts.AddRange(preselected.Select(p => new SocialContact { FullPhonePlus = "+" + p.Replace("-", "") }));
             RaisePropertyChanged("SelectedStatus");
             SearchWord = "";
         }

@@ -10,7 +10,7 @@ namespace SocialCam.ViewModels
         /// Shared by every row: holds the selected contacts, matched by FullPhonePlus. A contact
         /// moves between this list and UnSelectedSocContacts as it is selected or unselected.
         /// </summary>
-        public static List<SocialContact> AllSocContacts = new List<SocialContact>();
+        public static List<SocialContact> SelectedSocContacts = new List<SocialContact>();
         public static List<SocialContact> UnSelectedSocContacts = new List<SocialContact>();
 
         public SocViewModel(SocialContact socContact)
@@ -38,7 +38,7 @@ namespace SocialCam.ViewModels
 
         private bool Contains(SocialContact socContact)
         {
-            foreach (var c in AllSocContacts)
+            foreach (var c in SelectedSocContacts)
             {
                 if (c.FullPhonePlus == socContact.FullPhonePlus)
                     return true;
@@ -70,7 +70,7 @@ namespace SocialCam.ViewModels
         {
             // On while at least one contact is selected. A tap then toggles selection; otherwise
             // it selects the contact.
-            get { return AllSocContacts.Count > 0; }
+            get { return SelectedSocContacts.Count > 0; }
         }
         void DoTapInvite()
         {
@@ -111,14 +111,14 @@ namespace SocialCam.ViewModels
             SocViewModel.UnSelectedSocContacts.Add(c);
             List<SocialContact> newList = new List<SocialContact>();
             // Drops every entry with the same number, not only the first.
-            foreach (var sc in AllSocContacts)
+            foreach (var sc in SelectedSocContacts)
             {
                 if (sc.FullPhonePlus != c.FullPhonePlus)
                 {
                     newList.Add(sc);
                 }
             }
-            AllSocContacts = newList;
+            SelectedSocContacts = newList;
             RaisePropertyChanged("IsMutliSelectionMode");
 
         }
@@ -133,7 +133,7 @@ namespace SocialCam.ViewModels
                 }
             }
             UnSelectedSocContacts = newList;
-            SocViewModel.AllSocContacts.Add(c);
+            SocViewModel.SelectedSocContacts.Add(c);
             RaisePropertyChanged("IsMutliSelectionMode");
         }
 
