@@ -180,10 +180,10 @@ namespace SocialCam.ViewModels
                     if (obj == null)
                         return;
                     EnableTouch = false;
-                    var currentIdx = CurrentSocialImage;
-                    if (currentIdx != null)
+                    var current = CurrentSocialImage;
+                    if (current != null)
                     {
-                        var Indx = SocialImages.IndexOf(currentIdx);
+                        var Indx = SocialImages.IndexOf(current);
                         if (obj.ToString() == "Right") //"previous
                         {
                             Indx = Indx - 1;

@@ -64,25 +64,25 @@ namespace SocialCam.ViewModels
 		if (string.IsNullOrWhiteSpace(NewGroup.GroupName)
 		    || string.IsNullOrWhiteSpace(NewGroup.GroupKey))
 		{
-		    const string mmm = "Group name or Pass key cannot be empty.";
-		    ToastMessageCommand.Execute(mmm);
-		    NewGroup.Message = mmm;
+		    const string errMsg = "Group name or Pass key cannot be empty.";
+		    ToastMessageCommand.Execute(errMsg);
+		    NewGroup.Message = errMsg;
 		    return;
 		}
 
 		else if (NewGroup.GroupName.Length < 4 || NewGroup.GroupName.Length > 12)
 		{
-		    const string mmm = "The characters cannot be less than four or greater than 12 in group name.";
-		    ToastMessageCommand.Execute(mmm);
-		    NewGroup.Message = mmm;
+		    const string errMsg = "The characters cannot be less than four or greater than 12 in group name.";
+		    ToastMessageCommand.Execute(errMsg);
+		    NewGroup.Message = errMsg;
 		    return;
 		}
 
 		else if (SocialGroups.Any(g => g.GroupName.ToUpper() == NewGroup.GroupName.Trim().ToUpper()))
 		{
-		    const string mmm = "You are alread in this group.";
-		    ToastMessageCommand.Execute(mmm);
-		    NewGroup.Message = mmm;
+		    const string errMsg = "You are alread in this group.";
+		    ToastMessageCommand.Execute(errMsg);
+		    NewGroup.Message = errMsg;
 		    return;
 		}
 
@@ -276,7 +276,7 @@ namespace SocialCam.ViewModels
 
 	async void GoToGallery(object para)
 	{
-	    bool c = false;
+	    bool cameraClosed = false;
 
 	    try
 	    {
@@ -290,12 +290,12 @@ namespace SocialCam.ViewModels
 		}
 		else
 		{
-		    // The camera is reopened in finally only when it was closed here, tracked by c.
+		    // The camera is reopened in finally only when it was closed here, tracked by cameraClosed.
 		    if (IsCamOnPersist && lblCamera == OFF_CAMERA)
 		    {
 			CloseCameraStream.Execute("");
 			await Task.Delay(500);
-			c = true;
+			cameraClosed = true;
 		    }
 
 		    mediaPicker = DependencyService.Get<IMediaPicker>();
@@ -352,7 +352,7 @@ namespace SocialCam.ViewModels
 	    }
 	    finally
 	    {
-		if (c)
+		if (cameraClosed)
 		{
 		    Device.BeginInvokeOnMainThread(() => 
 		    {

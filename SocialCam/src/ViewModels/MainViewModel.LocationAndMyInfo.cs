@@ -1149,8 +1149,7 @@ namespace SocialCam.ViewModels
         {
             if (string.IsNullOrWhiteSpace(devicePath)) return null;
 
-            var lStop = SocialImages.FirstOrDefault(si => si.DevicePath == devicePath);
-            return lStop;
+            return SocialImages.FirstOrDefault(si => si.DevicePath == devicePath);
         }
 
         internal void UpdateCurrentImage(ImageViewModel selectedOne)
@@ -1183,19 +1182,19 @@ namespace SocialCam.ViewModels
         {
             try
             {
-                var lStop = IsExistsImageVM(CurrentSocialImage.DevicePath);
-                if (!string.IsNullOrWhiteSpace(lStop?.DevicePath))
+                var image = IsExistsImageVM(CurrentSocialImage.DevicePath);
+                if (!string.IsNullOrWhiteSpace(image?.DevicePath))
                 {
                     // Paths that contain "SOR_" in any letter case are deleted without asking.
                     // Other images need the confirmation box and lock the preview until it is
                     // answered.
-                    if (lStop.DevicePath.ToUpper().Contains("SOR_")) // system generaed image, no confirmation.
-                        DeleteThisImage(lStop);
+                    if (image.DevicePath.ToUpper().Contains("SOR_")) // system generaed image, no confirmation.
+                        DeleteThisImage(image);
 
                     else if (ConfirmationBoxObj != null)
                     {
                         LockPreview = true;
-                        ConfirmationBoxObj(lStop);
+                        ConfirmationBoxObj(image);
                     }
                 }
             }

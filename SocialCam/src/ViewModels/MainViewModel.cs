@@ -278,10 +278,10 @@ namespace SocialCam.ViewModels
                     if (string.IsNullOrWhiteSpace(Id))
                         return;
 
-                    IChat toRem = AllGroupsAndUsers.FirstOrDefault(g => g.Id == Id);
-                    if (toRem != null)
+                    IChat chat = AllGroupsAndUsers.FirstOrDefault(g => g.Id == Id);
+                    if (chat != null)
                     {
-                        SelectedEntity = toRem;
+                        SelectedEntity = chat;
                     }
                 });
             }
