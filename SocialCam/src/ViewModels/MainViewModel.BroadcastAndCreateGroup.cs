@@ -225,7 +225,6 @@ namespace SocialCam.ViewModels
                         throw new Exception("Not found valid location to start broadcast.");
                     // The timestamp is converted to UTC before it is serialized for the server.
                     myLoc.DateTime = myLoc.DateTime.ToUniversalTime();
-                    var mydiv = MyInfo.MyDeviceInfo;
                     MyBroadcastObj = new LocBroadcast()
                     {
                         BroadcasterId = MyInfo.FullPhone,

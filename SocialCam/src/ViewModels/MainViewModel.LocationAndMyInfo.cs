@@ -21,9 +21,8 @@ namespace SocialCam.ViewModels
     {
         #region"IChat Functiality"
 
-        private void FigureOutSC(SocialContact sc1)
+        private void FigureOutSC(SocialContact sc)
         {
-            SocialContact sc = sc1;
             if (sc == null) return;
             // Matches on digits only: dashes are stripped from the entity Id and "+" from the
             // phone. An Id that contains the phone digits anywhere counts as a match, so a

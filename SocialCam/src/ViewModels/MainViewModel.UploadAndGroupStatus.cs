@@ -56,9 +56,7 @@ namespace SocialCam.ViewModels
             {
                 newImage.RecivedByText = "Sharing...";
 
-                ImageViewModel falsified = newImage;
-                falsified.URL = await UploadImage(ms, newImage.FileExtension);
-                falsified = null;
+                newImage.URL = await UploadImage(ms, newImage.FileExtension);
             }
             else
             {
@@ -78,9 +76,7 @@ namespace SocialCam.ViewModels
 
                 newImage.RecivedByText = "Sharing...";
 
-                ImageViewModel falsified = newImage;
-                falsified.URL = await UploadImage(bit, newImage.FileExtension);
-                falsified = null;
+                newImage.URL = await UploadImage(bit, newImage.FileExtension);
                 newImage.RecivedByText = string.IsNullOrWhiteSpace(newImage.URL) ? "Sorry, problem sharing the image." : "Done.";
             }
         }
