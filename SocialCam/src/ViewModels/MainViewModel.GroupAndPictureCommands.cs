@@ -162,7 +162,7 @@ namespace SocialCam.ViewModels
 	    {
 		GroupViewModel socialCamGrp = new GroupViewModel(DisplayType.Regular)
 		{
-		    ID = Guid.Parse("9e25baa0-f321-4308-ab18-7b7b07321697"),
+		    ID = Guid.Parse(SystemConstants.SocialCamGrpId),
 		    GroupName = "SocialCamGrp",
 		    GroupKey = "0000",
 		    CreatedBy = "IxdeLio",

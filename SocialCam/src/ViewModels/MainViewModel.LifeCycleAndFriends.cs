@@ -29,7 +29,7 @@ namespace SocialCam.ViewModels
         static string getUrlPattern = @"\b(?:https?://|www\.)\S+\b";
         static bool allowConnect = true;
 
-        string sendBtnImg = "SocialCam.Images.Send50.png";
+        string sendBtnImg = SEND50;
         string isTyping = "";
         string friendLabel = "No Friend";
         bool chatLoadFailed = true;
@@ -52,7 +52,7 @@ namespace SocialCam.ViewModels
         double defaultTimer = 0.5;
 
         bool isCamOnPersist = true;
-        private string lblCamera = "Turn off Camera";
+        private string lblCamera = OFF_CAMERA;
 
         #region Life Cycle Event
         private MainViewModel()

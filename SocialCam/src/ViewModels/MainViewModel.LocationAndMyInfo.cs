@@ -667,7 +667,7 @@ namespace SocialCam.ViewModels
             {
                 // Values of 24 or less are rejected. QualityValue is still raised so a slider
                 // bound to it snaps back to the stored value.
-                if (qualityValue != value && value > 24)
+                if (qualityValue != value && value > DataLoader.MIN_QUALITY_VALUE)
                 {
                     qualityValue = value;
                     RaisePropertyChanged("QualityTxt");
@@ -797,7 +797,7 @@ namespace SocialCam.ViewModels
         /// Checks whether the user is missing from the fixed announcement group, which is
         /// identified by its hard-coded GUID.
         /// </summary>
-        public bool NoSocialCamGrp => !SocialGroups.Any(g => g.ID.ToString() == "9e25baa0-f321-4308-ab18-7b7b07321697");
+        public bool NoSocialCamGrp => !SocialGroups.Any(g => g.ID.ToString() == SystemConstants.SocialCamGrpId);
 
         public bool AllowAddGroup
         {
@@ -808,9 +808,9 @@ namespace SocialCam.ViewModels
                 var lCount = SocialGroups.Count;
                 if (lCount == 1)
                     GroupMessage = "";
-                else if (lCount == 3)
+                else if (lCount == MAX_GROUP_COUNT)
                     GroupMessage = "You are allowed to enroll into 3 groups only.";
-                return lCount < 3;
+                return lCount < MAX_GROUP_COUNT;
             }
         }
 
