@@ -619,7 +619,7 @@ namespace SocialCam.ViewModels
             {
                 OnReceivedGroupUpdate(data);
             });
-            (Client._hubConnection).StateChanged += LiveHub_StateChanged;
+            Client._hubConnection.StateChanged += LiveHub_StateChanged;
         }
         internal static void LiveHub_StateChanged(StateChange change)
         {

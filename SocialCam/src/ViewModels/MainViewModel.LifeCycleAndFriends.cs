@@ -1021,11 +1021,11 @@ namespace SocialCam.ViewModels
         }
         void ClearAllGroups()
         {
-            ((Collection<GroupViewModel>)SocialGroups).Clear();
+            SocialGroups.Clear();
         }
         void ClearList()
         {
-            ((Collection<GroupViewModel>)SocialGroups).Clear();
+            SocialGroups.Clear();
         }
         void OpenCamera()
         {

@@ -283,7 +283,7 @@ namespace SocialCam.ViewModels
 				Device.BeginInvokeOnMainThread(() =>
                     {
                         AllGroupsAndUsers.Move(fromPos, 0);
-                        (AllGroupsAndUsers).ForEach(a => a.IsOnTop = false);
+                        AllGroupsAndUsers.ForEach(a => a.IsOnTop = false);
                         thisChat.IsOnTop = true;
                     });
 			}
