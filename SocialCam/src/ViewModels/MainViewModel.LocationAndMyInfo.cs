@@ -47,8 +47,7 @@ namespace SocialCam.ViewModels
 
         private void ProcessSelectedContact(SocialContact sc, IMessageItem rMsgVM = null)
         {
-            var mInfo = new MyInfo() { MyContact = sc };
-            MyInfoViewModel userVM = new MyInfoViewModel(mInfo) { LastUpdate = DateTime.Now };
+            MyInfoViewModel userVM = new MyInfoViewModel(new MyInfo() { MyContact = sc }) { LastUpdate = DateTime.Now };
             // Adding to AllGroupsAndUsers and reading it back must happen on the UI thread. The
             // lookup by Id runs after the add so it finds the entry that was just created.
             Device.BeginInvokeOnMainThread(() =>
@@ -366,8 +365,7 @@ namespace SocialCam.ViewModels
                             {
                                 // First() throws when a viewer is not in the contacts. The catch
                                 // then stops the loop, so the names built so far stay on screen.
-                                var viewerVM = ContactSearchVM.SeachContact(viewer.Replace("-", "")).First();
-                                var name = viewerVM.ShortFirstName;
+                                var name = ContactSearchVM.SeachContact(viewer.Replace("-", "")).First().ShortFirstName;
 
                                 name = "➩" + name;
                                 nameList = String.Join(Environment.NewLine, nameList, name);
@@ -596,8 +594,7 @@ namespace SocialCam.ViewModels
 
                         MyInfo.UpdateName(fName, lName);
 
-                        string jsonString = JsonConvert.SerializeObject(MyInfo.MyContact);
-                        DependencyService.Get<IPreference>().UpdateLocalSetting("OwnerInfo", jsonString);
+                        DependencyService.Get<IPreference>().UpdateLocalSetting("OwnerInfo", JsonConvert.SerializeObject(MyInfo.MyContact));
                     }
                     isNameChanged = false;
                 }
@@ -627,8 +624,7 @@ namespace SocialCam.ViewModels
                     {
                         MyInfo.UpdateProfiePic(url);
                         RaisePropertyChanged("MyProfilePic");
-                        string jsonString = JsonConvert.SerializeObject(MyInfo.MyContact);
-                        DependencyService.Get<IPreference>().UpdateLocalSetting("OwnerInfo", jsonString);
+                        DependencyService.Get<IPreference>().UpdateLocalSetting("OwnerInfo", JsonConvert.SerializeObject(MyInfo.MyContact));
                     }
                     else
                         DisplayInAppToastMessage("Pic has not uploaded yet.", InfoType.info, 5);
@@ -897,8 +893,7 @@ namespace SocialCam.ViewModels
                     if(lGrp != null)
                     {
                         lGrp.IsEnabled = (!lGrp.IsEnabled);
-                        string lMsg = $"Group {lGrp.GroupName} is {(lGrp.IsEnabled ? "enabled": "disabled")}.";
-                        DisplayInAppToastMessage(lMsg, InfoType.info, 2);
+                        DisplayInAppToastMessage($"Group {lGrp.GroupName} is {(lGrp.IsEnabled ? "enabled": "disabled")}.", InfoType.info, 2);
                     }
                 });
             }
@@ -925,8 +920,7 @@ namespace SocialCam.ViewModels
                             }
                             break;
                         case "NO":
-                            string lMessage = "OK, Please keep an eye on [Social Camera Group] to stay in communication with other users.";
-                            DisplayInAppToastMessage(lMessage, InfoType.info, 10);
+                            DisplayInAppToastMessage("OK, Please keep an eye on [Social Camera Group] to stay in communication with other users.", InfoType.info, 10);
                             // Saying no is stored, so WarnBeforeCapture stops asking on later
                             // starts.
                             NeverAskForSocialCamGrp = true;
@@ -981,10 +975,8 @@ namespace SocialCam.ViewModels
                 // EnterGroup = {GroupID}
                 // ---------------------------------------------------------
                 var args = new TransactionArgs() { Args = arg1 ??  grp.ID.ToString() };
-                var jsonstr = JsonConvert.SerializeObject(args);
-                string JsonObjStr = await Client.GetFromServer(Method, jsonstr);
-                args = JsonConvert.DeserializeObject<TransactionArgs>(JsonObjStr);
-                return args;
+                string JsonObjStr = await Client.GetFromServer(Method, JsonConvert.SerializeObject(args));
+                return JsonConvert.DeserializeObject<TransactionArgs>(JsonObjStr);
             }
             catch
             {

@@ -711,8 +711,7 @@ namespace SocialCam.ViewModels
             loc.ConvertDegreeToDegMinSec("Longitude", out d, out m, out s);
             string longitude = string.Format("{0}°{1}'{2}\"", d, m, s);
             var url = "https://www.google.com/maps/place/";
-            var msg = string.Format("{0}{1},{2}{3}I am here.", url, latitude, longitude, Environment.NewLine);
-            this.SendPlainMessage(msg);
+            this.SendPlainMessage(string.Format("{0}{1},{2}{3}I am here.", url, latitude, longitude, Environment.NewLine));
         }
 
 
@@ -1047,8 +1046,7 @@ namespace SocialCam.ViewModels
 
         internal void SentSeenStatus(string messageId, bool isGrp, string queryID, string senderId)
         {
-            string toquery = (isGrp) ? queryID: MyInfo.FullPhone;
-            SentMessageStatus(messageId, "Seen", toquery, senderId);
+            SentMessageStatus(messageId, "Seen", (isGrp) ? queryID: MyInfo.FullPhone, senderId);
         }
 
 
@@ -1273,8 +1271,7 @@ namespace SocialCam.ViewModels
                     }
                     else
                     {
-                        SocialContact selSc = obj as SocialContact;
-                        FigureOutSC(selSc);
+                        FigureOutSC(obj as SocialContact);
                     }
 
                 });
