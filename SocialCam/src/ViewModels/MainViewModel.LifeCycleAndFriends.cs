@@ -230,13 +230,11 @@ namespace SocialCam.ViewModels
 
             if (e.Action == NotifyCollectionChangedAction.Add)
             {
-                var newItem = e.NewItems[0] as MyInfoViewModel;
-                message = string.Format("{0} appeared.", newItem.MyName);
+                message = string.Format("{0} appeared.", (e.NewItems[0] as MyInfoViewModel).MyName);
             }
             else if (e.Action == NotifyCollectionChangedAction.Remove)
             {
-                var oldItem = e.OldItems[0] as MyInfoViewModel;
-                message = string.Format("{0} disappeared.", oldItem.MyName);
+                message = string.Format("{0} disappeared.", (e.OldItems[0] as MyInfoViewModel).MyName);
             }
             else
                 return;
@@ -360,8 +358,7 @@ namespace SocialCam.ViewModels
             {
                 if (obj != null)
                 {
-                    bool ss = DependencyService.Get<ISelectSavePicture>().SetTextInClipBoard(obj.ToString());
-                    if ( (ss) && (Device.RuntimePlatform != "Android"))
+                    if (DependencyService.Get<ISelectSavePicture>().SetTextInClipBoard(obj.ToString()) && (Device.RuntimePlatform != "Android"))
                     {
                         DisplayInAppToastMessage("Copied to clipboard.", InfoType.info, 2);
                     }
@@ -430,8 +427,7 @@ namespace SocialCam.ViewModels
 
                     DisplayInAppToastMessage("Sending the Tap.....", InfoType.info, 2);
                     List<string> friends = new List<string> { phNum };
-                    var my = JsonConvert.SerializeObject(new InfomRemoteClick { MyId = MyInfo.FullPhone });
-                    Client.SendToServer("Channel3", InvokMethod.InformRemoteClick, friends, my);
+                    Client.SendToServer("Channel3", InvokMethod.InformRemoteClick, friends, JsonConvert.SerializeObject(new InfomRemoteClick { MyId = MyInfo.FullPhone }));
 
 
                     // Clears the busy flag after one second; until then EnaDisFriendsCmd ignores
@@ -516,8 +512,7 @@ namespace SocialCam.ViewModels
         {
             if (UserConnectionIds.Count > 0)
             {
-                var my = JsonConvert.SerializeObject(new InfomRemoteControl { MyId = MyInfo.FullPhone, IsRemoteON=isRemoteON });
-                Client.SendToServer("Channel3", InvokMethod.InformRemoteControl, UserConnectionIds, my);
+                Client.SendToServer("Channel3", InvokMethod.InformRemoteControl, UserConnectionIds, JsonConvert.SerializeObject(new InfomRemoteControl { MyId = MyInfo.FullPhone, IsRemoteON=isRemoteON }));
             }
         }
 
@@ -734,8 +729,7 @@ namespace SocialCam.ViewModels
             try
             {
 
-                var requestObj = JsonConvert.SerializeObject(new { ParentId= NearByGroup.Id, PhN = id } );
-                await Client.SendToServer<TransactionArgs>(SystemConstants.ChannelName[1], InvokMethod.LocSubscribeToThisUser, requestObj);
+                await Client.SendToServer<TransactionArgs>(SystemConstants.ChannelName[1], InvokMethod.LocSubscribeToThisUser, JsonConvert.SerializeObject(new { ParentId= NearByGroup.Id, PhN = id } ));
           
 
                 var b = NearByUsers.First(s => s.MyPhoneNo == id);
@@ -749,8 +743,7 @@ namespace SocialCam.ViewModels
             }
             catch
             {
-                string mseg = string.Format("UnsubscribeThisUser - Error");
-                LogMessage(mseg);
+                LogMessage(string.Format("UnsubscribeThisUser - Error"));
             }
         }
 
@@ -758,13 +751,11 @@ namespace SocialCam.ViewModels
         {
             try
             {
-                string JsonStr = JsonConvert.SerializeObject(obj);
-                await Client.SendToServer<TransactionArgs>(SystemConstants.ChannelName[1], InvokMethod.LocSubscribeToThisUser, JsonStr);
+                await Client.SendToServer<TransactionArgs>(SystemConstants.ChannelName[1], InvokMethod.LocSubscribeToThisUser, JsonConvert.SerializeObject(obj));
             }
             catch
             {
-                string mseg = string.Format("UnsubscribeBroadcaster - Error");
-                LogMessage(mseg);
+                LogMessage(string.Format("UnsubscribeBroadcaster - Error"));
             }
         }
 
@@ -909,8 +900,7 @@ namespace SocialCam.ViewModels
                     var myf = NearByUsers.SingleOrDefault(s => s.Id == cdt.MyId);
                     if (myf != null)
                     {
-                        var msg2 = string.Format("Tap Received from  {0}", myf.MyName);
-                        DisplayInAppToastMessage(msg2, InfoType.info, 2);
+                        DisplayInAppToastMessage(string.Format("Tap Received from  {0}", myf.MyName), InfoType.info, 2);
                         TakePictureCommand.Execute(null);
                     }
 
@@ -931,8 +921,7 @@ namespace SocialCam.ViewModels
                 return;
 
             // Each name in the list is a request of the server, handled in list order.
-            var Methods = JsonConvert.DeserializeObject<List<string>>(json);
-            DoConnectServerAsync(Methods);
+            DoConnectServerAsync(JsonConvert.DeserializeObject<List<string>>(json));
         }
 
 
@@ -1004,8 +993,7 @@ namespace SocialCam.ViewModels
         {
             SendUpdateLocOnMyBroadcast();
 
-            string msg = "[You are broadcasting your location]";
-            DisplayInAppToastMessage(msg, InfoType.broadcast, 7);
+            DisplayInAppToastMessage("[You are broadcasting your location]", InfoType.broadcast, 7);
 
         }
         bool IsNewGroupName(GroupViewModel g)
