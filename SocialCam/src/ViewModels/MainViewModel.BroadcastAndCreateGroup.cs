@@ -29,8 +29,7 @@ namespace SocialCam.ViewModels
                         await _Caller.PushNotifiManger.PushUpdateRegId();
                         break;
                     case "UserInfo":
-                        var userName = MyInfo.MyContact.FullName;
-                        await Client.SendToServer<TransactionArgs>("UpdateThisInfo", InvokMethod.UserInfo, userName);
+                        await Client.SendToServer<TransactionArgs>("UpdateThisInfo", InvokMethod.UserInfo, MyInfo.MyContact.FullName);
                         break;
                     case "AREyouOFF":
                         await Client.SendToServer<TransactionArgs>("UpdateThisInfo", InvokMethod.AREyouOFF, "NO");
@@ -175,8 +174,7 @@ namespace SocialCam.ViewModels
                         else
                         {
                             SendUpdateLocOnMyBroadcast();
-                            string message = "[You are broadcasting your location]";
-                            DisplayInAppToastMessage(message, InfoType.broadcast, 7);
+                            DisplayInAppToastMessage("[You are broadcasting your location]", InfoType.broadcast, 7);
                         }
                     });
                 }
@@ -184,8 +182,7 @@ namespace SocialCam.ViewModels
                     Device.BeginInvokeOnMainThread(() =>
                     {
                         SendUpdateLocOnMyBroadcast();
-                        string message = "[You are broadcasting your location]";
-                        DisplayInAppToastMessage(message, InfoType.broadcast, 7);
+                        DisplayInAppToastMessage("[You are broadcasting your location]", InfoType.broadcast, 7);
                     });
                 }
 

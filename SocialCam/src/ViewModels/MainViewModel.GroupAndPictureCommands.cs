@@ -300,8 +300,7 @@ namespace SocialCam.ViewModels
 
 		    mediaPicker = DependencyService.Get<IMediaPicker>();
 
-		    var g = await mediaPicker.SelectPhotoAsync(new CameraMediaStorageOptions());
-		    selectedFiles = new List<MediaFile> { g };
+		    selectedFiles = new List<MediaFile> { await mediaPicker.SelectPhotoAsync(new CameraMediaStorageOptions()) };
 		}
 
 		LockPreview = false;
@@ -367,8 +366,7 @@ namespace SocialCam.ViewModels
 	{
 	    try
 	    {
-		ImageViewModel image = obj as ImageViewModel;
-		ImageViewModel inProcessImage = IsExistsImageVM(image.DevicePath);
+		ImageViewModel inProcessImage = IsExistsImageVM((obj as ImageViewModel).DevicePath);
 
 		if (inProcessImage != null)
 		{

@@ -62,8 +62,7 @@ namespace SocialCam.ViewModels
             }
             else
             {
-                var BCMS = "[You are broadcasting your location]";
-                DisplayInAppToastMessage(BCMS, InfoType.broadcast, 7);
+                DisplayInAppToastMessage("[You are broadcasting your location]", InfoType.broadcast, 7);
                 SendUpdateLocOnMyBroadcast();
             }
         }
@@ -128,8 +127,7 @@ namespace SocialCam.ViewModels
             if (OnlyGroups.Count() == 0)
             {
                 GroupMessage = "You have no any group.";
-                var ph = MyInfo.FullPhone;
-                Client.SendToServer("GetMyGroups", ph);
+                Client.SendToServer("GetMyGroups", MyInfo.FullPhone);
                 WarnBeforeCapture();
                 return;
             }

@@ -155,8 +155,7 @@ namespace SocialCam.ViewModels
                     thisChat.RemoveActivity(msg);
                     Device.BeginInvokeOnMainThread(() =>
                         {
-                            var str = string.Format("This message cannot be sent{0}{1}{2}so deleted.", Environment.NewLine, msg.Message, Environment.NewLine);
-                            DisplayInAppToastMessage(str, InfoType.delete, 5);
+                            DisplayInAppToastMessage(string.Format("This message cannot be sent{0}{1}{2}so deleted.", Environment.NewLine, msg.Message, Environment.NewLine), InfoType.delete, 5);
                             CopyFormContentCmd.Execute(msg.Message);
                         });
                 }
@@ -166,8 +165,7 @@ namespace SocialCam.ViewModels
          
         async void ProcessResonseOnRecMsg(string json)
         {
-            var list = JsonConvert.DeserializeObject<List<string>>(json);
-				foreach (var item in list)
+				foreach (var item in JsonConvert.DeserializeObject<List<string>>(json))
 				{
                     try
                     {
@@ -183,8 +181,7 @@ namespace SocialCam.ViewModels
                                 {
                                     // Skips a message whose ID is already in the chat's
                                     // activities, so a packet delivered twice shows only once.
-                                    var alreadyReceived = (thisChat.Activities.Any(a=>a.ID==rMsgVM.ID));
-                                    if (alreadyReceived) continue;
+                                    if (thisChat.Activities.Any(a=>a.ID==rMsgVM.ID)) continue;
                                     AttachReceivedMessage(rMsgVM);
                                 }
                             }
@@ -231,8 +228,7 @@ namespace SocialCam.ViewModels
 
                 // Attaches pending messages oldest first by ReceivedOn, so the chat shows them in
                 // the order they arrived and not the order the server listed them.
-                var items = rReceivedMsgVmList.OrderBy(a => a?.ReceivedOn);
-                foreach (var rMsgVM in items)
+                foreach (var rMsgVM in rReceivedMsgVmList.OrderBy(a => a?.ReceivedOn))
 				{
                         // A packet that parsed to null is skipped here instead of stopping the
                         // batch.
@@ -241,8 +237,7 @@ namespace SocialCam.ViewModels
                             var thisChat = rMsgVM.BelongsTo;
                             // A message with no chat is never treated as a duplicate, so it still
                             // goes to AttachReceivedMessage.
-                            var alreadyReceived = thisChat != null && thisChat.Activities.Any(a => a.ID == rMsgVM.ID);
-                            if (alreadyReceived) continue;
+                            if (thisChat != null && thisChat.Activities.Any(a => a.ID == rMsgVM.ID)) continue;
                             Device.BeginInvokeOnMainThread(() =>
                                 {
                                     try

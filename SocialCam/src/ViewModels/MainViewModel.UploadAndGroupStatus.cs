@@ -100,8 +100,7 @@ namespace SocialCam.ViewModels
                 // The uploaded file is named after the user's phone number plus the extension,
                 // e.g. a phone of 123 and "jpg" give "123.jpg".
                 var fileName = string.Format("{0}.{1}", MyInfo.FullPhone, imgExt);
-                var access_token = Guid.NewGuid().ToString();
-                hc.DefaultRequestHeaders.TryAddWithoutValidation("AccessToken", access_token);
+                hc.DefaultRequestHeaders.TryAddWithoutValidation("AccessToken", Guid.NewGuid().ToString());
                 using (var formContent = new MultipartFormDataContent())
                 {
                     string fileServer = "";
