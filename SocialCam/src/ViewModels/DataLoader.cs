@@ -30,8 +30,7 @@ namespace SocialCam.ViewModels
       {
         AppInfo.OwnerInfoStr = DependencyService.Get<IPreference>().GetLocalSettingValue("OwnerInfo");
       }
-      var ownContact = JsonConvert.DeserializeObject<SocialContact>(AppInfo.OwnerInfoStr);
-      MyInfo = new MyInfo { MyContact = ownContact };
+      MyInfo = new MyInfo { MyContact = JsonConvert.DeserializeObject<SocialContact>(AppInfo.OwnerInfoStr) };
       // LocationManager must be loaded before the owner's location can be copied from it.
       Load_LocPersist();
       MyInfo.MyLocation = LocationManager.Location;
@@ -59,8 +58,7 @@ namespace SocialCam.ViewModels
     /// </summary>
     public void Persist_LocPersist()
     {
-      var str = JsonConvert.SerializeObject(LocationManager);
-      DependencyService.Get<IPreference>().UpdateLocalSetting("LocPersist", str);
+      DependencyService.Get<IPreference>().UpdateLocalSetting("LocPersist", JsonConvert.SerializeObject(LocationManager));
     }
 
     internal bool Get_NearBy()
@@ -304,8 +302,7 @@ namespace SocialCam.ViewModels
               }
               if (lastedActivity != null)
               {
-                var evTime = lastedActivity.CreatedDate;
-                tContact.LastOnline = evTime;
+                tContact.LastOnline = lastedActivity.CreatedDate;
               }
               if (tContact.Activities.Count > 0)
               {
@@ -468,8 +465,7 @@ namespace SocialCam.ViewModels
                   }
                   if (lastedActivity != null)
                   {
-                    var evTime = lastedActivity.CreatedDate;
-                    tContact.LastOnline = evTime;
+                    tContact.LastOnline = lastedActivity.CreatedDate;
                   }
                   if (tContact.Activities.Count > 0)
                   {
@@ -592,8 +588,7 @@ namespace SocialCam.ViewModels
       if (lastDate.Date != currentActDate.Date)
       {
         lastDate = currentActDate;
-        var tInfo1 = new InfoMsgViewModel { Message = lastDate.DateString() };
-        thisChat.Activities.Add(tInfo1);
+        thisChat.Activities.Add(new InfoMsgViewModel { Message = lastDate.DateString() });
         return true;
       }
       return false;
@@ -665,8 +660,7 @@ namespace SocialCam.ViewModels
       if (!string.IsNullOrWhiteSpace(value))
       {
         bool bRes;
-        var isBool = bool.TryParse(value, out bRes);
-        if (isBool)
+        if (bool.TryParse(value, out bRes))
         {
           res = bRes ? MessageItemType.Sent : MessageItemType.Received;
         }
