@@ -596,7 +596,7 @@ namespace SocialCam.ViewModels
 
     private ReceivedMsgViewModel Get_ReceivedMsgViewModel(JObject aa, IChat thisChat)
     {
-      var rActivity1 = new ReceivedMsgViewModel
+      var rActivity = new ReceivedMsgViewModel
       {
         ID = Guid.Parse(aa.Property("ID").Value.ToString()),
         SenderID = aa.Property("SenderID").Value.ToString(),
@@ -608,13 +608,13 @@ namespace SocialCam.ViewModels
         ReceivedOn = Convert.ToDateTime(aa.Property("OnTime").Value.ToString()),
         IsSeen = ConvertJProToBool(aa.Property("IsSeen"))
       };
-      rActivity1.BelongsTo = thisChat;
+      rActivity.BelongsTo = thisChat;
       // Messages with a device path are also collected in MsgImages, whether sent or received.
-      if (!string.IsNullOrWhiteSpace(rActivity1.DevicePath))
+      if (!string.IsNullOrWhiteSpace(rActivity.DevicePath))
       {
-        MsgImages.Add(rActivity1);
+        MsgImages.Add(rActivity);
       }
-      return rActivity1;
+      return rActivity;
     }
     private SentMsgViewModel Get_SentMsgViewModel(JObject aa, IChat thisChat)
     {

@@ -306,7 +306,7 @@ namespace SocialCam.ViewModels
 		LockPreview = false;
 		// The per-image delete hint and duplicate notice only apply when exactly one file was
 		// picked.
-		bool tooHowToDelete = selectedFiles.Count == 1;
+		bool isSinglePick = selectedFiles.Count == 1;
 
 		foreach (MediaFile file in selectedFiles)
 		{
@@ -323,9 +323,9 @@ namespace SocialCam.ViewModels
 			}
 			inProcessImage.URL = DevicePathToUrlMap.GetKey(inProcessImage.DevicePath);
 
-			Add_New_SocialImage(inProcessImage, tooHowToDelete);
+			Add_New_SocialImage(inProcessImage, isSinglePick);
 		    }
-		    else if (tooHowToDelete)
+		    else if (isSinglePick)
 		    {
 			Device.BeginInvokeOnMainThread(() =>
 			{
