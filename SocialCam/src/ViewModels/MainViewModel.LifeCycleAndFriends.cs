@@ -743,7 +743,7 @@ namespace SocialCam.ViewModels
             }
             catch
             {
-                LogMessage(string.Format("UnsubscribeThisUser - Error"));
+                LogMessage("UnsubscribeThisUser - Error");
             }
         }
 
@@ -755,7 +755,7 @@ namespace SocialCam.ViewModels
             }
             catch
             {
-                LogMessage(string.Format("UnsubscribeBroadcaster - Error"));
+                LogMessage("UnsubscribeBroadcaster - Error");
             }
         }
 
